@@ -1,0 +1,11 @@
+namespace ElbeTec.Effects;
+
+internal enum ShockwaveAction
+{
+    /// <summary>
+    /// ImpulseProjectile is 0, so an unset action reads as ImpulseProjectile.
+    /// </summary>
+    ImpulseProjectile,
+    TelekinesisThrow,
+    QuickThrow
+}
