@@ -190,9 +190,9 @@ namespace ElbeTec
 
                 // A count of 1 adds only the non-blocking debug ability; 2 or more adds both.
                 if (config.DebugAbilityCount.Value > 0)
-                    abilities.Register(new DebugAbility(allowBlock: false, Logger));
+                    abilities.Register(new DebugAbility(reject: false, Logger));
                 if (config.DebugAbilityCount.Value > 1)
-                    abilities.Register(new DebugAbility(allowBlock: true, Logger));
+                    abilities.Register(new DebugAbility(reject: true, Logger));
 
                 var tranceAccess = new TranceAccessService(progression, config);
                 var progressionService = new ProgressionService(progression, abilities, config);

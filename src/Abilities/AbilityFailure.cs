@@ -15,5 +15,6 @@ public enum AbilityFailure
     InsufficientConcentration,
     OnCooldown,
     InvalidTarget,
-    Pending
+    Pending,
+    SessionTransferred
 }

@@ -303,14 +303,14 @@ internal sealed class RunicDeerDamageController : MonoBehaviour
         if (item?.m_shared == null) return false;
         switch (item.m_shared.m_skillType)
         {
-            case Skills.SkillType.Swords:
-            case Skills.SkillType.Knives:
-            case Skills.SkillType.Clubs:
-            case Skills.SkillType.Polearms:
-            case Skills.SkillType.Spears:
-            case Skills.SkillType.Pickaxes:
-            case Skills.SkillType.Unarmed:
-            case Skills.SkillType.Axes:
+            case global::Skills.SkillType.Swords:
+            case global::Skills.SkillType.Knives:
+            case global::Skills.SkillType.Clubs:
+            case global::Skills.SkillType.Polearms:
+            case global::Skills.SkillType.Spears:
+            case global::Skills.SkillType.Pickaxes:
+            case global::Skills.SkillType.Unarmed:
+            case global::Skills.SkillType.Axes:
                 return true;
             default:
                 return false;

@@ -181,7 +181,7 @@ namespace ElbeTec.Dreams
                     if(campfire&&DreamEncounter.CampfirePoints(layout,markers).Count==0)continue;
                     // From generator 15, a merchant or blacksmith needs a marker outside the start
                     // and both exit rooms. The floor must still fill with that room excluded.
-                    if(layout.generator>=15&&encounter!=null&&!campfire&&!markers.Points(layout,encounter==DreamEncounterKind.Merchant?DreamMarkerType.NpcMerchant:DreamMarkerType.NpcBlacksmith).Any(p=>!DreamPopulationPlanner.Reserved(layout,p.room,DreamPopulationPlanner.StartRoom(layout))&&!Reserved(layout,p.room,layout.nextRoom)&&!Reserved(layout,p.room,layout.wakeRoom)&&CanFill(layout,markers,p.room,null,DreamAuthoredContent.GuaranteeCount(layout))))continue;
+                    if(layout.generator>=15&&encounter!=null&&!campfire&&!markers.Points(layout,encounter==DreamEncounterKind.Merchant?DreamMarkerType.Merchant:DreamMarkerType.Craftsman).Any(p=>!DreamPopulationPlanner.Reserved(layout,p.room,DreamPopulationPlanner.StartRoom(layout))&&!Reserved(layout,p.room,layout.nextRoom)&&!Reserved(layout,p.room,layout.wakeRoom)&&CanFill(layout,markers,p.room,null,DreamAuthoredContent.GuaranteeCount(layout))))continue;
                     // Version and fingerprint are recorded only once a pair passes every check.
                     layout.spawnPointVersion=2;
                     layout.spawnPointHash=markers.Fingerprint;

@@ -108,7 +108,7 @@ namespace ElbeTec.Dreams {
           reward.from < 0f || reward.target < 0f || reward.target > 100f ||
           (reward.unlock && (!Eikthyr(reward) || reward.skill != 0)) ||
           (reward.skill != 0 && !DreamSkillReward.Eligible(
-              (Skills.SkillType)reward.skill)) ||
+              (global::Skills.SkillType)reward.skill)) ||
           (reward.skill == 0 &&
             (reward.target != 0f || reward.from != 0f)) ||
           (reward.skill != 0 &&
@@ -126,7 +126,7 @@ namespace ElbeTec.Dreams {
             reward.skippedSkills.Distinct().Count() !=
               reward.skippedSkills.Count ||
             reward.skippedSkills.Any(s => !DreamSkillReward.Eligible(
-              (Skills.SkillType)s) || s == reward.skill))
+              (global::Skills.SkillType)s) || s == reward.skill))
           throw new InvalidDataException("Invalid capped skill exclusions.");
       }
     }

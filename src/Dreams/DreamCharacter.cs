@@ -203,7 +203,7 @@ internal sealed class DreamCharacterContext
     {
         if (!ReferenceEquals(Current, this)) return;
         // The spawn scope is ended in the finally, so it closes even when a restore step throws.
-        DreamSpawnScope.Stamp spawn = DreamSpawnScope.Begin();
+        DreamSpawnScope.Stamp spawn = DreamSpawnScope.Begin(new DreamSpawnScope.Stamp());
         Switching = true;
         // This is cleared before any rollback step, so IsDreamInventory and the passive-cooldown
         // accessors already report the real character during Restore.

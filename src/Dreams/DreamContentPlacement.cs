@@ -3,7 +3,6 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using ElbeTec;
-using ElbeTec.Visual;
 
 namespace ElbeTec.Dreams;
 internal static class DreamContentPlacement {

@@ -6,10 +6,6 @@ using HarmonyLib;
 using Jotunn.Managers;
 using UnityEngine;
 using ElbeTec;
-using ElbeTec.CodexData;
-using ElbeTec.Visual;
-using ElbeTec.Quests;
-using ElbeTec.Tabard;
 
 namespace ElbeTec.Dreams;
 internal static class DreamContentTransactions {
@@ -179,7 +175,7 @@ internal static class DreamContentTransactions {
         }
         if(operation=="buy") {
             DreamEncounter encounter=run.content.encounter;
-            if(encounter?.kind!=DreamEncounterKind.WanderingPeddler||!Near(run,encounter.position,position)||
+            if(encounter?.kind!=DreamEncounterKind.Merchant||!Near(run,encounter.position,position)||
                 !Near(run,encounter.position,state.position)) return false;
             DreamOffer offer=encounter.offers.Find(o=>o.id==target);
             if(offer==null||offer.sold) return false;

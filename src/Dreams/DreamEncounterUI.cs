@@ -59,7 +59,7 @@ void Render(){if(deferRender)return;var manager=DreamRunManager.Current;var run=
 /// only once.
 /// </summary>
 void Close(){if(root){root.gameObject.SetActive(false);Destroy(root.gameObject);}root=null;room=null;if(inputHeld){inputHeld=false;GUIManager.BlockInput(false);}}
- static string Native(string text)=>Localization.instance.Localize(text);
+ static string Native(string text)=>global::Localization.instance.Localize(text);
  void OnDisable()=>Close();
  /// <summary>
  /// Only the window that is still current clears the static reference.

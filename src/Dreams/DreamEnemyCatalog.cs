@@ -110,7 +110,7 @@ internal sealed class DreamEnemyCatalog
     private void PopulateMarkers(DreamFloorLayout layout, DreamSpawnPointCatalog markers, DreamFloorContent content)
     {
         content.enemyTableVersion = version;content.enemies=new();
-        var random=markers.Random(layout,PlacementStream,version),species=markers.Random(layout,SpeciesStream,version);
+        DreamRandom random=markers.Random(layout,PlacementStream,version),species=markers.Random(layout,SpeciesStream,version);
         var allowed=entries.Where(e=>e.firstFloor<=layout.floor&&(e.lastFloor==0||e.lastFloor>=layout.floor)).OrderBy(e=>e.id,StringComparer.Ordinal).ToArray();
         var used=new HashSet<DreamPoint>(content.finds.Select(f=>f.position));
         var points=DreamPopulationPlanner.EnemyPoints(layout,markers,content.encounter?.room??-1).Where(p=>!used.Contains(p.position)).ToList();
@@ -221,7 +221,7 @@ internal static class DreamEnemyLoot
         if(random.Next(100)>=10)return null;
         int roll=random.Next(10);
         // The split is 70% coins, 20% melee and 10% utility.
-        var category=roll<7?DreamLootCategory.Coins:roll<9?DreamLootCategory.Melee:DreamLootCategory.Utility;
+        var category=roll<7?DreamLootCategory.Coins:roll<9?DreamLootCategory.Weapon:DreamLootCategory.Utility;
         var catalog=DreamLootCatalog.Current;
         var tier=catalog.Tier(run.layout.floor);
         var item=category==DreamLootCategory.Coins?null:tier.Pick(category,random);
@@ -242,7 +242,7 @@ internal static class DreamEnemyLoot
         if (content.enemyDrops.Count > dead.Count) throw new InvalidDataException("Too many dream enemy drops.");
         foreach (var drop in content.enemyDrops)
             if (drop == null || drop.id == null || !ids.Add(drop.id) || !dead.TryGetValue(drop.id, out var enemy) || !enemy.dead || enemy.wave > 0 && !enemy.spawned || drop.room != enemy.room || !DreamSpawnPointCatalog.Identifier(drop.prefab) || drop.tier < 1 || drop.tier > 128 ||
-                drop.category != DreamLootCategory.Coins && drop.category != DreamLootCategory.Melee && drop.category != DreamLootCategory.Utility ||
+                drop.category != DreamLootCategory.Coins && drop.category != DreamLootCategory.Weapon && drop.category != DreamLootCategory.Utility ||
                 drop.category == DreamLootCategory.Coins && drop.prefab != "Coins" || drop.category != DreamLootCategory.Coins && (drop.prefab == "Coins" || drop.prefab == "TorrorexUS_DreamFragment") || drop.amount < 1 || drop.amount > (drop.category == DreamLootCategory.Coins ? 1000 : 100) || drop.sellPrice < 0 || drop.sellPrice > 10000 || drop.guaranteed || drop.nextTier || drop.marker != null || drop.yaw != 0f || !drop.position.Finite || !layout.bounds.Contains(drop.position, 1f))
                 throw new InvalidDataException("Invalid dream enemy drop ledger.");
     }

@@ -20,7 +20,7 @@ namespace ElbeTec.Dreams
 
         public string GetHoverName()
         {
-            return Localization.instance.Localize(GetComponent<DreamWakeTotem>() ? "$braviro_dream_totem_name" : "$braviro_dream_exit_action");
+            return global::Localization.instance.Localize(GetComponent<DreamWakeTotem>() ? "$braviro_dream_totem_name" : "$braviro_dream_exit_action");
         }
 
         public string GetHoverText()
@@ -30,7 +30,7 @@ namespace ElbeTec.Dreams
             // only the locked text shows and no action prompt.
             if (!room.ExitAvailable(false))
             {
-                return Localization.instance.Localize("$braviro_dream_trial_locked");
+                return global::Localization.instance.Localize("$braviro_dream_trial_locked");
             }
 
             return GetComponent<DreamWakeTotem>()

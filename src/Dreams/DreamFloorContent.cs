@@ -55,7 +55,7 @@ internal sealed class DreamFloorContent
         // The version must match the generator: 15+ is 5, 14 is 4, 11–13 is 3, 10 is 2, otherwise
         // 1. finds is null-checked before OperationLimit reads its Count. Operation ids must be
         // unique 32-digit "N" GUIDs, and sequence must equal their count.
-        if (layout?.kind is not Floor || content.version != (layout.generator >= 15 ? 5 : layout.generator >= 14 ? 4 : layout.generator >= 11 ? 3 : layout.generator >= 10 ? 2 : 1) ||
+        if (layout?.kind is not Dungeon || content.version != (layout.generator >= 15 ? 5 : layout.generator >= 14 ? 4 : layout.generator >= 11 ? 3 : layout.generator >= 10 ? 2 : 1) ||
           content.sequence < 0 || content.tableVersion < 0 || content.tableVersion > 1000000 || content.technology < 0 || content.technology > 128 ||
           content.upgradeBaseCost < 0 || content.upgradeBaseCost > 100 || content.finds == null || content.finds.Count > (layout.generator >= 15 ? (DreamPopulationPlanner.SectionCount(layout) * 256) : 8) ||
            content.operations == null || content.operations.Count > OperationLimit(content) || content.sequence != content.operations.Count ||

@@ -95,7 +95,7 @@ internal static class DreamFloorPlanner {
     /// matches too. Example: 2 becomes .7, then .245.
     /// </summary>
     private static double Weight(DreamFloorLayout layout, DreamPlacement parent, DreamRoomDefinition candidate) {
-        var weight = candidate.weight;
+        double weight = candidate.weight;
         if (parent.room == candidate.id) {
             weight *= .35;
             if (parent.parent >= 0 && layout.rooms[parent.parent].room == candidate.id) weight *= .35;
@@ -342,7 +342,7 @@ internal static class DreamFloorPlanner {
     }
     internal static void Validate(DreamFloorLayout layout) {
         if (layout is not null && layout.kind == DreamFloorKind.Arena) { DreamArenaPlanner.Validate(layout); return; }
-        if (layout is null || layout.kind != DreamFloorKind.Normal || layout.arena is not null || layout.dungeon is null)
+        if (layout is null || layout.kind != DreamFloorKind.Dungeon || layout.arena is not null || layout.dungeon is null)
             throw new InvalidDataException("Unsupported dream floor kind.");
         var key = DreamCodec.Encode(layout);
         // Keyed by the encoded text and filled only after ValidateCore passes, so an identical

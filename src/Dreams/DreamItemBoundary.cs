@@ -1,5 +1,9 @@
 namespace ElbeTec.Dreams;
 
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.IO;
 using System.Runtime.CompilerServices;
 using System.Reflection;
 using HarmonyLib;

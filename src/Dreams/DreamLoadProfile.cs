@@ -28,7 +28,7 @@ namespace ElbeTec.Dreams
     internal void ObserveFrame() => worstFrame = Math.Max(worstFrame, Time.unscaledDeltaTime * 1000.0);
     internal void Phase(string next)
     {
-      Debug.Log("[DreamTransition] phase=" + phase + " elapsed_ms=" + Number(Elapsed(phaseStarted)));
+      UnityEngine.Debug.Log("[DreamTransition] phase=" + phase + " elapsed_ms=" + Number(Elapsed(phaseStarted)));
       phase = next;
       phaseStarted = Stopwatch.GetTimestamp();
     }
@@ -51,7 +51,7 @@ namespace ElbeTec.Dreams
         if (Time.frameCount <= profile.finishedFrame) continue;
         profile.ObserveFrame();
         pending.RemoveAt(i);
-        Debug.Log("[DreamTransition] ok=" + profile.success +
+        UnityEngine.Debug.Log("[DreamTransition] ok=" + profile.success +
             " total_to_control_ms=" + Number(profile.elapsed) +
             " worst_frame_ms=" + Number(profile.worstFrame));
       }
@@ -68,7 +68,7 @@ namespace ElbeTec.Dreams
       }
       public void Dispose()
       {
-        if (started != 0L) Debug.Log("[DreamLoad] stage=" + stage +
+        if (started != 0L) UnityEngine.Debug.Log("[DreamLoad] stage=" + stage +
                                      " work_ms=" + Number(Elapsed(started)));
       }
     }

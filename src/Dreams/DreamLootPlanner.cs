@@ -13,7 +13,7 @@ internal static class DreamLootPlanner
     /// </summary>
     internal static DreamFloorContent Generate(DreamFloorLayout layout)
     {
-        if (layout.kind != Floor) return DreamChallengeCatalog.Current.Generate(layout);
+        if (layout.kind != Dungeon) return DreamChallengeCatalog.Current.Generate(layout);
         if (layout.generator >= 9) return DreamAuthoredContent.Generate(layout, DreamSpawnPointCatalog.Current);
         DreamLootCatalog catalog = DreamLootCatalog.Current;
         // The seed is cast to uint first so a negative seed cannot sign-extend into the floor

@@ -17,7 +17,7 @@ internal static class DreamMerchantItemVisual {
 			if (!prefab) throw new InvalidOperationException("Item prefab is unavailable.");
 			var attach = prefab.transform.Find("attach");
 
-			var projected = DreamContentVisual.Project(attach ? attach : prefab.transform, parent, expectSkinnedMesh: false);
+			var projected = DreamContentVisual.Project(attach ? attach : prefab.transform, parent, copyAnimator: false);
 			var renderers = projected.GetComponentsInChildren<Renderer>();
 			// A skinned renderer without a mesh or with missing bones cannot draw, so it sends the
 			// item to the fallback.

@@ -24,7 +24,7 @@ namespace ElbeTec.Dreams
 
         public string GetHoverName()
         {
-            return Localization.instance.Localize(GetComponent<DreamCandle>()
+            return global::Localization.instance.Localize(GetComponent<DreamCandle>()
                 ? "$braviro_dream_candle_name" : "$braviro_dream_next_floor");
         }
 
@@ -33,7 +33,7 @@ namespace ElbeTec.Dreams
             DreamRoom room = GetComponentInParent<DreamRoom>();
             if (!room.ExitAvailable(true))
             {
-                return Localization.instance.Localize("$braviro_dream_trial_locked");
+                return global::Localization.instance.Localize("$braviro_dream_trial_locked");
             }
 
             return GetComponent<DreamCandle>()

@@ -118,7 +118,7 @@ namespace ElbeTec.Dreams
                 var stages = string.Join(" ", Enumerable.Range(0, profile.ticks.Length).Select(i =>
                     ((DreamStage)i).ToString().ToLowerInvariant() + "_ms=" + pk(profile.ticks[i] * 1000.0 / Stopwatch.Frequency)));
                 var catalog = DreamRoomCatalog.Current;
-                Debug.Log("[DreamProfile] mode=" + profile.mode + " seed=" + profile.layout.seed +
+                UnityEngine.Debug.Log("[DreamProfile] mode=" + profile.mode + " seed=" + profile.layout.seed +
                     " rooms=" + (profile.layout.rooms?.Count ?? 0) +
                     " ok=" + profile.success + " queries=" + profile.Queries +
                     (profile.geometryObserved

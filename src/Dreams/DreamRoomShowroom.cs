@@ -268,7 +268,7 @@ namespace ElbeTec.Dreams
                     DreamPort entry = definition.ports[0];
                     // The landing sits 1.6 m outward from the first port, so the player arrives
                     // outside the room's entrance.
-                    Vector3 outside = entry.point + DreamFloorPlanner.Direction(entry.outward) * 1.6f;
+                    Vector3 outside = entry.point + (Vector3)DreamFloorPlanner.Direction(entry.outward) * 1.6f;
                     GameObject landing = GameObject.CreatePrimitive(PrimitiveType.Cube); landing.name = "Showroom landing";
                     landing.layer = LayerMask.NameToLayer("piece");
                     landing.transform.SetParent(cell.transform, false);

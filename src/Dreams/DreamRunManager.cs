@@ -521,8 +521,8 @@ internal sealed class DreamRunManager : MonoBehaviour
       if (op == "bossReward")
       {
         if (request != rewardRequest) return; rewardRequest = null;
-        string json = package.ReadString();
-        if (json.Length > 0) ReceiveBossReward(DreamCodec.Decode<DreamBossReward>(json));
+        string rewardJson = package.ReadString();
+        if (rewardJson.Length > 0) ReceiveBossReward(DreamCodec.Decode<DreamBossReward>(rewardJson));
         return;
       }
       if (op == "passage")
@@ -790,7 +790,7 @@ internal sealed class DreamRunManager : MonoBehaviour
     if (!reward.selected)
     {
       bool unlock = receipt?.unlock ?? DreamBossRewards.Eikthyr(reward) && !snapshot.DreamEikthyrDefeated;
-      Skills.Skill preview = receipt != null || unlock ? null : DreamSkillReward.Choose(player.GetSkills(), reward.seed);
+      global::Skills.Skill preview = receipt != null || unlock ? null : DreamSkillReward.Choose(player.GetSkills(), reward.seed);
       PollBossReward(reward.id, true, false, unlock, receipt?.skill ?? (preview == null ? 0 : (int)preview.m_info.m_skill), receipt?.from ?? (preview != null ? preview.m_level : 0f));
       return;
     }
@@ -805,7 +805,7 @@ internal sealed class DreamRunManager : MonoBehaviour
           // yet skipped.
           if (DreamSkillReward.AtMaximum(player.GetSkills(), reward.skill))
           {
-            Skills.Skill maxed = DreamSkillReward.Choose(player.GetSkills(), reward.seed, reward.skippedSkills);
+            global::Skills.Skill maxed = DreamSkillReward.Choose(player.GetSkills(), reward.seed, reward.skippedSkills);
             PollBossReward(reward.id, maxedSkill: reward.skill, skill: maxed == null ? 0 : (int)maxed.m_info.m_skill, from: maxed != null ? maxed.m_level : 0f);
             return;
           }

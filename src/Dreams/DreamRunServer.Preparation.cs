@@ -14,7 +14,7 @@ namespace ElbeTec.Dreams
                     using (DreamLoadProfile.Scope layout = DreamLoadProfile.Measure(
                         "server_layout", true))
                         run.layout = DreamProgression.Generate(
-                            run.seed, run.floor, encounterIndex: DreamEncounterSchedule.Plan(run));
+                            run.seed, run.floor, encounterPlan: DreamEncounterSchedule.Plan(run));
                     using (DreamLoadProfile.Scope content = DreamLoadProfile.Measure(
                         "server_content", true))
                         run.content = DreamLootPlanner.Generate(run.layout);

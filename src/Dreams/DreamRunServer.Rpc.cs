@@ -258,7 +258,7 @@ namespace ElbeTec.Dreams
                         run.objects = Store.Floors.Snapshot(run, run);
                         if (schedule)
                         { run.nextFloorKind = op == "arena"
-                            ? DreamFloorKind.Arena : DreamFloorKind.Treasure;
+                            ? DreamFloorKind.Arena : DreamFloorKind.Dungeon;
                             run.hasFloorOverride = true; }
                         if (op == "ready")
                         { run.state = DreamRunState.Active; run.confirmed = true;

@@ -282,7 +282,7 @@ internal static class DreamSpawnScope
             // Refuse when there is no verified source while a run scope is active or the item
             // carries any tag. Also refuse when the verified source and the scope name different
             // worlds. An untagged item outside every scope drops normally.
-            if (!verified.Valid && (current.Valid || DreamItemProvenance.Classify(__0) != DreamItemProvenance.Kind.Untagged) ||
+            if (!verified.Valid && (current.Valid || DreamItemProvenance.Classify(__0, null) != DreamItemOrigin.Ordinary) ||
                 verified.Valid && current.Valid &&
                 !DreamItemProvenance.SameWorld(verified.Id, verified.Floor, verified.Revision,
                     current.Id, current.Floor, current.Revision))

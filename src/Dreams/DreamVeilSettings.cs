@@ -72,7 +72,7 @@ namespace ElbeTec.Dreams
                 using (FileStream input = File.OpenRead(FilePath)) Current = Read(input);
                 log.LogInfo("[DreamVeil] Local VFX settings loaded: " + FilePath);
             }
-            catch (Exception error) when (error is IOException || error is UnauthorizedAccessException || error is SerializationException || error is ArgumentException)
+            catch (Exception error) when (error is IOException || error is UnauthorizedAccessException || error is SerializationException || error is ArgumentException || error is InvalidDataException)
             { // Missing or invalid graphics tuning must never affect save, restart or reconnect flow.
                 log.LogError("[DreamVeil] Retained previous VFX settings: " + error);
             }

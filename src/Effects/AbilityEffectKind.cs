@@ -19,5 +19,8 @@ internal enum AbilityEffectKind
     RecallReturnStarted,
     RecallCaught,
     RecallCancelled,
-    TelekinesisStateChanged
+    TelekinesisStateChanged,
+    AbilitySwitched = Selected,
+    RecallReturnCaught = RecallCaught,
+    RecallReturnFinished = RecallCancelled
 }

@@ -3,9 +3,11 @@ namespace ElbeTec.Effects;
 internal enum ShockwaveAction
 {
     /// <summary>
-    /// ImpulseProjectile is 0, so an unset action reads as ImpulseProjectile.
+    /// None is 0, so an unset action reads as None.
     /// </summary>
-    ImpulseProjectile,
+    None,
     TelekinesisThrow,
-    QuickThrow
+    QuickThrow,
+    ImpulseProjectile,
+    Throw = TelekinesisThrow
 }

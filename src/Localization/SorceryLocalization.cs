@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Reflection;
 using BepInEx.Logging;
 using Jotunn.Managers;
-using Terminal = global::Terminal;
 
 namespace ElbeTec.Localization;
 internal static class SorceryLocalization

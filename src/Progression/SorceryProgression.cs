@@ -41,8 +41,8 @@ public static class SorceryProgression
  {
   if(data.version!=4)return;
   // This runs after the version-three reset, so migrated entries end at level 0 and power 0.
-  foreach(var ability in data.learnedAbilities){ability.level--;ability.power--;}
-  foreach(var modifier in data.learnedModifiers){modifier.level--;modifier.power--;}
+  foreach(var ability in data.learnedAbilities){ability.level=Math.Min(ability.level-1,MaximumElementLevel);ability.power=Math.Min(ability.power-1,ability.level);}
+  foreach(var modifier in data.learnedModifiers){modifier.level=Math.Min(modifier.level-1,MaximumElementLevel);modifier.power=Math.Min(modifier.power-1,modifier.level);}
   data.version=5;
  }
  public static void MigrateVersionFive(PlayerSorceryData data)

@@ -142,7 +142,7 @@ namespace ElbeTec.UI
                 owner = player;
                 player.GetComponent<AbilityController>()?.ReleaseForTrance();
                 abilityPage = null; astralHasSelection = false; status = null;
-                CreateOverlay(); Render();
+                CreateOverlay(); Render(); if (!overlay) return false;
                 GUIManager.BlockInput(true);
                 astral?.CaptureCursor();
                 // Set only after the overlay has rendered. A failed open then reaches Close with

@@ -397,7 +397,7 @@ namespace ElbeTec.UI
             }
             Vector2 cursor;
             if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(
-                root, Input.mousePosition, null, out cursor)) cursor = Vector2.zero;
+                root, UnityEngine.Input.mousePosition, null, out cursor)) cursor = Vector2.zero;
             Vector2 parallax = new Vector2(cursor.x / Mathf.Max(1f, size.x) * 25f,
                 cursor.y / Mathf.Max(1f, size.y) * 15f);
             // Numbers the roots in order so RuneArrival can stagger their entry.
@@ -511,7 +511,7 @@ namespace ElbeTec.UI
             if (!Application.isFocused) return -1;
             Vector2 cursor;
             if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(
-                root, Input.mousePosition, null, out cursor)) return -1;
+                root, UnityEngine.Input.mousePosition, null, out cursor)) return -1;
             float bestDistance = float.MaxValue;
             int best = -1;
             for (int i = 0; i < seals.Count; i++)

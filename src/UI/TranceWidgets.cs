@@ -34,7 +34,7 @@ namespace ElbeTec.UI
             text.raycastTarget = true; text.alignment = TextAnchor.UpperLeft; text.horizontalOverflow = HorizontalWrapMode.Wrap; text.verticalOverflow = VerticalWrapMode.Overflow;
             return text;
         }
-        internal static Button Button(Transform parent, string token, Action action, bool enabled, Sprite background)
+        internal static Button Button(Transform parent, string token, Action action, bool enabled = true, Sprite background = null)
         {
             // The button is built inactive. Components added here initialize on activation, after
             // ButtonSfx has its prefab assigned.

@@ -19,7 +19,6 @@ namespace UnityEngine
     [Flags] public enum ParticleSystemSubEmitterProperties { InheritNothing = 0, InheritEverything = 31, InheritColor = 1, InheritSize = 2, InheritRotation = 4, InheritLifetime = 8, InheritDuration = 16 }
     public enum ParticleSystemVertexStream { Position, Normal, Tangent, Color, UV, UV2, UV3, UV4, AnimBlend, AnimFrame, Center, VertexID, SizeX, SizeXY, SizeXYZ, Rotation, Rotation3D, RotationSpeed, Rotation3DSpeed, Velocity, Speed, AgePercent, InvStartLifetime, StableRandomX, Custom1X = 44, Custom1XY, Custom1XYZ, Custom1XYZW, Custom2X, Custom2XY, Custom2XYZ, Custom2XYZW }
 
-    //TMP[RequireComponent(typeof(ParticleSystemRenderer))]
     public sealed class ParticleSystem : Component
     {
         [Serializable] internal sealed class Toggle { public bool enabled; }
@@ -62,29 +61,37 @@ namespace UnityEngine
         float lastTime = float.NaN, playTime, rateDebt;
         int burstsFired;
 
-        public MainModule main => new MainModule(this);
-        public EmissionModule emission => new EmissionModule(this);
-        public ShapeModule shape => new ShapeModule(this);
-        public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
-        public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(this);
-        public CustomDataModule customData => new CustomDataModule(this);
-        public SubEmittersModule subEmitters => new SubEmittersModule(this);
-        public CollisionModule collision => new CollisionModule(collisionState);
-        public TriggerModule trigger => new TriggerModule(triggerState);
-        public ExternalForcesModule externalForces => new ExternalForcesModule(forcesState);
-        public VelocityOverLifetimeModule velocityOverLifetime => new VelocityOverLifetimeModule(velocityState);
-        public LimitVelocityOverLifetimeModule limitVelocityOverLifetime => new LimitVelocityOverLifetimeModule(limitVelocityState);
-        public InheritVelocityModule inheritVelocity => new InheritVelocityModule(inheritState);
-        public ForceOverLifetimeModule forceOverLifetime => new ForceOverLifetimeModule(forceState);
-        public ColorBySpeedModule colorBySpeed => new ColorBySpeedModule(colorSpeedState);
-        public SizeBySpeedModule sizeBySpeed => new SizeBySpeedModule(sizeSpeedState);
-        public RotationOverLifetimeModule rotationOverLifetime => new RotationOverLifetimeModule(rotationState);
-        public RotationBySpeedModule rotationBySpeed => new RotationBySpeedModule(rotationSpeedState);
-        public NoiseModule noise => new NoiseModule(noiseState);
-        public TextureSheetAnimationModule textureSheetAnimation => new TextureSheetAnimationModule(sheetState);
-        public TrailModule trails => new TrailModule(trailsState);
+        public MainModule main => new MainModule(Ready(this));
+        public EmissionModule emission => new EmissionModule(Ready(this));
+        public ShapeModule shape => new ShapeModule(Ready(this));
+        public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(Ready(this));
+        public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(Ready(this));
+        public CustomDataModule customData => new CustomDataModule(Ready(this));
+        public SubEmittersModule subEmitters => new SubEmittersModule(Ready(this));
+        public CollisionModule collision => new CollisionModule(Ready(collisionState));
+        public TriggerModule trigger => new TriggerModule(Ready(triggerState));
+        public ExternalForcesModule externalForces => new ExternalForcesModule(Ready(forcesState));
+        public VelocityOverLifetimeModule velocityOverLifetime => new VelocityOverLifetimeModule(Ready(velocityState));
+        public LimitVelocityOverLifetimeModule limitVelocityOverLifetime => new LimitVelocityOverLifetimeModule(Ready(limitVelocityState));
+        public InheritVelocityModule inheritVelocity => new InheritVelocityModule(Ready(inheritState));
+        public ForceOverLifetimeModule forceOverLifetime => new ForceOverLifetimeModule(Ready(forceState));
+        public ColorBySpeedModule colorBySpeed => new ColorBySpeedModule(Ready(colorSpeedState));
+        public SizeBySpeedModule sizeBySpeed => new SizeBySpeedModule(Ready(sizeSpeedState));
+        public RotationOverLifetimeModule rotationOverLifetime => new RotationOverLifetimeModule(Ready(rotationState));
+        public RotationBySpeedModule rotationBySpeed => new RotationBySpeedModule(Ready(rotationSpeedState));
+        public NoiseModule noise => new NoiseModule(Ready(noiseState));
+        public TextureSheetAnimationModule textureSheetAnimation => new TextureSheetAnimationModule(Ready(sheetState));
+        public TrailModule trails => new TrailModule(Ready(trailsState));
 
         public int particleCount { get { Advance(); return live.Count; } }
+
+        // A particle system always has its renderer: it is added the first time the system is used.
+        bool hasRenderer;
+        T Ready<T>(T value)
+        {
+            if (!hasRenderer && gameObject) { hasRenderer = true; if (!GetComponent<ParticleSystemRenderer>()) gameObject.AddComponent<ParticleSystemRenderer>(); }
+            return value;
+        }
         public bool isPlaying => playing && !paused;
 
         IEnumerable<ParticleSystem> Targets(bool withChildren)
@@ -163,6 +170,7 @@ namespace UnityEngine
         // Brings the simulation up to Time.time: ages and moves particles, and emits by rate and bursts while playing.
         void Advance()
         {
+            Ready(this);
             float now = Time.time;
             float dt = float.IsNaN(lastTime) ? 0f : now - lastTime;
             lastTime = now;

@@ -108,7 +108,6 @@ namespace UnityEngine
         }
     }
 
-    //TMP[RequireComponent(typeof(RectTransform))]
     public sealed class Canvas : Behaviour
     {
         static Material defaultMaterial;
@@ -205,7 +204,6 @@ namespace UnityEngine.UI
     }
 
     // The mesh is rebuilt through OnPopulateMesh when dirty and then kept; nothing is drawn.
-    //TMP[RequireComponent(typeof(RectTransform))]
     public abstract class Graphic : UIBehaviour
     {
         Material custom;
@@ -337,7 +335,6 @@ namespace UnityEngine.UI
         public RectTransform handleRect { get; set; }
     }
 
-    //TMP[RequireComponent(typeof(RectTransform))]
     public class ScrollRect : UIBehaviour
     {
         public enum MovementType { Unrestricted, Elastic, Clamped }

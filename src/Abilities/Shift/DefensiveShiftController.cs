@@ -54,20 +54,20 @@ namespace ElbeTec.Abilities.Shift
         /// </summary>
         internal bool ReserveAvailable;
         /// <summary>
-        /// Only the local owner writes the indicator, and only when it changes. Unselected takes
-        /// precedence; selected without enough reserve shows Insufficient.
+        /// Only the local owner writes the indicator, and only when it changes. Disabled takes
+        /// precedence; selected without enough reserve shows Unavailable.
         /// </summary>
         internal void PublishReserveState(bool selected)
         {
             if(!view||!view.IsValid()||!PlayerAuthority.IsLocalOwner(player))
                 return;
             PassiveEffectState state=!selected?
-                PassiveEffectState.Unselected:ReserveAvailable?
-                    PassiveEffectState.Active:PassiveEffectState.Insufficient;
+                PassiveEffectState.Disabled:ReserveAvailable?
+                    PassiveEffectState.Ready:PassiveEffectState.Unavailable;
             ZDO zdo=view.GetZDO();
             int value=(int)state;
             if(zdo.GetInt("torrorex.utilitysorcery.zdo.defensive_shift.passive_indicator",
-                (int)PassiveEffectState.Unselected)!=value)
+                (int)PassiveEffectState.Disabled)!=value)
                 zdo.Set("torrorex.utilitysorcery.zdo.defensive_shift.passive_indicator",value);
         }
         /// <summary>

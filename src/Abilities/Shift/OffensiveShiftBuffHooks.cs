@@ -30,7 +30,7 @@ namespace ElbeTec.Abilities.Shift
             __state = default;
             if (___m_character is not Player player
                 || !Core.PlayerAuthority.IsLocalOwner(player) || player.IsDead()
-                || !OffensiveShiftRules.Melee(__instance.m_attackType, ___m_weapon?.m_shared?.m_skillType ?? Skills.SkillType.None))
+                || !OffensiveShiftRules.Melee(__instance.m_attackType, ___m_weapon?.m_shared?.m_skillType ?? global::Skills.SkillType.None))
             {
                 return;
             }

@@ -4,14 +4,14 @@ namespace ElbeTec.Abilities.Shift
 {
     internal static class OffensiveShiftRules
     {
-        internal static bool Melee(Attack.AttackType attack, Skills.SkillType skill)
+        internal static bool Melee(Attack.AttackType attack, global::Skills.SkillType skill)
         {
             return (attack == Attack.AttackType.Horizontal || attack == Attack.AttackType.Vertical
                 || attack == Attack.AttackType.Area)
-                && (skill == Skills.SkillType.Swords || skill == Skills.SkillType.Knives
-                || skill == Skills.SkillType.Clubs || skill == Skills.SkillType.Axes
-                || skill == Skills.SkillType.Polearms || skill == Skills.SkillType.Spears
-                || skill == Skills.SkillType.Unarmed || skill == Skills.SkillType.Pickaxes);
+                && (skill == global::Skills.SkillType.Swords || skill == global::Skills.SkillType.Knives
+                || skill == global::Skills.SkillType.Clubs || skill == global::Skills.SkillType.Axes
+                || skill == global::Skills.SkillType.Polearms || skill == global::Skills.SkillType.Spears
+                || skill == global::Skills.SkillType.Unarmed || skill == global::Skills.SkillType.Pickaxes);
         }
 
         /// <summary>

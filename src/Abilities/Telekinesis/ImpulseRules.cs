@@ -13,7 +13,7 @@ public static class ImpulseRules {
     /// <summary>
     /// Checks run in a fixed order, and the first failing one names the rejection.
     /// </summary>
-    public static ImpulseRejection Classify(bool directWeaponSource,bool playerOwner,Attack.AttackType attack,global::Skills.SkillType weaponSkill,global::Skills.SkillType hitSkill,float attackEitr,ProjectileType category,bool areaEffect) {
+    public static ImpulseRejection Classify(bool directWeaponSource,bool playerOwner,Attack.AttackType attack,global::Skills.SkillType weaponSkill,global::Skills.SkillType hitSkill,float attackEitr,Projectile.ProjectileType category,bool areaEffect) {
         if(!directWeaponSource || attack is not (Attack.AttackType.Projectile or Attack.AttackType.TriggerProjectile)) return ImpulseRejection.UnconfirmedSource;
         if(!playerOwner)return ImpulseRejection.NotPlayerOwned;
         // Any eitr cost, NaN included, counts as magic.

@@ -338,7 +338,7 @@ namespace ElbeTec.Abilities.Telekinesis
     }
 
     /// <summary>
-    /// Phases advance one step at a time from Prepared to Recovered. Any phase ordered after
+    /// Phases advance one step at a time from Inventory to Recovered. Any phase ordered after
     /// Recovered can be entered from any earlier phase. Once Recovered or later is reached, no
     /// further move is accepted.
     /// </summary>
@@ -350,7 +350,7 @@ namespace ElbeTec.Abilities.Telekinesis
         {
             if (Phase >= InventoryThrowPhase.Recovered || next == Phase) return false;
             bool allowed = next > InventoryThrowPhase.Recovered ||
-                (Phase == InventoryThrowPhase.Prepared && next == InventoryThrowPhase.WorldPrepared) ||
+                (Phase == InventoryThrowPhase.Inventory && next == InventoryThrowPhase.WorldPrepared) ||
                 (Phase == InventoryThrowPhase.WorldPrepared && next == InventoryThrowPhase.QuickThrowFlight) ||
                 (Phase == InventoryThrowPhase.QuickThrowFlight && next == InventoryThrowPhase.ImpactResolved) ||
                 (Phase == InventoryThrowPhase.ImpactResolved && next == InventoryThrowPhase.Returning) ||

@@ -15,10 +15,10 @@ namespace ElbeTec.Abilities.Telekinesis
         private float deadline;
         private bool handedOff;
         /// <summary>
-        /// True from QuickThrowPending up to but not including ImpactResolved, so it depends on the
+        /// True from WorldPrepared up to but not including ImpactResolved, so it depends on the
         /// phase enum keeping that order.
         /// </summary>
-        internal bool Protects => operation != null && operation.State.Phase >= InventoryThrowPhase.QuickThrowPending && operation.State.Phase < InventoryThrowPhase.ImpactResolved;
+        internal bool Protects => operation != null && operation.State.Phase >= InventoryThrowPhase.WorldPrepared && operation.State.Phase < InventoryThrowPhase.ImpactResolved;
         internal void Initialize(InventoryQuickThrowOperation operation, TelekinesisConfig config)
         {
             this.operation = operation;
@@ -43,7 +43,7 @@ namespace ElbeTec.Abilities.Telekinesis
         {
             if (operation == null) return;
             if (!view || !view.IsValid() || !operation.Drop) { operation.Cancel(InventoryThrowPhase.Destroyed); Destroy(this); return; }
-            if (operation.State.Phase >= InventoryThrowPhase.RecallActive) { Destroy(this); return; }
+            if (operation.State.Phase >= InventoryThrowPhase.Returning) { Destroy(this); return; }
             var manager = TelekinesisNetworkManager.Current;
             if (!manager || !manager.Ready || !PlayerAuthority.IsWorldReady || !PlayerAuthority.IsLocalOwner(operation.Owner) || operation.Owner.IsDead() || operation.Owner.IsTeleporting() || Time.realtimeSinceStartup > deadline)
             { operation.Cancel(InventoryThrowPhase.Cancelled); Destroy(this); return; }

@@ -116,9 +116,9 @@ namespace ElbeTec.Abilities.Telekinesis
             => Log($"Selection item={item.Body.name} mass={item.Body.mass} proposed={target} reason={reason} distance={distance} angle={angle}");
         internal void Confirm(TelekinesisLease lease)
         {
-            // Logs authorization at most once per operation, and never for a lease already in its
-            // Cleanup phase.
-            if (confirmed || lease.Phase == TelekinesisLeasePhase.Cleanup) return;
+            // Logs authorization at most once per operation, and never for a lease already
+            // Released.
+            if (confirmed || lease.Phase == TelekinesisPhase.Released) return;
             confirmed = true;
             Log($"Authorization target={lease.QuickTarget} reason={lease.QuickTargetReason}");
             Character target = QuickThrowCombatTargeting.Find(lease.QuickTarget);

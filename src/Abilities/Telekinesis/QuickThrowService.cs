@@ -210,7 +210,7 @@ namespace ElbeTec.Abilities.Telekinesis
                 lease == null || lease.Phase == TelekinesisPhase.Released ||
                 Time.realtimeSinceStartup - started > config.NetworkTimeout.Value)
                 return Fail();
-            if (lease.Phase == TelekinesisPhase.Requested)
+            if (lease.Phase == TelekinesisPhase.Requesting)
                 return AbilityResult.Succeeded();
             // The lease may switch to another object. Wait until its instance exists, then reload
             // the item state.

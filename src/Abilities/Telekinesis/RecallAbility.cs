@@ -57,8 +57,8 @@ namespace ElbeTec.Abilities.Telekinesis
             }
             finally
             {
-                // If nothing advanced the phase past AcceptingDrop, the drop is cancelled.
-                if (state.Phase == RecallPhase.AcceptingDrop) state.MoveTo(RecallPhase.Cancelled);
+                // If nothing advanced the phase past Launched, the drop is cancelled.
+                if (state.Phase == RecallPhase.Launched) state.MoveTo(RecallPhase.Cancelled);
                 try { release(); }
                 catch (Exception error) { RecallTransferTransaction.Report(report, error); }
             }

@@ -48,6 +48,18 @@ public readonly struct RecallLeaseMarker
             owner,prefab,(RecallObjectKind)kind,until);return true;
     }
     /// <summary>
+    /// Writes the ten fields in the order TryParse reads them, invariant culture.
+    /// </summary>
+    public string Encode()
+    {
+        CultureInfo c=CultureInfo.InvariantCulture;
+        return string.Join("|","1",Throw.ToString("N"),
+            Object.UserID.ToString(c),Object.ID.ToString(c),
+            Character.UserID.ToString(c),Character.ID.ToString(c),
+            Owner.ToString(c),Prefab.ToString(c),((int)Kind).ToString(c),
+            Until.ToString(c));
+    }
+    /// <summary>
     /// Holds only for the same object, owner and prefab, with expiry in the future and at most 8 s
     /// ahead. E.g. 6 s ahead passes, 10 s ahead fails.
     /// </summary>

@@ -9,5 +9,6 @@ public enum RecallPhase
     Landed,
     Returning,
     Recovered,
-    Cancelled
+    Cancelled,
+    Launched = Thrown
 }

@@ -80,7 +80,7 @@ internal sealed class RecallService : IDisposable
         if (!projectile || owner is not Player player || !Available(player) ||
             shots.TryGetValue(projectile, out _)) return;
         // Only consumed weapons that respawn as the same item on hit qualify. Ground-only,
-        // spawning, oozing, tethered and impulse-classified projectiles are excluded.
+        // spawning, oozing, tethered and impulse-rejected projectiles are excluded.
         if (attack == null || !attack.m_consumeItem || !projectile.m_respawnItemOnHit ||
             projectile.m_spawnItem != item || item == null || !item.IsWeapon() ||
             projectile.m_groundHitOnly || projectile.m_spawnOnHit ||
@@ -88,7 +88,7 @@ internal sealed class RecallService : IDisposable
             (projectile.m_type & Projectile.ProjectileType.Ooze) != 0 ||
             projectile.GetComponent<LineConnect>() ||
             ImpulseProjectileClassifier.Classify(projectile, owner, hit, item, attack) !=
-                ImpulseProjectileFamily.None || !player.GetInventory().ContainsItem(item)) return;
+                ImpulseRejection.None || !player.GetInventory().ContainsItem(item)) return;
         var view = projectile.GetComponent<ZNetView>();
         if (!view || !view.IsValid() || !view.IsOwner()) return;
         // One inventory unit holds one source ticket. A multishot cannot alias the same

@@ -142,7 +142,7 @@ internal static class TelekinesisItemLocks
         private static bool Prefix(ZDO __instance, long uid)
         {
             TelekinesisLease lease = TelekinesisNetworkManager.Locked(__instance.m_uid);
-            return SorceryOwnershipRules.Allow(__instance.GetOwner(), uid, lease != null,
+            return ElbeTec.Core.SorceryOwnershipRules.Allow(__instance.GetOwner(), uid, lease != null,
                 TelekinesisNetworkManager.ChangingOwner, RecallLease.ProtectsOwner(__instance));
         }
     }

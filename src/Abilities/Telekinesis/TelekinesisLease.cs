@@ -1,3 +1,4 @@
+using HarmonyLib;
 using UnityEngine;
 
 namespace ElbeTec.Abilities.Telekinesis;

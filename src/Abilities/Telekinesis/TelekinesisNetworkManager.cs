@@ -48,7 +48,7 @@ namespace ElbeTec.Abilities.Telekinesis {
         private readonly Dictionary<string, QuickThrowWorldSplit> worldSplits = new Dictionary<string, QuickThrowWorldSplit>();
         internal bool InventoryPending {
             get {
-                foreach (var operation in inventoryOperations.Values) if (operation.State.Phase == InventoryThrowPhase.ServerPending || operation.State.Phase == InventoryThrowPhase.WorldPrepared) return true;
+                foreach (var operation in inventoryOperations.Values) if (operation.State.Phase == InventoryThrowPhase.Inventory || operation.State.Phase == InventoryThrowPhase.WorldPrepared) return true;
                 return false;
             }
         }

@@ -12,5 +12,6 @@ public enum TelekinesisPhase
     Settling,
     Released,
     Preparing,
-    Suspended
+    Suspended,
+    Acquiring = Requesting
 }

@@ -5,7 +5,6 @@ using BepInEx.Configuration;
 using HarmonyLib;
 using Jotunn.Entities;
 using ElbeTec.Abilities;
-using ElbeTec.Combat;
 using ElbeTec.Core;
 using ElbeTec.Progression;
 using UnityEngine;
@@ -645,7 +644,7 @@ namespace ElbeTec.Abilities.Telekinesis
                 }
                 QuickThrowDiagnostics.Server(lease, "Authorization proposed=" + target + " accepted=" +
                     lease.QuickTarget + " reason=" + lease.QuickTargetReason);
-                TelekinesisNetworkObject proposed = TelekinesisNetworkObject.Instance(requested);
+                TelekinesisTargetAdapter proposed = TelekinesisNetworkObject.Instance(requested);
                 if (proposed == null && QuickThrowTargeting.NetworkDistance(
                     prefab, zdo, character.GetPosition()) > lease.QuickRadius)
                 { Reject(peer, id); return; }

@@ -94,7 +94,7 @@ namespace ElbeTec.Abilities.Telekinesis
                 return AbilityResult.Failed(AbilityFailure.Rejected);
             }
             // The network has not granted the lease yet, so keep ticking without acting.
-            if (lease.Phase == TelekinesisPhase.Pending)
+            if (lease.Phase == TelekinesisPhase.Requesting)
             {
                 return AbilityResult.Succeeded();
             }
@@ -189,7 +189,7 @@ namespace ElbeTec.Abilities.Telekinesis
             }
             // After a suspend request, physics is handed over once the lease reaches Suspended.
             // The SessionTransferred failure ends this session. The transferred flag keeps End
-            // from releasing the lease and turns the end effect into ActiveEnded.
+            // from releasing the lease and turns the end effect into Deactivated.
             if (this.suspendRequested)
             {
                 if (lease.Phase == TelekinesisPhase.Suspended)
@@ -376,7 +376,7 @@ namespace ElbeTec.Abilities.Telekinesis
                 AbilityEffectEvents.Emit(
                     interrupted && !this.transferred
                         ? AbilityEffectKind.Interrupted
-                        : AbilityEffectKind.ActiveEnded,
+                        : AbilityEffectKind.Deactivated,
                     this.player,
                     this.AbilityId,
                     this.target.Body);

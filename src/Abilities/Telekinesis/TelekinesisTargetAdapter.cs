@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ElbeTec.Network;
 using UnityEngine;
 
 namespace ElbeTec.Abilities.Telekinesis

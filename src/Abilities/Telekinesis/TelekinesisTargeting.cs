@@ -1,5 +1,4 @@
 using System;
-using ElbeTec.Network;
 using ElbeTec.Core;
 using UnityEngine;
 

@@ -180,7 +180,7 @@ namespace ElbeTec.Abilities.Telekinesis
                 sessionId,
                 shockwaveOrigin,
                 shockwaveVelocity,
-                quick == null ? ShockwaveAction.Telekinesis : ShockwaveAction.QuickThrow);
+                quick == null ? ShockwaveAction.TelekinesisThrow : ShockwaveAction.QuickThrow);
             return AbilityResult.Succeeded();
         }
 

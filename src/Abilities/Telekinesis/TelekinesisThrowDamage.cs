@@ -1,4 +1,3 @@
-using ElbeTec.Network;
 using UnityEngine;
 
 namespace ElbeTec.Abilities.Telekinesis

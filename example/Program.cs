@@ -1,0 +1,70 @@
+// The start: runs the stand-in game with the plug-in loaded and passes typed lines on, as the host would.
+using System;
+using System.Globalization;
+using System.IO;
+using UnityEngine;
+
+namespace UtilitySorcery.Example
+{
+    public static class Program
+    {
+        private const string Verbs =
+            "Host verbs: press KEY | hold KEY | release KEY | scroll DELTA | look X Y Z | wait SECONDS | help. " +
+            "Any other line is typed into the game console (e.g. `sorcery`, `sorcery config reload`).";
+
+        public static int Main(string[] args)
+        {
+            string data = args.Length > 0 ? args[0] : Path.Combine(AppContext.BaseDirectory, "data");
+            using var world = StandInWorld.Start(data);
+            System.Console.WriteLine(Verbs);
+            string line;
+            while ((line = System.Console.ReadLine()) != null)
+            {
+                line = line.Trim();
+                if (line.Length == 0) continue;
+                System.Console.WriteLine("> " + line);
+                if (!Verb(world, line.Split(' ', StringSplitOptions.RemoveEmptyEntries)))
+                    world.Type(line);
+            }
+            return 0;
+        }
+
+        /// <summary>The host's keyboard, mouse and clock; false when the line is not a host verb.</summary>
+        private static bool Verb(StandInWorld world, string[] words)
+        {
+            switch (words[0].ToLowerInvariant())
+            {
+                case "press" when words.Length == 2:
+                    UnityEngine.Input.Press(Key(words[1]));
+                    break;
+                case "hold" when words.Length == 2:
+                    UnityEngine.Input.Hold(Key(words[1]), true);
+                    break;
+                case "release" when words.Length == 2:
+                    UnityEngine.Input.Hold(Key(words[1]), false);
+                    break;
+                case "scroll" when words.Length == 2:
+                    UnityEngine.Input.Scroll(Number(words[1]));
+                    break;
+                case "look" when words.Length == 4:
+                    var point = new Vector3(Number(words[1]), Number(words[2]), Number(words[3]));
+                    world.Player.SetLookDir(point - world.Player.m_eye.position);
+                    break;
+                case "wait" when words.Length == 2:
+                    EngineLoop.RunSeconds(Number(words[1]), StandInWorld.FrameTime);
+                    return true;
+                case "help" when words.Length == 1:
+                    System.Console.WriteLine(Verbs);
+                    return true;
+                default:
+                    return false;
+            }
+            EngineLoop.RunFrames(3, StandInWorld.FrameTime);
+            return true;
+        }
+
+        private static KeyCode Key(string name) => Enum.Parse<KeyCode>(name, true);
+
+        private static float Number(string text) => float.Parse(text, CultureInfo.InvariantCulture);
+    }
+}

@@ -1,0 +1,217 @@
+// The host's part: starts the stand-in game world, loads the plug-in as BepInEx does and raises Jotunn's
+// events as the game comes up. The example program and the tests share this one start.
+using System;
+using System.IO;
+using BepInEx;
+using ElbeTec;
+using Jotunn.Managers;
+using UnityEngine;
+using UnityEngine.Rendering;
+
+namespace UtilitySorcery.Example
+{
+    public sealed class StandInWorld : IDisposable
+    {
+        public const float FrameTime = 0.02f;
+
+        public GameObject Host { get; private set; }
+        public GameObject PluginHost { get; private set; }
+        public Plugin Plugin { get; private set; }
+        public Player Player { get; private set; }
+        public Bed Bed { get; private set; }
+        private GameObject prefabs;
+
+        /// <summary>Starts the world with its data (config, translations, characters) under dataFolder.</summary>
+        public static StandInWorld Start(string dataFolder, string character = "Player")
+        {
+            var world = new StandInWorld();
+            world.StartGame(Path.GetFullPath(dataFolder), character);
+            return world;
+        }
+
+        private void StartGame(string dataFolder, string character)
+        {
+            Paths.BepInExRootPath = Path.Combine(dataFolder, "BepInEx");
+            PlayerProfile.DataRoot = Path.Combine(dataFolder, "characters");
+            CopyTranslations(Path.Combine(Paths.PluginPath, "UtilitySorcery"));
+            SystemInfo.graphicsDeviceType = GraphicsDeviceType.Vulkan;
+
+            // Prefabs live under an inactive root, so they wake only as clones.
+            prefabs = new GameObject("_Prefabs");
+            prefabs.SetActive(false);
+            Host = new GameObject("_GameMain");
+            ZNet.StartLocalServer(Host);
+            Host.AddComponent<ObjectDB>();
+            Host.AddComponent<ZoneSystem>();
+            Host.AddComponent<EnvMan>();
+            Host.AddComponent<AudioMan>();
+            Host.AddComponent<MusicMan>();
+            Host.AddComponent<DungeonDB>();
+            Host.AddComponent<Hud>();
+            Host.AddComponent<MessageHud>();
+            Host.AddComponent<global::Console>();
+            Host.AddComponent<Chat>();
+            Host.AddComponent<InventoryGui>();
+            Host.AddComponent<Minimap>();
+            var camera = new GameObject("Main Camera");
+            camera.AddComponent<Camera>();
+            camera.AddComponent<GameCamera>();
+
+            var ground = new GameObject("Ground");
+            ground.layer = LayerMask.NameToLayer("terrain");
+            ground.AddComponent<TerrainCollider>();
+            ground.AddComponent<Heightmap>();
+
+            AddPrefabs();
+            Bed = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("bed"), new Vector3(4f, 0f, 4f), Quaternion.identity)
+                .GetComponent<Bed>();
+
+            var game = Host.AddComponent<Game>();
+            game.m_playerProfile = new PlayerProfile(character);
+            game.m_playerProfile.Load();
+            SpawnPlayer(game.m_playerProfile);
+
+            // BepInEx loads the plug-in onto its manager object.
+            PluginHost = new GameObject("BepInEx_Manager");
+            Plugin = PluginHost.AddComponent<Plugin>();
+            EngineLoop.RunFrames(1, FrameTime);
+
+            // Jotunn raises these as the game's prefabs, creatures, translations and GUI come up.
+            PrefabManager.Instance.RaiseVanillaPrefabsAvailable();
+            CreatureManager.Instance.RaiseVanillaCreaturesAvailable();
+            LocalizationManager.Instance.RaiseLocalizationAdded();
+            GUIManager.Instance.RaiseCustomGUIAvailable();
+            EngineLoop.RunFrames(5, FrameTime);
+        }
+
+        /// <summary>The game's part at spawn: the local player is made, takes its saved data and is spawned.</summary>
+        private void SpawnPlayer(PlayerProfile profile)
+        {
+            Player = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), Vector3.zero, Quaternion.identity)
+                .GetComponent<Player>();
+            Player.SetLocalPlayer();
+            Player.SetPlayerID(profile.GetName().GetStableHashCode(), profile.GetName());
+            profile.LoadPlayerData(Player);
+            Player.OnSpawned(false);
+        }
+
+        private static void CopyTranslations(string pluginFolder)
+        {
+            string source = Path.Combine(AppContext.BaseDirectory, "Translations");
+            if (!Directory.Exists(source)) return;
+            foreach (string file in Directory.GetFiles(source, "*.json", SearchOption.AllDirectories))
+            {
+                string target = Path.Combine(pluginFolder, "Translations", Path.GetRelativePath(source, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target, true);
+            }
+        }
+
+        private void AddPrefabs()
+        {
+            Creature<Player>("Player", Character.Faction.Players);
+            Creature<Character>("Deer", Character.Faction.AnimalsVeg).AddComponent<AnimalAI>();
+            foreach (string name in new[] { "Bjorn", "Bjorn_sleeping", "Skeleton", "Troll" })
+                Creature<Humanoid>(name, Character.Faction.ForestMonsters).AddComponent<MonsterAI>();
+
+            Item("MeadHealthMinor", "$item_mead_hp_minor", ItemDrop.ItemData.ItemType.Consumable, 10);
+            Item("BarleyFlour", "$item_barleyflour", ItemDrop.ItemData.ItemType.Material, 20);
+            Item("Crystal", "$item_crystal", ItemDrop.ItemData.ItemType.Material, 30);
+            Item("WolfClaw", "$item_wolfclaw", ItemDrop.ItemData.ItemType.Material, 20);
+            Item("Coins", "$item_coins", ItemDrop.ItemData.ItemType.Material, 999);
+            Item("Wood", "$item_wood", ItemDrop.ItemData.ItemType.Material, 50);
+            Item("Stone", "$item_stone", ItemDrop.ItemData.ItemType.Material, 50);
+            Item("Resin", "$item_resin", ItemDrop.ItemData.ItemType.Material, 50);
+            var hammer = Item("Hammer", "$item_hammer", ItemDrop.ItemData.ItemType.Tool, 1);
+            var pieces = Prefab("_HammerPieceTable").AddComponent<PieceTable>();
+            hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = pieces;
+            var spear = Item("SpearFlint", "$item_spear_flint", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1);
+            spear.GetComponent<ItemDrop>().m_itemData.m_shared.m_skillType = Skills.SkillType.Spears;
+            Item("Bow", "$item_bow", ItemDrop.ItemData.ItemType.Bow, 1)
+                .GetComponent<ItemDrop>().m_itemData.m_shared.m_skillType = Skills.SkillType.Bows;
+            Item("ArrowWood", "$item_arrow_wood", ItemDrop.ItemData.ItemType.Ammo, 100);
+
+            var workbench = Prefab("piece_workbench");
+            workbench.AddComponent<ZNetView>();
+            workbench.AddComponent<CraftingStation>().m_name = "$piece_workbench";
+            Register(workbench);
+            var bed = Prefab("bed");
+            bed.AddComponent<ZNetView>();
+            bed.AddComponent<BoxCollider>();
+            bed.AddComponent<Bed>();
+            Register(bed);
+            foreach (string name in new[] { "wood_floor", "stone_floor_2x2", "fire_pit", "Vegvisir_Bonemass", "Candle_resin",
+                         "blackmarble_base_1", "vfx_mistlands_mist", "sfx_pickable_pick" })
+            {
+                var piece = Prefab(name);
+                piece.AddComponent<ZNetView>();
+                Register(piece);
+            }
+        }
+
+        private GameObject Prefab(string name)
+        {
+            var prefab = new GameObject(name);
+            prefab.transform.SetParent(prefabs.transform, false);
+            return prefab;
+        }
+
+        private static void Register(GameObject prefab)
+        {
+            ZNetScene.instance.m_prefabs.Add(prefab);
+        }
+
+        private GameObject Creature<T>(string name, Character.Faction faction) where T : Character
+        {
+            var prefab = Prefab(name);
+            prefab.layer = LayerMask.NameToLayer("character");
+            prefab.AddComponent<ZNetView>();
+            prefab.AddComponent<Rigidbody>();
+            prefab.AddComponent<CapsuleCollider>();
+            var eye = new GameObject("EyePos");
+            eye.transform.SetParent(prefab.transform, false);
+            eye.transform.localPosition = new Vector3(0f, 1.6f, 0f);
+            var character = prefab.AddComponent<T>();
+            character.m_name = "$enemy_" + name.ToLowerInvariant();
+            character.m_faction = faction;
+            character.m_eye = eye.transform;
+            prefab.AddComponent<CharacterDrop>();
+            Register(prefab);
+            return prefab;
+        }
+
+        private GameObject Item(string name, string token, ItemDrop.ItemData.ItemType type, int stack)
+        {
+            var prefab = Prefab(name);
+            prefab.layer = LayerMask.NameToLayer("item");
+            prefab.AddComponent<ZNetView>();
+            prefab.AddComponent<Rigidbody>();
+            prefab.AddComponent<BoxCollider>().size = new Vector3(0.3f, 0.3f, 0.3f);
+            var shared = prefab.AddComponent<ItemDrop>().m_itemData.m_shared;
+            shared.m_name = token;
+            shared.m_itemType = type;
+            shared.m_maxStackSize = stack;
+            shared.m_icons = new[] { Sprite.Create(new Texture2D(4, 4), new Rect(0f, 0f, 4f, 4f), Vector2.zero) };
+            ObjectDB.instance.m_items.Add(prefab);
+            Register(prefab);
+            return prefab;
+        }
+
+        /// <summary>Types a line into the game console as it stands.</summary>
+        public void Type(string line)
+        {
+            global::Console.instance.TryRunCommand(line);
+            EngineLoop.RunFrames(3, FrameTime);
+        }
+
+        public void Dispose()
+        {
+            // Closing the game destroys the plug-in first, then the world.
+            if (PluginHost) UnityEngine.Object.Destroy(PluginHost);
+            EngineLoop.RunFrames(1, FrameTime);
+            if (Game.instance) Game.instance.SavePlayerProfile(true);
+            foreach (var root in new[] { Host, prefabs }) if (root) UnityEngine.Object.Destroy(root);
+            EngineLoop.RunFrames(1, FrameTime);
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace ElbeTec.UI
+{
+    internal enum TranceAstralKind
+    {
+        Mark,
+        Ability,
+        Modifier,
+        Slot
+    }
+}
