@@ -118,6 +118,9 @@ namespace UtilitySorcery.Example
             Item("BarleyFlour", "$item_barleyflour", ItemDrop.ItemData.ItemType.Material, 20);
             Item("Crystal", "$item_crystal", ItemDrop.ItemData.ItemType.Material, 30);
             Item("WolfClaw", "$item_wolfclaw", ItemDrop.ItemData.ItemType.Material, 20);
+            Item("WolfFang", "$item_wolffang", ItemDrop.ItemData.ItemType.Material, 20);
+            Item("HardAntler", "$item_hardantler", ItemDrop.ItemData.ItemType.Material, 20);
+            Item("NeckTailGrilled", "$item_necktailgrilled", ItemDrop.ItemData.ItemType.Consumable, 20);
             Item("Coins", "$item_coins", ItemDrop.ItemData.ItemType.Material, 999);
             Item("Wood", "$item_wood", ItemDrop.ItemData.ItemType.Material, 50);
             Item("Stone", "$item_stone", ItemDrop.ItemData.ItemType.Material, 50);
@@ -212,6 +215,7 @@ namespace UtilitySorcery.Example
             if (Game.instance) Game.instance.SavePlayerProfile(true);
             foreach (var root in new[] { Host, prefabs }) if (root) UnityEngine.Object.Destroy(root);
             EngineLoop.RunFrames(1, FrameTime);
+            Jotunn.Main.Unload();
         }
     }
 }

@@ -19,6 +19,15 @@ namespace Jotunn
     public static class Main
     {
         public const string ModGuid = "com.jotunn.jotunn";
+
+        /// <summary>Host entry: the game process ends, so every manager forgets what mods registered.</summary>
+        public static void Unload()
+        {
+            Managers.PrefabManager.Unload(); Managers.ItemManager.Unload(); Managers.CreatureManager.Unload();
+            Managers.CommandManager.Unload(); Managers.SkillManager.Unload(); Managers.LocalizationManager.Unload();
+            Managers.InputManager.Unload(); Managers.GUIManager.Unload(); Managers.RenderManager.Unload();
+            Managers.SynchronizationManager.Unload();
+        }
     }
 
     public static class Logger

@@ -5,6 +5,7 @@
 //   LocalizationManager.Instance.RaiseLocalizationAdded()      - loads Translations/<Language>/*.json under Paths.PluginPath, pushes words to the game, raises OnLocalizationAdded
 //   GUIManager.Instance.RaiseCustomGUIAvailable()              - (re)creates CustomGUIFront/Back, raises OnCustomGUIAvailable
 //   SynchronizationManager.Instance.RaiseConfigurationSynchronized(initial, guids) - OnConfigurationSynchronized
+//   Jotunn.Main.Unload()                                      - the process ends: every manager forgets what was registered
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -25,12 +26,17 @@ namespace Jotunn.Managers
     {
         private static PrefabManager instance;
         public static PrefabManager Instance => instance ??= new PrefabManager();
+        internal static void Unload() { instance = null; OnVanillaPrefabsAvailable = null; }
         public static event Action OnVanillaPrefabsAvailable;
 
         private readonly Dictionary<string, CustomPrefab> prefabs = new Dictionary<string, CustomPrefab>();
         private GameObject container;
 
-        public void RaiseVanillaPrefabsAvailable() => OnVanillaPrefabsAvailable?.Invoke();
+        public void RaiseVanillaPrefabsAvailable()
+        {
+            OnVanillaPrefabsAvailable?.Invoke();
+            ItemManager.Instance.AddRecipes();
+        }
 
         // Inactive parent that keeps mod prefabs out of the running world.
         internal Transform Container
@@ -105,9 +111,12 @@ namespace Jotunn.Managers
     {
         private static ItemManager instance;
         public static ItemManager Instance => instance ??= new ItemManager();
+        internal static void Unload() { instance = null; }
 
         private readonly Dictionary<string, CustomItem> items = new Dictionary<string, CustomItem>();
         private readonly Dictionary<string, CustomStatusEffect> statusEffects = new Dictionary<string, CustomStatusEffect>();
+        private readonly List<CustomItem> pendingRecipes = new List<CustomItem>();
+        private bool recipesReady;
 
         // Registers the prefab with ZNetScene and ObjectDB and adds the item's recipe when the config enables one.
         public bool AddItem(CustomItem customItem)
@@ -119,26 +128,47 @@ namespace Jotunn.Managers
             PrefabManager.Instance.AddPrefab(customItem.ItemPrefab);
             items.Add(name, customItem);
             if (ObjectDB.instance && !ObjectDB.instance.m_items.Contains(customItem.ItemPrefab)) ObjectDB.instance.m_items.Add(customItem.ItemPrefab);
-            var config = customItem.ItemConfig;
-            if (config.Enabled && config.Requirements != null)
+            if (customItem.ItemConfig.Enabled && customItem.ItemConfig.Requirements != null)
             {
-                var recipe = ScriptableObject.CreateInstance<Recipe>();
-                recipe.name = "Recipe_" + name;
-                recipe.m_item = customItem.ItemDrop;
-                recipe.m_amount = config.Amount;
-                recipe.m_enabled = config.Enabled;
-                recipe.m_minStationLevel = config.MinStationLevel;
-                if (!string.IsNullOrEmpty(config.CraftingStation))
-                {
-                    var station = PrefabManager.Instance.GetPrefab(config.CraftingStation);
-                    recipe.m_craftingStation = station ? station.GetComponent<CraftingStation>() : null;
-                    if (!recipe.m_craftingStation) throw new InvalidOperationException("Crafting station not found: " + config.CraftingStation);
-                }
-                recipe.m_resources = config.Requirements.Select(r => r.ToRequirement()).ToArray();
-                customItem.Recipe = recipe;
-                if (ObjectDB.instance) ObjectDB.instance.m_recipes.Add(recipe);
+                pendingRecipes.Add(customItem);
+                if (recipesReady) AddRecipes();
             }
             return true;
+        }
+
+        // Recipes go into ObjectDB once every mod has registered its items (after OnVanillaPrefabsAvailable),
+        // so a recipe may name an item that another handler registers later.
+        internal void AddRecipes()
+        {
+            recipesReady = true;
+            foreach (CustomItem customItem in pendingRecipes)
+            {
+                string name = customItem.ItemPrefab.name;
+                var config = customItem.ItemConfig;
+                try
+                {
+                    var recipe = ScriptableObject.CreateInstance<Recipe>();
+                    recipe.name = "Recipe_" + name;
+                    recipe.m_item = customItem.ItemDrop;
+                    recipe.m_amount = config.Amount;
+                    recipe.m_enabled = config.Enabled;
+                    recipe.m_minStationLevel = config.MinStationLevel;
+                    if (!string.IsNullOrEmpty(config.CraftingStation))
+                    {
+                        var station = PrefabManager.Instance.GetPrefab(config.CraftingStation);
+                        recipe.m_craftingStation = station ? station.GetComponent<CraftingStation>() : null;
+                        if (!recipe.m_craftingStation) throw new InvalidOperationException("Crafting station not found: " + config.CraftingStation);
+                    }
+                    recipe.m_resources = config.Requirements.Select(r => r.ToRequirement()).ToArray();
+                    customItem.Recipe = recipe;
+                    if (ObjectDB.instance) ObjectDB.instance.m_recipes.Add(recipe);
+                }
+                catch (InvalidOperationException error)
+                {
+                    Logger.LogWarning($"Recipe of {name} not added: {error.Message}");
+                }
+            }
+            pendingRecipes.Clear();
         }
 
         public bool AddStatusEffect(CustomStatusEffect customStatusEffect)
@@ -155,6 +185,7 @@ namespace Jotunn.Managers
     {
         private static CreatureManager instance;
         public static CreatureManager Instance => instance ??= new CreatureManager();
+        internal static void Unload() { instance = null; OnVanillaCreaturesAvailable = null; }
         public static event Action OnVanillaCreaturesAvailable;
 
         private readonly Dictionary<string, CustomCreature> creatures = new Dictionary<string, CustomCreature>();
@@ -188,6 +219,7 @@ namespace Jotunn.Managers
     {
         private static CommandManager instance;
         public static CommandManager Instance => instance ??= new CommandManager();
+        internal static void Unload() { instance = null; }
 
         private readonly List<ConsoleCommand> commands = new List<ConsoleCommand>();
         public IReadOnlyList<ConsoleCommand> CustomCommands => commands;
@@ -210,6 +242,7 @@ namespace Jotunn.Managers
     {
         private static SkillManager instance;
         public static SkillManager Instance => instance ??= new SkillManager();
+        internal static void Unload() { instance = null; }
 
         private readonly Dictionary<string, Skills.SkillDef> skills = new Dictionary<string, Skills.SkillDef>(StringComparer.Ordinal);
 
@@ -239,6 +272,7 @@ namespace Jotunn.Managers
     {
         private static LocalizationManager instance;
         public static LocalizationManager Instance => instance ??= new LocalizationManager();
+        internal static void Unload() { instance = null; OnLocalizationAdded = null; }
         public static event Action OnLocalizationAdded;
 
         private readonly CustomLocalization localization = new CustomLocalization();
@@ -266,6 +300,7 @@ namespace Jotunn.Managers
     {
         private static InputManager instance;
         public static InputManager Instance => instance ??= new InputManager();
+        internal static void Unload() { instance = null; }
 
         private readonly Dictionary<string, ButtonConfig> buttons = new Dictionary<string, ButtonConfig>();
 
@@ -297,6 +332,7 @@ namespace Jotunn.Managers
         private static GUIManager instance;
         private static int inputBlocks;
         public static GUIManager Instance => instance ??= new GUIManager();
+        internal static void Unload() { instance = null; OnCustomGUIAvailable = null; }
         public static event Action OnCustomGUIAvailable;
         public static GameObject CustomGUIFront { get; private set; }
         public static GameObject CustomGUIBack { get; private set; }
@@ -334,6 +370,7 @@ namespace Jotunn.Managers
     {
         private static RenderManager instance;
         public static RenderManager Instance => instance ??= new RenderManager();
+        internal static void Unload() { instance = null; }
 
         public sealed class RenderRequest
         {
@@ -359,6 +396,7 @@ namespace Jotunn.Managers
     {
         private static SynchronizationManager instance;
         public static SynchronizationManager Instance => instance ??= new SynchronizationManager();
+        internal static void Unload() { instance = null; OnConfigurationSynchronized = null; }
         public static event EventHandler<ConfigurationSynchronizationEventArgs> OnConfigurationSynchronized;
 
         // The local player hosts the server, so it is the admin whenever a server runs here.
