@@ -10,7 +10,7 @@ using UnityEngine.Rendering;
 
 namespace UtilitySorcery.Example
 {
-    public sealed class StandInWorld : IDisposable
+    public sealed partial class StandInWorld : IDisposable
     {
         public const float FrameTime = 0.02f;
 
@@ -150,7 +150,25 @@ namespace UtilitySorcery.Example
                 piece.AddComponent<ZNetView>();
                 Register(piece);
             }
+            AddProgressionPrefabs();
+            AddCastingPrefabs();
+            AddTelekinesisPrefabs();
+            AddRecallPrefabs();
+            AddTrancePrefabs();
+            AddContentPrefabs();
+            AddDreamPrefabs();
+            AddShowroomPrefabs();
         }
+
+        // Each job's own prefabs and scenery, in StandInWorld.<Job>.cs beside this file.
+        partial void AddProgressionPrefabs();
+        partial void AddCastingPrefabs();
+        partial void AddTelekinesisPrefabs();
+        partial void AddRecallPrefabs();
+        partial void AddTrancePrefabs();
+        partial void AddContentPrefabs();
+        partial void AddDreamPrefabs();
+        partial void AddShowroomPrefabs();
 
         private GameObject Prefab(string name)
         {

@@ -221,7 +221,7 @@ public class Inventory
     public void Save(ZPackage pkg)
     {
         pkg.Write(c_version);
-        pkg.Write(m_inventory.Count);
+        pkg.Write((ushort)m_inventory.Count);
         foreach (ItemDrop.ItemData item in m_inventory)
         {
             pkg.Write(item.m_dropPrefab ? item.m_dropPrefab.name : "");
@@ -242,7 +242,7 @@ public class Inventory
     private void Read(ZPackage pkg, bool clearInventory)
     {
         int version = pkg.ReadInt();
-        int count = pkg.ReadInt();
+        int count = pkg.ReadUShort();
         if (clearInventory) m_inventory.Clear();
         for (int i = 0; i < count; i++)
         {
