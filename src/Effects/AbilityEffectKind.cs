@@ -22,5 +22,6 @@ internal enum AbilityEffectKind
     TelekinesisStateChanged,
     AbilitySwitched = Selected,
     RecallReturnCaught = RecallCaught,
-    RecallReturnFinished = RecallCancelled
+    RecallReturnFinished = RecallCancelled,
+    ActiveEnded = Released
 }

@@ -189,7 +189,7 @@ namespace ElbeTec.Abilities.Telekinesis
             }
             // After a suspend request, physics is handed over once the lease reaches Suspended.
             // The SessionTransferred failure ends this session. The transferred flag keeps End
-            // from releasing the lease and turns the end effect into Deactivated.
+            // from releasing the lease and turns the end effect into ActiveEnded.
             if (this.suspendRequested)
             {
                 if (lease.Phase == TelekinesisPhase.Suspended)
@@ -376,7 +376,7 @@ namespace ElbeTec.Abilities.Telekinesis
                 AbilityEffectEvents.Emit(
                     interrupted && !this.transferred
                         ? AbilityEffectKind.Interrupted
-                        : AbilityEffectKind.Deactivated,
+                        : AbilityEffectKind.ActiveEnded,
                     this.player,
                     this.AbilityId,
                     this.target.Body);
