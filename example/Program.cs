@@ -9,7 +9,7 @@ namespace UtilitySorcery.Example
     public static class Program
     {
         private const string Verbs =
-            "Host verbs: press KEY | hold KEY | release KEY | scroll DELTA | look X Y Z | wait SECONDS | help. " +
+            "Host verbs: press KEY | hold KEY | release KEY | scroll DELTA | look X Y Z | wait SECONDS | screen | click N | help. " +
             "Any other line is typed into the game console (e.g. `sorcery`, `sorcery config reload`).";
 
         public static int Main(string[] args)
@@ -53,6 +53,13 @@ namespace UtilitySorcery.Example
                 case "wait" when words.Length == 2:
                     EngineLoop.RunSeconds(Number(words[1]), StandInWorld.FrameTime);
                     return true;
+                case "screen" when words.Length == 1:
+                    foreach (string text in ScreenText.Describe(out _)) System.Console.WriteLine(text);
+                    return true;
+                case "click" when words.Length == 2:
+                    string refused = ScreenText.Click(int.Parse(words[1], CultureInfo.InvariantCulture));
+                    if (refused != null) System.Console.WriteLine(refused);
+                    break;
                 case "help" when words.Length == 1:
                     System.Console.WriteLine(Verbs);
                     return true;

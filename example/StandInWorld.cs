@@ -53,7 +53,7 @@ namespace UtilitySorcery.Example
             Host.AddComponent<Chat>();
             Host.AddComponent<InventoryGui>();
             Host.AddComponent<Minimap>();
-            var camera = new GameObject("Main Camera");
+            var camera = new GameObject("Main Camera") { tag = "MainCamera" };
             camera.AddComponent<Camera>();
             camera.AddComponent<GameCamera>();
 

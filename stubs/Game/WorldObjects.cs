@@ -1,4 +1,4 @@
-// Stand-in for the game's world objects: resources and structures with ZDO health (Destructible, TreeBase, TreeLog, MineRock(5), WearNTear), drops, containers, vehicles, areas and small markers.
+// Stand-in for the game's world objects: resources and structures with ZDO health (Destructible, TreeBase, TreeLog, MineRock(5), WearNTear), drops, containers, vehicles, areas and small markers, chairs.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -205,6 +205,27 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         try { m_inventory.Load(new ZPackage(data)); }
         finally { m_loading = false; }
     }
+}
+
+// A seat: Use attaches the player to its attach point with the sitting animation; Use again stands up.
+public class Chair : MonoBehaviour, Hoverable, Interactable
+{
+    public string m_name = "Chair";
+    public Transform m_attachPoint;
+    public Vector3 m_detachOffset = new Vector3(0f, 0.5f, 0.7f);
+    public string m_attachAnimation = "attach_chair";
+
+    public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_use");
+    public string GetHoverName() => Localization.instance.Localize(m_name);
+
+    public bool Interact(Humanoid human, bool hold, bool alt)
+    {
+        if (hold || !(human is Player player) || player.IsAttached()) return false;
+        player.AttachStart(m_attachPoint ? m_attachPoint : transform, null, false, false, false, m_attachAnimation, m_detachOffset);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
 public class Floating : MonoBehaviour

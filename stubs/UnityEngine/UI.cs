@@ -36,19 +36,28 @@ namespace UnityEngine
             get { Vector3 local = localPosition; Vector2 reference = AnchorReference; return new Vector2(local.x - reference.x, local.y - reference.y); }
             set { Vector2 reference = AnchorReference; localPosition = new Vector3(reference.x + value.x, reference.y + value.y, localPosition.z); }
         }
-        public Vector2 anchorMin { get => min; set { Vector2 keep = anchoredPosition; min = value; anchoredPosition = keep; } }
-        public Vector2 anchorMax { get => max; set { Vector2 keep = anchoredPosition; max = value; anchoredPosition = keep; } }
-        public Vector2 pivot { get => pivotValue; set { Vector2 keep = anchoredPosition; pivotValue = value; anchoredPosition = keep; } }
-        public Vector2 sizeDelta { get => size; set => size = value; }
+        public Vector2 anchorMin { get => min; set => Relayout(() => { Vector2 keep = anchoredPosition; min = value; anchoredPosition = keep; }); }
+        public Vector2 anchorMax { get => max; set => Relayout(() => { Vector2 keep = anchoredPosition; max = value; anchoredPosition = keep; }); }
+        public Vector2 pivot { get => pivotValue; set => Relayout(() => { Vector2 keep = anchoredPosition; pivotValue = value; anchoredPosition = keep; }); }
+        public Vector2 sizeDelta { get => size; set => Relayout(() => size = value); }
         public Vector2 offsetMin
         {
             get => anchoredPosition - new Vector2(size.x * pivotValue.x, size.y * pivotValue.y);
-            set { Vector2 d = value - offsetMin; Vector2 ap = anchoredPosition; size -= d; anchoredPosition = ap + new Vector2(d.x * (1f - pivotValue.x), d.y * (1f - pivotValue.y)); }
+            set => Relayout(() => { Vector2 d = value - offsetMin; Vector2 ap = anchoredPosition; size -= d; anchoredPosition = ap + new Vector2(d.x * (1f - pivotValue.x), d.y * (1f - pivotValue.y)); });
         }
         public Vector2 offsetMax
         {
             get => anchoredPosition + new Vector2(size.x * (1f - pivotValue.x), size.y * (1f - pivotValue.y));
-            set { Vector2 d = value - offsetMax; Vector2 ap = anchoredPosition; size += d; anchoredPosition = ap + new Vector2(d.x * pivotValue.x, d.y * pivotValue.y); }
+            set => Relayout(() => { Vector2 d = value - offsetMax; Vector2 ap = anchoredPosition; size += d; anchoredPosition = ap + new Vector2(d.x * pivotValue.x, d.y * pivotValue.y); });
+        }
+        // A change of this rect lays the child rects out again: each keeps its anchored position against the new rect.
+        void Relayout(Action change)
+        {
+            var kept = new List<(RectTransform rect, Vector2 position)>();
+            foreach (GameObject go in SelfAndDescendants(true))
+                if (go.transform is RectTransform r && r != this) kept.Add((r, r.anchoredPosition));
+            change();
+            foreach (var (rect, position) in kept) rect.anchoredPosition = position;
         }
         public Rect rect
         {
@@ -64,9 +73,12 @@ namespace UnityEngine
         {
             Rect p = ParentRect;
             Vector2 ap = anchoredPosition;
-            if (axis == Axis.Horizontal) this.size.x = size - p.width * (max.x - min.x);
-            else this.size.y = size - p.height * (max.y - min.y);
-            anchoredPosition = ap;
+            Relayout(() =>
+            {
+                if (axis == Axis.Horizontal) this.size.x = size - p.width * (max.x - min.x);
+                else this.size.y = size - p.height * (max.y - min.y);
+                anchoredPosition = ap;
+            });
         }
     }
 
