@@ -231,7 +231,9 @@ namespace UtilitySorcery.Example
             if (PluginHost) UnityEngine.Object.Destroy(PluginHost);
             EngineLoop.RunFrames(1, FrameTime);
             if (Game.instance) Game.instance.SavePlayerProfile(true);
-            foreach (var root in new[] { Host, prefabs }) if (root) UnityEngine.Object.Destroy(root);
+            // The rest of the scene goes with the closed game: the world, the player and what was spawned or dropped.
+            foreach (var root in UnityEngine.Object.FindObjectsByType<GameObject>(FindObjectsInactive.Include, FindObjectsSortMode.None))
+                if (root && !root.transform.parent) UnityEngine.Object.Destroy(root);
             EngineLoop.RunFrames(1, FrameTime);
             Jotunn.Main.Unload();
         }

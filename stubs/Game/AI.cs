@@ -11,6 +11,7 @@ public class BaseAI : MonoBehaviour
 
     public float m_viewRange = 50f;
     public float m_hearRange = 9999f;
+    public float m_viewAngle = 90f;
     public bool m_enableHuntPlayer;
     public bool m_attackPlayerObjects = true;
     protected Character m_character;
@@ -62,7 +63,11 @@ public class BaseAI : MonoBehaviour
     {
         if (!target || !m_character) return false;
         float distance = Vector3.Distance(target.transform.position, transform.position);
-        return distance < m_hearRange && distance < m_viewRange;
+        // Within view range a target is heard when inside the hearing range, or seen when inside the view cone.
+        Vector3 toTarget = target.transform.position - transform.position;
+        toTarget.y = 0f;
+        bool inView = toTarget.sqrMagnitude < 0.0001f || Vector3.Angle(transform.forward, toTarget) <= m_viewAngle * 0.5f;
+        return distance < m_viewRange && (distance < m_hearRange || inView);
     }
 
     protected void MoveTowards(Vector3 point, bool run)

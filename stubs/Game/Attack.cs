@@ -103,6 +103,9 @@ public class Attack
         {
             GameObject hitObject = Projectile.FindHitObject(collider);
             if (!hitObject || hitObject == m_character.gameObject || !done.Add(hitObject)) continue;
+            // A creature's attack spares the characters that are not its enemies.
+            Character other = hitObject.GetComponent<Character>();
+            if (other && !m_character.IsPlayer() && !BaseAI.IsEnemy(m_character, other)) continue;
             Vector3 dir = hitObject.transform.position - m_character.transform.position;
             dir.y = 0f;
             if (maxAngle < 360f && dir.sqrMagnitude > 0.0001f && Vector3.Angle(forward, dir) > maxAngle * 0.5f) continue;

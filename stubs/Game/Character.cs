@@ -295,6 +295,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
 public class Humanoid : Character
 {
     public ItemDrop m_unarmedWeapon;
+    public GameObject[] m_defaultItems = new GameObject[0];
     public float m_blockStaminaDrain = 10f;
     public float m_perfectBlockStaminaDrain;
 
@@ -327,7 +328,13 @@ public class Humanoid : Character
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    protected virtual void Start() => SetupVisEquipment(m_visEquipment, false);
+    protected virtual void Start()
+    {
+        // The owner gives a creature the items it fights with.
+        if (Zdo == null || m_nview.IsOwner())
+            foreach (GameObject item in m_defaultItems) if (item) m_inventory.AddItem(item, 1);
+        SetupVisEquipment(m_visEquipment, false);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected override void CustomFixedUpdate(float fixedDeltaTime)

@@ -198,6 +198,7 @@ public class InventoryGui : MonoBehaviour
     private bool m_touchMultiCrafting;
     private bool m_currentlyHoldingOnCraftButton;
     private bool m_inventoryGroupCycling;
+    private Recipe m_selectedRecipe;
 
     private void Awake() => instance = this;
 
@@ -244,7 +245,17 @@ public class InventoryGui : MonoBehaviour
         m_visible = false;
         m_currentContainer = null;
         m_craftTimer = -1f;
+        if (Player.m_localPlayer) Player.m_localPlayer.SetCraftingStation(null);
     }
+
+    // Host entries, the player's clicks in the crafting panel: pick the recipe of an item, then press Craft.
+    public bool SelectRecipe(string itemName)
+    {
+        m_selectedRecipe = ObjectDB.instance ? ObjectDB.instance.m_recipes.Find(r => r && r.m_item && r.m_item.gameObject.name == itemName) : null;
+        return m_selectedRecipe;
+    }
+
+    public void PressCraft() => OnCraftPressed();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void SetActiveGroup(int index, bool playSound)
@@ -290,6 +301,31 @@ public class InventoryGui : MonoBehaviour
         m_multiCrafting = false;
         m_touchMultiCrafting = false;
         m_currentlyHoldingOnCraftButton = false;
+        // The selected recipe needs its station (at its level, when it names one) and every resource; they are used up for the crafted amount.
+        Recipe recipe = m_selectedRecipe;
+        if (!recipe || !recipe.m_enabled || !recipe.m_item)
+            return;
+        CraftingStation station = player.GetCurrentCraftingStation();
+        if (recipe.m_craftingStation && (!station || station.m_name != recipe.m_craftingStation.m_name || station.GetLevel() < recipe.m_minStationLevel))
+            return;
+        Inventory inventory = player.GetInventory();
+        foreach (Piece.Requirement req in recipe.m_resources)
+            if (req.m_resItem && inventory.CountItems(req.m_resItem.m_itemData.m_shared.m_name) < req.GetAmount(1))
+                return;
+        if (!inventory.CanAddItem(recipe.m_item.gameObject, recipe.m_amount))
+            return;
+        foreach (Piece.Requirement req in recipe.m_resources)
+        {
+            int left = req.m_resItem ? req.GetAmount(1) : 0;
+            foreach (ItemDrop.ItemData item in new List<ItemDrop.ItemData>(inventory.GetAllItems()))
+            {
+                if (left <= 0 || item.m_shared.m_name != req.m_resItem.m_itemData.m_shared.m_name) continue;
+                int take = Mathf.Min(left, item.m_stack);
+                inventory.RemoveItem(item, take);
+                left -= take;
+            }
+        }
+        inventory.AddItem(recipe.m_item.gameObject, recipe.m_amount);
     }
 }
 

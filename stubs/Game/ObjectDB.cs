@@ -48,10 +48,24 @@ public class Recipe : ScriptableObject
     public Piece.Requirement[] m_resources = Array.Empty<Piece.Requirement>();
 }
 
-public class CraftingStation : MonoBehaviour
+public class CraftingStation : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "";
     public Sprite m_icon;
+
+    // Using the station opens the crafting panel at it.
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        if (hold || user is not Player player || player != Player.m_localPlayer || !InventoryGui.instance) return false;
+        player.SetCraftingStation(this);
+        InventoryGui.instance.Show(null);
+        return true;
+    }
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+    public string GetHoverText() => m_name;
+    public string GetHoverName() => m_name;
+    // A station without extensions stands at level 1.
+    public int GetLevel() => 1;
 }
 
 public class Piece : MonoBehaviour

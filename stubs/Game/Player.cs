@@ -86,6 +86,7 @@ public class Player : Humanoid
     private PlacementStatus m_placementStatus = PlacementStatus.Invalid;
     private bool m_noPlacementCost;
     private readonly HashSet<string> m_knownRecipes = new();
+    private CraftingStation m_currentStation;
     private readonly List<ItemDrop.ItemData> m_actionQueue = new();
 
     protected override void Awake()
@@ -195,6 +196,8 @@ public class Player : Humanoid
     }
 
     public GameObject GetHoverObject() => m_hovering;
+    public CraftingStation GetCurrentCraftingStation() => m_currentStation;
+    public void SetCraftingStation(CraftingStation station) => m_currentStation = station;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected override void CustomFixedUpdate(float fixedDeltaTime)

@@ -210,7 +210,10 @@ public class Container : MonoBehaviour, Hoverable, Interactable
 public class Floating : MonoBehaviour
 {
     public const float c_waterLevel = 30f;
-    public static float GetLiquidLevel(Vector3 p, float waveFactor = 1f, LiquidType type = LiquidType.All) => c_waterLevel;
+    // The surface of the liquid volume (layer "WaterVolume") at p; where there is none, no liquid lies above the deepest ground.
+    public static float GetLiquidLevel(Vector3 p, float waveFactor = 1f, LiquidType type = LiquidType.All) =>
+        Physics.Raycast(new Vector3(p.x, 10000f, p.z), Vector3.down, out RaycastHit hit, 20000f, LayerMask.GetMask("WaterVolume"), QueryTriggerInteraction.Collide)
+            ? hit.point.y : -10000f;
 }
 
 public class ShipControlls : MonoBehaviour

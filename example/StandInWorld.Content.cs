@@ -1,0 +1,96 @@
+// The host's part for the items and the two creatures: what the game's prefabs carry that the plug-in's items,
+// deer and bear rely on (meshes, the bear's slam, synced transforms), a workbench by the spawn, and a black
+// forest with its natural spawn system.
+using UnityEngine;
+
+namespace UtilitySorcery.Example
+{
+    public sealed partial class StandInWorld
+    {
+        /// <summary>The black forest's natural spawn system, holding the game's base spawn list.</summary>
+        public SpawnSystem BlackForestSpawns { get; private set; }
+
+        public static readonly Vector3 Workbench = new Vector3(-3f, 0f, -3f);
+        public static readonly Vector3 Knife = new Vector3(-2f, 0.15f, -1.5f);
+
+        /// <summary>Centre of the black forest: in the active area, beyond the creatures' view of the spawn point.</summary>
+        public static readonly Vector3 BlackForest = new Vector3(0f, 0f, 128f);
+
+        partial void AddContentPrefabs()
+        {
+            // Item meshes: the fang, and the claw whose mesh the runic claw takes.
+            AddMesh(ZNetScene.instance.GetPrefab("WolfFang"), 0.5f);
+            AddMesh(ZNetScene.instance.GetPrefab("WolfClaw"), 1f);
+            var knife = Item("KnifeFlint", "$item_knife_flint", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1).GetComponent<ItemDrop>();
+            knife.m_itemData.m_shared.m_skillType = Skills.SkillType.Knives;
+            knife.m_itemData.m_shared.m_damages.m_pierce = 10f;
+            knife.m_itemData.m_shared.m_attack.m_attackRange = 2f;
+
+            // The deer's transform is synced, and it hears only what is close; it sees in a cone ahead.
+            var deer = ZNetScene.instance.GetPrefab("Deer");
+            deer.AddComponent<ZSyncTransform>();
+            deer.GetComponent<AnimalAI>().m_hearRange = 1f;
+
+            // The bears fight with their slam (an area attack) and carry it as a default item.
+            var slam = Prefab("bjorn_slam");
+            slam.AddComponent<ZNetView>();
+            var shared = slam.AddComponent<ItemDrop>().m_itemData.m_shared;
+            shared.m_name = "bjorn_slam";
+            shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
+            shared.m_skillType = Skills.SkillType.Unarmed;
+            shared.m_damages.m_blunt = 20f;
+            shared.m_attack.m_attackType = Attack.AttackType.Area;
+            shared.m_attack.m_attackRange = 3f;
+            shared.m_attack.m_attackStamina = 0f;
+            Register(slam);
+            foreach (string name in new[] { "Bjorn", "Bjorn_sleeping" })
+            {
+                var bear = ZNetScene.instance.GetPrefab(name);
+                bear.AddComponent<ZSyncTransform>();
+                var humanoid = bear.GetComponent<Humanoid>();
+                humanoid.m_defaultItems = new[] { slam };
+                humanoid.m_health = 300f;
+            }
+
+            // Behind the spawn point: a workbench, and a knife lying on the ground.
+            var workbench = Object.Instantiate(ZNetScene.instance.GetPrefab("piece_workbench"), Workbench, Quaternion.identity);
+            workbench.AddComponent<BoxCollider>().center = new Vector3(0f, 0.5f, 0f);
+            Object.Instantiate(knife.gameObject, Knife, Quaternion.identity);
+
+            // The black forest, with the game's spawn system and its base list of bear rows.
+            var forest = new GameObject("BlackForest");
+            forest.transform.position = BlackForest;
+            var heightmap = forest.AddComponent<Heightmap>();
+            heightmap.m_biome = Heightmap.Biome.BlackForest;
+            heightmap.m_width = 64f;
+            var spawner = new GameObject("_ZoneCtrl");
+            spawner.transform.position = BlackForest;
+            spawner.AddComponent<ZNetView>();
+            BlackForestSpawns = spawner.AddComponent<SpawnSystem>();
+            var baseList = new GameObject("_SpawnList_base");
+            baseList.transform.SetParent(spawner.transform, false);
+            var rows = baseList.AddComponent<SpawnSystemList>();
+            rows.m_spawners.Add(BearRow("Bjorn DAY", day: true));
+            rows.m_spawners.Add(BearRow("Bjorn NIGHT", day: false));
+            BlackForestSpawns.m_spawnLists.Add(rows);
+        }
+
+        private static SpawnSystem.SpawnData BearRow(string name, bool day) => new SpawnSystem.SpawnData
+        {
+            m_name = name, m_prefab = ZNetScene.instance.GetPrefab("Bjorn"), m_biome = Heightmap.Biome.BlackForest,
+            m_spawnAtDay = day, m_spawnAtNight = !day, m_maxSpawned = 1, m_spawnInterval = 600f, m_spawnChance = 20f,
+            m_spawnDistance = 30f,
+        };
+
+        private static void AddMesh(GameObject prefab, float size)
+        {
+            var model = new GameObject("model");
+            model.transform.SetParent(prefab.transform, false);
+            model.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = prefab.name, bounds = new Bounds(Vector3.zero, Vector3.one * size) };
+            var material = new Material(Shader.Find("Standard")) { name = prefab.name };
+            material.SetColor("_EmissionColor", Color.black);
+            material.SetTexture("_EmissionMap", null);
+            model.AddComponent<MeshRenderer>().sharedMaterial = material;
+        }
+    }
+}
