@@ -135,5 +135,132 @@ namespace UtilitySorcery.Tests
                 drop => Utils.GetPrefabName(drop.gameObject) == "TorrorexUS_RunicClaw");
             Assert.Contains("Runic bears changed: 0", world.Type("sorcery bear remove"));
         }
+        [Fact]
+        public void NaturalBlackForestBearsAreReplacedAndRunicBearsCountAsBjorn()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "sorcery-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config"));
+            File.WriteAllText(Config(folder), "[RunicBear]\nSpawnChance = 100\n");
+            using var world = new TestWorld(folder);
+            SpawnSystem system = world.World.BlackForestSpawns;
+            var rows = system.m_spawnLists[0].m_spawners;
+            string[] Bears() => BaseAI.BaseAIInstances.Where(ai => ai && Vector3.Distance(ai.transform.position, StandInWorld.BlackForest) < 60f)
+                .Select(ai => Utils.GetPrefabName(ai.gameObject)).ToArray();
+            var before = Bears().Length;
+
+            system.Spawn(rows[0], StandInWorld.BlackForest, false);
+            // A runic bear fills the base list's one-bear rows as a Bjorn would.
+            foreach (var row in rows) { row.m_spawnChance = 100f; row.m_spawnDistance = 0f; }
+            system.UpdateSpawnList(rows, DateTime.Now.AddYears(1), false, "b_");
+            // Event spawns are never replaced.
+            system.Spawn(rows[0], StandInWorld.BlackForest + Vector3.right * 3f, true);
+            Assert.Equal(new[] { "TorrorexUS_RunicBear", "Bjorn" }, Bears().Skip(before));
+        }
+
+        [Theory]
+        [InlineData(25f, 24.9f, true)]
+        [InlineData(25f, 25f, false)]
+        [InlineData(100f, 99.99f, true)]
+        [InlineData(0f, 0f, false)]
+        [InlineData(-5f, 0f, false)]
+        [InlineData(float.NaN, 0f, false)]
+        public void ReplacementRollsThePercentChance(float chance, float roll, bool replaced)
+        {
+            Assert.Equal(replaced, RunicBearSpawning.Roll(chance, roll));
+        }
+
+        [Theory]
+        [InlineData("Bjorn DAY", Heightmap.Biome.BlackForest, true)]
+        [InlineData("Bjorn NIGHT", Heightmap.Biome.BlackForest, true)]
+        [InlineData("Bjorn DAY", Heightmap.Biome.Meadows, false)]
+        [InlineData("Bjorn", Heightmap.Biome.BlackForest, false)]
+        public void OnlyTheBlackForestBearRowsAreEligible(string row, Heightmap.Biome biome, bool eligible)
+        {
+            Assert.Equal(eligible, RunicBearSpawning.NativeRow(row, biome));
+        }
+
+        [Theory]
+        [InlineData(0f, 1f, -10f, 0f, true)]     // straight at the deer
+        [InlineData(3f, 1f, -10f, 0f, false)]    // passes beside it
+        [InlineData(0f, 1f, -20f, 0f, false)]    // does not get there within the horizon
+        [InlineData(0f, 3f, -10f, 16f, true)]    // falls onto it
+        [InlineData(0f, 3f, -10f, 0f, false)]    // flies over it
+        public void ProjectileThreatFollowsTheFallingPath(float x, float y, float z, float gravity, bool threat)
+        {
+            Assert.Equal(threat, RunicDeerRules.ProjectileThreat(new Vector3(x, y, z), new Vector3(0f, 0f, 20f), gravity, new Vector3(0f, 1f, 0f), 0.5f, 0.6f));
+        }
+
+        [Fact]
+        public void ProjectileThreatIgnoresStillShots()
+        {
+            Assert.False(RunicDeerRules.ProjectileThreat(new Vector3(0f, 1f, -0.2f), new Vector3(0f, 0f, 0.05f), 0f, new Vector3(0f, 1f, 0f), 0.5f, 0.6f));
+        }
+
+        [Fact]
+        public void RingHitsOnlyAcknowledgedPlayersOnceInsideTheLaunchWindow()
+        {
+            var player = new ZDOID(1L, 1u);
+            var ring = new StoneRingState { Id = 5, Phase = 1, CastTime = 1f, Lifetime = 3f };
+            Assert.False(ring.TryDamagePlayer(player, 10));
+            Assert.True(ring.Acknowledge(player, 10));
+            Assert.False(ring.Acknowledge(player, 10.5));
+            Assert.True(ring.LaunchAfterImpact(10.2, 11));
+            Assert.Equal(11, ring.Launch);
+            Assert.False(ring.LaunchAfterImpact(12, 12));
+            Assert.False(ring.TryDamagePlayer(new ZDOID(2L, 1u), 12));
+            Assert.True(ring.TryDamagePlayer(player, 12));
+            Assert.False(ring.TryDamagePlayer(player, 12.5));
+            Assert.Equal(Vector3.zero, StoneRingRules.Position(new Vector3(3f, 0f, 0f), Vector3.zero, 10, 12f));
+            Assert.Equal(new Vector3(3f, 0f, 0f), StoneRingRules.Position(new Vector3(3f, 0f, 0f), Vector3.zero, -1, 12f));
+        }
+
+        [Theory]
+        [InlineData(0, 3f, true)]
+        [InlineData(7, 3f, true)]
+        [InlineData(8, 3f, false)]
+        [InlineData(0, 13f, false)]
+        public void RingStateDecodesOnlyConsistentStones(int stopped, float startDistance, bool valid)
+        {
+            var ring = new StoneRingState
+            {
+                Id = 5, Owner = 9, Phase = 2, Stopped = stopped, Center = Vector3.one, Speed = 12f, Damage = 35f, CastTime = 1f, Lifetime = 3f,
+                Starts = Enumerable.Repeat(Vector3.one + Vector3.right * startDistance, 3).ToArray(), Ends = new Vector3[3], SlowPercent = 90f,
+            };
+            for (int i = 0; i < 3; i++) ring.Ends[i] = Vector3.one;
+            var package = ring.Encode();
+            package.SetPos(0);
+            if (!valid) { Assert.Throws<InvalidDataException>(() => StoneRingState.Decode(package)); return; }
+            var decoded = StoneRingState.Decode(package);
+            Assert.Equal((ring.Stopped, ring.SlowPercent, ring.Starts[2]), (decoded.Stopped, decoded.SlowPercent, decoded.Starts[2]));
+        }
+
+        [Theory]
+        [InlineData(0L, 50f, 15.0, false)]
+        [InlineData(5L, 0f, 15.0, false)]
+        [InlineData(5L, 99.5f, 15.0, false)]
+        [InlineData(5L, 50f, 10.0, false)]
+        [InlineData(5L, 50f, 51.0, false)]
+        [InlineData(5L, 99f, 50.0, true)]
+        public void BindingLeasesNeedACastAPercentAndANearDeadline(long cast, float percent, double until, bool accepted)
+        {
+            var state = new TelekineticBindingsState();
+            Assert.Equal(accepted, state.Set(new BindingId(new ZDOID(1L, 1u), cast), percent, until, false, 10));
+            Assert.Equal(accepted ? 1f - percent / 100f : 1f, state.Factor(10), 4);
+        }
+
+        [Fact]
+        public void StrongestLiveBindingSetsTheSlowUntilItsDeadline()
+        {
+            var state = new TelekineticBindingsState();
+            var bear = new ZDOID(1L, 1u);
+            state.Set(new BindingId(bear, 1), 30f, 20, true, 10);
+            state.Set(new BindingId(bear, 2), 50f, 15, false, 10);
+            Assert.Equal(0.5f, state.Factor(12), 4);
+            Assert.Equal(0.7f, state.Factor(16), 4);
+            Assert.True(state.HasVfx(16));
+            Assert.Equal(1f, state.Factor(20), 4);
+            Assert.Equal(10 + 5 + 6, TelekineticBindingsState.Deadline(new StoneRingState { Phase = 1, Began = 10, CastTime = 1f }));
+            Assert.Equal(14, TelekineticBindingsState.Deadline(new StoneRingState { Phase = 2, Launch = 11, Lifetime = 3f }));
+        }
     }
 }
