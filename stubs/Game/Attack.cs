@@ -161,7 +161,8 @@ public class Attack
 
 public class Projectile : MonoBehaviour, IProjectile
 {
-    [Flags] public enum ProjectileType { None = 0, Arrow = 1, Bolt = 2, Spear = 4, Magic = 8, Bomb = 16, Missile = 32, Harpoon = 64, Ooze = 128, AOE = 256 }
+    // Flag values as the plug-in reads them: its physical-shot mask 0x8079 holds arrow, bolt, spear, missile, harpoon and bomb.
+    [Flags] public enum ProjectileType { None = 0, Arrow = 1, Magic = 2, Ooze = 4, Bolt = 8, Spear = 16, Missile = 32, Harpoon = 64, AOE = 128, Bomb = 0x8000 }
 
     private static int s_rayMask;
 
@@ -287,7 +288,7 @@ public class Projectile : MonoBehaviour, IProjectile
             GameObject random = m_randomSpawnOnHit[UnityEngine.Random.Range(0, m_randomSpawnOnHit.Count)];
             if (random) Instantiate(random, position, transform.rotation);
         }
-        if (m_spawnItem != null) ItemDrop.DropItem(m_spawnItem, 0, position, transform.rotation);
+        if (m_spawnItem != null) ItemDrop.DropItem(m_spawnItem, 1, position, transform.rotation);
     }
 
     public static GameObject FindHitObject(Collider collider)

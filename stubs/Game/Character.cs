@@ -324,6 +324,14 @@ public class Humanoid : Character
     {
         base.Awake();
         m_visEquipment = GetComponent<VisEquipment>();
+        m_inventory.m_onChanged = OnInventoryChanged;
+    }
+
+    // Equipped items that left the inventory (thrown, used up, dropped) are unequipped.
+    private void OnInventoryChanged()
+    {
+        foreach (ItemDrop.ItemData item in new[] { m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem, m_ammoItem })
+            if (item != null && !m_inventory.ContainsItem(item)) UnequipItem(item, false);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -156,6 +156,9 @@ public class Player : Humanoid
             SetBlocking(ZInput.GetButton("Block") || ZInput.GetButton("JoyBlock"));
             if (ZInput.GetButtonDown("Jump") && ZInput.GetButton("Block")) Dodge(m_moveDir.sqrMagnitude > 0f ? m_moveDir : -transform.forward);
             if (ZInput.GetButtonDown("Attack") && !InPlaceMode()) StartAttack(null, false);
+            if (ZInput.GetButtonDown("SecondaryAttack") && !InPlaceMode()) StartAttack(null, true);
+            // The hotbar: keys 1..8 use the items in the inventory's top row.
+            for (int slot = 0; slot < 8; slot++) if (ZInput.GetKeyDown(KeyCode.Alpha1 + slot)) UseItem(null, m_inventory.GetItemAt(slot, 0), false);
         }
         UpdatePlacement(takeInput);
     }
