@@ -69,9 +69,9 @@ namespace UtilitySorcery.Example
             var game = Host.AddComponent<Game>();
             game.m_playerProfile = new PlayerProfile(character);
             game.m_playerProfile.Load();
-            SpawnPlayer(game.m_playerProfile);
 
-            // BepInEx loads the plug-in onto its manager object.
+            // BepInEx loads the plug-in onto its manager object when the game starts, before any
+            // character is spawned.
             PluginHost = new GameObject("BepInEx_Manager");
             Plugin = PluginHost.AddComponent<Plugin>();
             EngineLoop.RunFrames(1, FrameTime);
@@ -81,6 +81,7 @@ namespace UtilitySorcery.Example
             CreatureManager.Instance.RaiseVanillaCreaturesAvailable();
             LocalizationManager.Instance.RaiseLocalizationAdded();
             GUIManager.Instance.RaiseCustomGUIAvailable();
+            SpawnPlayer(game.m_playerProfile);
             EngineLoop.RunFrames(5, FrameTime);
         }
 
@@ -227,10 +228,10 @@ namespace UtilitySorcery.Example
 
         public void Dispose()
         {
-            // Closing the game destroys the plug-in first, then the world.
+            // Closing the game saves the character first, then destroys the plug-in and the world.
+            if (Game.instance) Game.instance.SavePlayerProfile(true);
             if (PluginHost) UnityEngine.Object.Destroy(PluginHost);
             EngineLoop.RunFrames(1, FrameTime);
-            if (Game.instance) Game.instance.SavePlayerProfile(true);
             foreach (var root in new[] { Host, prefabs }) if (root) UnityEngine.Object.Destroy(root);
             EngineLoop.RunFrames(1, FrameTime);
             Jotunn.Main.Unload();

@@ -26,7 +26,8 @@ namespace Jotunn.Managers
     {
         private static PrefabManager instance;
         public static PrefabManager Instance => instance ??= new PrefabManager();
-        internal static void Unload() { instance = null; OnVanillaPrefabsAvailable = null; }
+        // The mod prefabs go with the process, so a later start in the same process finds none of them.
+        internal static void Unload() { if (instance?.container) UnityEngine.Object.DestroyImmediate(instance.container); instance = null; OnVanillaPrefabsAvailable = null; }
         public static event Action OnVanillaPrefabsAvailable;
 
         private readonly Dictionary<string, CustomPrefab> prefabs = new Dictionary<string, CustomPrefab>();
@@ -277,10 +278,27 @@ namespace Jotunn.Managers
 
         private readonly CustomLocalization localization = new CustomLocalization();
 
-        public CustomLocalization GetLocalization() => localization;
+        private bool filesRead;
+
+        // Jotunn has read the plug-ins' translation files before a plug-in asks for its localization.
+        public CustomLocalization GetLocalization()
+        {
+            if (!filesRead) ReadFiles();
+            return localization;
+        }
 
         public void RaiseLocalizationAdded()
         {
+            ReadFiles();
+            string selected = global::Localization.instance.GetSelectedLanguage();
+            foreach (var pair in localization.GetTranslations("English").Concat(localization.GetTranslations(selected)).ToList())
+                global::Localization.instance.AddWord(pair.Key, pair.Value);
+            OnLocalizationAdded?.Invoke();
+        }
+
+        private void ReadFiles()
+        {
+            filesRead = true;
             if (Directory.Exists(Paths.PluginPath))
                 foreach (string file in Directory.EnumerateFiles(Paths.PluginPath, "*.json", SearchOption.AllDirectories))
                 {
@@ -289,10 +307,6 @@ namespace Jotunn.Managers
                     var words = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(file));
                     if (words != null) localization.AddTranslation(language.Name, words);
                 }
-            string selected = global::Localization.instance.GetSelectedLanguage();
-            foreach (var pair in localization.GetTranslations("English").Concat(localization.GetTranslations(selected)).ToList())
-                global::Localization.instance.AddWord(pair.Key, pair.Value);
-            OnLocalizationAdded?.Invoke();
         }
     }
 
