@@ -13,15 +13,15 @@ namespace UtilitySorcery.Tests
     /// <summary>Save data, concentration, skills, rus_debug, config reload and translations (jobs 2-6, 28).</summary>
     public class ProgressionJobTests
     {
-        private const string RecordKey = "torrorex.utilitysorcery.save.progression";
-        private const string ConcentrationKey = "torrorex.utilitysorcery.save.concentration";
+        internal const string RecordKey = "torrorex.utilitysorcery.save.progression";
+        internal const string ConcentrationKey = "torrorex.utilitysorcery.save.concentration";
 
-        private static string NewFolder() => Path.Combine(Path.GetTempPath(), "sorcery-tests", Guid.NewGuid().ToString("N"));
+        internal static string NewFolder() => Path.Combine(Path.GetTempPath(), "sorcery-tests", Guid.NewGuid().ToString("N"));
 
-        private static string ConfigPath(string folder) => Path.Combine(folder, "BepInEx", "config", "torrorex.utilitysorcery.cfg");
+        internal static string ConfigPath(string folder) => Path.Combine(folder, "BepInEx", "config", "torrorex.utilitysorcery.cfg");
 
         /// <summary>A data folder whose .cfg turns the debug commands and debug mode on.</summary>
-        private static string DebugFolder()
+        internal static string DebugFolder()
         {
             string folder = NewFolder();
             Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath(folder)));
@@ -30,7 +30,7 @@ namespace UtilitySorcery.Tests
         }
 
         /// <summary>An awakened character with Shift in slot 1.</summary>
-        private static PlayerSorceryData Awakened(int capacity = 0, int regen = 0)
+        internal static PlayerSorceryData Awakened(int capacity = 0, int regen = 0)
         {
             var data = new PlayerSorceryData
             {
@@ -42,7 +42,7 @@ namespace UtilitySorcery.Tests
             return data;
         }
 
-        private static void Learn(PlayerSorceryData data, string modifier)
+        internal static void Learn(PlayerSorceryData data, string modifier)
         {
             data.learnedModifiers.Add(new LearnedModifierState { abilityId = "shift", id = modifier });
             data.learnedAbilities[0].parameters.Add(new AbilityParameterState { id = modifier, enabled = true });
@@ -55,18 +55,18 @@ namespace UtilitySorcery.Tests
             foreach (var (key, value) in data) world.Player.m_customData[key] = value;
         }
 
-        private static float Published(TestWorld world, string name) =>
+        internal static float Published(TestWorld world, string name) =>
             world.Player.GetComponent<ZNetView>().GetZDO().GetFloat("torrorex.utilitysorcery.zdo.concentration." + name);
 
         /// <summary>The game saves the character and loads it back, as on a save and a later load.</summary>
-        private static void SaveAndLoad(Player player)
+        internal static void SaveAndLoad(Player player)
         {
             var package = new ZPackage();
             player.Save(package);
             player.Load(new ZPackage(package.GetArray()));
         }
 
-        private static void SetConfig(string folder, string section, string key, string value)
+        internal static void SetConfig(string folder, string section, string key, string value)
         {
             string path = ConfigPath(folder), current = null;
             var lines = File.ReadAllLines(path).Select(line =>
@@ -81,7 +81,7 @@ namespace UtilitySorcery.Tests
             .FindObjectsByType<SpawnSystemList>(FindObjectsInactive.Include, FindObjectsSortMode.None)
             .SelectMany(list => list.m_spawners).Single(spawn => spawn.m_prefab.name == "TorrorexUS_RunicDeer");
 
-        private static float FoodHealth() =>
+        internal static float FoodHealth() =>
             ObjectDB.instance.GetItemPrefab("TorrorexUS_TremblingNeckTail").GetComponent<ItemDrop>().m_itemData.m_shared.m_food;
 
         // Job 4: the record is written into Player.m_customData, saved with the character and read back.
@@ -196,6 +196,161 @@ namespace UtilitySorcery.Tests
             Assert.DoesNotContain("[reddequs", help);
             Assert.Equal("Telekinesis", Localization.instance.Localize("$reddequs_skill_telekinesis_name"));
             Assert.DoesNotContain("localization token", world.Output);
+        }
+    }
+
+    /// <summary>The rules of the save record: migration v1..v5 to v6 with a backup, and validation.</summary>
+    public class SorceryRecordRules : IClassFixture<SorceryRecordRules.DebugWorld>
+    {
+        public sealed class DebugWorld : IDisposable
+        {
+            public readonly TestWorld World = new(ProgressionJobTests.DebugFolder());
+            public void Dispose() => World.Dispose();
+        }
+
+        private readonly TestWorld world;
+        public SorceryRecordRules(DebugWorld fixture) => world = fixture.World;
+
+        /// <summary>The character carries only the given record when it is saved and loaded again.</summary>
+        private string SaveAndLoadWith(string json)
+        {
+            foreach (string key in world.Player.m_customData.Keys.Where(key => key.StartsWith("torrorex.")).ToList())
+                world.Player.m_customData.Remove(key);
+            world.Player.m_customData[ProgressionJobTests.RecordKey] = json;
+            int start = world.Output.Length;
+            ProgressionJobTests.SaveAndLoad(world.Player);
+            return world.Output.Substring(start);
+        }
+
+        private static string Json(string text) => text.Replace('\'', '"');
+
+        [Theory]
+        [InlineData("{'version':1,'initiated':true,'highestUnlockedMarkTier':1,'activeSlot':2,'abilities':{'shift':{'airShiftEnabled':true}},'slots':[{'id':1,'abilityId':'shift'}],'learnedAbilities':[{'id':'shift','parameters':[]}]}",
+            "_backup", "'abilities':{'shift':{'airShiftEnabled':true}},'activeSlot':1,", "'initiated':false,'learnedAbilities':[],'learnedModifiers':[],")]
+        [InlineData("{'version':2,'initiated':true,'highestUnlockedMarkTier':1,'activeSlot':1,'abilities':{'shift':{'airShiftEnabled':false}},'slots':[{'id':1,'abilityId':'shift'}],'learnedAbilities':[{'id':'shift','parameters':[{'id':'airShift','enabled':true}]}]}",
+            "_backup", "'learnedModifiers':[{'abilityId':'shift','fragmentsSpent':0,'id':'airShift','level':0,'power':0}]", "'parameters':[{'enabled':true,'id':'airShift'}]")]
+        [InlineData("{'version':2,'initiated':true,'highestUnlockedMarkTier':1,'activeSlot':1}",
+            "_backup", "'slots':[{'abilityId':null,'id':1}]", "'initiated':true")]
+        [InlineData("{'version':3,'initiated':true,'highestUnlockedMarkTier':1,'capacityUpgrades':9,'fragments':50,'abilities':{'shift':{'airShiftEnabled':false}},'slots':[],'learnedAbilities':[{'id':'shift','level':40,'power':30,'parameters':[]}],'learnedModifiers':[]}",
+            "_backup", "'capacityUpgrades':0,", "'fragments':0,")]
+        [InlineData("{'version':4,'initiated':true,'highestUnlockedMarkTier':1,'abilities':{'shift':{'airShiftEnabled':false}},'slots':[],'learnedAbilities':[{'id':'shift','level':150,'power':150,'parameters':[]}],'learnedModifiers':[{'abilityId':'shift','id':'airShift','level':7,'power':3}]}",
+            "_backup_vfour", "'id':'shift','level':100,'parameters':[],'power':100", "'id':'airShift','level':6,'power':2")]
+        [InlineData("{'version':5,'initiated':true,'highestUnlockedMarkTier':1,'FirstAwakeningCompleted':true,'TranceUnlocked':true,'abilities':{'shift':{'airShiftEnabled':false}},'slots':[{'id':1,'abilityId':'shift'}],'learnedAbilities':[{'id':'shift','level':3,'power':2,'parameters':[]}],'learnedModifiers':[]}",
+            "_backup_vfive", "'DreamAwakeningCompleted':true", "'id':'shift','level':3,'parameters':[],'power':2")]
+        public void OlderRecordIsMigratedOnSaveAndKeptAsBackup(string old, string backup, string expected, string alsoExpected)
+        {
+            string log = SaveAndLoadWith(Json(old));
+            Assert.DoesNotContain("Cannot", log);
+            string stored = world.Player.m_customData[ProgressionJobTests.RecordKey];
+            Assert.Contains("\"version\":6", stored);
+            Assert.Contains(Json(expected), stored);
+            Assert.Contains(Json(alsoExpected), stored);
+            Assert.Equal(Json(old), world.Player.m_customData[ProgressionJobTests.RecordKey + backup]);
+        }
+
+        [Theory]
+        [InlineData("{'version':6,'abilities':{'shift':{}},'slots':[],'learnedAbilities':[{'id':'shift','level':101,'power':0,'parameters':[]}],'learnedModifiers':[]}")]
+        [InlineData("{'version':6,'initiated':true,'highestUnlockedMarkTier':1,'abilities':{'shift':{}},'slots':[{'id':1},{'id':1}],'learnedAbilities':[],'learnedModifiers':[]}")]
+        [InlineData("{'version':6,'initiated':true,'highestUnlockedMarkTier':0,'abilities':{'shift':{}},'slots':[],'learnedAbilities':[],'learnedModifiers':[]}")]
+        [InlineData("{'version':5,'fragments':-1,'abilities':{'shift':{}},'slots':[],'learnedAbilities':[],'learnedModifiers':[]}")]
+        [InlineData("{'version':7,'abilities':{'shift':{}},'slots':[],'learnedAbilities':[],'learnedModifiers':[]}")]
+        [InlineData("{'version':6,'slots':[")]
+        public void InvalidRecordIsPreservedAndReadOnly(string record)
+        {
+            string log = SaveAndLoadWith(Json(record));
+            Assert.Contains("Cannot read Utility Sorcery progression; original save preserved", log);
+            Assert.Equal(Json(record), world.Player.m_customData[ProgressionJobTests.RecordKey]);
+            Assert.DoesNotContain(world.Player.m_customData.Keys, key => key.Contains("backup"));
+            Assert.Contains("granted=False", world.Type("rus_debug fragments 5"));
+        }
+    }
+
+    /// <summary>The pool's rules on the saved value: clamped to the effective maximum, or read-only when unreadable.</summary>
+    public class ConcentrationPoolRules
+    {
+        [Theory]
+        [InlineData("1|30", true)]
+        [InlineData("1|abc", false)]
+        [InlineData("2|5", false)]
+        [InlineData("1|-1", false)]
+        public void SavedValueIsClampedOrKeptWhenUnreadable(string saved, bool readable)
+        {
+            var data = ProgressionJobTests.Awakened();
+            ProgressionJobTests.Learn(data, "passiveDefensiveShift");
+            using var world = new TestWorld();
+            world.Player.m_customData[ProgressionJobTests.RecordKey] = SorceryDataCodec.Serialize(data);
+            world.Player.m_customData[ProgressionJobTests.ConcentrationKey] = saved;
+            world.Frames(20);
+            float maximum = ProgressionJobTests.Published(world, "maximum"), reserved = ProgressionJobTests.Published(world, "reserved");
+            Game.instance.SavePlayerProfile(false);
+            if (readable)
+            {
+                // The saved 30 is pulled down to the maximum less the passive defensive reserve.
+                Assert.True(reserved > 0f);
+                Assert.Equal(maximum - reserved, ProgressionJobTests.Published(world, "current"));
+                Assert.Equal(maximum - reserved, float.Parse(world.Player.m_customData[ProgressionJobTests.ConcentrationKey][2..], CultureInfo.InvariantCulture));
+            }
+            else
+            {
+                Assert.Contains("Cannot read Concentration; original character resource data preserved.", world.Output);
+                Assert.Equal(0f, maximum);
+                Assert.Equal(saved, world.Player.m_customData[ProgressionJobTests.ConcentrationKey]);
+            }
+        }
+    }
+
+    /// <summary>A rejected reload keeps every old value; a restart-only value waits for the next start.</summary>
+    public class ConfigReloadRules : IClassFixture<ConfigReloadRules.PlainWorld>
+    {
+        public sealed class PlainWorld : IDisposable
+        {
+            public readonly TestWorld World = new();
+            public void Dispose() => World.Dispose();
+        }
+
+        private readonly TestWorld world;
+        public ConfigReloadRules(PlainWorld fixture) => world = fixture.World;
+
+        private string Path => ProgressionJobTests.ConfigPath(world.DataFolder);
+
+        [Theory]
+        [InlineData("Food", "TremblingNeckTailHealth", "99")]
+        [InlineData("Food", "TremblingNeckTailHealth", "lots")]
+        [InlineData("RunicBear", "StoneRingMinDistance", "20")]
+        [InlineData(null, null, "[Food]\nTremblingNeckTailHealth = 30")]
+        [InlineData(null, null, "not a setting")]
+        public void InvalidFileRejectsTheWholeReload(string section, string key, string value)
+        {
+            string original = File.ReadAllText(Path);
+            try
+            {
+                ProgressionJobTests.SetConfig(world.DataFolder, "Food", "TremblingNeckTailStamina", "20");
+                if (key != null) ProgressionJobTests.SetConfig(world.DataFolder, section, key, value);
+                else File.AppendAllText(Path, "\n" + value + "\n");
+                string reply = world.Type("sorcery config reload");
+                Assert.Contains("Config reload rejected; previous settings retained", reply);
+                Assert.Contains("Utility Sorcery config reload rejected", reply);
+                var food = ObjectDB.instance.GetItemPrefab("TorrorexUS_TremblingNeckTail").GetComponent<ItemDrop>().m_itemData.m_shared;
+                Assert.Equal(8f, food.m_foodStamina);
+                Assert.Equal(25f, food.m_food);
+                Assert.Equal(8f, world.World.Plugin.Config.Bind("Food", "TremblingNeckTailStamina", 0f).Value);
+            }
+            finally { File.WriteAllText(Path, original); }
+        }
+
+        [Fact]
+        public void RestartOnlySettingKeepsItsActiveValue()
+        {
+            string original = File.ReadAllText(Path);
+            try
+            {
+                ProgressionJobTests.SetConfig(world.DataFolder, "Debug", "AbilityCount", "2");
+                string reply = world.Type("sorcery config reload");
+                Assert.Contains("Config Debug.AbilityCount requires restart; active value retained.", reply);
+                Assert.Equal(0, world.World.Plugin.Config.Bind("Debug", "AbilityCount", 0).Value);
+                Assert.Contains("AbilityCount = 2", File.ReadAllText(Path));
+            }
+            finally { File.WriteAllText(Path, original); world.Type("sorcery config reload"); }
         }
     }
 }
