@@ -86,6 +86,7 @@ public class Player : Humanoid
     private PlacementStatus m_placementStatus = PlacementStatus.Invalid;
     private bool m_noPlacementCost;
     private readonly HashSet<string> m_knownRecipes = new();
+    private CraftingStation m_currentStation;
     private readonly List<ItemDrop.ItemData> m_actionQueue = new();
 
     protected override void Awake()
@@ -156,6 +157,9 @@ public class Player : Humanoid
             SetBlocking(ZInput.GetButton("Block") || ZInput.GetButton("JoyBlock"));
             if (ZInput.GetButtonDown("Jump") && ZInput.GetButton("Block")) Dodge(m_moveDir.sqrMagnitude > 0f ? m_moveDir : -transform.forward);
             if (ZInput.GetButtonDown("Attack") && !InPlaceMode()) StartAttack(null, false);
+            if (ZInput.GetButtonDown("SecondaryAttack") && !InPlaceMode()) StartAttack(null, true);
+            // The hotbar: keys 1..8 use the items in the inventory's top row.
+            for (int slot = 0; slot < 8; slot++) if (ZInput.GetKeyDown(KeyCode.Alpha1 + slot)) UseItem(null, m_inventory.GetItemAt(slot, 0), false);
         }
         UpdatePlacement(takeInput);
     }
@@ -195,6 +199,8 @@ public class Player : Humanoid
     }
 
     public GameObject GetHoverObject() => m_hovering;
+    public CraftingStation GetCurrentCraftingStation() => m_currentStation;
+    public void SetCraftingStation(CraftingStation station) => m_currentStation = station;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected override void CustomFixedUpdate(float fixedDeltaTime)
