@@ -53,7 +53,7 @@ namespace UtilitySorcery.Example
             Host.AddComponent<Chat>();
             Host.AddComponent<InventoryGui>();
             Host.AddComponent<Minimap>();
-            var camera = new GameObject("Main Camera");
+            var camera = new GameObject("Main Camera") { tag = "MainCamera" };
             camera.AddComponent<Camera>();
             camera.AddComponent<GameCamera>();
 
@@ -188,6 +188,7 @@ namespace UtilitySorcery.Example
             prefab.layer = LayerMask.NameToLayer("character");
             prefab.AddComponent<ZNetView>();
             prefab.AddComponent<Rigidbody>();
+            prefab.AddComponent<ZSyncTransform>();
             prefab.AddComponent<CapsuleCollider>();
             var eye = new GameObject("EyePos");
             eye.transform.SetParent(prefab.transform, false);
@@ -207,6 +208,7 @@ namespace UtilitySorcery.Example
             prefab.layer = LayerMask.NameToLayer("item");
             prefab.AddComponent<ZNetView>();
             prefab.AddComponent<Rigidbody>();
+            prefab.AddComponent<ZSyncTransform>();
             prefab.AddComponent<BoxCollider>().size = new Vector3(0.3f, 0.3f, 0.3f);
             var shared = prefab.AddComponent<ItemDrop>().m_itemData.m_shared;
             shared.m_name = token;
@@ -231,7 +233,8 @@ namespace UtilitySorcery.Example
             if (PluginHost) UnityEngine.Object.Destroy(PluginHost);
             EngineLoop.RunFrames(1, FrameTime);
             if (Game.instance) Game.instance.SavePlayerProfile(true);
-            foreach (var root in new[] { Host, prefabs }) if (root) UnityEngine.Object.Destroy(root);
+            // The scene ends with the game: every object left in it goes, not only the host and the prefabs.
+            foreach (var root in Resources.FindObjectsOfTypeAll<GameObject>()) if (root && !root.transform.parent) UnityEngine.Object.Destroy(root);
             EngineLoop.RunFrames(1, FrameTime);
             Jotunn.Main.Unload();
         }

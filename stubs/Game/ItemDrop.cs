@@ -221,41 +221,46 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         if (m_nview && m_nview.IsValid()) LoadFromZDO(m_itemData, m_nview.GetZDO());
     }
 
+    // The item's own data travels as one byte array under ZDOVars.s_itemData (or "<index>_itemData").
     public static void SaveToZDO(ItemData itemData, ZDO zdo, int index = -1)
     {
-        string prefix = index < 0 ? "" : index + "_";
-        zdo.Set(prefix + "durability", itemData.m_durability);
-        zdo.Set(prefix + "stack", itemData.m_stack);
-        zdo.Set(prefix + "quality", itemData.m_quality);
-        zdo.Set(prefix + "variant", itemData.m_variant);
-        zdo.Set(prefix + "crafterID", itemData.m_crafterID);
-        zdo.Set(prefix + "crafterName", itemData.m_crafterName);
-        zdo.Set(prefix + "worldLevel", itemData.m_worldLevel);
-        zdo.Set(prefix + "pickedUp", itemData.m_pickedUp);
-        zdo.Set(prefix + "dataCount", itemData.m_customData.Count);
-        int i = 0;
+        var package = new ZPackage();
+        package.Write(itemData.m_durability);
+        package.Write(itemData.m_stack);
+        package.Write(itemData.m_quality);
+        package.Write(itemData.m_variant);
+        package.Write(itemData.m_crafterID);
+        package.Write(itemData.m_crafterName ?? "");
+        package.Write(itemData.m_worldLevel);
+        package.Write(itemData.m_pickedUp);
+        package.Write(itemData.m_customData.Count);
         foreach (KeyValuePair<string, string> pair in itemData.m_customData)
         {
-            zdo.Set(prefix + "data_" + i, pair.Key);
-            zdo.Set(prefix + "data__" + i++, pair.Value);
+            package.Write(pair.Key);
+            package.Write(pair.Value ?? "");
         }
+        zdo.Set(ItemDataKey(index), package.GetArray());
     }
 
     public static void LoadFromZDO(ItemData itemData, ZDO zdo, int index = -1)
     {
-        string prefix = index < 0 ? "" : index + "_";
-        itemData.m_durability = zdo.GetFloat(prefix + "durability", itemData.m_durability);
-        itemData.m_stack = zdo.GetInt(prefix + "stack", itemData.m_stack);
-        itemData.m_quality = zdo.GetInt(prefix + "quality", itemData.m_quality);
-        itemData.m_variant = zdo.GetInt(prefix + "variant", itemData.m_variant);
-        itemData.m_crafterID = zdo.GetLong(prefix + "crafterID", itemData.m_crafterID);
-        itemData.m_crafterName = zdo.GetString(prefix + "crafterName", itemData.m_crafterName);
-        itemData.m_worldLevel = zdo.GetInt(prefix + "worldLevel", itemData.m_worldLevel);
-        itemData.m_pickedUp = zdo.GetBool(prefix + "pickedUp", itemData.m_pickedUp);
-        int count = zdo.GetInt(prefix + "dataCount", 0);
+        byte[] bytes = zdo.GetByteArray(ItemDataKey(index), Array.Empty<byte>());
+        if (bytes.Length == 0) return;
+        var package = new ZPackage(bytes);
+        itemData.m_durability = package.ReadSingle();
+        itemData.m_stack = package.ReadInt();
+        itemData.m_quality = package.ReadInt();
+        itemData.m_variant = package.ReadInt();
+        itemData.m_crafterID = package.ReadLong();
+        itemData.m_crafterName = package.ReadString();
+        itemData.m_worldLevel = package.ReadInt();
+        itemData.m_pickedUp = package.ReadBool();
+        int count = package.ReadInt();
         itemData.m_customData = new Dictionary<string, string>();
-        for (int i = 0; i < count; i++) itemData.m_customData[zdo.GetString(prefix + "data_" + i)] = zdo.GetString(prefix + "data__" + i);
+        for (int i = 0; i < count; i++) itemData.m_customData[package.ReadString()] = package.ReadString();
     }
+
+    private static int ItemDataKey(int index) => index < 0 ? ZDOVars.s_itemData : (index + "_itemData").GetStableHashCode();
 
     // Spawns the item's prefab (looked up in ObjectDB by the drop prefab's name) at the position, carrying a copy of the item.
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)

@@ -122,6 +122,7 @@ namespace UnityEngine
             {
                 float length = delta.magnitude, travel = length;
                 Vector3 dir = delta / length, normal = Vector3.zero;
+                var reached = new List<(Collider mine, Collider other, Vector3 point, Vector3 normal, float distance)>();
                 foreach (Collider mine in own)
                     foreach (Collider other in Obstacles())
                     {
@@ -132,9 +133,11 @@ namespace UnityEngine
                         if (Vector3.Dot(n, dir) >= 0f) continue;
                         travel = Math.Max(0f, d - Skin);
                         normal = n;
-                        Touch(mine, other, p, n, d);
+                        reached.Add((mine, other, p, n, d));
                     }
                 transform.position += dir * travel;
+                // Each contact's separation is the gap left after this step's move.
+                foreach (var hit in reached) Touch(hit.mine, hit.other, hit.point, hit.normal, hit.distance - travel);
                 if (normal == Vector3.zero) break;
                 float into = Vector3.Dot(v, normal);
                 if (into < 0f) v -= normal * into;

@@ -143,9 +143,11 @@ namespace UnityEngine
         public void SetAsFirstSibling() => SetSiblingIndex(0);
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
+        // The queried hierarchy is judged on its own, as on a prefab asset: a prefab kept under an
+        // inactive holder (as the stand-in keeps prefabs) still shows its active parts.
         internal IEnumerable<GameObject> SelfAndDescendants(bool includeInactive)
         {
-            if (!includeInactive && !m_gameObject.activeInHierarchy) yield break;
+            if (!includeInactive && !m_gameObject.m_activeSelf) yield break;
             yield return m_gameObject;
             foreach (Transform c in m_children.ToArray())
                 foreach (GameObject go in c.SelfAndDescendants(includeInactive)) yield return go;
