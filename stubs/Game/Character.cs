@@ -265,6 +265,8 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         float health = GetHealth() - damage;
         if (health <= 0f && this is Player player && player.InGodMode()) health = 1f;
         SetHealth(health);
+        // The floating damage number the game shows, printed.
+        if (showDamageText) System.Console.Out.WriteLine("[DamageText] " + Localization.instance.Localize(m_name) + " -" + damage.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture));
         if (health <= 0f) OnDeath();
     }
 

@@ -166,6 +166,7 @@ namespace UtilitySorcery.Tests
             Hold(world, KeyCode.G);
             Assert.Equal(TelekinesisPhase.Suspended, Phase(stone));
             Look(world, stone.transform.position);
+            Assert.Equal(stone.gameObject, world.Player.GetHoverObject());
             Press(world, KeyCode.E, 5);
             Assert.True(stone);
             Assert.Empty(world.Player.GetInventory().GetAllItems());
