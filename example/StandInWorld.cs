@@ -189,6 +189,7 @@ namespace UtilitySorcery.Example
             prefab.layer = LayerMask.NameToLayer("character");
             prefab.AddComponent<ZNetView>();
             prefab.AddComponent<Rigidbody>();
+            prefab.AddComponent<ZSyncTransform>();
             prefab.AddComponent<CapsuleCollider>();
             var eye = new GameObject("EyePos");
             eye.transform.SetParent(prefab.transform, false);
@@ -208,6 +209,7 @@ namespace UtilitySorcery.Example
             prefab.layer = LayerMask.NameToLayer("item");
             prefab.AddComponent<ZNetView>();
             prefab.AddComponent<Rigidbody>();
+            prefab.AddComponent<ZSyncTransform>();
             prefab.AddComponent<BoxCollider>().size = new Vector3(0.3f, 0.3f, 0.3f);
             var shared = prefab.AddComponent<ItemDrop>().m_itemData.m_shared;
             shared.m_name = token;
