@@ -11,7 +11,7 @@ namespace UtilitySorcery.Example
         public SpawnSystem BlackForestSpawns { get; private set; }
 
         public static readonly Vector3 Workbench = new Vector3(-3f, 0f, -3f);
-        public static readonly Vector3 Knife = new Vector3(-2f, 0.15f, -1.5f);
+        public static readonly Vector3 Knife = new Vector3(-6f, 0.15f, -6f);
 
         /// <summary>Centre of the black forest: in the active area, beyond the creatures' view of the spawn point.</summary>
         public static readonly Vector3 BlackForest = new Vector3(0f, 0f, 128f);
