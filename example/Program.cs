@@ -9,7 +9,7 @@ namespace UtilitySorcery.Example
     public static class Program
     {
         private const string Verbs =
-            "Host verbs: press KEY | hold KEY | release KEY | scroll DELTA | look X Y Z | wait SECONDS | help. " +
+            "Host verbs: press KEY | hold KEY | release KEY | scroll DELTA | look X Y Z | wait SECONDS | where | help. " +
             "Any other line is typed into the game console (e.g. `sorcery`, `sorcery config reload`).";
 
         public static int Main(string[] args)
@@ -52,6 +52,14 @@ namespace UtilitySorcery.Example
                     break;
                 case "wait" when words.Length == 2:
                     EngineLoop.RunSeconds(Number(words[1]), StandInWorld.FrameTime);
+                    return true;
+                case "where" when words.Length == 1:
+                    // What the screen shows of the player: where it stands and faces, its bars and status effects.
+                    Player player = world.Player;
+                    System.Console.WriteLine(string.Format(CultureInfo.InvariantCulture,
+                        "Player at {0} facing {1}; health {2:0.#}, stamina {3:0.#}; effects: {4}", player.transform.position,
+                        player.transform.forward, player.GetHealth(), player.GetStamina(),
+                        string.Join(", ", player.GetSEMan().GetStatusEffects().ConvertAll(effect => effect.name))));
                     return true;
                 case "help" when words.Length == 1:
                     System.Console.WriteLine(Verbs);

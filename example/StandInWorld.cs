@@ -53,7 +53,7 @@ namespace UtilitySorcery.Example
             Host.AddComponent<Chat>();
             Host.AddComponent<InventoryGui>();
             Host.AddComponent<Minimap>();
-            var camera = new GameObject("Main Camera");
+            var camera = new GameObject("Main Camera") { tag = "MainCamera" };
             camera.AddComponent<Camera>();
             camera.AddComponent<GameCamera>();
 
@@ -189,7 +189,8 @@ namespace UtilitySorcery.Example
             prefab.layer = LayerMask.NameToLayer("character");
             prefab.AddComponent<ZNetView>();
             prefab.AddComponent<Rigidbody>();
-            prefab.AddComponent<CapsuleCollider>();
+            // The body stands on the transform's point, as the game's characters do.
+            prefab.AddComponent<CapsuleCollider>().center = new Vector3(0f, 1f, 0f);
             var eye = new GameObject("EyePos");
             eye.transform.SetParent(prefab.transform, false);
             eye.transform.localPosition = new Vector3(0f, 1.6f, 0f);

@@ -105,6 +105,8 @@ namespace UnityEngine
         {
             q.offset = Vector3.zero;
             float s = Separation(q, target, out normal, out point);
+            // A shape that only touches the target and moves off it does not hit it (a body resting on the ground sweeps up freely).
+            if (MathF.Abs(s) <= 1e-4f && Vector3.Dot(normal, dir) > 0f) { distance = 0f; startOverlap = false; return false; }
             distance = 0f; startOverlap = s <= 0f;
             if (startOverlap) return true;
             float t = 0f;
