@@ -19,8 +19,7 @@ namespace UtilitySorcery.Example
 
         partial void AddCastingPrefabs()
         {
-            // The game's player fights bare-handed with its unarmed weapon when nothing is equipped, and its
-            // transform is synced (a Shift pushes the new position out at once).
+            // The game's player fights bare-handed with its unarmed weapon when nothing is equipped.
             var fists = Item("PlayerUnarmed", "$item_unarmed", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1)
                 .GetComponent<ItemDrop>();
             fists.m_itemData.m_shared.m_skillType = Skills.SkillType.Unarmed;
@@ -28,10 +27,8 @@ namespace UtilitySorcery.Example
             fists.m_itemData.m_shared.m_attack.m_attackStamina = 5f;
             var player = ZNetScene.instance.GetPrefab("Player");
             player.GetComponent<Player>().m_unarmedWeapon = fists;
-            player.AddComponent<ZSyncTransform>();
 
             var dummy = Creature<Character>("TrainingDummy", Character.Faction.TrainingDummy);
-            dummy.AddComponent<ZSyncTransform>();
             dummy.GetComponent<Character>().m_health = 1000f;
             Dummy = Object.Instantiate(dummy, DummyPosition, Quaternion.LookRotation(Vector3.left)).GetComponent<Character>();
 

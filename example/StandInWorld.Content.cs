@@ -1,5 +1,5 @@
 // The host's part for the items and the two creatures: what the game's prefabs carry that the plug-in's items,
-// deer and bear rely on (meshes, the bear's slam, synced transforms), a workbench by the spawn, and a black
+// deer and bear rely on (meshes, the bear's slam), a workbench by the spawn, and a black
 // forest with its natural spawn system.
 using UnityEngine;
 
@@ -26,9 +26,8 @@ namespace UtilitySorcery.Example
             knife.m_itemData.m_shared.m_damages.m_pierce = 10f;
             knife.m_itemData.m_shared.m_attack.m_attackRange = 2f;
 
-            // The deer's transform is synced, and it hears only what is close; it sees in a cone ahead.
+            // The deer hears only what is close; it sees in a cone ahead.
             var deer = ZNetScene.instance.GetPrefab("Deer");
-            deer.AddComponent<ZSyncTransform>();
             deer.GetComponent<AnimalAI>().m_hearRange = 1f;
 
             // The bears fight with their slam (an area attack) and carry it as a default item.
@@ -46,7 +45,6 @@ namespace UtilitySorcery.Example
             foreach (string name in new[] { "Bjorn", "Bjorn_sleeping" })
             {
                 var bear = ZNetScene.instance.GetPrefab(name);
-                bear.AddComponent<ZSyncTransform>();
                 var humanoid = bear.GetComponent<Humanoid>();
                 humanoid.m_defaultItems = new[] { slam };
                 humanoid.m_health = 300f;

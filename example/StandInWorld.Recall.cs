@@ -10,7 +10,6 @@ namespace UtilitySorcery.Example
         {
             // A thrown spear flies as a projectile and drops the spear item where it lands.
             var spear = ZNetScene.instance.GetPrefab("SpearFlint");
-            spear.AddComponent<ZSyncTransform>();
             var spearShared = spear.GetComponent<ItemDrop>().m_itemData.m_shared;
             spearShared.m_damages.m_pierce = 20f;
             spearShared.m_attack = new Attack { m_attackType = Attack.AttackType.Horizontal, m_attackStamina = 8f };

@@ -16,10 +16,8 @@ namespace UtilitySorcery.Example
             Chair = chair.AddComponent<Chair>();
             Chair.m_name = "$piece_chair";
 
-            // The player's body: a skinned model whose Spine2 bone carries the Sorcerer's Mark, and the
-            // transform sync a shift moves.
+            // The player's body: a skinned model whose Spine2 bone carries the Sorcerer's Mark.
             var player = ZNetScene.instance.GetPrefab("Player");
-            if (!player.GetComponent<ZSyncTransform>()) player.AddComponent<ZSyncTransform>();
             if (!player.GetComponent<VisEquipment>())
             {
                 var body = new GameObject("body");

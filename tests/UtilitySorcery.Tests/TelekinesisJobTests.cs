@@ -92,11 +92,11 @@ namespace UtilitySorcery.Tests
             using var world = Awakened(0, "quickThrow");
             Character deer = world.World.Deer;
             float health = deer.GetHealth();
-            Look(world, deer.transform.position + Vector3.up);
+            Look(world, deer.transform.position + Vector3.up * 1.5f);
             Hold(world, KeyCode.G);
             world.Frames(30);
             Assert.True(world.World.Wood.transform.position.z > 10f, "the wood flew at the deer: " + world.World.Wood.transform.position);
-            Assert.True(deer.GetHealth() < health);
+            Assert.True(deer.GetHealth() < health, world.Output);
 
             Inventory inventory = world.Player.GetInventory();
             ItemDrop.ItemData stones = world.World.Stone.m_itemData.Clone();
