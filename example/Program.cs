@@ -9,7 +9,7 @@ namespace UtilitySorcery.Example
     public static class Program
     {
         private const string Verbs =
-            "Host verbs: press KEY | hold KEY | release KEY | scroll DELTA | look X Y Z | wait SECONDS | help. " +
+            "Host verbs: press KEY | hold KEY | release KEY | scroll DELTA | look X Y Z | wait SECONDS | use ITEM | help. " +
             "Any other line is typed into the game console (e.g. `sorcery`, `sorcery config reload`).";
 
         public static int Main(string[] args)
@@ -53,6 +53,11 @@ namespace UtilitySorcery.Example
                 case "wait" when words.Length == 2:
                     EngineLoop.RunSeconds(Number(words[1]), StandInWorld.FrameTime);
                     return true;
+                case "use" when words.Length == 2:
+                    // The inventory screen's right click on the first item of that prefab.
+                    var item = world.Player.GetInventory().GetAllItems().Find(i => i.m_dropPrefab && i.m_dropPrefab.name == words[1]);
+                    if (item != null) world.Player.UseItem(null, item, true);
+                    break;
                 case "help" when words.Length == 1:
                     System.Console.WriteLine(Verbs);
                     return true;

@@ -187,6 +187,7 @@ namespace UtilitySorcery.Example
             var prefab = Prefab(name);
             prefab.layer = LayerMask.NameToLayer("character");
             prefab.AddComponent<ZNetView>();
+            prefab.AddComponent<ZSyncTransform>();
             prefab.AddComponent<Rigidbody>();
             prefab.AddComponent<CapsuleCollider>();
             var eye = new GameObject("EyePos");
@@ -232,6 +233,8 @@ namespace UtilitySorcery.Example
             EngineLoop.RunFrames(1, FrameTime);
             if (Game.instance) Game.instance.SavePlayerProfile(true);
             foreach (var root in new[] { Host, prefabs }) if (root) UnityEngine.Object.Destroy(root);
+            // The scene closes with the game: whatever else stands in it (player, bed, spawned objects) goes too.
+            foreach (var root in Resources.FindObjectsOfTypeAll<GameObject>()) if (root && !root.transform.parent) UnityEngine.Object.Destroy(root);
             EngineLoop.RunFrames(1, FrameTime);
             Jotunn.Main.Unload();
         }

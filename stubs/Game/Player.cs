@@ -1,4 +1,4 @@
-// Stand-in for the game's Player: the local humanoid with stamina, eitr, foods, skills, dodge, teleport, building, interaction and a ZPackage save.
+// Stand-in for the game's Player: the local humanoid with stamina, eitr, foods, skills, dodge, teleport, building, interaction, walking and a ZPackage save.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -153,6 +153,11 @@ public class Player : Humanoid
             {
                 if (m_hovering) Interact(m_hovering, true, alt);
             }
+            // Walking: the movement keys move along the flat look direction; Run runs.
+            Vector3 forward = Vector3.ProjectOnPlane(m_lookDir, Vector3.up).normalized, right = Vector3.Cross(Vector3.up, forward);
+            SetMoveDir((ZInput.GetButton("Forward") ? forward : Vector3.zero) - (ZInput.GetButton("Backward") ? forward : Vector3.zero)
+                + (ZInput.GetButton("Right") ? right : Vector3.zero) - (ZInput.GetButton("Left") ? right : Vector3.zero));
+            SetRun(ZInput.GetButton("Run"));
             SetBlocking(ZInput.GetButton("Block") || ZInput.GetButton("JoyBlock"));
             if (ZInput.GetButtonDown("Jump") && ZInput.GetButton("Block")) Dodge(m_moveDir.sqrMagnitude > 0f ? m_moveDir : -transform.forward);
             if (ZInput.GetButtonDown("Attack") && !InPlaceMode()) StartAttack(null, false);

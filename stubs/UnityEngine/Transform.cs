@@ -143,9 +143,11 @@ namespace UnityEngine
         public void SetAsFirstSibling() => SetSiblingIndex(0);
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
+        // Without includeInactive a node counts when it and every node between it and the search root are active
+        // themselves; the root's own parents do not count, as for a prefab or a tree built under an inactive holder.
         internal IEnumerable<GameObject> SelfAndDescendants(bool includeInactive)
         {
-            if (!includeInactive && !m_gameObject.activeInHierarchy) yield break;
+            if (!includeInactive && !m_gameObject.activeSelf) yield break;
             yield return m_gameObject;
             foreach (Transform c in m_children.ToArray())
                 foreach (GameObject go in c.SelfAndDescendants(includeInactive)) yield return go;
