@@ -116,14 +116,14 @@ namespace UtilitySorcery.Tests
 
             // While the ring holds, the target walks at a tenth of its speed.
             world.Frames(20);
-            player.SetMoveDir(player.transform.forward);
+            UnityEngine.Input.Hold(KeyCode.W, true);
             world.Frames(5);
             Vector3 velocity = player.GetVelocity();
             Assert.True(new Vector2(velocity.x, velocity.z).magnitude is > 0.01f and < 0.22f, velocity + world.Output);
             float health = player.GetHealth();
             world.Frames(150);
             Assert.True(player.GetHealth() < health);
-            player.SetMoveDir(Vector3.zero);
+            UnityEngine.Input.Hold(KeyCode.W, false);
 
             var hit = new HitData();
             hit.m_damage.m_pierce = 10000f;
