@@ -188,7 +188,8 @@ namespace UtilitySorcery.Example
             prefab.layer = LayerMask.NameToLayer("character");
             prefab.AddComponent<ZNetView>();
             prefab.AddComponent<Rigidbody>();
-            prefab.AddComponent<CapsuleCollider>();
+            // The body stands on the transform's point, as the game's characters do.
+            prefab.AddComponent<CapsuleCollider>().center = new Vector3(0f, 1f, 0f);
             var eye = new GameObject("EyePos");
             eye.transform.SetParent(prefab.transform, false);
             eye.transform.localPosition = new Vector3(0f, 1.6f, 0f);

@@ -13,6 +13,8 @@ public class ZInput
         ["Crouch"] = KeyCode.LeftControl,
         ["Jump"] = KeyCode.Space,
         ["Attack"] = KeyCode.Mouse0,
+        ["AltPlace"] = KeyCode.LeftShift,
+        ["Remove"] = KeyCode.Mouse2,
         ["SecondaryAttack"] = KeyCode.Mouse2,
         ["Block"] = KeyCode.Mouse1,
         ["Run"] = KeyCode.LeftShift,
