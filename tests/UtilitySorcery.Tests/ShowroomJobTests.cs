@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using ElbeTec.Dreams;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -59,6 +60,80 @@ namespace UtilitySorcery.Tests
             string file = Path.Combine(world.DataFolder, "BepInEx", "config", "UtilitySorcery", "Dreams", "spawn_points.json");
             Assert.Contains(file, export);
             Assert.Contains("\"types\":[\"Loot\",\"Enemy\"]", File.ReadAllText(file));
+        }
+        /// <summary>A catalog of one marker in the first room of the embedded room catalog.</summary>
+        private static string OneMarker(string marker) =>
+            "{\"version\":2,\"roomCatalogVersion\":3,\"rooms\":[{\"id\":\"" + DreamCatalogData.Current.Rooms[0].id +
+            "\",\"markers\":[" + marker + "]}]}";
+
+        [Theory]
+        [InlineData("{\"id\":\"m\",\"type\":\"Exit\",\"position\":[0,0,0],\"yaw\":90}", "[\"Exit\"]")]
+        [InlineData("{\"id\":\"m\",\"types\":[\"Exit\",\"Loot\",\"Enemy\"],\"position\":[0,0,0],\"yaw\":0}", "[\"Loot\",\"Enemy\",\"Exit\"]")]
+        public void SpawnPointsLoadAsOrderedTypesAndRoundTrip(string marker, string types)
+        {
+            var catalog = DreamSpawnPointCatalog.Load(OneMarker(marker));
+            string json = catalog.Json();
+            Assert.Contains("\"types\":" + types, json);
+            Assert.DoesNotContain("\"type\"", json);
+            Assert.Equal(json, DreamSpawnPointCatalog.Load(json).Json());
+        }
+
+        [Theory]
+        [InlineData("{\"id\":\"m\",\"type\":\"Exit\",\"types\":[\"Exit\"],\"position\":[0,0,0],\"yaw\":0}")]
+        [InlineData("{\"id\":\"m\",\"types\":[\"Boss\"],\"position\":[0,0,0],\"yaw\":0}")]
+        [InlineData("{\"id\":\"m\",\"types\":[\"Loot\",\"Loot\"],\"position\":[0,0,0],\"yaw\":0}")]
+        [InlineData("{\"id\":\"m\",\"types\":[],\"position\":[0,0,0],\"yaw\":0}")]
+        [InlineData("{\"id\":\"m\",\"types\":[\"Loot\"],\"position\":[0,0,99],\"yaw\":0}")]
+        [InlineData("{\"id\":\"m\",\"types\":[\"Loot\"],\"position\":[0,0,0],\"yaw\":360}")]
+        [InlineData("{\"id\":\"m n\",\"types\":[\"Loot\"],\"position\":[0,0,0],\"yaw\":0}")]
+        [InlineData("{\"id\":\"m\",\"types\":[\"Loot\"],\"position\":[0,0,0],\"yaw\":0},{\"id\":\"m\",\"types\":[\"Exit\"],\"position\":[0,0,0],\"yaw\":0}")]
+        public void SpawnPointsRejectInvalidMarkers(string markers)
+        {
+            Assert.Throws<InvalidDataException>(() => DreamSpawnPointCatalog.Load(OneMarker(markers)));
+        }
+
+        [Fact]
+        public void WorkspaceCyclesSetsTypesKeepsDataOnRejectAndImportsWhatItExported()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "sorcery-tests", Guid.NewGuid().ToString("N"));
+            string room = DreamCatalogData.Current.Rooms[0].id;
+            var workspace = new DreamMarkerWorkspace(folder);
+            workspace.Edit(c => c.rooms.Add(new DreamRoomMarkers { id = room, markers = {
+                new DreamSpawnMarkerData { id = "m", types = new[] { "Exit", "Merchant" }, position = new[] { 0f, 0f, 0f } } } }));
+            // Cycling takes the first type's successor alone, and wraps after Exit.
+            workspace.Cycle(room, "m");
+            Assert.Equal(new[] { "Craftsman" }, workspace.Data.Markers(room).Single().Types);
+            workspace.SetTypes(room, "m", new[] { "Exit" });
+            workspace.Cycle(room, "m");
+            Assert.Equal(new[] { "Loot" }, workspace.Data.Markers(room).Single().Types);
+            Assert.Throws<InvalidDataException>(() => workspace.SetTypes(room, "m", new string[0]));
+            Assert.Equal(new[] { "Loot" }, workspace.Data.Markers(room).Single().Types);
+
+            workspace.SetTypes(room, "m", new[] { "Exit", "Enemy" });
+            workspace.Export();
+            workspace.SetTypes(room, "m", new[] { "Loot" });
+            workspace.Import();
+            Assert.Equal(new[] { "Enemy", "Exit" }, workspace.Data.Markers(room).Single().Types);
+            // A fresh workspace reads the working file the import wrote.
+            Assert.Equal(new[] { "Enemy", "Exit" }, new DreamMarkerWorkspace(folder).Data.Markers(room).Single().Types);
+        }
+
+        [Fact]
+        public void SafeRoomMusicTakesAKindOnlyAfterItHeldAndStartsOverOnANewFloor()
+        {
+            var state = new DreamSafeRoomMusicState();
+            Assert.Null(state.Update("run", 1, DreamEncounterKind.Merchant, 10f));
+            Assert.Null(state.Update("run", 1, DreamEncounterKind.Merchant, 11.4f));
+            Assert.Equal(DreamEncounterKind.Merchant, state.Update("run", 1, DreamEncounterKind.Merchant, 11.5f));
+            // Stepping out and back in restarts the wait; the shown kind holds meanwhile.
+            Assert.Equal(DreamEncounterKind.Merchant, state.Update("run", 1, null, 12f));
+            Assert.Equal(DreamEncounterKind.Merchant, state.Update("run", 1, DreamEncounterKind.Campfire, 13f));
+            Assert.Equal(DreamEncounterKind.Campfire, state.Update("run", 1, DreamEncounterKind.Campfire, 14.5f));
+            // A new revision, or leaving the run, goes back to the dungeon track at once.
+            Assert.Null(state.Update("run", 2, DreamEncounterKind.Campfire, 15f));
+            Assert.Equal(DreamEncounterKind.Campfire, state.Update("run", 2, DreamEncounterKind.Campfire, 16.5f));
+            Assert.Null(state.Update(null, 0, DreamEncounterKind.Campfire, 17f));
+            Assert.Null(state.Update("run", 2, DreamEncounterKind.Campfire, 17.1f));
         }
     }
 }
