@@ -135,5 +135,36 @@ namespace UtilitySorcery.Tests
             Assert.Null(state.Update(null, 0, DreamEncounterKind.Campfire, 17f));
             Assert.Null(state.Update("run", 2, DreamEncounterKind.Campfire, 17.1f));
         }
+        [Fact]
+        public void DreamMusicPlaysTheIntroOnceThroughThenTheLoopAndKeepsOwnershipThroughTheStopFade()
+        {
+            var playback = new DreamMusicPlayback();
+            Assert.True(playback.Update(true, true, false));
+            // Silence before the intro was heard, or during a fade, is no end of the intro.
+            Assert.False(playback.AdvanceIntro(true, true, false, false));
+            Assert.False(playback.AdvanceIntro(true, true, true, false));
+            Assert.False(playback.AdvanceIntro(true, true, false, true));
+            Assert.True(playback.AdvanceIntro(true, true, false, false));
+            Assert.True(playback.IntroCompleted);
+            Assert.False(playback.AdvanceIntro(true, true, false, false));
+            // Waking stops the music but keeps the player until the native music is silent; the next
+            // dream starts with the intro again.
+            Assert.True(playback.Update(false, true, false));
+            Assert.False(playback.Playing);
+            Assert.False(playback.Update(false, true, true));
+            playback.AdvanceIntro(false, false, false, false);
+            Assert.False(playback.IntroCompleted);
+        }
+
+        [Theory]
+        [InlineData(true, false, false, false, 0)]
+        [InlineData(true, false, true, false, 1)]
+        [InlineData(true, false, false, true, 1)]
+        [InlineData(false, true, true, false, 0)]
+        [InlineData(false, false, true, false, 2)]
+        public void DreamMusicKeepsQueuesOrCancelsThePendingChange(bool current, bool queued, bool hasQueued, bool stopping, int expected)
+        {
+            Assert.Equal((DreamMusicSelection)expected, DreamMusicPlayback.Select(current, queued, hasQueued, stopping));
+        }
     }
 }
