@@ -26,7 +26,8 @@ namespace Jotunn.Managers
     {
         private static PrefabManager instance;
         public static PrefabManager Instance => instance ??= new PrefabManager();
-        internal static void Unload() { instance = null; OnVanillaPrefabsAvailable = null; }
+        // The mod prefabs go with the process, so a later world start finds none of them.
+        internal static void Unload() { if (instance?.container) UnityEngine.Object.DestroyImmediate(instance.container); instance = null; OnVanillaPrefabsAvailable = null; }
         public static event Action OnVanillaPrefabsAvailable;
 
         private readonly Dictionary<string, CustomPrefab> prefabs = new Dictionary<string, CustomPrefab>();
