@@ -32,6 +32,5 @@ namespace UtilitySorcery.Example
                 stone.transform.localScale = new Vector3(.6f, 2f, .3f);
             }
         }
-
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Linq;
 using ElbeTec.Dreams;
 using UnityEngine;
@@ -41,10 +42,12 @@ namespace UtilitySorcery.Tests
 
             // The landing lies outside the hall's first door; the hall's floor starts 1.6 m ahead.
             Vector3 spot = landing + world.Player.transform.forward * 2.6f;
+            int Markers() => int.Parse(Regex.Matches(world.Output, "Маркеров: (\\d+)").Last().Groups[1].Value);
+            int before = Markers();
             Look(world, spot);
             UnityEngine.Input.Press(KeyCode.Mouse0);
             world.Frames(3);
-            Assert.Contains("Маркеров: 1", world.Output);
+            Assert.Equal(before + 1, Markers());
 
             Look(world, spot + Vector3.up * .5f);
             UnityEngine.Input.Hold(KeyCode.LeftShift, true);
@@ -98,8 +101,12 @@ namespace UtilitySorcery.Tests
             string folder = Path.Combine(Path.GetTempPath(), "sorcery-tests", Guid.NewGuid().ToString("N"));
             string room = DreamCatalogData.Current.Rooms[0].id;
             var workspace = new DreamMarkerWorkspace(folder);
-            workspace.Edit(c => c.rooms.Add(new DreamRoomMarkers { id = room, markers = {
-                new DreamSpawnMarkerData { id = "m", types = new[] { "Exit", "Merchant" }, position = new[] { 0f, 0f, 0f } } } }));
+            workspace.Edit(c =>
+            {
+                c.rooms.Clear();
+                c.rooms.Add(new DreamRoomMarkers { id = room, markers = {
+                    new DreamSpawnMarkerData { id = "m", types = new[] { "Exit", "Merchant" }, position = new[] { 0f, 0f, 0f } } } });
+            });
             // Cycling takes the first type's successor alone, and wraps after Exit.
             workspace.Cycle(room, "m");
             Assert.Equal(new[] { "Craftsman" }, workspace.Data.Markers(room).Single().Types);
