@@ -125,6 +125,72 @@ namespace UtilitySorcery.Tests
             Assert.Equal(new[] { "Enemy", "Exit" }, new DreamMarkerWorkspace(folder).Data.Markers(room).Single().Types);
         }
 
+        /// <summary>The log's dream music lines name the missing track files; the game's own music, ambient
+        /// loop and weather sounds stand aside in the dream and come back on waking.</summary>
+        [Fact]
+        public void DreamTakesOverMusicAndAmbienceWithoutItsFilesAndWakingHandsThemBack()
+        {
+            using var world = new TestWorld();
+            string config = Path.Combine(world.DataFolder, "BepInEx/config/torrorex.utilitysorcery.cfg");
+            File.WriteAllText(config, File.ReadAllText(config).Replace("EnableCommands = false", "EnableCommands = true"));
+            world.Type("sorcery config reload");
+            // The game's day: its weather with a loop and a sound, and its music.
+            AudioClip Clip(string name) => AudioClip.Create(name, 44100, 1, 44100, false);
+            var weather = new GameObject("rain");
+            weather.AddComponent<AudioSource>();
+            var clear = new EnvSetup { m_name = "Clear", m_ambientLoop = Clip("wind"), m_envObject = weather };
+            EnvMan.instance.m_environments.Add(clear);
+            EnvSetup crypt = EnvMan.instance.m_environments.Find(e => e.m_name == "Crypt");
+            crypt.m_ambientLoop = Clip("crypt");
+            crypt.m_fogColorNight = Color.red;
+            EnvMan.instance.SetForceEnvironment("Clear");
+            MusicMan.instance.m_music.Add(new MusicMan.NamedMusic { m_name = "meadows", m_clips = new[] { Clip("meadows") } });
+            MusicMan.instance.TriggerMusic("meadows");
+            var music = typeof(MusicMan).GetField("m_currentMusic", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            var loop = (AudioSource)typeof(AudioMan).GetField("m_ambientLoopSource", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(AudioMan.instance);
+            string Music() => ((MusicMan.NamedMusic)music.GetValue(MusicMan.instance))?.m_name;
+            for (int i = 0; i < 150 && !DreamRunManager.Current.CanOpenShowroom; i++) EngineLoop.RunSeconds(0.2f, 0.02f);
+            Assert.Equal("meadows", Music());
+            Assert.Equal("wind", loop.clip.name);
+            var rain = ((GameObject)typeof(EnvMan).GetField("m_currentEnvObject", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .GetValue(EnvMan.instance)).GetComponent<AudioSource>();
+
+            world.Type("sorcery dream create");
+            EngineLoop.RunSeconds(1f, 0.02f);
+            world.Type("sorcery dream enter");
+            for (int i = 0; i < 200 && !(DreamRunManager.Current.Active && world.Type("sorcery dream status").Contains("state=Active")); i++)
+                EngineLoop.RunSeconds(0.2f, 0.02f);
+            EngineLoop.RunSeconds(5f, 0.02f);
+            Assert.Contains("[DreamMusic] The Northern Path unavailable; dungeon music will remain silent: missing local file:", world.Output);
+            Assert.Contains("[DreamMusic] Campfire harp unavailable", world.Output);
+            Assert.Contains("[DreamAmbient] profile=Crypt", world.Output);
+            // The dungeon stays silent and the game's music cannot start; the crypt's loop replaces the wind.
+            Assert.Null(Music());
+            Assert.True(MusicMan.instance.StartMusic("meadows"));
+            EngineLoop.RunSeconds(1f, 0.02f);
+            Assert.Null(Music());
+            Assert.Equal("crypt", loop.clip.name);
+            Assert.True(rain.mute);
+            // The main camera renders with the crypt's night fog, and the world's own fog after it.
+            Color fog = default, outside = RenderSettings.fogColor;
+            Camera.CameraCallback read = c => fog = RenderSettings.fogColor;
+            Camera.onPreCull += read;
+            try { Camera.main.Render(); }
+            finally { Camera.onPreCull -= read; }
+            Assert.Equal(Color.red, fog);
+            Assert.Equal(outside, RenderSettings.fogColor);
+
+            world.Type("sorcery dream wake");
+            for (int i = 0; i < 200 && (DreamRunManager.Current.Active || world.Player.transform.position.y > 100f); i++)
+                EngineLoop.RunSeconds(0.2f, 0.02f);
+            EngineLoop.RunSeconds(5f, 0.02f);
+            Assert.Equal("wind", loop.clip.name);
+            Assert.False(rain.mute);
+            MusicMan.instance.StartMusic("meadows");
+            EngineLoop.RunSeconds(1f, 0.02f);
+            Assert.Equal("meadows", Music());
+        }
+
         [Fact]
         public void SafeRoomMusicTakesAKindOnlyAfterItHeldAndStartsOverOnANewFloor()
         {
