@@ -21,7 +21,8 @@ namespace UtilitySorcery.Tests
         {
             var layout = DreamFloorPlanner.Generate(seed, floor);
             Assert.Equal(DreamCodec.Encode(layout), DreamCodec.Encode(DreamFloorPlanner.Generate(seed, floor)));
-            Assert.NotEqual(DreamCodec.Encode(layout), DreamCodec.Encode(DreamFloorPlanner.Generate(seed + 1, floor)));
+            static string Rooms(DreamFloorLayout l) => string.Join(";", l.rooms.Select(r => r.room + "@" + r.position.x + "," + r.position.z));
+            Assert.NotEqual(Rooms(layout), Rooms(DreamFloorPlanner.Generate(seed + 1, floor)));
             Assert.StartsWith("Authored seed reproduces saved layout=True", DreamFloorPlanner.SeedCheck(layout));
             Assert.InRange(layout.rooms.Count, DreamFloorPlanner.MinimumRooms, DreamFloorPlanner.MaximumRooms);
             // A tree rooted at the start room: every room hangs off an earlier one, so all connect.
