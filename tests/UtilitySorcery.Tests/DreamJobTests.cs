@@ -50,6 +50,86 @@ namespace UtilitySorcery.Tests
             Until(() => InRun(world), 40f);
         }
 
+        /// <summary>Walks as a player does: looks at the point and holds the movement key until there, striking down
+        /// the dream's enemies that bar the way.</summary>
+        private static void WalkTo(TestWorld world, Vector3 point)
+        {
+            for (float time = 0f; time < 20f; time += 0.1f)
+            {
+                Vector3 offset = point - world.Player.transform.position;
+                offset.y = 0f;
+                if (offset.magnitude < 0.6f) break;
+                world.Player.SetLookDir(offset);
+                Input.Hold(KeyCode.W, true);
+                EngineLoop.RunSeconds(0.1f, 0.02f);
+                foreach (var body in Physics.OverlapSphere(world.Player.transform.position + offset.normalized + Vector3.up, 1f))
+                    if (body.GetComponent<Character>() is Character enemy && enemy != world.Player)
+                    {
+                        var hit = new HitData { m_attacker = world.Player.GetZDOID() };
+                        hit.m_damage.m_blunt = 1000f;
+                        enemy.Damage(hit);
+                    }
+            }
+            Input.Hold(KeyCode.W, false);
+            world.Frames(2);
+        }
+
+        /// <summary>Walks room by room from the spawn room to the floor's exit room and uses its candle.</summary>
+        private static void DescendByCandle(TestWorld world)
+        {
+            var run = ElbeTec.Dreams.DreamRunManager.Current.NavigationRun;
+            var candle = Object.FindObjectsByType<ElbeTec.Dreams.DreamCandle>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).First();
+            // The way runs from the spawn room up the room tree to the shared parent and down to the exit room.
+            var up = new System.Collections.Generic.List<int>();
+            var down = new System.Collections.Generic.List<int>();
+            for (int room = run.layout.spawnRoom; room >= 0; room = run.layout.rooms[room].parent) up.Add(room);
+            // The candle stands at the layout's next-floor point, in the room around it.
+            int exit = Enumerable.Range(0, run.layout.rooms.Count).OrderBy(room => Vector3.Distance((Vector3)run.layout.rooms[room].position - Vector3.up * 3f, (Vector3)run.layout.next)).First();
+            for (int room = exit; room >= 0; room = run.layout.rooms[room].parent) down.Insert(0, room);
+            int shared = up.First(down.Contains);
+            var path = up.TakeWhile(room => room != shared).Concat(down.SkipWhile(room => room != shared));
+            // Room centres are kept relative to the floor's geometry, which holds the candle too.
+            foreach (int room in path) WalkTo(world, candle.transform.parent.TransformPoint((Vector3)run.layout.rooms[room].position));
+            WalkTo(world, candle.transform.position + (world.Player.transform.position - candle.transform.position).normalized * 1.2f);
+            world.Player.SetLookDir(candle.transform.position + Vector3.up * 0.3f - world.Player.m_eye.position);
+            world.Frames(2);
+            Input.Press(KeyCode.E);
+        }
+
+        [Fact]
+        public void TheCandleLeadsToTheNextFloor()
+        {
+            using var world = DebugWorld();
+            world.Type("sorcery dream potion");
+            Until(() => world.Player.GetInventory().CountItems("$reddequs_item_dream_potion_name") > 0, 5f);
+            Drink(world);
+            SleepInBed(world);
+            DescendByCandle(world);
+            Until(() => world.Type("sorcery dream status").Contains("floor=2 state=Active"), 40f);
+            Assert.True(world.Type("sorcery dream status").Contains("floor=2 state=Active"), world.Output.Substring(world.Output.Length - 6000));
+        }
+
+        [Fact]
+        public void DyingInADreamStaysInTheDreamAndCostsSkillsOnce()
+        {
+            using var world = DebugWorld();
+            world.Type("sorcery dream potion");
+            Until(() => world.Player.GetInventory().CountItems("$reddequs_item_dream_potion_name") > 0, 5f);
+            Drink(world);
+            SleepInBed(world);
+            Skills skills = world.Player.GetSkills();
+            skills.RaiseSkill(Skills.SkillType.Clubs, 400f);
+            float level = skills.GetSkillLevel(Skills.SkillType.Clubs);
+            var hit = new HitData();
+            hit.m_damage.m_blunt = 1000f;
+            world.Player.Damage(hit);
+            world.Type("sorcery dream death");
+            Until(() => !ElbeTec.Dreams.DreamRunManager.Current.Active && world.Player.transform.position.y < 100f, 40f);
+            Assert.True(world.Player.transform.position.y < 100f, world.Type("sorcery dream status"));
+            Assert.Equal(level * 0.95f, skills.GetSkillLevel(Skills.SkillType.Clubs), 3);
+            Assert.DoesNotContain("$msg_youdied", world.Output);
+        }
+
         [Fact]
         public void PotionGivesTheDreamingStatusAndIsRefusedDuringARun()
         {
