@@ -159,6 +159,9 @@ namespace UtilitySorcery.Example
             AddContentPrefabs();
             AddDreamPrefabs();
             AddShowroomPrefabs();
+            AddDreamNpcPrefabs();
+            AddDreamArenaPrefabs();
+            AddDreamWakePrefabs();
         }
 
         // Each job's own prefabs and scenery, in StandInWorld.<Job>.cs beside this file.
@@ -170,6 +173,9 @@ namespace UtilitySorcery.Example
         partial void AddContentPrefabs();
         partial void AddDreamPrefabs();
         partial void AddShowroomPrefabs();
+        partial void AddDreamNpcPrefabs();
+        partial void AddDreamArenaPrefabs();
+        partial void AddDreamWakePrefabs();
 
         private GameObject Prefab(string name)
         {

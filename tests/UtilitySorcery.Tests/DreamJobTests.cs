@@ -8,7 +8,7 @@ namespace UtilitySorcery.Tests
     /// <summary>Dream potion, dream run and dream console, played through the world start.</summary>
     public class DreamJobTests
     {
-        private static TestWorld DebugWorld()
+        internal static TestWorld DebugWorld()
         {
             var world = new TestWorld();
             string config = Path.Combine(world.DataFolder, "BepInEx/config/torrorex.utilitysorcery.cfg");
@@ -20,24 +20,24 @@ namespace UtilitySorcery.Tests
         }
 
         /// <summary>Runs the game until the condition holds, at most the given seconds.</summary>
-        private static void Until(System.Func<bool> done, float seconds)
+        internal static void Until(System.Func<bool> done, float seconds)
         {
             for (float time = 0f; time < seconds && !done(); time += 0.2f) EngineLoop.RunSeconds(0.2f, 0.02f);
         }
 
-        private static bool InRun(TestWorld world) => ElbeTec.Dreams.DreamRunManager.Current.Active &&
+        internal static bool InRun(TestWorld world) => ElbeTec.Dreams.DreamRunManager.Current.Active &&
             world.Type("sorcery dream status").Contains("state=Active");
 
-        private static void Drink(TestWorld world)
+        internal static void Drink(TestWorld world)
         {
             var potion = world.Player.GetInventory().GetAllItems().Find(i => i.m_dropPrefab && i.m_dropPrefab.name == "TorrorexUS_DreamPotion");
             world.Player.UseItem(null, potion, true);
             world.Frames(2);
         }
 
-        private static bool Dreaming(TestWorld world) => world.Player.GetSEMan().HaveStatusEffect("TorrorexUS_SE_Dreaming".GetStableHashCode());
+        internal static bool Dreaming(TestWorld world) => world.Player.GetSEMan().HaveStatusEffect("TorrorexUS_SE_Dreaming".GetStableHashCode());
 
-        private static void SleepInBed(TestWorld world)
+        internal static void SleepInBed(TestWorld world)
         {
             Vector3 bed = world.World.Bed.transform.position;
             world.Player.SetLookDir(bed - world.Player.m_eye.position);
@@ -52,7 +52,7 @@ namespace UtilitySorcery.Tests
 
         /// <summary>Walks as a player does: looks at the point and holds the movement key until there, striking down
         /// the dream's enemies that bar the way.</summary>
-        private static void WalkTo(TestWorld world, Vector3 point)
+        internal static void WalkTo(TestWorld world, Vector3 point)
         {
             for (float time = 0f; time < 20f; time += 0.1f)
             {
@@ -75,7 +75,7 @@ namespace UtilitySorcery.Tests
         }
 
         /// <summary>Walks room by room from the spawn room to the floor's exit room and uses its candle.</summary>
-        private static void DescendByCandle(TestWorld world)
+        internal static void DescendByCandle(TestWorld world)
         {
             var run = ElbeTec.Dreams.DreamRunManager.Current.NavigationRun;
             var candle = Object.FindObjectsByType<ElbeTec.Dreams.DreamCandle>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).First();
