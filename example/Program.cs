@@ -9,7 +9,7 @@ namespace UtilitySorcery.Example
     public static class Program
     {
         private const string Verbs =
-            "Host verbs: press KEY | hold KEY | release KEY | scroll DELTA | look X Y Z | wait SECONDS | where | screen | click N | use ITEM | help. " +
+            "Host verbs: press KEY | hold KEY | release KEY | scroll DELTA | look X Y Z | wait SECONDS | where | screen | click N | use ITEM | craft ITEM | help. " +
             "Any other line is typed into the game console (e.g. `sorcery`, `sorcery config reload`).";
 
         public static int Main(string[] args)
@@ -72,6 +72,11 @@ namespace UtilitySorcery.Example
                     // The inventory screen's right click on the first item of that prefab.
                     var item = world.Player.GetInventory().GetAllItems().Find(i => i.m_dropPrefab && i.m_dropPrefab.name == words[1]);
                     if (item != null) world.Player.UseItem(null, item, true);
+                    break;
+                case "craft" when words.Length == 2:
+                    // The open crafting panel's click on the recipe of that item, then on Craft.
+                    if (InventoryGui.instance.SelectRecipe(words[1])) InventoryGui.instance.PressCraft();
+                    else System.Console.WriteLine("No recipe for " + words[1]);
                     break;
                 case "help" when words.Length == 1:
                     System.Console.WriteLine(Verbs);

@@ -211,6 +211,13 @@ public class InventoryGui : MonoBehaviour
     private void Update()
     {
         Player player = Player.m_localPlayer;
+        // The inventory key opens the panel (hand crafting needs no station) and closes it again.
+        if (player && Input.GetKeyDown(KeyCode.Tab))
+        {
+            if (m_visible) Hide();
+            else Show(null);
+            return;
+        }
         if (!m_visible || !player)
             return;
         if (m_playerGrid)

@@ -131,11 +131,21 @@ namespace UtilitySorcery.Tests
         }
 
         [Fact]
-        public void PotionGivesTheDreamingStatusAndIsRefusedDuringARun()
+        public void PotionIsCraftedByHandGivesTheDreamingStatusAndIsRefusedDuringARun()
         {
             using var world = DebugWorld();
-            world.Type("sorcery dream potion");
-            Until(() => world.Player.GetInventory().CountItems("$reddequs_item_dream_potion_name") > 0, 5f);
+            // Trembling dust, a mushroom and honey make the potion in the inventory's crafting panel.
+            foreach (string item in new[] { "TorrorexUS_TremblingDust", "Mushroom", "Honey" })
+                world.Player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(item), 1);
+            Input.Press(KeyCode.Tab);
+            world.Frames(2);
+            Assert.True(InventoryGui.instance.SelectRecipe("TorrorexUS_DreamPotion"));
+            InventoryGui.instance.PressCraft();
+            EngineLoop.RunSeconds(3f, 0.02f);
+            Input.Press(KeyCode.Tab);
+            world.Frames(2);
+            Assert.Equal(1, world.Player.GetInventory().CountItems("$reddequs_item_dream_potion_name"));
+            Assert.Equal(0, world.Player.GetInventory().CountItems("$item_honey"));
             Drink(world);
             Assert.True(Dreaming(world), world.Output);
             Assert.Equal(0, world.Player.GetInventory().CountItems("$reddequs_item_dream_potion_name"));
