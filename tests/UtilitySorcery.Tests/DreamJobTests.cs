@@ -189,6 +189,9 @@ namespace UtilitySorcery.Tests
             world.Type("sorcery dream enter");
             Until(() => InRun(world), 40f);
             Assert.Contains("state=Active", world.Type("sorcery dream status"));
+            // The saved run checks out: its seed rebuilds the layout, and its checksum, schema and inventory hold.
+            Assert.Contains("Authored seed reproduces saved layout=True", world.Type("sorcery dream seedcheck"));
+            Assert.Contains("Checksum and schema valid; native inventory save/load equal=True", world.Type("sorcery dream check"));
             string config = Path.Combine(world.DataFolder, "BepInEx/config/torrorex.utilitysorcery.cfg");
             File.WriteAllText(config, File.ReadAllText(config).Replace("EnableCommands = true", "EnableCommands = false"));
             world.Type("sorcery config reload");
