@@ -429,6 +429,8 @@ public class Humanoid : Character
         if (weapon == null) return false;
         Attack attack = (secondaryAttack ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack).Clone();
         if (!attack.Start(this, m_body, m_visEquipment, weapon, m_previousAttack, m_timeSinceLastAttack, 1f)) return false;
+        // Each swing a player makes wears the weapon down.
+        if (weapon.m_shared.m_useDurability && IsPlayer()) weapon.m_durability = Mathf.Max(0f, weapon.m_durability - weapon.m_shared.m_useDurabilityDrain);
         m_currentAttack = attack;
         m_attackTimer = 0.3f;
         return true;

@@ -30,6 +30,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public bool m_questItem;
             public bool m_teleportable = true;
             public bool m_useDurability;
+            public float m_useDurabilityDrain = 1f;
             public bool m_destroyBroken = true;
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;

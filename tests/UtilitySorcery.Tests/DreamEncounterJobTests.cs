@@ -53,5 +53,78 @@ namespace UtilitySorcery.Tests
             Assert.True(DreamFloorContent.AllFinds(Run.content).First(f => f.id == finds[1].id).taken, world.Output.Substring(world.Output.Length - 5000));
             Assert.True(Coins(world) > coins);
         }
+
+        /// <summary>Walks to a find from the room the player stands in and takes it (Shift sells it); returns its room.</summary>
+        private static int Take(TestWorld world, int from, DreamFind find, bool sell)
+        {
+            var visual = Object.FindObjectsByType<DreamFindInteraction>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).First(f => f.name == find.id);
+            UseAt(world, from, find.room, visual.transform.position, sell);
+            return find.room;
+        }
+
+        [Fact]
+        public void TheMerchantSellsOrTheCraftsmanUpgradesAndRepairs()
+        {
+            using var world = Dream();
+            // Floor 1 (a campfire floor): a weapon is taken and other finds are sold or taken until there are coins to spend.
+            int room = Run.layout.spawnRoom;
+            var weapon = DreamFloorContent.AllFinds(Run.content).First(f => f.category == DreamLootCategory.Weapon);
+            room = Take(world, room, weapon, false);
+            while (Coins(world) < 18)
+            {
+                var find = DreamFloorContent.AllFinds(Run.content).Where(f => !f.taken && f.category != DreamLootCategory.Weapon && f.category != DreamLootCategory.Equipment)
+                    .OrderBy(f => f.room == room ? 0 : 1).First();
+                room = Take(world, room, find, find.category != DreamLootCategory.Coins);
+            }
+            DreamJobTests.WalkRooms(world, room, Run.layout.spawnRoom);
+            // Floors go down by the candle until one holds the merchant or the craftsman.
+            while (Run.content.encounter.kind == DreamEncounterKind.Campfire)
+            {
+                int next = Run.floor + 1;
+                DreamJobTests.DescendByCandle(world);
+                DreamJobTests.Until(() => world.Type("sorcery dream status").Contains($"floor={next} state=Active"), 40f);
+                world.Frames(20);
+            }
+            var encounter = Run.content.encounter;
+            Assert.True(encounter.kind != DreamEncounterKind.Campfire, world.Output.Substring(world.Output.Length - 5000));
+            var club = world.Player.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == weapon.prefab);
+            int coins = Coins(world);
+            if (encounter.kind == DreamEncounterKind.Merchant)
+            {
+                DreamJobTests.WalkRooms(world, Run.layout.spawnRoom, encounter.room);
+                var offer = Object.FindObjectsByType<DreamMerchantOffer>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).Where(o => o.Data.price <= coins).OrderBy(o => o.Data.price).First();
+                string id = offer.Data.id;
+                UseAt(world, encounter.room, encounter.room, offer.transform.position);
+                Assert.True(Run.content.encounter.offers.First(o => o.id == id).sold, world.Output.Substring(world.Output.Length - 5000));
+                Assert.Equal(coins - offer.Data.price, Coins(world));
+                return;
+            }
+            // The craftsman: a few swings wear the weapon, then his screen upgrades it and repairs it for coins.
+            world.Player.UseItem(null, club, true);
+            for (int swing = 0; swing < 3; swing++) { Input.Press(KeyCode.Mouse0); EngineLoop.RunSeconds(0.6f, 0.02f); }
+            Assert.True(club.m_durability < club.GetMaxDurability());
+            DreamJobTests.WalkRooms(world, Run.layout.spawnRoom, encounter.room);
+            var npc = Object.FindObjectsByType<DreamCraftsman>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).First();
+            UseAt(world, encounter.room, encounter.room, npc.transform.position + Vector3.up);
+            string screen = string.Join("\n", UtilitySorcery.Example.ScreenText.Describe(out _));
+            Assert.True(screen.Contains("Upgrade"), screen + world.Output.Substring(world.Output.Length - 5000));
+            { string c = Click("item_coins"); Assert.True(c == null, c + string.Join("\n", UtilitySorcery.Example.ScreenText.Describe(out _))); }
+            EngineLoop.RunSeconds(1f, 0.02f);
+            Assert.Equal(2, world.Player.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == weapon.prefab).m_quality);
+            { string c = Click("Repair"); Assert.True(c == null, c + string.Join("\n", UtilitySorcery.Example.ScreenText.Describe(out _))); }
+            { string c = Click("item_coins"); Assert.True(c == null, c + string.Join("\n", UtilitySorcery.Example.ScreenText.Describe(out _))); }
+            EngineLoop.RunSeconds(1f, 0.02f);
+            club = world.Player.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == weapon.prefab);
+            Assert.Equal(club.GetMaxDurability(), club.m_durability);
+            Assert.True(Coins(world) < coins);
+        }
+
+        /// <summary>Clicks the first enabled screen entry whose label holds the text.</summary>
+        private static string Click(string label)
+        {
+            var lines = UtilitySorcery.Example.ScreenText.Describe(out _).Where(line => line.StartsWith("[")).ToList();
+            int index = lines.FindIndex(line => line.Contains(label) && !line.Contains("(disabled)"));
+            return index < 0 ? "No " + label + " in: " + string.Join(" | ", lines) : UtilitySorcery.Example.ScreenText.Click(index + 1);
+        }
     }
 }
