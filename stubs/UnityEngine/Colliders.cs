@@ -74,9 +74,18 @@ namespace UnityEngine
     {
         public Mesh? sharedMesh { get; set; }
         public bool convex { get; set; }
+        (Mesh, Bounds, Vector3, Quaternion, Vector3)? m_key; MeshShape? m_shape;
         internal override Shape GetShape(Vector3 pos, Quaternion rot, Vector3 scale)
         {
             Bounds b = sharedMesh ? sharedMesh!.bounds : new Bounds(Vector3.zero, Vector3.zero);
+            // A concave mesh with triangles collides with its triangles (kept while mesh and pose stay); otherwise with its bounds.
+            if (!convex && sharedMesh)
+            {
+                var key = (sharedMesh!, b, pos, rot, scale);
+                int[] triangles = Equals(m_key, key) ? Array.Empty<int>() : sharedMesh!.triangles;
+                if (!Equals(m_key, key)) { m_key = key; m_shape = triangles.Length < 3 ? null : new MeshShape(Array.ConvertAll(sharedMesh!.vertices, v => pos + rot * Vector3.Scale(v, scale)), triangles); }
+                if (m_shape != null) return m_shape;
+            }
             return new BoxShape(pos + rot * Vector3.Scale(b.center, scale), rot, Vector3.Scale(b.extents, scale));
         }
     }

@@ -29,8 +29,8 @@ namespace UnityEngine
                 return d;
             }
             if (a is BoxShape ba && b is BoxShape bb) return Sat(ba, bb, out n, out point);
-            if (a is BoxShape box && b is HeightShape) return Sampled(box, b, out n, out point);
-            if (a is HeightShape && b is BoxShape box2)
+            if (a is BoxShape box && !b.Convex) return Sampled(box, b, out n, out point);
+            if (!a.Convex && b is BoxShape box2)
             {
                 float d = Sampled(box2, a, out n, out point);
                 n = -n;
@@ -194,5 +194,57 @@ namespace UnityEngine
             return (p.y - h) * normal.y;
         }
         internal override Bounds Bounds() => new Bounds(Vector3.zero, Vector3.one * 1e7f);
+    }
+
+    /// <summary>A concave triangle mesh in world space, as the surface its triangles form seen from above (a terrain):
+    /// the distance to the plane of the topmost triangle over the point, negative below it; outside the triangles, the
+    /// distance to the mesh's bounds. Triangles are bucketed on a horizontal grid.</summary>
+    sealed class MeshShape : Shape
+    {
+        readonly Vector3[] m_v; readonly int[] m_t; readonly Bounds m_bounds; readonly float m_cell; readonly int m_nx, m_nz;
+        readonly System.Collections.Generic.List<int>[] m_buckets;
+        internal MeshShape(Vector3[] world, int[] triangles)
+        {
+            m_v = world; m_t = triangles;
+            m_bounds = new Bounds(world[0], Vector3.zero);
+            foreach (Vector3 v in world) m_bounds.Encapsulate(v);
+            float span = 0f;
+            for (int i = 0; i + 2 < triangles.Length; i += 3)
+                span += MathF.Max(MathF.Max(world[triangles[i]].x, MathF.Max(world[triangles[i + 1]].x, world[triangles[i + 2]].x)) - MathF.Min(world[triangles[i]].x, MathF.Min(world[triangles[i + 1]].x, world[triangles[i + 2]].x)), 0.01f);
+            m_cell = MathF.Max(span / (triangles.Length / 3), MathF.Max(m_bounds.size.x, m_bounds.size.z) / 256f);
+            m_nx = (int)(m_bounds.size.x / m_cell) + 1; m_nz = (int)(m_bounds.size.z / m_cell) + 1;
+            m_buckets = new System.Collections.Generic.List<int>[m_nx * m_nz];
+            for (int i = 0; i + 2 < triangles.Length; i += 3)
+            {
+                Vector3 a = world[triangles[i]], b = world[triangles[i + 1]], c = world[triangles[i + 2]];
+                const float e = 1e-4f;
+                for (int x = Cell(MathF.Min(a.x, MathF.Min(b.x, c.x)) + e, true); x <= Cell(MathF.Max(a.x, MathF.Max(b.x, c.x)) - e, true); x++)
+                    for (int z = Cell(MathF.Min(a.z, MathF.Min(b.z, c.z)) + e, false); z <= Cell(MathF.Max(a.z, MathF.Max(b.z, c.z)) - e, false); z++)
+                        (m_buckets[z * m_nx + x] ??= new()).Add(i);
+            }
+        }
+        int Cell(float value, bool x) => Math.Clamp((int)MathF.Floor((value - (x ? m_bounds.min.x : m_bounds.min.z)) / m_cell), 0, (x ? m_nx : m_nz) - 1);
+        internal override bool Convex => false;
+        internal override Bounds Bounds() { Bounds b = m_bounds; b.center += offset; return b; }
+        internal override float Sdf(Vector3 p, out Vector3 normal)
+        {
+            p -= offset;
+            float top = float.NegativeInfinity; normal = Vector3.up;
+            var bucket = p.x < m_bounds.min.x || p.x > m_bounds.max.x || p.z < m_bounds.min.z || p.z > m_bounds.max.z ? null : m_buckets[Cell(p.z, false) * m_nx + Cell(p.x, true)];
+            foreach (int i in bucket ?? new System.Collections.Generic.List<int>())
+            {
+                Vector3 a = m_v[m_t[i]], b = m_v[m_t[i + 1]], c = m_v[m_t[i + 2]];
+                Vector3 n = Vector3.Cross(b - a, c - a);
+                if (MathF.Abs(n.y) < 1e-8f) continue;
+                // Barycentric test over the horizontal plane.
+                float d = (b.x - a.x) * (c.z - a.z) - (c.x - a.x) * (b.z - a.z);
+                float u = ((p.x - a.x) * (c.z - a.z) - (c.x - a.x) * (p.z - a.z)) / d, w = ((b.x - a.x) * (p.z - a.z) - (p.x - a.x) * (b.z - a.z)) / d;
+                if (u < -1e-5f || w < -1e-5f || u + w > 1f + 1e-5f) continue;
+                float h = a.y + (b.y - a.y) * u + (c.y - a.y) * w;
+                if (h > top) { top = h; normal = (n.y < 0f ? -n : n).normalized; }
+            }
+            if (float.IsNegativeInfinity(top)) return new BoxShape(m_bounds.center, Quaternion.identity, m_bounds.extents).Sdf(p, out normal);
+            return (p.y - top) * normal.y;
+        }
     }
 }
