@@ -138,9 +138,13 @@ namespace UnityEngine
 
         static Dictionary<(Collider, Collider), Collision[]> s_pairs = new Dictionary<(Collider, Collider), Collision[]>();
 
+        internal static (Collider collider, Rigidbody body, Bounds bounds)[] s_stepColliders = Array.Empty<(Collider, Rigidbody, Bounds)>();
+
         internal static void Step(float dt)
         {
             Rigidbody[] bodies = EngineLoop.s_bodies.Where(b => !b.m_destroyed && b.gameObject.activeInHierarchy).ToArray();
+            // Only the bodies move during the step: the solid colliders, their bodies and the bounds of those without one are gathered once.
+            s_stepColliders = Candidates(AllLayers, QueryTriggerInteraction.Ignore).Select(c => c.attachedRigidbody is Rigidbody body && body ? (c, body, default(Bounds)) : (c, null!, c.bounds)).ToArray();
             foreach (Rigidbody body in bodies) body.Integrate(dt);
             var now = new Dictionary<(Collider, Collider), Collision[]>();
             foreach (Rigidbody body in bodies)

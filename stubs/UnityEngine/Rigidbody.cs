@@ -82,13 +82,12 @@ namespace UnityEngine
         IEnumerable<Collider> OwnColliders() =>
             gameObject.GetComponentsInChildren<Collider>(true).Where(c => c.Live && !c.isTrigger && c.attachedRigidbody == this);
 
-        IEnumerable<Collider> Obstacles()
+        IEnumerable<(Collider, Bounds)> Obstacles()
         {
-            foreach (Collider other in Physics.Candidates(Physics.AllLayers, QueryTriggerInteraction.Ignore))
+            foreach (var (other, body, bounds) in Physics.s_stepColliders)
             {
-                Rigidbody body = other.attachedRigidbody;
                 if (body == this || (body && !body.detectCollisions)) continue;
-                yield return other;
+                yield return (other, body ? other.bounds : bounds);
             }
         }
 
@@ -117,6 +116,8 @@ namespace UnityEngine
             m_impactVelocity = v;
 
             Collider[] own = detectCollisions ? OwnColliders().ToArray() : Array.Empty<Collider>();
+            // The other colliders stay where they are while this body moves, so they and their bounds are gathered once.
+            var obstacles = own.Length == 0 ? Array.Empty<(Collider, Bounds)>() : Obstacles().ToArray();
             Vector3 delta = v * dt;
             for (int pass = 0; pass < 3 && delta.sqrMagnitude > 1e-12f; pass++)
             {
@@ -124,17 +125,19 @@ namespace UnityEngine
                 Vector3 dir = delta / length, normal = Vector3.zero;
                 var reached = new List<(Collider mine, Collider other, Vector3 point, Vector3 normal, float distance)>();
                 foreach (Collider mine in own)
-                    foreach (Collider other in Obstacles())
+                {
+                    Bounds reach = mine.bounds; reach.Encapsulate(new Bounds(reach.center + delta, reach.size)); reach.Expand(Skin * 2f);
+                    foreach (var (other, bounds) in obstacles)
                     {
                         if (Blocked(mine, other)) continue;
-                        Bounds reach = mine.bounds; reach.Encapsulate(new Bounds(reach.center + delta, reach.size)); reach.Expand(Skin * 2f);
-                        if (!reach.Intersects(other.bounds)) continue;
+                        if (!reach.Intersects(bounds)) continue;
                         if (!Shape.Cast(mine.WorldShape, dir, travel + Skin, other.WorldShape, out float d, out Vector3 n, out Vector3 p, out bool start) || start) continue;
                         if (Vector3.Dot(n, dir) >= 0f) continue;
                         travel = Math.Max(0f, d - Skin);
                         normal = n;
                         reached.Add((mine, other, p, n, d));
                     }
+                }
                 transform.position += dir * travel;
                 // Each contact's separation is the gap left after this step's move.
                 foreach (var hit in reached) Touch(hit.mine, hit.other, hit.point, hit.normal, hit.distance - travel);
@@ -145,21 +148,24 @@ namespace UnityEngine
             }
 
             foreach (Collider mine in own)
-                foreach (Collider other in Obstacles())
+            {
+                Bounds near = mine.bounds; near.Expand(0.1f);
+                foreach (var (other, bounds) in obstacles)
                 {
                     if (Blocked(mine, other) || m_touching.ContainsKey(other)) continue;
-                    Bounds near = mine.bounds; near.Expand(0.1f);
-                    if (!near.Intersects(other.bounds)) continue;
+                    if (!near.Intersects(bounds)) continue;
                     float s = Shape.Separation(mine.WorldShape, other.WorldShape, out Vector3 n, out Vector3 p);
                     if (s > mine.contactOffset + other.contactOffset) continue;
                     if (s < 0f)
                     {
                         transform.position += n * -s;
+                        near = mine.bounds; near.Expand(0.1f);
                         float into = Vector3.Dot(v, n);
                         if (into < 0f) v -= n * into;
                     }
                     Touch(mine, other, p, n, s);
                 }
+            }
 
             linearVelocity = v;
             angularVelocity = w;

@@ -77,23 +77,29 @@ namespace UtilitySorcery.Tests
         /// <summary>Walks room by room from the spawn room to the floor's exit room and uses its candle.</summary>
         internal static void DescendByCandle(TestWorld world)
         {
+            WalkToExit(world, Object.FindObjectsByType<ElbeTec.Dreams.DreamCandle>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).First().transform);
+            Input.Press(KeyCode.E);
+        }
+
+        /// <summary>Walks room by room from the spawn room to the room of a prop of the floor (the candle, the wake totem, a find) and
+        /// looks at it.</summary>
+        internal static void WalkToExit(TestWorld world, Transform prop)
+        {
             var run = ElbeTec.Dreams.DreamRunManager.Current.NavigationRun;
-            var candle = Object.FindObjectsByType<ElbeTec.Dreams.DreamCandle>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).First();
             // The way runs from the spawn room up the room tree to the shared parent and down to the exit room.
             var up = new System.Collections.Generic.List<int>();
             var down = new System.Collections.Generic.List<int>();
             for (int room = run.layout.spawnRoom; room >= 0; room = run.layout.rooms[room].parent) up.Add(room);
-            // The candle stands at the layout's next-floor point, in the room around it.
-            int exit = Enumerable.Range(0, run.layout.rooms.Count).OrderBy(room => Vector3.Distance((Vector3)run.layout.rooms[room].position - Vector3.up * 3f, (Vector3)run.layout.next)).First();
+            // The exit stands at its layout point, in the room around it.
+            int exit = Enumerable.Range(0, run.layout.rooms.Count).OrderBy(room => Vector3.Distance((Vector3)run.layout.rooms[room].position - Vector3.up * 3f, prop.localPosition)).First();
             for (int room = exit; room >= 0; room = run.layout.rooms[room].parent) down.Insert(0, room);
             int shared = up.First(down.Contains);
             var path = up.TakeWhile(room => room != shared).Concat(down.SkipWhile(room => room != shared));
-            // Room centres are kept relative to the floor's geometry, which holds the candle too.
-            foreach (int room in path) WalkTo(world, candle.transform.parent.TransformPoint((Vector3)run.layout.rooms[room].position));
-            WalkTo(world, candle.transform.position + (world.Player.transform.position - candle.transform.position).normalized * 1.2f);
-            world.Player.SetLookDir(candle.transform.position + Vector3.up * 0.3f - world.Player.m_eye.position);
+            // Room centres are kept relative to the floor's geometry, which holds the exits too.
+            foreach (int room in path) WalkTo(world, prop.parent.TransformPoint((Vector3)run.layout.rooms[room].position));
+            WalkTo(world, prop.position + (world.Player.transform.position - prop.position).normalized * 1.2f);
+            world.Player.SetLookDir(prop.position + Vector3.up * 0.3f - world.Player.m_eye.position);
             world.Frames(2);
-            Input.Press(KeyCode.E);
         }
 
         [Fact]

@@ -1,0 +1,82 @@
+using System.Linq;
+using ElbeTec.Dreams;
+using UnityEngine;
+using Xunit;
+
+namespace UtilitySorcery.Tests
+{
+    /// <summary>Leaving a dream run by the wake totem, and a run checkpointed, left and resumed, through the world start.</summary>
+    public class DreamWakeJobTests
+    {
+        private static void EnterByPotion(TestWorld world)
+        {
+            world.Type("sorcery dream potion");
+            DreamJobTests.Until(() => world.Player.GetInventory().CountItems("$reddequs_item_dream_potion_name") > 0, 5f);
+            DreamJobTests.Drink(world);
+            DreamJobTests.SleepInBed(world);
+        }
+
+        [Fact]
+        public void TheWakeTotemOnTheFifthFloorEndsTheRunAndCreditsItsFragments()
+        {
+            // Dream commands and progression's debug mode on, 7 fragments owned before the dream.
+            using var world = new TestWorld(ProgressionJobTests.DebugFolder());
+            DreamJobTests.Until(() => DreamRunManager.Current.CanOpenShowroom, 30f);
+            Assert.Contains("granted=True", world.Type("rus_debug fragments 7"));
+            EnterByPotion(world);
+            string run = DreamRunManager.Current.RunId;
+            // Every fifth floor is a milestone with the wake totem; the last candle is set to lead to a dungeon.
+            for (int floor = 2; floor <= 5; floor++)
+            {
+                if (floor == 5) Assert.Contains("Next floor kind=Dungeon", world.Type("sorcery dream dungeon"));
+                DreamJobTests.DescendByCandle(world);
+                DreamJobTests.Until(() => world.Type("sorcery dream status").Contains($"floor={floor} state=Active"), 40f);
+            }
+            var totem = Object.FindObjectsByType<DreamWakeTotem>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).Single();
+            DreamJobTests.WalkToExit(world, totem.transform);
+            Assert.Equal("Wake totem", world.Player.GetHoverObject().GetComponentInParent<DreamExit>().GetHoverName());
+            long carried = DreamFragments.Count(world.Player.GetInventory());
+            Input.Press(KeyCode.E);
+            DreamJobTests.Until(() => !DreamRunManager.Current.Active && world.Player.transform.position.y < 100f, 40f);
+            EngineLoop.RunSeconds(2f, 0.02f);
+            Assert.True(world.Player.transform.position.y < 100f, world.Output.Substring(world.Output.Length - 4000));
+            string progression = world.Type("rus_debug progression");
+            Assert.Contains("\"fragments\":" + (7 + carried), progression);
+            Assert.Contains(run, progression);
+            Assert.Contains("RunId= ", world.Type("sorcery dream status"));
+        }
+
+        [Fact]
+        public void ARunLeftByQuittingResumesFromTheBedAfterARestartWithItsFloorAndDreamInventory()
+        {
+            string folder, run;
+            Vector3 spot;
+            string[] carried;
+            using (var world = DreamJobTests.DebugWorld())
+            {
+                folder = world.DataFolder;
+                EnterByPotion(world);
+                run = DreamRunManager.Current.RunId;
+                // Takes the nearest find and stays past a checkpoint; closing the game then saves the character.
+                var find = Object.FindObjectsByType<DreamFindInteraction>(FindObjectsInactive.Exclude, FindObjectsSortMode.None)
+                    .OrderBy(f => Vector3.Distance(f.transform.position, world.Player.transform.position)).First();
+                DreamJobTests.WalkToExit(world, find.transform);
+                Input.Press(KeyCode.E);
+                DreamJobTests.Until(() => world.Player.GetInventory().NrOfItems() > 0, 5f);
+                EngineLoop.RunSeconds(6f, 0.02f);
+                spot = world.Player.transform.position;
+                carried = world.Player.GetInventory().GetAllItems().Select(i => i.m_dropPrefab.name + " x" + i.m_stack).ToArray();
+                Assert.NotEmpty(carried);
+            }
+            using var again = new TestWorld(folder);
+            DreamJobTests.Until(() => DreamRunManager.Current.CanResume, 30f);
+            Assert.Contains("Resume the dream", again.World.Bed.GetHoverText());
+            Assert.DoesNotContain(again.Player.GetInventory().GetAllItems(), i => carried.Contains(i.m_dropPrefab.name + " x" + i.m_stack));
+            DreamJobTests.SleepInBed(again);
+            Assert.Contains($"RunId={run} ", again.Type("sorcery dream status"));
+            Assert.Contains("floor=1 state=Active", again.Type("sorcery dream status"));
+            Assert.True(Vector3.Distance(again.Player.transform.position, spot) < 1f, again.Player.transform.position + " " + spot);
+            Assert.Equal(carried, again.Player.GetInventory().GetAllItems().Select(i => i.m_dropPrefab.name + " x" + i.m_stack));
+        }
+    }
+}
