@@ -75,32 +75,38 @@ namespace UtilitySorcery.Tests
         }
 
         /// <summary>Walks from one room's centre to another's: up the room tree to the shared parent and down.</summary>
-        internal static void WalkRooms(TestWorld world, int from, int to)
+        internal static void WalkRooms(TestWorld world, int from, int to, Transform floor = null)
         {
             var run = ElbeTec.Dreams.DreamRunManager.Current.NavigationRun;
-            var candle = Object.FindObjectsByType<ElbeTec.Dreams.DreamCandle>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).First();
+            // Room centres are kept relative to the floor's geometry, which holds the candle and the other exits too.
+            floor ??= Object.FindObjectsByType<ElbeTec.Dreams.DreamCandle>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).First().transform.parent;
             var up = new System.Collections.Generic.List<int>();
             var down = new System.Collections.Generic.List<int>();
             for (int room = from; room >= 0; room = run.layout.rooms[room].parent) up.Add(room);
             for (int room = to; room >= 0; room = run.layout.rooms[room].parent) down.Insert(0, room);
             int shared = up.First(down.Contains);
             var path = up.TakeWhile(room => room != shared).Concat(down.SkipWhile(room => room != shared));
-            // Room centres are kept relative to the floor's geometry, which holds the candle too.
-            foreach (int room in path) WalkTo(world, candle.transform.parent.TransformPoint((Vector3)run.layout.rooms[room].position));
+            foreach (int room in path) WalkTo(world, floor.TransformPoint((Vector3)run.layout.rooms[room].position));
         }
 
         /// <summary>Walks room by room from the spawn room to the floor's exit room and uses its candle.</summary>
         internal static void DescendByCandle(TestWorld world)
         {
-            var run = ElbeTec.Dreams.DreamRunManager.Current.NavigationRun;
-            var candle = Object.FindObjectsByType<ElbeTec.Dreams.DreamCandle>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).First();
-            // The candle stands at the layout's next-floor point, in the room around it.
-            int exit = Enumerable.Range(0, run.layout.rooms.Count).OrderBy(room => Vector3.Distance((Vector3)run.layout.rooms[room].position - Vector3.up * 3f, (Vector3)run.layout.next)).First();
-            WalkRooms(world, run.layout.spawnRoom, exit);
-            WalkTo(world, candle.transform.position + (world.Player.transform.position - candle.transform.position).normalized * 1.2f);
-            world.Player.SetLookDir(candle.transform.position + Vector3.up * 0.3f - world.Player.m_eye.position);
-            world.Frames(2);
+            WalkToExit(world, Object.FindObjectsByType<ElbeTec.Dreams.DreamCandle>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).First().transform);
             Input.Press(KeyCode.E);
+        }
+
+        /// <summary>Walks room by room from the spawn room to the room of a prop of the floor (the candle, the wake totem, a find) and
+        /// looks at it.</summary>
+        internal static void WalkToExit(TestWorld world, Transform prop)
+        {
+            var run = ElbeTec.Dreams.DreamRunManager.Current.NavigationRun;
+            // The exit stands at its layout point, in the room around it.
+            int exit = Enumerable.Range(0, run.layout.rooms.Count).OrderBy(room => Vector3.Distance((Vector3)run.layout.rooms[room].position - Vector3.up * 3f, prop.localPosition)).First();
+            WalkRooms(world, run.layout.spawnRoom, exit, prop.parent);
+            WalkTo(world, prop.position + (world.Player.transform.position - prop.position).normalized * 1.2f);
+            world.Player.SetLookDir(prop.position + Vector3.up * 0.3f - world.Player.m_eye.position);
+            world.Frames(2);
         }
 
         [Fact]
