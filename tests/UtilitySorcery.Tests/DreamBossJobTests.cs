@@ -10,24 +10,30 @@ namespace UtilitySorcery.Tests
     /// <summary>Dream boss floors: the boss arena on floor 10 and the reward its victory gives.</summary>
     public class DreamBossJobTests
     {
-        [Fact]
-        public void EikthyrOnFloorTenUnlocksTelekinesisOnce()
+        /// <summary>Setup: a saved run that had reached the given floor, in the server's journal and the character's
+        /// archive alike, entered; entry prepares the floor from its seed.</summary>
+        internal static DreamRunServer EnterSavedRun(TestWorld world, int floor)
         {
-            using var world = DebugWorld();
-            // Setup: a saved run that had reached floor 9, in the server's journal and the character's archive alike;
-            // entry prepares the floor from its seed.
             world.Type("sorcery dream create");
             Until(() => world.Output.Contains("Test floor created"), 10f);
             var server = (DreamRunServer)typeof(DreamRunManager).GetField("server", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(DreamRunManager.Current);
             DreamRun saved = server.Store.Journal.runs.Single(), archived = DreamRunManager.Current.NavigationRun;
             server.Store.Floors.Clean(saved);
-            static void ReachedFloorNine(DreamRun run) { run.floor = 9; run.layout = null; run.content = null; }
-            server.Store.Transaction(() => ReachedFloorNine(saved));
-            ReachedFloorNine(archived);
+            void Reached(DreamRun run) { run.floor = floor; run.layout = null; run.content = null; }
+            server.Store.Transaction(() => Reached(saved));
+            Reached(archived);
             DreamPersistence.Store(world.Player, archived);
             world.Type("sorcery dream enter");
             Until(() => InRun(world), 40f);
-            Assert.Contains("floor=9 state=Active", world.Type("sorcery dream status"));
+            Assert.Contains($"floor={floor} state=Active", world.Type("sorcery dream status"));
+            return server;
+        }
+
+        [Fact]
+        public void EikthyrOnFloorTenUnlocksTelekinesisOnce()
+        {
+            using var world = DebugWorld();
+            var server = EnterSavedRun(world, 9);
             DescendByCandle(world);
             Until(() => world.Type("sorcery dream status").Contains("floor=10 state=Active"), 40f);
             Assert.Contains("floor=10 state=Active kind=Arena", world.Type("sorcery dream status"));

@@ -23,15 +23,12 @@ namespace UtilitySorcery.Tests
             using var world = new TestWorld(ProgressionJobTests.DebugFolder());
             DreamJobTests.Until(() => DreamRunManager.Current.CanOpenShowroom, 30f);
             Assert.Contains("granted=True", world.Type("rus_debug fragments 7"));
-            EnterByPotion(world);
+            DreamBossJobTests.EnterSavedRun(world, 4);
             string run = DreamRunManager.Current.RunId;
-            // Every fifth floor is a milestone with the wake totem; the last candle is set to lead to a dungeon.
-            for (int floor = 2; floor <= 5; floor++)
-            {
-                if (floor == 5) Assert.Contains("Next floor kind=Dungeon", world.Type("sorcery dream dungeon"));
-                DreamJobTests.DescendByCandle(world);
-                DreamJobTests.Until(() => world.Type("sorcery dream status").Contains($"floor={floor} state=Active"), 40f);
-            }
+            // Every fifth floor is a milestone with the wake totem; the candle is set to lead to a dungeon.
+            Assert.Contains("Next floor kind=Dungeon", world.Type("sorcery dream dungeon"));
+            DreamJobTests.DescendByCandle(world);
+            DreamJobTests.Until(() => world.Type("sorcery dream status").Contains("floor=5 state=Active"), 40f);
             var totem = Object.FindObjectsByType<DreamWakeTotem>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).Single();
             DreamJobTests.WalkToExit(world, totem.transform);
             Assert.Equal("Wake totem", world.Player.GetHoverObject().GetComponentInParent<DreamExit>().GetHoverName());
