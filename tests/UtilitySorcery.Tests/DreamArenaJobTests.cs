@@ -16,10 +16,7 @@ namespace UtilitySorcery.Tests
         public void ArenaWavesSpawnTheirDeathsCountAndTheExitOpens()
         {
             using var world = DebugWorld();
-            world.Type("sorcery dream potion");
-            Until(() => world.Player.GetInventory().CountItems("$reddequs_item_dream_potion_name") > 0, 5f);
-            Drink(world);
-            SleepInBed(world);
+            EnterByPotion(world);
             world.Type("sorcery dream arena");
             Until(() => world.Output.Contains("Next floor kind=Arena"), 10f);
             DescendByCandle(world);

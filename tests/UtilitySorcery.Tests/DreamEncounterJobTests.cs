@@ -11,10 +11,7 @@ namespace UtilitySorcery.Tests
         private static TestWorld Dream()
         {
             var world = DreamJobTests.DebugWorld();
-            world.Type("sorcery dream potion");
-            DreamJobTests.Until(() => world.Player.GetInventory().CountItems("$reddequs_item_dream_potion_name") > 0, 5f);
-            DreamJobTests.Drink(world);
-            DreamJobTests.SleepInBed(world);
+            DreamJobTests.EnterByPotion(world);
             return world;
         }
 
@@ -55,7 +52,7 @@ namespace UtilitySorcery.Tests
         }
 
         /// <summary>Walks to a find from the room the player stands in and takes it (Shift sells it); returns its room.</summary>
-        private static int Take(TestWorld world, int from, DreamFind find, bool sell)
+        internal static int Take(TestWorld world, int from, DreamFind find, bool sell)
         {
             var visual = Object.FindObjectsByType<DreamFindInteraction>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).First(f => f.name == find.id);
             UseAt(world, from, find.room, visual.transform.position, sell);

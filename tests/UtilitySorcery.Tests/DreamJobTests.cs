@@ -50,6 +50,15 @@ namespace UtilitySorcery.Tests
             Until(() => InRun(world), 40f);
         }
 
+        /// <summary>Takes a potion from the dream console, drinks it and sleeps in the bed.</summary>
+        internal static void EnterByPotion(TestWorld world)
+        {
+            world.Type("sorcery dream potion");
+            Until(() => world.Player.GetInventory().CountItems("$reddequs_item_dream_potion_name") > 0, 5f);
+            Drink(world);
+            SleepInBed(world);
+        }
+
         /// <summary>Walks as a player does: looks at the point and holds the movement key until there, striking down
         /// the dream's enemies that bar the way.</summary>
         internal static void WalkTo(TestWorld world, Vector3 point)
@@ -110,26 +119,10 @@ namespace UtilitySorcery.Tests
         }
 
         [Fact]
-        public void TheCandleLeadsToTheNextFloor()
-        {
-            using var world = DebugWorld();
-            world.Type("sorcery dream potion");
-            Until(() => world.Player.GetInventory().CountItems("$reddequs_item_dream_potion_name") > 0, 5f);
-            Drink(world);
-            SleepInBed(world);
-            DescendByCandle(world);
-            Until(() => world.Type("sorcery dream status").Contains("floor=2 state=Active"), 40f);
-            Assert.True(world.Type("sorcery dream status").Contains("floor=2 state=Active"), world.Output.Substring(world.Output.Length - 6000));
-        }
-
-        [Fact]
         public void DyingInADreamStaysInTheDreamAndCostsSkillsOnce()
         {
             using var world = DebugWorld();
-            world.Type("sorcery dream potion");
-            Until(() => world.Player.GetInventory().CountItems("$reddequs_item_dream_potion_name") > 0, 5f);
-            Drink(world);
-            SleepInBed(world);
+            EnterByPotion(world);
             Skills skills = world.Player.GetSkills();
             skills.RaiseSkill(Skills.SkillType.Clubs, 400f);
             float level = skills.GetSkillLevel(Skills.SkillType.Clubs);
@@ -144,7 +137,7 @@ namespace UtilitySorcery.Tests
         }
 
         [Fact]
-        public void PotionIsCraftedByHandGivesTheDreamingStatusAndIsRefusedDuringARun()
+        public void PotionIsCraftedByHandAndDrunkSleepingEntersARunWhereItIsRefused()
         {
             using var world = DebugWorld();
             // Trembling dust, a mushroom and honey make the potion in the inventory's crafting panel.
@@ -165,27 +158,16 @@ namespace UtilitySorcery.Tests
             world.Type("sorcery dream potion");
             Until(() => world.Player.GetInventory().CountItems("$reddequs_item_dream_potion_name") > 0, 5f);
             SleepInBed(world);
-            Assert.True(InRun(world), world.Output);
+            // The server plans floor 1 and the client builds it high above the world.
+            Assert.Contains("floor=1 state=Active kind=Dungeon", world.Type("sorcery dream status"));
+            Assert.True(world.Player.transform.position.y > 4000f, world.Player.transform.position.ToString());
+            Assert.NotNull(Object.FindObjectsByType<ElbeTec.Dreams.DreamCandle>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).FirstOrDefault());
+            Assert.DoesNotContain("[Error", world.Output);
             // The ordinary inventory waits outside the dream; a potion from it is not drunk meanwhile.
             Inventory real = ElbeTec.Dreams.DreamCharacterContext.Current.RealInventory;
             var potion = real.GetAllItems().Find(i => i.m_dropPrefab && i.m_dropPrefab.name == "TorrorexUS_DreamPotion");
             Assert.False(world.Player.ConsumeItem(real, potion));
             Assert.Equal(1, real.CountItems("$reddequs_item_dream_potion_name"));
-        }
-
-        [Fact]
-        public void SleepingWhileDreamingEntersARunOnTheBuiltFloor()
-        {
-            using var world = DebugWorld();
-            world.Type("sorcery dream potion");
-            Until(() => world.Player.GetInventory().CountItems("$reddequs_item_dream_potion_name") > 0, 5f);
-            Drink(world);
-            SleepInBed(world);
-            string status = world.Type("sorcery dream status");
-            Assert.True(status.Contains("floor=1 state=Active kind=Dungeon"), world.Player.transform.position + " " + world.Player.GetHoverObject() + " " + Dreaming(world) + world.Output);
-            Assert.True(world.Player.transform.position.y > 4000f, status);
-            Assert.NotNull(Object.FindObjectsByType<ElbeTec.Dreams.DreamCandle>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).FirstOrDefault());
-            Assert.DoesNotContain("[Error", world.Output);
         }
 
         [Fact]

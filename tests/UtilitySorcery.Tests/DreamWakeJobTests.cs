@@ -8,14 +8,6 @@ namespace UtilitySorcery.Tests
     /// <summary>Leaving a dream run by the wake totem, and a run checkpointed, left and resumed, through the world start.</summary>
     public class DreamWakeJobTests
     {
-        private static void EnterByPotion(TestWorld world)
-        {
-            world.Type("sorcery dream potion");
-            DreamJobTests.Until(() => world.Player.GetInventory().CountItems("$reddequs_item_dream_potion_name") > 0, 5f);
-            DreamJobTests.Drink(world);
-            DreamJobTests.SleepInBed(world);
-        }
-
         [Fact]
         public void TheWakeTotemOnTheFifthFloorEndsTheRunAndCreditsItsFragments()
         {
@@ -52,13 +44,13 @@ namespace UtilitySorcery.Tests
             using (var world = DreamJobTests.DebugWorld())
             {
                 folder = world.DataFolder;
-                EnterByPotion(world);
+                DreamJobTests.EnterByPotion(world);
                 run = DreamRunManager.Current.RunId;
-                // Takes the nearest find and stays past a checkpoint; closing the game then saves the character.
-                var find = Object.FindObjectsByType<DreamFindInteraction>(FindObjectsInactive.Exclude, FindObjectsSortMode.None)
-                    .OrderBy(f => Vector3.Distance(f.transform.position, world.Player.transform.position)).First();
-                DreamJobTests.WalkToExit(world, find.transform);
-                Input.Press(KeyCode.E);
+                // Takes a find (one in the spawn room where there is one) and stays past a checkpoint; closing the game then saves the character.
+                DreamRun dream = DreamRunManager.Current.DisplayRun;
+                var find = DreamFloorContent.AllFinds(dream.content).Where(f => f.category != DreamLootCategory.Coins && f.category != DreamLootCategory.Weapon && f.category != DreamLootCategory.Equipment)
+                    .OrderBy(f => f.room == dream.layout.spawnRoom ? 0 : 1).First();
+                DreamEncounterJobTests.Take(world, dream.layout.spawnRoom, find, false);
                 DreamJobTests.Until(() => world.Player.GetInventory().NrOfItems() > 0, 5f);
                 EngineLoop.RunSeconds(6f, 0.02f);
                 spot = world.Player.transform.position;
