@@ -11,13 +11,7 @@ namespace UtilitySorcery.Tests
     /// <summary>Jobs 20-22: items and recipes, the runic deer, the runic bear.</summary>
     public class ContentJobTests
     {
-        private static TestWorld DebugWorld()
-        {
-            string folder = Path.Combine(Path.GetTempPath(), "sorcery-tests", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config"));
-            File.WriteAllText(Config(folder), "[Progression]\nDebugMode = true\n");
-            return new TestWorld(folder);
-        }
+        private static TestWorld DebugWorld() => new TestWorld(ProgressionJobTests.DebugFolder());
 
         private static string Config(string folder) => Path.Combine(folder, "BepInEx", "config", "torrorex.utilitysorcery.cfg");
 

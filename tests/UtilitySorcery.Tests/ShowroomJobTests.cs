@@ -15,10 +15,7 @@ namespace UtilitySorcery.Tests
         /// <summary>A world whose config has the debug mode on, past the dream run's first handshake.</summary>
         private static TestWorld DebugWorld()
         {
-            string data = Path.Combine(Path.GetTempPath(), "sorcery-tests", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(data, "BepInEx", "config"));
-            File.WriteAllText(Path.Combine(data, "BepInEx", "config", "torrorex.utilitysorcery.cfg"), "[Progression]\nDebugMode = true\n");
-            var world = new TestWorld(data);
+            var world = new TestWorld(ProgressionJobTests.DebugFolder());
             world.Frames(350);
             return world;
         }
