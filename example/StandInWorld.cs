@@ -160,8 +160,6 @@ namespace UtilitySorcery.Example
             AddDreamPrefabs();
             AddShowroomPrefabs();
             AddDreamNpcPrefabs();
-            AddDreamArenaPrefabs();
-            AddDreamWakePrefabs();
         }
 
         // Each job's own prefabs and scenery, in StandInWorld.<Job>.cs beside this file.
@@ -174,8 +172,6 @@ namespace UtilitySorcery.Example
         partial void AddDreamPrefabs();
         partial void AddShowroomPrefabs();
         partial void AddDreamNpcPrefabs();
-        partial void AddDreamArenaPrefabs();
-        partial void AddDreamWakePrefabs();
 
         private GameObject Prefab(string name)
         {
