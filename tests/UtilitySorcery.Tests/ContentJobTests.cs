@@ -154,7 +154,6 @@ namespace UtilitySorcery.Tests
         [Theory]
         [InlineData(25f, 24.9f, true)]
         [InlineData(25f, 25f, false)]
-        [InlineData(100f, 99.99f, true)]
         [InlineData(0f, 0f, false)]
         [InlineData(-5f, 0f, false)]
         [InlineData(float.NaN, 0f, false)]

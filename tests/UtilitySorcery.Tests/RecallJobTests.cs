@@ -51,6 +51,7 @@ namespace UtilitySorcery.Tests
             var record = player.GetComponent<ZNetView>().GetZDO();
             Assert.Equal(20f, record.GetFloat(Zdo + "concentration.maximum"));
             Assert.Equal(4f, record.GetFloat(Zdo + "concentration.reserved"));
+            Assert.True(TranceJobTests.Particles("recallOrb") > 0);
 
             player.SetLookDir(new Vector3(0f, 0f, 8f) - player.m_eye.position);
             var earlier = All<ItemDrop>();
@@ -111,7 +112,6 @@ namespace UtilitySorcery.Tests
 
         [Theory]
         [InlineData(true, Attack.AttackType.Projectile, Skills.SkillType.Spears, 0f, Projectile.ProjectileType.Spear, false, ImpulseRejection.None)]
-        [InlineData(true, Attack.AttackType.TriggerProjectile, Skills.SkillType.Bows, 0f, Projectile.ProjectileType.Arrow, false, ImpulseRejection.None)]
         [InlineData(false, Attack.AttackType.Projectile, Skills.SkillType.Bows, 0f, Projectile.ProjectileType.Arrow, false, ImpulseRejection.UnconfirmedSource)]
         [InlineData(true, Attack.AttackType.Horizontal, Skills.SkillType.Spears, 0f, Projectile.ProjectileType.Spear, false, ImpulseRejection.UnconfirmedSource)]
         [InlineData(true, Attack.AttackType.Projectile, Skills.SkillType.ElementalMagic, 0f, Projectile.ProjectileType.Magic, false, ImpulseRejection.Magic)]

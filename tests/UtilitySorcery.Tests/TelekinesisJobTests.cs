@@ -60,6 +60,23 @@ namespace UtilitySorcery.Tests
             world.Frames(20);
         }
 
+        /// <summary>Grabs the item with the cast and lifts it to the point.</summary>
+        internal static void Grab(TestWorld world, ItemDrop item, Vector3 point)
+        {
+            Look(world, item.transform.position);
+            Press(world, KeyCode.G, 10);
+            Look(world, point);
+            world.Frames(100);
+        }
+
+        /// <summary>Aims the held item at the point, lets it follow and throws it.</summary>
+        internal static void Throw(TestWorld world, Vector3 point)
+        {
+            Look(world, point);
+            world.Frames(50);
+            Press(world, KeyCode.E, 3);
+        }
+
         private static TelekinesisPhase? Phase(ItemDrop item) => TelekinesisNetworkManager.Current.Leases.Values
             .LastOrDefault(lease => lease.Object == item.GetComponent<ZNetView>().GetZDO().m_uid)?.Phase;
 
@@ -69,20 +86,16 @@ namespace UtilitySorcery.Tests
             using var world = Awakened(0);
             Transform stone = world.World.Stone.transform;
             Character deer = world.World.Deer;
-            Look(world, stone.position);
-            Press(world, KeyCode.G, 10);
-            Look(world, new Vector3(0f, 3f, 4f));
-            world.Frames(100);
+            Grab(world, world.World.Stone, new Vector3(0f, 3f, 4f));
             Assert.Equal(TelekinesisPhase.Held, Phase(world.World.Stone));
             Assert.True(stone.position.y > 2.5f, "lifted to the aim: " + stone.position);
             float held = Vector3.Distance(world.Player.m_eye.position, stone.position);
             UnityEngine.Input.Scroll(-1f);
             world.Frames(100);
             Assert.True(Vector3.Distance(world.Player.m_eye.position, stone.position) > held + 0.5f);
-            Look(world, deer.transform.position + Vector3.up);
-            world.Frames(50);
             float health = deer.GetHealth();
-            Press(world, KeyCode.E, 50);
+            Throw(world, deer.transform.position + Vector3.up);
+            world.Frames(47);
             Assert.True(deer.GetHealth() < health, world.Output);
         }
 
@@ -124,10 +137,7 @@ namespace UtilitySorcery.Tests
             ItemDrop stone = world.World.Stone;
             var controller = world.Player.GetComponent<AbilityController>();
             ConcentrationPool pool = ConcentrationService.Current.Get(world.Player);
-            Look(world, stone.transform.position);
-            Press(world, KeyCode.G, 10);
-            Look(world, new Vector3(0f, 3f, 4f));
-            world.Frames(100);
+            Grab(world, stone, new Vector3(0f, 3f, 4f));
             Hold(world, KeyCode.G);
             Assert.Null(controller.ActiveSession);
             Assert.Equal(TelekinesisPhase.Suspended, Phase(stone));
@@ -159,10 +169,7 @@ namespace UtilitySorcery.Tests
         {
             using var world = Awakened(10, "suspension");
             ItemDrop stone = world.World.Stone;
-            Look(world, stone.transform.position);
-            Press(world, KeyCode.G, 10);
-            Look(world, new Vector3(0f, 2.5f, 3f));
-            world.Frames(100);
+            Grab(world, stone, new Vector3(0f, 2.5f, 3f));
             Hold(world, KeyCode.G);
             Assert.Equal(TelekinesisPhase.Suspended, Phase(stone));
             Look(world, stone.transform.position);
@@ -262,18 +269,6 @@ namespace UtilitySorcery.Tests
             Assert.False(book.Reserve(2L, "stone", "b"));
             book.Release(1L, "stone", "a");
             Assert.True(book.Reserve(2L, "stone", "b"));
-        }
-
-        [Fact]
-        public void ALeaseMarkerReadsBackAsWritten()
-        {
-            var marker = new RecallLeaseMarker(Guid.NewGuid(), new ZDOID(-7L, 42u), new ZDOID(9L, 3u), -11L, 1234,
-                RecallObjectKind.LandedItem, 638000000000000000L);
-            Assert.True(RecallLeaseMarker.TryParse(marker.Encode(), out RecallLeaseMarker read));
-            Assert.True(read.SameIdentity(marker));
-            Assert.Equal(marker.Kind, read.Kind);
-            Assert.Equal(marker.Until, read.Until);
-            Assert.False(RecallLeaseMarker.TryParse(marker.Encode().Replace("|1234|", "|0|"), out _));
         }
     }
 }

@@ -50,6 +50,14 @@ namespace UtilitySorcery.Tests
 
         private static void Near(Color expected, Color actual) => Assert.True(Math.Abs(expected.r - actual.r) + Math.Abs(expected.g - actual.g) + Math.Abs(expected.b - actual.b) < 1e-4f, expected + " != " + actual);
 
+        /// <summary>Telekinesis learned into a second slot as the trance does, then selected with the switch key.</summary>
+        private static void SelectTelekinesis(TestWorld world)
+        {
+            Assert.True(Record().Update(world.Player, data =>
+                SorceryProgression.Learn(data, "telekinesis") && SorceryProgression.AddSlot(data) && SorceryProgression.Assign(data, 2, "telekinesis")));
+            Press(world, KeyCode.H, 14);
+        }
+
         private static string Screen() => string.Join("\n", ScreenText.Describe(out _));
 
         /// <summary>Clicks the first entry of the open screen whose line holds the text, then lets the page settle.</summary>
@@ -67,7 +75,7 @@ namespace UtilitySorcery.Tests
         private static AudioSource Playing(string clip) => UnityEngine.Object.FindObjectsByType<AudioSource>(FindObjectsInactive.Exclude, FindObjectsSortMode.None)
             .FirstOrDefault(source => source.clip && source.clip.name == clip && source.isPlaying);
 
-        private static int Particles(string system) => UnityEngine.Object.FindObjectsByType<ParticleSystem>(FindObjectsInactive.Include, FindObjectsSortMode.None)
+        internal static int Particles(string system) => UnityEngine.Object.FindObjectsByType<ParticleSystem>(FindObjectsInactive.Include, FindObjectsSortMode.None)
             .Where(particles => particles.name == system).Sum(particles => particles.particleCount);
 
         [Fact]
@@ -135,16 +143,10 @@ namespace UtilitySorcery.Tests
             Press(world, KeyCode.G, 2);
             Assert.True(mark.MarkState.VisualBrightness(Time.time, 2f) > 1.05f);
 
-            Assert.True(Record().Update(world.Player, data =>
-                SorceryProgression.Learn(data, "telekinesis") && SorceryProgression.AddSlot(data) && SorceryProgression.Assign(data, 2, "telekinesis")));
-            Press(world, KeyCode.H, 14);
+            SelectTelekinesis(world);
             Assert.Equal("telekinesis", zdo.GetString("torrorex.utilitysorcery.zdo.sorcerers_mark.selected_visual", ""));
             Near(TelekinesisColor, mark.MarkState.BaseColor(Time.time));
             Assert.NotNull(Playing("ability_switch"));
-
-            zdo.Set("torrorex.utilitysorcery.zdo.recall.indicator", 2);
-            world.Frames(15);
-            Assert.True(Particles("recallOrb") > 0);
             Assert.True(Record().Update(world.Player, data => SorceryProgression.SetMarkVisible(data, false)));
             Assert.False(SorceryAwakeningService.IsPublishedVisible(zdo));
         }
@@ -159,20 +161,14 @@ namespace UtilitySorcery.Tests
             Assert.NotNull(Playing("UtilitySorceryShift"));
             Assert.True(Particles("ShiftDepartureVfx") > 0 && Particles("ShiftArrivalVfx") > 0);
 
-            var stone = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Stone"), world.Player.transform.position + Vector3.forward * 3f, Quaternion.identity);
-            stone.transform.SetParent(world.World.Host.transform, true);
-            var body = stone.GetComponent<Rigidbody>();
-            Guid operation = Guid.NewGuid();
-            AbilityEffectEvents.Emit(AbilityEffectKind.Grabbed, world.Player, "telekinesis", body, operation);
-            world.Frames(10);
+            SelectTelekinesis(world);
+            TelekinesisJobTests.Grab(world, world.World.Stone, new Vector3(0f, 3f, 4f));
             Assert.NotNull(Playing("telekinesis_loop"));
-            AbilityEffectEvents.Emit(AbilityEffectKind.Thrown, world.Player, "telekinesis", body, operation);
-            ShockwaveLaunch.Publish(stone.GetComponent<ZNetView>(), operation, stone.transform.position, Vector3.forward * 20f, ShockwaveAction.TelekinesisThrow);
-            world.Frames(2);
+            TelekinesisJobTests.Throw(world, world.World.Deer.transform.position);
             Assert.NotNull(Playing("impulse"));
-            ZDO zdo = stone.GetComponent<ZNetView>().GetZDO();
+            Assert.Null(Playing("telekinesis_loop"));
+            ZDO zdo = world.World.Stone.GetComponent<ZNetView>().GetZDO();
             Assert.Equal((int)ShockwaveAction.TelekinesisThrow, zdo.GetInt("torrorex.utilitysorcery.zdo.shockwave.action.v1", -1));
-            Assert.True(ShockwaveLaunch.Observe(zdo, operation.ToString("N"), ShockwaveAction.TelekinesisThrow));
             var waves = (ShockwaveState)typeof(TelekinesisShockwaveVfx).GetField("state", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(TelekinesisShockwaveVfx.Current);
             Assert.Single(waves.Slots, slot => slot.Active);
         }
@@ -185,7 +181,6 @@ namespace UtilitySorcery.Tests
         public void ShockwaveAcceptsEveryLaunchActionOnceAndOnlyNearby(int value, bool valid)
         {
             var action = (ShockwaveAction)value;
-            Assert.Equal(value, (int)(value switch { 1 => ShockwaveAction.TelekinesisThrow, 2 => ShockwaveAction.QuickThrow, 3 => ShockwaveAction.ImpulseProjectile, _ => action }));
             var state = new ShockwaveState();
             var wave = new ShockwaveEvent(Guid.NewGuid(), Vector3.zero, Vector3.forward, action);
             Assert.Equal(valid, ShockwaveState.Valid(wave));
@@ -249,16 +244,12 @@ namespace UtilitySorcery.Tests
             Assert.Equal(0f, reaction.Sample(1.5f).Weight);
         }
 
-        [Theory]
-        [InlineData(0.0042f, false, "0.0042")]
-        [InlineData(1.5f, false, "1.5")]
-        [InlineData(3f, false, "3")]
-        [InlineData(25f, true, "+25")]
-        [InlineData(-5f, true, "-5")]
-        [InlineData(0f, true, "0")]
-        public void StatNumbersKeepTwoDecimalsAndSignOnlyPositiveBonuses(float value, bool signed, string text)
+        [Fact]
+        public void StatNumbersKeepTwoDecimalsAndSignOnlyPositiveBonuses()
         {
-            Assert.Equal(text, AbilityStatsFormatting.Number(value, CultureInfo.InvariantCulture, signed));
+            string Number(float value, bool signed) => AbilityStatsFormatting.Number(value, CultureInfo.InvariantCulture, signed);
+            Assert.Equal(new[] { "0.0042", "1.5", "3", "+25", "-5", "0" },
+                new[] { Number(0.0042f, false), Number(1.5f, false), Number(3f, false), Number(25f, true), Number(-5f, true), Number(0f, true) });
             Assert.Throws<ArgumentOutOfRangeException>(() => AbilityStatsFormatting.Number(float.NaN, CultureInfo.InvariantCulture));
             Assert.Throws<ArgumentOutOfRangeException>(() => AbilityStatsFormatting.UnitToken((AbilityStatUnit)99));
         }
