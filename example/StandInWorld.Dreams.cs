@@ -73,9 +73,14 @@ namespace UtilitySorcery.Example
             instances.m_material = new Material(Shader.Find("Standard")) { name = "grasscross_meadows" };
             Host.AddComponent<ClutterSystem>().m_clutter.Add(new ClutterSystem.Clutter { m_name = "grass meadows", m_prefab = grass });
 
-            // Interiors and the misty arena the dreams force.
+            // Interiors and the misty arena the dreams force, each with its ambient loop.
             foreach (string environment in new[] { "Crypt", "SunkenCrypt", "Misty" })
-                EnvMan.instance.m_environments.Add(new EnvSetup { m_name = environment });
+            {
+                EnvMan.instance.m_environments.Add(new EnvSetup { m_name = environment, m_ambientLoop = Silence(environment.ToLowerInvariant()) });
+                // The crypts' lists of ambient sounds, named after them.
+                if (environment != "Misty")
+                    AudioMan.instance.m_randomAmbients.Add(new AudioMan.BiomeAmbients { m_name = environment, m_randomAmbientClips = { Silence(environment.ToLowerInvariant() + " drip") } });
+            }
 
             // The potion's recipe, the loot the catalog names and the bosses of the boss floors.
             Item("Mushroom", "$item_mushroomcommon", ItemDrop.ItemData.ItemType.Material, 50);

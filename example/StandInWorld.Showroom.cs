@@ -1,13 +1,19 @@
 // The host's part for the dream showroom: the piece look of wood_floor that the showroom's landings and
-// marker tool borrow, and the Vegvisir's stone that the catalog copies.
+// marker tool borrow, the Vegvisir's stone that the catalog copies, and a hammer lying by the spawn point
+// for the marker piece.
 using UnityEngine;
 
 namespace UtilitySorcery.Example
 {
     public sealed partial class StandInWorld
     {
+        public static readonly Vector3 Hammer = new Vector3(-3.5f, 0.15f, 2.5f);
+
         partial void AddShowroomPrefabs()
         {
+            // Beside the spawn point: a hammer to pick up (E) and take in hand from the hotbar.
+            Object.Instantiate(ZNetScene.instance.GetPrefab("Hammer"), Hammer, Quaternion.identity);
+
             var floor = ZNetScene.instance.GetPrefab("wood_floor");
             if (!floor.GetComponent<Piece>())
             {

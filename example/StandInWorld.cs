@@ -46,6 +46,7 @@ namespace UtilitySorcery.Example
             Host.AddComponent<EnvMan>();
             Host.AddComponent<AudioMan>();
             Host.AddComponent<MusicMan>();
+            AddWorldSound();
             Host.AddComponent<DungeonDB>();
             Host.AddComponent<Hud>();
             Host.AddComponent<MessageHud>();
@@ -56,6 +57,7 @@ namespace UtilitySorcery.Example
             var camera = new GameObject("Main Camera") { tag = "MainCamera" };
             camera.AddComponent<Camera>();
             camera.AddComponent<GameCamera>();
+            camera.AddComponent<Hearing>();
 
             var ground = new GameObject("Ground");
             ground.layer = LayerMask.NameToLayer("terrain");
@@ -83,6 +85,46 @@ namespace UtilitySorcery.Example
             GUIManager.Instance.RaiseCustomGUIAvailable();
             SpawnPlayer(game.m_playerProfile);
             EngineLoop.RunFrames(5, FrameTime);
+        }
+
+        /// <summary>The game's day outside, the environment EnvMan starts in: its ambient loop, a weather object with
+        /// its own sound, and the music MusicMan plays there from the game's music list (silent placeholders).</summary>
+        private void AddWorldSound()
+        {
+            var weather = Prefab("Clear weather");
+            weather.AddComponent<AudioSource>();
+            EnvMan.instance.m_environments.Add(new EnvSetup { m_name = "Clear", m_ambientLoop = Silence("wind"), m_envObject = weather, m_music = "meadows" });
+            MusicMan.instance.m_music.Add(new MusicMan.NamedMusic { m_name = "meadows", m_clips = new[] { Silence("meadows") } });
+        }
+
+        /// <summary>A second of silence standing in for a sound of the game's.</summary>
+        private static AudioClip Silence(string name) => AudioClip.Create(name, 22050, 1, 22050, false);
+
+        /// <summary>Nothing is heard here, so the host prints what the game's music and ambient loop play when it changes.</summary>
+        private sealed class Hearing : MonoBehaviour
+        {
+            private AudioSource music, ambient;
+            private AudioClip heardMusic, heardAmbient;
+
+            private void Start()
+            {
+                music = MusicMan.instance.GetComponent<AudioSource>();
+                ambient = AudioMan.instance.transform.Find("Ambient loop").GetComponent<AudioSource>();
+            }
+
+            private void LateUpdate()
+            {
+                Report("music", music, ref heardMusic);
+                Report("ambient loop", ambient, ref heardAmbient);
+            }
+
+            private static void Report(string what, AudioSource source, ref AudioClip heard)
+            {
+                AudioClip now = source && source.isPlaying ? source.clip : null;
+                if (now == heard) return;
+                heard = now;
+                System.Console.WriteLine("[Heard] " + what + ": " + (now ? now.name : "silent"));
+            }
         }
 
         /// <summary>The game's part at spawn: the local player is made, takes its saved data and is spawned.</summary>

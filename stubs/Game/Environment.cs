@@ -20,6 +20,8 @@ public class EnvSetup
     public float m_windMax = 1f;
     public AudioClip m_ambientLoop;
     public float m_ambientVol = 0.3f;
+    // The name of the music MusicMan plays in this environment ("" for none).
+    public string m_music = "";
     public GameObject m_envObject;
     public GameObject[] m_psystems = new GameObject[0];
 }

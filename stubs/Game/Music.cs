@@ -260,14 +260,20 @@ public class MusicMan : MonoBehaviour
 
     public void TriggerMusic(string name) => m_triggeredMusic = name ?? "";
 
+    // A triggered track starts at once; with nothing playing or queued, the current environment's music starts.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateCurrentMusic()
     {
-        if (m_triggeredMusic == "")
+        if (m_triggeredMusic != "")
+        {
+            string name = m_triggeredMusic;
+            m_triggeredMusic = "";
+            StartMusic(name);
             return;
-        string name = m_triggeredMusic;
-        m_triggeredMusic = "";
-        StartMusic(name);
+        }
+        EnvSetup env = EnvMan.instance ? EnvMan.instance.GetCurrentEnvironment() : null;
+        if (env != null && env.m_music != "" && m_currentMusic == null && m_queuedMusic == null)
+            StartMusic(env.m_music);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's audio (AudioClip sample storage, AudioSource play state timed by the clock, AudioListener, AudioMixer parameters) and UnityWebRequest for local audio files; nothing is heard.
+// Stand-in for UnityEngine's audio (AudioClip sample storage, AudioSource play state timed by the clock, AudioListener, AudioMixer parameters) and UnityWebRequest for local audio files (WAV decoded here, Ogg Vorbis by the NVorbis package); nothing is heard.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -158,7 +158,7 @@ namespace UnityEngine.Networking
         internal override void Complete(byte[] bytes)
         {
             base.Complete(bytes);
-            clip = DecodeWav(bytes) ?? new AudioClip { loadState = AudioDataLoadState.Failed };
+            clip = (type == AudioType.OGGVORBIS ? DecodeOgg(bytes) : DecodeWav(bytes)) ?? new AudioClip { loadState = AudioDataLoadState.Failed };
             clip.name = Path.GetFileNameWithoutExtension(new Uri(uri).LocalPath);
         }
         public static AudioClip GetContent(UnityWebRequest www)
@@ -167,6 +167,24 @@ namespace UnityEngine.Networking
             if (!handler.isDone) throw new InvalidOperationException("The request has not finished.");
             return handler.clip;
         }
+        // Ogg Vorbis, decoded whole by NVorbis; a stream it cannot read is not decoded.
+        static AudioClip DecodeOgg(byte[] b)
+        {
+            try
+            {
+                using var reader = new NVorbis.VorbisReader(new MemoryStream(b ?? Array.Empty<byte>()), true);
+                var samples = new List<float>();
+                var buffer = new float[4096 * reader.Channels];
+                for (int n; (n = reader.ReadSamples(buffer, 0, buffer.Length)) > 0;) samples.AddRange(new ArraySegment<float>(buffer, 0, n));
+                int frames = samples.Count / reader.Channels;
+                if (frames <= 0) return null;
+                AudioClip clip = AudioClip.Create("", frames, reader.Channels, reader.SampleRate, false);
+                clip.SetData(samples.ToArray(), 0);
+                return clip;
+            }
+            catch (Exception e) when (e is ArgumentException or InvalidDataException or EndOfStreamException or NotSupportedException) { return null; }
+        }
+
         // RIFF/WAVE with 16-bit PCM samples only; anything else is not decoded.
         static AudioClip DecodeWav(byte[] b)
         {

@@ -52,6 +52,20 @@ namespace UnityEngine
             gameObject.layer = other.gameObject.layer;
         }
 
+        // The engine's draw at the end of a frame: each active, enabled camera renders once, in the order made;
+        // a callback's exception is reported and the next camera renders.
+        internal static void RenderEnabled()
+        {
+            cameras.RemoveAll(c => !c);
+            for (int i = 0, count = cameras.Count; i < count && i < cameras.Count; i++)
+            {
+                Camera c = cameras[i];
+                if (!c || !c.isActiveAndEnabled) continue;
+                try { c.Render(); }
+                catch (Exception e) { EngineLoop.Report(e); }
+            }
+        }
+
         // Runs the render callbacks; nothing is drawn.
         public void Render()
         {

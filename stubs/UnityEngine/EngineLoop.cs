@@ -1,4 +1,4 @@
-// Our own frame loop for the UnityEngine stand-in (not a Unity API): advances Time and sends Start, FixedUpdate, Update and LateUpdate, runs physics, coroutines, Invoke and deferred Destroy.
+// Our own frame loop for the UnityEngine stand-in (not a Unity API): advances Time and sends Start, FixedUpdate, Update and LateUpdate, runs physics, coroutines, Invoke and deferred Destroy, then renders the enabled cameras.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -77,6 +77,7 @@ namespace UnityEngine
                 s_destroyQueue.Remove(entry);
                 Object.DestroyNow(entry.obj);
             }
+            Camera.RenderEnabled();
             Input.EndFrame();
         }
 

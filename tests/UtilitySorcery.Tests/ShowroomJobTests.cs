@@ -5,6 +5,7 @@ using System.Linq;
 using ElbeTec.Dreams;
 using UnityEngine;
 using UnityEngine.UI;
+using UtilitySorcery.Example;
 using Xunit;
 
 namespace UtilitySorcery.Tests
@@ -30,8 +31,13 @@ namespace UtilitySorcery.Tests
         public void ShowroomPlacesAMarkerSetsItsTypesAndExportsThem()
         {
             using var world = DebugWorld();
-            var hammer = world.Player.GetInventory().AddItem(ZNetScene.instance.GetPrefab("Hammer"), 1);
-            world.Player.EquipItem(hammer);
+            // The hammer lying by the spawn point, picked up and taken in hand from the hotbar.
+            Look(world, StandInWorld.Hammer);
+            UnityEngine.Input.Press(KeyCode.E);
+            world.Frames(3);
+            var hammer = world.Player.GetInventory().GetAllItems().Single(i => i.m_shared.m_name == "$item_hammer");
+            UnityEngine.Input.Press(KeyCode.Alpha1 + hammer.m_gridPos.x);
+            world.Frames(3);
             world.Type("sorcery dream showroom forestcrypt");
             world.Frames(150);
             Vector3 landing = world.Player.transform.position;
@@ -122,34 +128,21 @@ namespace UtilitySorcery.Tests
             Assert.Equal(new[] { "Enemy", "Exit" }, new DreamMarkerWorkspace(folder).Data.Markers(room).Single().Types);
         }
 
-        /// <summary>The log's dream music lines name the missing track files; the game's own music, ambient
-        /// loop and weather sounds stand aside in the dream and come back on waking.</summary>
+        /// <summary>The dungeon track (its intro, then the loop) and the crypt's loop replace the game's music,
+        /// ambient loop and weather sounds in the dream, and waking hands them back.</summary>
         [Fact]
-        public void DreamTakesOverMusicAndAmbienceWithoutItsFilesAndWakingHandsThemBack()
+        public void DreamTakesOverMusicAndAmbienceAndWakingHandsThemBack()
         {
-            using var world = new TestWorld();
-            string config = Path.Combine(world.DataFolder, "BepInEx/config/torrorex.utilitysorcery.cfg");
-            File.WriteAllText(config, File.ReadAllText(config).Replace("EnableCommands = false", "EnableCommands = true"));
-            world.Type("sorcery config reload");
-            // The game's day: its weather with a loop and a sound, and its music.
-            AudioClip Clip(string name) => AudioClip.Create(name, 44100, 1, 44100, false);
-            var weather = new GameObject("rain");
-            weather.AddComponent<AudioSource>();
-            var clear = new EnvSetup { m_name = "Clear", m_ambientLoop = Clip("wind"), m_envObject = weather };
-            EnvMan.instance.m_environments.Add(clear);
-            EnvSetup crypt = EnvMan.instance.m_environments.Find(e => e.m_name == "Crypt");
-            crypt.m_ambientLoop = Clip("crypt");
-            crypt.m_fogColorNight = Color.red;
-            EnvMan.instance.SetForceEnvironment("Clear");
-            MusicMan.instance.m_music.Add(new MusicMan.NamedMusic { m_name = "meadows", m_clips = new[] { Clip("meadows") } });
-            MusicMan.instance.TriggerMusic("meadows");
+            using var world = new TestWorld(ProgressionJobTests.DebugFolder());
             var music = typeof(MusicMan).GetField("m_currentMusic", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
             var loop = (AudioSource)typeof(AudioMan).GetField("m_ambientLoopSource", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(AudioMan.instance);
             string Music() => ((MusicMan.NamedMusic)music.GetValue(MusicMan.instance))?.m_name;
+            // The crypt's night fog tells the dream's render from the world's.
+            EnvMan.instance.m_environments.Find(e => e.m_name == "Crypt").m_fogColorNight = Color.red;
             for (int i = 0; i < 150 && !DreamRunManager.Current.CanOpenShowroom; i++) EngineLoop.RunSeconds(0.2f, 0.02f);
             Assert.Equal("meadows", Music());
             Assert.Equal("wind", loop.clip.name);
-            var rain = ((GameObject)typeof(EnvMan).GetField("m_currentEnvObject", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+            var weather = ((GameObject)typeof(EnvMan).GetField("m_currentEnvObject", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
                 .GetValue(EnvMan.instance)).GetComponent<AudioSource>();
 
             world.Type("sorcery dream create");
@@ -158,21 +151,24 @@ namespace UtilitySorcery.Tests
             for (int i = 0; i < 200 && !(DreamRunManager.Current.Active && world.Type("sorcery dream status").Contains("state=Active")); i++)
                 EngineLoop.RunSeconds(0.2f, 0.02f);
             EngineLoop.RunSeconds(5f, 0.02f);
-            Assert.Contains("[DreamMusic] The Northern Path unavailable; dungeon music will remain silent: missing local file:", world.Output);
-            Assert.Contains("[DreamMusic] Campfire harp unavailable", world.Output);
+            // The host prints what is heard: the intro, then the loop.
+            Assert.Matches(@"\[Heard\] music: UtilitySorcery\.Dreams\.TheNorthernPath\.Intro\r?\n(.*\n)*\[Heard\] music: UtilitySorcery\.Dreams\.TheNorthernPath\r?\n",
+                world.Output);
+            Assert.DoesNotContain("[DreamMusic] The Northern Path unavailable", world.Output);
             Assert.Contains("[DreamAmbient] profile=Crypt", world.Output);
-            // The dungeon stays silent and the game's music cannot start; the crypt's loop replaces the wind.
-            Assert.Null(Music());
+            Assert.Contains("[DreamAtmosphere] profile=Crypt", world.Output);
+            // The game's music cannot start; the crypt's loop replaces the wind.
+            Assert.Equal("UtilitySorcery.Dreams.TheNorthernPath", Music());
             Assert.True(MusicMan.instance.StartMusic("meadows"));
             EngineLoop.RunSeconds(1f, 0.02f);
-            Assert.Null(Music());
+            Assert.Equal("UtilitySorcery.Dreams.TheNorthernPath", Music());
             Assert.Equal("crypt", loop.clip.name);
-            Assert.True(rain.mute);
-            // The main camera renders with the crypt's night fog, and the world's own fog after it.
+            Assert.True(weather.mute);
+            // The frame's render of the main camera has the crypt's night fog, and the world's own fog after it.
             Color fog = default, outside = RenderSettings.fogColor;
             Camera.CameraCallback read = c => fog = RenderSettings.fogColor;
             Camera.onPreCull += read;
-            try { Camera.main.Render(); }
+            try { world.Frames(1); }
             finally { Camera.onPreCull -= read; }
             Assert.Equal(Color.red, fog);
             Assert.Equal(outside, RenderSettings.fogColor);
@@ -182,9 +178,7 @@ namespace UtilitySorcery.Tests
                 EngineLoop.RunSeconds(0.2f, 0.02f);
             EngineLoop.RunSeconds(5f, 0.02f);
             Assert.Equal("wind", loop.clip.name);
-            Assert.False(rain.mute);
-            MusicMan.instance.StartMusic("meadows");
-            EngineLoop.RunSeconds(1f, 0.02f);
+            Assert.False(weather.mute);
             Assert.Equal("meadows", Music());
         }
 
