@@ -9,7 +9,7 @@ namespace UtilitySorcery.Example
     public static class Program
     {
         private const string Verbs =
-            "Host verbs: press KEY | hold KEY | release KEY | scroll DELTA | look X Y Z | wait SECONDS | where | screen | click N | use ITEM | craft ITEM | help. " +
+            "Host verbs: press KEY | hold KEY | release KEY | scroll DELTA | look X Y Z | wait SECONDS | where | screen | click N | use ITEM | craft ITEM. " +
             "Any other line is typed into the game console (e.g. `sorcery`, `sorcery config reload`).";
 
         public static int Main(string[] args)
@@ -78,9 +78,6 @@ namespace UtilitySorcery.Example
                     if (InventoryGui.instance.SelectRecipe(words[1])) InventoryGui.instance.PressCraft();
                     else System.Console.WriteLine("No recipe for " + words[1]);
                     break;
-                case "help" when words.Length == 1:
-                    System.Console.WriteLine(Verbs);
-                    return true;
                 default:
                     return false;
             }

@@ -1,5 +1,5 @@
-// The host's eyes and mouse on the game's UI: `screen` prints the open UI under the root canvases as text,
-// `click N` points the mouse at entry N and presses the left button there, as a player would.
+// The host's eyes and mouse on the game's UI: `screen` prints the open UI under the outermost active canvases
+// (the HUD's among them) as text, `click N` points the mouse at entry N and presses the left button there, as a player would.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -25,7 +25,7 @@ namespace UtilitySorcery.Example
             var lines = new List<string>();
             targets = new List<Target>();
             foreach (Canvas canvas in Object.FindObjectsByType<Canvas>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
-                if (canvas.transform.parent == null && canvas.isActiveAndEnabled)
+                if (canvas.isActiveAndEnabled && !(canvas.transform.parent && canvas.transform.parent.GetComponentInParent<Canvas>(true)))
                     Walk(canvas.transform, canvas.GetComponent<RectTransform>(), lines, targets);
             return lines;
         }

@@ -1,5 +1,5 @@
 // The host's part for the items and the two creatures: what the game's prefabs carry that the plug-in's items,
-// deer and bear rely on (meshes, the bear's slam), a workbench by the spawn, and a black
+// deer and bear rely on (meshes, the bear's slam), a workbench by the spawn, the potion's mushrooms and honey, and a black
 // forest with its natural spawn system.
 using UnityEngine;
 
@@ -12,6 +12,7 @@ namespace UtilitySorcery.Example
 
         public static readonly Vector3 Workbench = new Vector3(-3f, 0f, -3f);
         public static readonly Vector3 Knife = new Vector3(-6f, 0.15f, -6f);
+        public static readonly Vector3 Mushrooms = new Vector3(-2.5f, 0.15f, 0.5f), Honey = new Vector3(-2.5f, 0.15f, -0.8f);
 
         /// <summary>Centre of the black forest: in the active area, beyond the creatures' view of the spawn point.</summary>
         public static readonly Vector3 BlackForest = new Vector3(0f, 0f, 128f);
@@ -55,6 +56,16 @@ namespace UtilitySorcery.Example
             workbench.AddComponent<BoxCollider>().center = new Vector3(0f, 0.5f, 0f);
             Object.Instantiate(knife.gameObject, Knife, Quaternion.identity);
 
+            // The dream potion's hand recipe takes a mushroom and honey: a pile of three of each lies beside the spawn point.
+            var mushroom = Item("Mushroom", "$item_mushroomcommon", ItemDrop.ItemData.ItemType.Material, 50);
+            var honey = Item("Honey", "$item_honey", ItemDrop.ItemData.ItemType.Material, 50);
+            foreach (var (item, at) in new[] { (mushroom, Mushrooms), (honey, Honey) })
+            {
+                var pile = Object.Instantiate(item, at, Quaternion.identity).GetComponent<ItemDrop>();
+                pile.m_itemData.m_stack = 3;
+                pile.Save();
+            }
+
             // The black forest, with the game's spawn system and its base list of bear rows.
             var forest = new GameObject("BlackForest");
             forest.transform.position = BlackForest;
@@ -85,10 +96,16 @@ namespace UtilitySorcery.Example
             var model = new GameObject("model");
             model.transform.SetParent(prefab.transform, false);
             model.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = prefab.name, bounds = new Bounds(Vector3.zero, Vector3.one * size) };
-            var material = new Material(Shader.Find("Standard")) { name = prefab.name };
+            model.AddComponent<MeshRenderer>().sharedMaterial = ItemMaterial(prefab.name);
+        }
+
+        /// <summary>The game's item material: a surface texture, and emission that is off until a mod turns it on.</summary>
+        private static Material ItemMaterial(string name)
+        {
+            var material = new Material(Shader.Find("Standard")) { name = name, mainTexture = new Texture2D(4, 4) { name = name } };
             material.SetColor("_EmissionColor", Color.black);
             material.SetTexture("_EmissionMap", null);
-            model.AddComponent<MeshRenderer>().sharedMaterial = material;
+            return material;
         }
     }
 }

@@ -77,9 +77,7 @@ namespace UtilitySorcery.Example
             foreach (string environment in new[] { "Crypt", "SunkenCrypt", "Misty" })
                 EnvMan.instance.m_environments.Add(new EnvSetup { m_name = environment });
 
-            // The potion's recipe, the loot the catalog names and the bosses of the boss floors.
-            Item("Mushroom", "$item_mushroomcommon", ItemDrop.ItemData.ItemType.Material, 50);
-            Item("Honey", "$item_honey", ItemDrop.ItemData.ItemType.Material, 50);
+            // The loot the catalog names and the bosses of the boss floors (the potion's recipe is in StandInWorld.Content.cs).
             var raspberry = Item("Raspberry", "$item_raspberries", ItemDrop.ItemData.ItemType.Consumable, 50).GetComponent<ItemDrop>().m_itemData.m_shared;
             raspberry.m_food = 7f;
             raspberry.m_foodStamina = 20f;
@@ -89,12 +87,12 @@ namespace UtilitySorcery.Example
             Gear("Torch", "$item_torch", ItemDrop.ItemData.ItemType.Torch);
             foreach (string boss in new[] { "Eikthyr", "gd_king", "Bonemass" })
                 Creature<Humanoid>(boss, Character.Faction.Boss).AddComponent<MonsterAI>();
-            // Finds, offers and the fragment (a crystal) show the item's own model.
+            // Finds, offers and the fragment (a crystal) show the item's own model, in the game's item material.
             foreach (string item in new[] { "Raspberry", "NeckTailGrilled", "Club", "ShieldWood", "Torch", "ArrowWood", "Coins", "Crystal", "MeadHealthMinor" })
             {
                 var model = ObjectDB.instance.GetItemPrefab(item);
                 model.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = item, vertices = Corners(new Vector3(0.3f, 0.3f, 0.3f)) };
-                model.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = item };
+                model.AddComponent<MeshRenderer>().sharedMaterial = ItemMaterial(item);
             }
         }
 

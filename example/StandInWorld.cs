@@ -42,7 +42,8 @@ namespace UtilitySorcery.Example
             Host = new GameObject("_GameMain");
             ZNet.StartLocalServer(Host);
             Host.AddComponent<ObjectDB>();
-            Host.AddComponent<ZoneSystem>();
+            // The flat ground lies at height 0, above the sea as the land around the game's spawn does.
+            Host.AddComponent<ZoneSystem>().m_waterLevel = -10f;
             Host.AddComponent<EnvMan>();
             Host.AddComponent<AudioMan>();
             Host.AddComponent<MusicMan>();

@@ -301,7 +301,7 @@ public class Player : Humanoid
     public Skills GetSkills() => m_skills;
     public override void RaiseSkill(Skills.SkillType skill, float value = 1f) { if (m_skills) m_skills.RaiseSkill(skill, value); }
     public override float GetSkillFactor(Skills.SkillType skill) => m_skills ? m_skills.GetSkillFactor(skill) : 0f;
-    public void OnSkillLevelup(Skills.SkillType skill, float level) => Message(MessageHud.MessageType.TopLeft, "$msg_skillup " + skill + ": " + (int)level);
+    public void OnSkillLevelup(Skills.SkillType skill, float level) => Message(MessageHud.MessageType.TopLeft, "$msg_skillup $skill_" + skill.ToString().ToLowerInvariant() + ": " + (int)level);
 
     public bool InGodMode() => m_godMode;
     public void SetGodMode(bool godMode) => m_godMode = godMode;

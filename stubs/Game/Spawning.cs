@@ -115,7 +115,9 @@ public class SpawnSystem : MonoBehaviour
             point = transform.position + RandomOffset(m_spawnRadius);
             if (ZoneSystem.instance)
                 point.y = ZoneSystem.instance.GetGroundHeight(point);
-            if (point.y < critter.m_minAltitude || point.y > critter.m_maxAltitude)
+            // Altitude is the height above the water level.
+            float altitude = point.y - (ZoneSystem.instance ? ZoneSystem.instance.m_waterLevel : Floating.c_waterLevel);
+            if (altitude < critter.m_minAltitude || altitude > critter.m_maxAltitude)
                 continue;
             if (WorldGenerator.instance != null && (WorldGenerator.instance.GetBiome(point) & critter.m_biome) == 0)
                 continue;

@@ -1,4 +1,4 @@
-// Stand-in for the game's world queries: Vector2i, Heightmap (biomes), WorldGenerator, ZoneSystem (zones, ground height, global keys, locations) and GlobalKeys.
+// Stand-in for the game's world queries: Vector2i, Heightmap (biomes), WorldGenerator, ZoneSystem (zones, ground height, water level, global keys, locations) and GlobalKeys.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -99,6 +99,8 @@ public class ZoneSystem : MonoBehaviour
     public const float c_ZoneSize = 64f;
     public static ZoneSystem instance;
 
+    // The sea's surface: altitudes (as the spawn rows' limits) are measured above it.
+    public float m_waterLevel = Floating.c_waterLevel;
     public Dictionary<string, Vector3> m_locationIcons = new Dictionary<string, Vector3>();
     private readonly HashSet<string> m_globalKeys = new HashSet<string>();
 

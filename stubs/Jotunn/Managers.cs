@@ -2,7 +2,7 @@
 // Host entries (the real ones are raised by Jotunn's own game hooks), to be called by the host as the game comes up:
 //   PrefabManager.Instance.RaiseVanillaPrefabsAvailable()      - OnVanillaPrefabsAvailable
 //   CreatureManager.Instance.RaiseVanillaCreaturesAvailable()  - OnVanillaCreaturesAvailable
-//   LocalizationManager.Instance.RaiseLocalizationAdded()      - loads Translations/<Language>/*.json under Paths.PluginPath, pushes words to the game, raises OnLocalizationAdded
+//   LocalizationManager.Instance.RaiseLocalizationAdded()      - loads Translations/<Language>/*.json under Paths.PluginPath, pushes words (and the skills' names) to the game, raises OnLocalizationAdded
 //   GUIManager.Instance.RaiseCustomGUIAvailable()              - (re)creates CustomGUIFront/Back, raises OnCustomGUIAvailable
 //   SynchronizationManager.Instance.RaiseConfigurationSynchronized(initial, guids) - OnConfigurationSynchronized
 //   Jotunn.Main.Unload()                                      - the process ends: every manager forgets what was registered
@@ -250,6 +250,7 @@ namespace Jotunn.Managers
         internal static void Unload() { instance = null; }
 
         private readonly Dictionary<string, Skills.SkillDef> skills = new Dictionary<string, Skills.SkillDef>(StringComparer.Ordinal);
+        private readonly Dictionary<Skills.SkillType, string> names = new Dictionary<Skills.SkillType, string>();
 
         // The skill type is a stable hash of the identifier, so it is the same on every start.
         public Skills.SkillType AddSkill(SkillConfig skillConfig)
@@ -264,6 +265,8 @@ namespace Jotunn.Managers
                 m_increseStep = skillConfig.IncreaseStep
             };
             skills.Add(skillConfig.Identifier, def);
+            names.Add(def.m_skill, skillConfig.Name ?? skillConfig.Identifier);
+            AddNameWords();
             var holders = Player.GetAllPlayers().Select(p => p.GetComponent<Skills>()).ToList();
             if (ZNetScene.instance && ZNetScene.instance.GetPrefab("Player") is GameObject prefab && prefab) holders.Add(prefab.GetComponent<Skills>());
             foreach (var holder in holders.Where(h => h && !h.m_skillData.Contains(def))) holder.m_skillData.Add(def);
@@ -271,6 +274,13 @@ namespace Jotunn.Managers
         }
 
         public Skills.SkillDef GetSkill(string identifier) => identifier != null && skills.TryGetValue(identifier, out var def) ? def : null;
+
+        // The game names a skill by the word skill_<type>; each registered skill's word is its name, translated.
+        internal void AddNameWords()
+        {
+            foreach (var pair in names)
+                global::Localization.instance.AddWord("skill_" + pair.Key.ToString().ToLowerInvariant(), global::Localization.instance.Localize(pair.Value));
+        }
     }
 
     public sealed class LocalizationManager
@@ -297,6 +307,7 @@ namespace Jotunn.Managers
             string selected = global::Localization.instance.GetSelectedLanguage();
             foreach (var pair in localization.GetTranslations("English").Concat(localization.GetTranslations(selected)).ToList())
                 global::Localization.instance.AddWord(pair.Key, pair.Value);
+            SkillManager.Instance.AddNameWords();
             OnLocalizationAdded?.Invoke();
         }
 

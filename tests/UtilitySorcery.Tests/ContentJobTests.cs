@@ -97,6 +97,11 @@ namespace UtilitySorcery.Tests
             Assert.Contains("Runic deer changed: 2", world.Type("sorcery deer remove"));
             world.Frames(2);
             Assert.Empty(RunicDeerDamageController.Instances);
+
+            // Left to itself, the black forest's spawn system places one on its ground, which lies above the water level.
+            world.World.BlackForestSpawns.m_spawnLists.SelectMany(list => list.m_spawners).Single(row => row.m_name == "TorrorexUS_RunicDeer").m_spawnChance = 100f;
+            world.Frames(250);
+            Assert.Contains(RunicDeerDamageController.Instances, natural => Vector3.Distance(natural.transform.position, StandInWorld.BlackForest) < 60f);
         }
 
         [Fact]

@@ -14,6 +14,8 @@ namespace UtilitySorcery.Tests
             {
                 Assert.Contains("Registered native skills torrorex.utilitysorcery.skill.shift, torrorex.utilitysorcery.skill.telekinesis; abilities=2", world.Output);
                 Assert.DoesNotContain("initialization failed", world.Output);
+                // The item visuals find the game's item material on every source item.
+                Assert.DoesNotContain("could not be fully applied", world.Output);
                 Assert.True(world.World.Plugin.enabled);
                 Assert.Contains(Harmony.GetAllPatchedMethods(), method => method.DeclaringType == typeof(Player));
                 string help = world.Type("help");

@@ -142,7 +142,10 @@ namespace UtilitySorcery.Tests
             {
                 var skill = SkillManager.Instance.GetSkill("torrorex.utilitysorcery.skill." + id);
                 Assert.Contains(world.Player.GetSkills().m_skillData, def => def.m_skill == skill.m_skill);
-                Assert.Contains("XP applied: True", world.Type("rus_debug xp " + id + " 30"));
+                string xp = world.Type("rus_debug xp " + id + " 30");
+                Assert.Contains("XP applied: True", xp);
+                // The level-up message names the skill as registered, translated.
+                Assert.Contains("[msg_skillup] " + char.ToUpperInvariant(id[0]) + id[1..] + ": 1", xp);
                 Assert.Equal(1f, world.Player.GetSkills().GetSkillLevel(skill.m_skill));
                 Assert.Contains(id + " level: 1", world.Type("rus_debug level " + id));
             }
