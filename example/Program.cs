@@ -9,7 +9,7 @@ namespace UtilitySorcery.Example
     public static class Program
     {
         private const string Verbs =
-            "Host verbs: press KEY | hold KEY | release KEY | scroll DELTA | look X Y Z | wait SECONDS | where | screen | click N | use ITEM | craft ITEM | help. " +
+            "Host verbs: press KEY | hold KEY | release KEY | scroll DELTA | look X Y Z | wait SECONDS | where | screen | click N | use ITEM | craft ITEM | drag ITEM X Y | help. " +
             "Any other line is typed into the game console (e.g. `sorcery`, `sorcery config reload`).";
 
         public static int Main(string[] args)
@@ -67,11 +67,23 @@ namespace UtilitySorcery.Example
                         "Player at {0} facing {1}; health {2:0.#}, stamina {3:0.#}; effects: {4}", player.transform.position,
                         player.transform.forward, player.GetHealth(), player.GetStamina(),
                         string.Join(", ", player.GetSEMan().GetStatusEffects().ConvertAll(effect => effect.name))));
+                    // And the inventory as its screen shows it: each item's prefab, stack, grid cell and whether it is equipped.
+                    var items = player.GetInventory().GetAllItems().ConvertAll(i => string.Format(CultureInfo.InvariantCulture, "{0} x{1} at {2},{3}{4}",
+                        i.m_dropPrefab ? i.m_dropPrefab.name : i.m_shared.m_name, i.m_stack, i.m_gridPos.x, i.m_gridPos.y, i.m_equipped ? " equipped" : ""));
+                    System.Console.WriteLine("Inventory: " + (items.Count == 0 ? "empty" : string.Join("; ", items)));
                     return true;
                 case "use" when words.Length == 2:
                     // The inventory screen's right click on the first item of that prefab.
                     var item = world.Player.GetInventory().GetAllItems().Find(i => i.m_dropPrefab && i.m_dropPrefab.name == words[1]);
                     if (item != null) world.Player.UseItem(null, item, true);
+                    break;
+                case "drag" when words.Length == 4:
+                    // The inventory screen's drag of the first item of that prefab onto grid cell X Y.
+                    Inventory inventory = world.Player.GetInventory();
+                    var dragged = inventory.GetAllItems().Find(i => i.m_dropPrefab && i.m_dropPrefab.name == words[1]);
+                    int x = int.Parse(words[2], CultureInfo.InvariantCulture), y = int.Parse(words[3], CultureInfo.InvariantCulture);
+                    if (dragged == null || !inventory.MoveItemToThis(inventory, dragged, dragged.m_stack, x, y))
+                        System.Console.WriteLine("Cannot drag " + words[1] + " to " + words[2] + "," + words[3]);
                     break;
                 case "craft" when words.Length == 2:
                     // The open crafting panel's click on the recipe of that item, then on Craft.

@@ -1,5 +1,6 @@
 // The host's part for recall and impulse: the spear's throw (its secondary attack) and the bow's shot with
-// their projectile prefabs, and an archery target in the scenery west of the spawn point.
+// their projectile prefabs, an archery target in the scenery west of the spawn point, and a spear, a bow and
+// arrows lying on the ground south-west of the spawn point.
 using UnityEngine;
 
 namespace UtilitySorcery.Example
@@ -42,6 +43,14 @@ namespace UtilitySorcery.Example
             target.AddComponent<WearNTear>().m_health = 1000f;
             Register(target);
             UnityEngine.Object.Instantiate(target, new Vector3(-15f, 1f, 0f), Quaternion.identity, Host.transform);
+
+            // West of the workbench, in a row: a spear, a bow and a stack of arrows lying on the ground.
+            UnityEngine.Object.Instantiate(spear, new Vector3(-6f, 0.15f, -3f), Quaternion.identity);
+            UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Bow"), new Vector3(-7f, 0.15f, -3f), Quaternion.identity);
+            var arrows = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("ArrowWood"), new Vector3(-8f, 0.15f, -3f), Quaternion.identity)
+                .GetComponent<ItemDrop>();
+            arrows.m_itemData.m_stack = 20;
+            arrows.Save();
         }
 
         private GameObject Shot(string name, Projectile.ProjectileType type, bool respawnItem)

@@ -151,12 +151,12 @@ public class Inventory
         return true;
     }
 
+    // A whole stack leaves the list with its count untouched, as RemoveItem(item) does; a part lowers the count.
     public bool RemoveItem(ItemDrop.ItemData item, int amount)
     {
         if (!m_inventory.Contains(item)) return false;
-        amount = Mathf.Min(item.m_stack, amount);
+        if (amount >= item.m_stack) return RemoveItem(item);
         item.m_stack -= amount;
-        if (item.m_stack <= 0) m_inventory.Remove(item);
         Changed();
         return true;
     }

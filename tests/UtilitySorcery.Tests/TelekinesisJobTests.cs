@@ -98,23 +98,32 @@ namespace UtilitySorcery.Tests
             Assert.True(world.World.Wood.transform.position.z > 10f, "the wood flew at the deer: " + world.World.Wood.transform.position);
             Assert.True(deer.GetHealth() < health, world.Output);
 
+            // From a stack one stone flies and the rest stays; the last one leaves its cell and flies as it is.
             Inventory inventory = world.Player.GetInventory();
             ItemDrop.ItemData stones = world.World.Stone.m_itemData.Clone();
-            stones.m_stack = 3;
+            stones.m_stack = 2;
             Assert.True(inventory.AddItem(stones, new Vector2i(7, 3)));
             world.Player.transform.position = new Vector3(0f, 0f, -20f);
             Look(world, new Vector3(0f, 1.5f, -30f));
             world.Frames(5);
-            Hold(world, KeyCode.G);
-            float farthest = 0f;
-            for (int frame = 0; frame < 40; frame++)
+            float Thrown()
             {
-                world.Frames(1);
-                foreach (ItemDrop drop in UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
-                    if (drop.name.StartsWith("Stone")) farthest = Math.Min(farthest, drop.transform.position.z);
+                Hold(world, KeyCode.G);
+                float farthest = 0f;
+                for (int frame = 0; frame < 40; frame++)
+                {
+                    world.Frames(1);
+                    foreach (ItemDrop drop in UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
+                        if (drop.name.StartsWith("Stone")) farthest = Math.Min(farthest, drop.transform.position.z);
+                }
+                return farthest;
             }
-            Assert.Equal(2, inventory.GetItemAt(7, 3).m_stack);
-            Assert.True(farthest < -25f, "a stone flew along the aim: " + farthest);
+            float first = Thrown();
+            Assert.Equal(1, inventory.GetItemAt(7, 3).m_stack);
+            Assert.True(first < -25f, "a stone flew along the aim: " + first);
+            float last = Thrown();
+            Assert.Null(inventory.GetItemAt(7, 3));
+            Assert.True(last < -25f, "the last stone flew along the aim: " + last);
         }
 
         [Fact]
