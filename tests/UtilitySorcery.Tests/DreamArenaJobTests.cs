@@ -33,7 +33,7 @@ namespace UtilitySorcery.Tests
                 Assert.Equal(wave, Challenge().activeWave);
                 for (int i = 0; i < 8 && Enemies().FirstOrDefault() is Character enemy; i++) WalkTo(world, enemy.transform.position);
                 Until(() => Challenge().waves[wave - 1], 10f);
-                Assert.True(Challenge().waves[wave - 1], world.Output.Substring(world.Output.Length - 3000));
+                Assert.True(Challenge().waves[wave - 1], world.Output.Substring(System.Math.Max(0, world.Output.Length - 3000)));
             }
             Assert.True(Challenge().completed);
             Assert.True(room.ExitAvailable(true));

@@ -42,12 +42,12 @@ namespace UtilitySorcery.Tests
                 .OrderBy(f => f.room == spawn ? 0 : 1).Take(2).ToArray();
             var first = Object.FindObjectsByType<DreamFindInteraction>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).First(f => f.name == finds[0].id);
             UseAt(world, spawn, finds[0].room, first.transform.position);
-            Assert.True(DreamFloorContent.AllFinds(Run.content).First(f => f.id == finds[0].id).taken, world.Output.Substring(world.Output.Length - 5000));
+            Assert.True(DreamFloorContent.AllFinds(Run.content).First(f => f.id == finds[0].id).taken, world.Output.Substring(System.Math.Max(0, world.Output.Length - 5000)));
             Assert.Equal(finds[0].amount, world.Player.GetInventory().GetAllItems().Where(i => i.m_dropPrefab.name == finds[0].prefab).Sum(i => i.m_stack));
             int coins = Coins(world);
             var second = Object.FindObjectsByType<DreamFindInteraction>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).First(f => f.name == finds[1].id);
             UseAt(world, finds[0].room, finds[1].room, second.transform.position, shift: true);
-            Assert.True(DreamFloorContent.AllFinds(Run.content).First(f => f.id == finds[1].id).taken, world.Output.Substring(world.Output.Length - 5000));
+            Assert.True(DreamFloorContent.AllFinds(Run.content).First(f => f.id == finds[1].id).taken, world.Output.Substring(System.Math.Max(0, world.Output.Length - 5000)));
             Assert.True(Coins(world) > coins);
         }
 
@@ -83,7 +83,7 @@ namespace UtilitySorcery.Tests
                 world.Frames(20);
             }
             var encounter = Run.content.encounter;
-            Assert.True(encounter.kind != DreamEncounterKind.Campfire, world.Output.Substring(world.Output.Length - 5000));
+            Assert.True(encounter.kind != DreamEncounterKind.Campfire, world.Output.Substring(System.Math.Max(0, world.Output.Length - 5000)));
             var club = world.Player.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == weapon.prefab);
             int coins = Coins(world);
             if (encounter.kind == DreamEncounterKind.Merchant)
@@ -92,7 +92,7 @@ namespace UtilitySorcery.Tests
                 var offer = Object.FindObjectsByType<DreamMerchantOffer>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).Where(o => o.Data.price <= coins).OrderBy(o => o.Data.price).First();
                 string id = offer.Data.id;
                 UseAt(world, encounter.room, encounter.room, offer.transform.position);
-                Assert.True(Run.content.encounter.offers.First(o => o.id == id).sold, world.Output.Substring(world.Output.Length - 5000));
+                Assert.True(Run.content.encounter.offers.First(o => o.id == id).sold, world.Output.Substring(System.Math.Max(0, world.Output.Length - 5000)));
                 Assert.Equal(coins - offer.Data.price, Coins(world));
                 return;
             }
@@ -104,7 +104,7 @@ namespace UtilitySorcery.Tests
             var npc = Object.FindObjectsByType<DreamCraftsman>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).First();
             UseAt(world, encounter.room, encounter.room, npc.transform.position + Vector3.up);
             string screen = string.Join("\n", UtilitySorcery.Example.ScreenText.Describe(out _));
-            Assert.True(screen.Contains("Upgrade"), screen + world.Output.Substring(world.Output.Length - 5000));
+            Assert.True(screen.Contains("Upgrade"), screen + world.Output.Substring(System.Math.Max(0, world.Output.Length - 5000)));
             { string c = Click("item_coins"); Assert.True(c == null, c + string.Join("\n", UtilitySorcery.Example.ScreenText.Describe(out _))); }
             EngineLoop.RunSeconds(1f, 0.02f);
             Assert.Equal(2, world.Player.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == weapon.prefab).m_quality);

@@ -176,7 +176,7 @@ namespace UtilitySorcery.Tests
             using var world = DebugWorld();
             world.Type("sorcery dream create");
             EngineLoop.RunSeconds(1f, 0.02f);
-            Assert.True(world.Output.Contains("Test floor created"), world.Output.Substring(world.Output.Length - 4000));
+            Assert.True(world.Output.Contains("Test floor created"), world.Output.Substring(System.Math.Max(0, world.Output.Length - 4000)));
             Assert.Contains("floor=1 state=Suspended", world.Type("sorcery dream status"));
             world.Type("sorcery dream list");
             EngineLoop.RunSeconds(1f, 0.02f);

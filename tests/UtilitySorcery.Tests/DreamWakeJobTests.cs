@@ -28,7 +28,7 @@ namespace UtilitySorcery.Tests
             Input.Press(KeyCode.E);
             DreamJobTests.Until(() => !DreamRunManager.Current.Active && world.Player.transform.position.y < 100f, 40f);
             EngineLoop.RunSeconds(2f, 0.02f);
-            Assert.True(world.Player.transform.position.y < 100f, world.Output.Substring(world.Output.Length - 4000));
+            Assert.True(world.Player.transform.position.y < 100f, world.Output.Substring(System.Math.Max(0, world.Output.Length - 4000)));
             string progression = world.Type("rus_debug progression");
             Assert.Contains("\"fragments\":" + (7 + carried), progression);
             Assert.Contains(run, progression);
