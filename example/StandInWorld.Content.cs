@@ -12,7 +12,7 @@ namespace UtilitySorcery.Example
 
         public static readonly Vector3 Workbench = new Vector3(-3f, 0f, -3f);
         public static readonly Vector3 Knife = new Vector3(-6f, 0.15f, -6f);
-        public static readonly Vector3 Mushrooms = new Vector3(-2.5f, 0.15f, 0.5f), Honey = new Vector3(-2.5f, 0.15f, -0.8f);
+        public static readonly Vector3 Mushrooms = new Vector3(-3f, 0.15f, 3.3f), Honey = new Vector3(-4f, 0.15f, 2f);
 
         /// <summary>Centre of the black forest: in the active area, beyond the creatures' view of the spawn point.</summary>
         public static readonly Vector3 BlackForest = new Vector3(0f, 0f, 128f);
@@ -56,7 +56,8 @@ namespace UtilitySorcery.Example
             workbench.AddComponent<BoxCollider>().center = new Vector3(0f, 0.5f, 0f);
             Object.Instantiate(knife.gameObject, Knife, Quaternion.identity);
 
-            // The dream potion's hand recipe takes a mushroom and honey: a pile of three of each lies beside the spawn point.
+            // The dream potion's hand recipe takes a mushroom and honey: a pile of three of each lies beside the spawn point,
+            // farther than the wood and the stone in front of it.
             var mushroom = Item("Mushroom", "$item_mushroomcommon", ItemDrop.ItemData.ItemType.Material, 50);
             var honey = Item("Honey", "$item_honey", ItemDrop.ItemData.ItemType.Material, 50);
             foreach (var (item, at) in new[] { (mushroom, Mushrooms), (honey, Honey) })
