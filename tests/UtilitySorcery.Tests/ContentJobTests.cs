@@ -99,7 +99,10 @@ namespace UtilitySorcery.Tests
             Assert.Empty(RunicDeerDamageController.Instances);
 
             // Left to itself, the black forest's spawn system places one on its ground, which lies above the water level.
-            world.World.BlackForestSpawns.m_spawnLists.SelectMany(list => list.m_spawners).Single(row => row.m_name == "TorrorexUS_RunicDeer").m_spawnChance = 100f;
+            // An earlier try may have rolled its 5 % already, so this try neither waits out the interval nor fails the roll.
+            var row = world.World.BlackForestSpawns.m_spawnLists.SelectMany(list => list.m_spawners).Single(spawner => spawner.m_name == "TorrorexUS_RunicDeer");
+            row.m_spawnChance = 100f;
+            row.m_spawnInterval = 0f;
             world.Frames(250);
             Assert.Contains(RunicDeerDamageController.Instances, natural => Vector3.Distance(natural.transform.position, StandInWorld.BlackForest) < 60f);
         }
