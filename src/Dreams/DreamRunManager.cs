@@ -932,7 +932,8 @@ internal sealed class DreamRunManager : MonoBehaviour
       return;
     }
     returning = false; ClearRequest(); Request("returned");
-    if (terminal) { run = null; settlementAuthorized = false; }
+    // A host answers at once: a "settle" reply that already began another return keeps its run.
+    if (terminal && !returning) { run = null; settlementAuthorized = false; }
   }
   private void PersistProfile()
   {

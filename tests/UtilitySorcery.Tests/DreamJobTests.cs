@@ -134,6 +134,9 @@ namespace UtilitySorcery.Tests
             Assert.True(world.Player.transform.position.y < 100f, world.Type("sorcery dream status"));
             Assert.Equal(level * 0.95f, skills.GetSkillLevel(Skills.SkillType.Clubs), 3);
             Assert.DoesNotContain("$msg_youdied", world.Output);
+            // The return then finishes cleanly: no lifecycle failure follows it.
+            EngineLoop.RunSeconds(2f, 0.02f);
+            Assert.DoesNotContain("Lifecycle failed", world.Output);
         }
 
         [Fact]
