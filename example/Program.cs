@@ -67,6 +67,11 @@ namespace UtilitySorcery.Example
                         "Player at {0} facing {1}; health {2:0.#}, stamina {3:0.#}; effects: {4}", player.transform.position,
                         player.transform.forward, player.GetHealth(), player.GetStamina(),
                         string.Join(", ", player.GetSEMan().GetStatusEffects().ConvertAll(effect => effect.name))));
+                    // And the living creatures in sight around it.
+                    foreach (Character other in Character.GetAllCharacters())
+                        if (other != player && !other.IsDead() && Vector3.Distance(other.transform.position, player.transform.position) < 30f)
+                            System.Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "Near: {0} at {1}; health {2:0.#}",
+                                Utils.GetPrefabName(other.gameObject), other.transform.position, other.GetHealth()));
                     return true;
                 case "use" when words.Length == 2:
                     // The inventory screen's right click on the first item of that prefab.

@@ -1,5 +1,5 @@
 // The host's part for the items and the two creatures: what the game's prefabs carry that the plug-in's items,
-// deer and bear rely on (meshes, the bear's slam), a workbench by the spawn, and a black
+// deer, bear and dream enemies rely on (meshes, the creatures' weapons), a workbench by the spawn, and a black
 // forest with its natural spawn system.
 using UnityEngine;
 
@@ -31,23 +31,23 @@ namespace UtilitySorcery.Example
             deer.GetComponent<AnimalAI>().m_hearRange = 1f;
 
             // The bears fight with their slam (an area attack) and carry it as a default item.
-            var slam = Prefab("bjorn_slam");
-            slam.AddComponent<ZNetView>();
-            var shared = slam.AddComponent<ItemDrop>().m_itemData.m_shared;
-            shared.m_name = "bjorn_slam";
-            shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
-            shared.m_skillType = Skills.SkillType.Unarmed;
-            shared.m_damages.m_blunt = 20f;
-            shared.m_attack.m_attackType = Attack.AttackType.Area;
-            shared.m_attack.m_attackRange = 3f;
-            shared.m_attack.m_attackStamina = 0f;
-            Register(slam);
+            var slam = CreatureWeapon("bjorn_slam", 20f, Attack.AttackType.Area, 3f);
             foreach (string name in new[] { "Bjorn", "Bjorn_sleeping" })
             {
                 var bear = ZNetScene.instance.GetPrefab(name);
                 var humanoid = bear.GetComponent<Humanoid>();
                 humanoid.m_defaultItems = new[] { slam };
                 humanoid.m_health = 300f;
+            }
+            // The dream's skeletons and trolls strike with their own sword and fists, as the game's do, and notice a
+            // player a room or two away, not across a whole floor.
+            foreach (var (name, weapon) in new[] { ("Skeleton", CreatureWeapon("skeleton_sword", 2f, Attack.AttackType.Horizontal, 1.5f)),
+                         ("Troll", CreatureWeapon("troll_punch", 3f, Attack.AttackType.Horizontal, 2f)) })
+            {
+                var creature = ZNetScene.instance.GetPrefab(name);
+                creature.GetComponent<Humanoid>().m_defaultItems = new[] { weapon };
+                creature.GetComponent<MonsterAI>().m_viewRange = 16f;
+                creature.GetComponent<MonsterAI>().m_hearRange = 8f;
             }
 
             // Behind the spawn point: a workbench, and a knife lying on the ground.
@@ -71,6 +71,23 @@ namespace UtilitySorcery.Example
             rows.m_spawners.Add(BearRow("Bjorn DAY", day: true));
             rows.m_spawners.Add(BearRow("Bjorn NIGHT", day: false));
             BlackForestSpawns.m_spawnLists.Add(rows);
+        }
+
+        /// <summary>A creature's own weapon, carried as a default item: blunt damage, no stamina cost.</summary>
+        private GameObject CreatureWeapon(string name, float blunt, Attack.AttackType type, float range)
+        {
+            var weapon = Prefab(name);
+            weapon.AddComponent<ZNetView>();
+            var shared = weapon.AddComponent<ItemDrop>().m_itemData.m_shared;
+            shared.m_name = name;
+            shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
+            shared.m_skillType = Skills.SkillType.Unarmed;
+            shared.m_damages.m_blunt = blunt;
+            shared.m_attack.m_attackType = type;
+            shared.m_attack.m_attackRange = range;
+            shared.m_attack.m_attackStamina = 0f;
+            Register(weapon);
+            return weapon;
         }
 
         private static SpawnSystem.SpawnData BearRow(string name, bool day) => new SpawnSystem.SpawnData

@@ -96,14 +96,18 @@ public class MonsterAI : BaseAI
     private Vector3 m_lastKnownTargetPos = Vector3.zero;
     private bool m_beenAtLastPos;
     private float m_timeSinceSensedTargetCreature;
+    private float m_timeSinceAttack = AttackPause;
+    private const float AttackPause = 1f;
 
     public Character GetTargetCreature() => m_targetCreature;
 
-    // Chases the sensed enemy and attacks it in range; without one it walks to where the enemy was last sensed.
+    // Chases the sensed enemy and attacks it in range, pausing a second between blows; without one it walks to where the
+    // enemy was last sensed.
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected override bool UpdateAI(float dt)
     {
         if (!base.UpdateAI(dt) || m_sleeping) return false;
+        m_timeSinceAttack += dt;
         Humanoid humanoid = m_character as Humanoid;
         UpdateTarget(humanoid, dt, out bool canHearTarget, out bool canSeeTarget);
         if (m_targetCreature)
@@ -114,7 +118,8 @@ public class MonsterAI : BaseAI
             {
                 StopMoving();
                 m_character.SetLookDir(m_targetCreature.transform.position - transform.position);
-                if (humanoid && !humanoid.InAttack()) humanoid.StartAttack(m_targetCreature, false);
+                if (humanoid && !humanoid.InAttack() && m_timeSinceAttack >= AttackPause && humanoid.StartAttack(m_targetCreature, false))
+                    m_timeSinceAttack = 0f;
             }
             return true;
         }

@@ -340,9 +340,9 @@ public class Humanoid : Character
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected virtual void Start()
     {
-        // The owner gives a creature the items it fights with.
+        // The owner gives a creature the items it fights with, in hand.
         if (Zdo == null || m_nview.IsOwner())
-            foreach (GameObject item in m_defaultItems) if (item) m_inventory.AddItem(item, 1);
+            foreach (GameObject item in m_defaultItems) if (item) EquipItem(m_inventory.AddItem(item, 1), false);
         SetupVisEquipment(m_visEquipment, false);
     }
 

@@ -60,7 +60,7 @@ namespace UtilitySorcery.Tests
         }
 
         /// <summary>Walks as a player does: looks at the point and holds the movement key until there, striking down
-        /// the dream's enemies that bar the way.</summary>
+        /// the dream's enemies that come within reach.</summary>
         internal static void WalkTo(TestWorld world, Vector3 point)
         {
             for (float time = 0f; time < 20f; time += 0.1f)
@@ -71,7 +71,7 @@ namespace UtilitySorcery.Tests
                 world.Player.SetLookDir(offset);
                 Input.Hold(KeyCode.W, true);
                 EngineLoop.RunSeconds(0.1f, 0.02f);
-                foreach (var body in Physics.OverlapSphere(world.Player.transform.position + offset.normalized + Vector3.up, 1f))
+                foreach (var body in Physics.OverlapSphere(world.Player.transform.position + Vector3.up, 2.5f))
                     if (body.GetComponent<Character>() is Character enemy && enemy != world.Player)
                     {
                         var hit = new HitData { m_attacker = world.Player.GetZDOID() };

@@ -44,6 +44,8 @@ namespace UtilitySorcery.Tests
             using (var world = DreamJobTests.DebugWorld())
             {
                 folder = world.DataFolder;
+                // The floor's enemies may strike while the player waits for its checkpoint; it outlasts them.
+                world.Player.SetGodMode(true);
                 DreamJobTests.EnterByPotion(world);
                 run = DreamRunManager.Current.RunId;
                 // Takes a find (one in the spawn room where there is one) and stays past a checkpoint; closing the game then saves the character.

@@ -152,6 +152,8 @@ namespace UtilitySorcery.Tests
             var rain = ((GameObject)typeof(EnvMan).GetField("m_currentEnvObject", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
                 .GetValue(EnvMan.instance)).GetComponent<AudioSource>();
 
+            // The floor's enemies strike the player meanwhile; it outlasts them.
+            world.Player.SetGodMode(true);
             world.Type("sorcery dream create");
             EngineLoop.RunSeconds(1f, 0.02f);
             world.Type("sorcery dream enter");
