@@ -71,6 +71,11 @@ namespace UtilitySorcery.Example
                     var items = player.GetInventory().GetAllItems().ConvertAll(i => string.Format(CultureInfo.InvariantCulture, "{0} x{1} at {2},{3}{4}",
                         i.m_dropPrefab ? i.m_dropPrefab.name : i.m_shared.m_name, i.m_stack, i.m_gridPos.x, i.m_gridPos.y, i.m_equipped ? " equipped" : ""));
                     System.Console.WriteLine("Inventory: " + (items.Count == 0 ? "empty" : string.Join("; ", items)));
+                    // And the living creatures in sight around it.
+                    foreach (Character other in Character.GetAllCharacters())
+                        if (other != player && !other.IsDead() && Vector3.Distance(other.transform.position, player.transform.position) < 30f)
+                            System.Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "Near: {0} at {1}; health {2:0.#}",
+                                Utils.GetPrefabName(other.gameObject), other.transform.position, other.GetHealth()));
                     return true;
                 case "use" when words.Length == 2:
                     // The inventory screen's right click on the first item of that prefab.
