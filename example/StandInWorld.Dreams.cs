@@ -13,6 +13,15 @@ namespace UtilitySorcery.Example
             // thin wall that closes a door. A room's connections face into the room; their order is by name.
             var hall = DungeonRoom("forestcrypt_hall", new Vector3Int(8, 6, 8), false, 1);
             Solid(hall.transform, "floor", new Vector3(0f, -3.1f, 0f), new Vector3(8f, 0.2f, 8f));
+            // The hall is walled on every side but for its 2 x 3 doorway, which a neighbour's door or an end cap meets.
+            foreach (float yaw in new[] { 0f, 90f, 180f, 270f })
+            {
+                var side = Child(hall.transform, "side");
+                side.transform.localRotation = Quaternion.Euler(0f, yaw, 0f);
+                Solid(side.transform, "wall", new Vector3(-2.5f, 0f, 3.9f), new Vector3(3f, 6f, 0.2f));
+                Solid(side.transform, "wall", new Vector3(2.5f, 0f, 3.9f), new Vector3(3f, 6f, 0.2f));
+                Solid(side.transform, "lintel", new Vector3(0f, 1.5f, 3.9f), new Vector3(2f, 3f, 0.2f));
+            }
             Connection(hall.transform, "door0", new Vector3(0f, -3f, 4f), 180f);
             Connection(hall.transform, "door1", new Vector3(4f, -3f, 0f), 270f);
             Connection(hall.transform, "door2", new Vector3(0f, -3f, -4f), 0f);

@@ -151,6 +151,8 @@ namespace UtilitySorcery.Example
                 piece.AddComponent<ZNetView>();
                 Register(piece);
             }
+            // The pickup sound plays from its own audio source.
+            ZNetScene.instance.GetPrefab("sfx_pickable_pick").AddComponent<AudioSource>();
             AddProgressionPrefabs();
             AddCastingPrefabs();
             AddTelekinesisPrefabs();

@@ -19,6 +19,7 @@ public class BaseAI : MonoBehaviour
     protected bool m_alerted;
     protected bool m_huntPlayer;
     protected bool m_sleeping;
+    private static readonly int s_solidMask = LayerMask.GetMask("Default", "terrain", "static_solid", "piece");
 
     protected virtual void Awake()
     {
@@ -63,11 +64,13 @@ public class BaseAI : MonoBehaviour
     {
         if (!target || !m_character) return false;
         float distance = Vector3.Distance(target.transform.position, transform.position);
-        // Within view range a target is heard when inside the hearing range, or seen when inside the view cone.
+        // Within view range a target is heard when inside the hearing range, or seen when inside the view cone; neither
+        // passes the ground, a wall or a piece between the eyes.
         Vector3 toTarget = target.transform.position - transform.position;
         toTarget.y = 0f;
         bool inView = toTarget.sqrMagnitude < 0.0001f || Vector3.Angle(transform.forward, toTarget) <= m_viewAngle * 0.5f;
-        return distance < m_viewRange && (distance < m_hearRange || inView);
+        return distance < m_viewRange && (distance < m_hearRange || inView) &&
+            !Physics.Linecast(m_character.GetEyePoint(), target.GetEyePoint(), s_solidMask, QueryTriggerInteraction.Ignore);
     }
 
     protected void MoveTowards(Vector3 point, bool run)
