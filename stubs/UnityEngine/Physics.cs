@@ -17,6 +17,17 @@ namespace UnityEngine
         static readonly HashSet<(Collider, Collider)> s_ignored = new HashSet<(Collider, Collider)>();
         static readonly bool[,] s_ignoredLayers = new bool[32, 32];
 
+        // The game's layer matrix: characters pass through non-solid pieces (finds, candles, the wake totem).
+        static Physics()
+        {
+            int nonSolid = LayerMask.NameToLayer("piece_nonsolid");
+            foreach (string name in new[] { "character", "character_net", "character_ghost", "character_noenv" })
+            {
+                int layer = LayerMask.NameToLayer(name);
+                s_ignoredLayers[nonSolid, layer] = s_ignoredLayers[layer, nonSolid] = true;
+            }
+        }
+
         public static void SyncTransforms() { }
 
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
