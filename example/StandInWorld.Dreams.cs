@@ -91,14 +91,23 @@ namespace UtilitySorcery.Example
                     AudioMan.instance.m_randomAmbients.Add(new AudioMan.BiomeAmbients { m_name = environment, m_randomAmbientClips = { Silence(environment.ToLowerInvariant() + " drip") } });
             }
 
+            // The native music of the merchant's and craftsman's rooms, under the asset id the dreams load it by.
+            AssetID.TryParse("bcbb47abc5cf48036909bff5c2eac5f8", out AssetID encounterMusic);
+            AssetRegistry.Register(encounterMusic, Silence("haldor"));
+
             // The loot the catalog names and the bosses of the boss floors (the potion's recipe is in StandInWorld.Content.cs).
             var raspberry = Item("Raspberry", "$item_raspberries", ItemDrop.ItemData.ItemType.Consumable, 50).GetComponent<ItemDrop>().m_itemData.m_shared;
             raspberry.m_food = 7f;
             raspberry.m_foodStamina = 20f;
             raspberry.m_foodBurnTime = 600f;
-            Gear("Club", "$item_club", ItemDrop.ItemData.ItemType.OneHandedWeapon).m_skillType = Skills.SkillType.Clubs;
+            // The loot weapons strike as the game's do: the club with blunt damage, the torch with blunt and fire.
+            var club = Gear("Club", "$item_club", ItemDrop.ItemData.ItemType.OneHandedWeapon);
+            club.m_skillType = Skills.SkillType.Clubs;
+            club.m_damages.m_blunt = 12f;
             Gear("ShieldWood", "$item_shield_wood", ItemDrop.ItemData.ItemType.Shield);
-            Gear("Torch", "$item_torch", ItemDrop.ItemData.ItemType.Torch);
+            var torch = Gear("Torch", "$item_torch", ItemDrop.ItemData.ItemType.Torch);
+            torch.m_damages.m_blunt = 4f;
+            torch.m_damages.m_fire = 4f;
             foreach (string boss in new[] { "Eikthyr", "gd_king", "Bonemass" })
                 Creature<Humanoid>(boss, Character.Faction.Boss).AddComponent<MonsterAI>();
             // Finds, offers and the fragment (a crystal) show the item's own model, in the game's item material.

@@ -1,4 +1,5 @@
-// The host's part for the trance: a chair beside the spawn point to sit on (look at it, press the game's Use).
+// The host's part for the trance: a chair beside the spawn point to sit on (look at it, press the game's Use), the
+// player's body, and the game's mist whose texture the trance borrows.
 using UnityEngine;
 
 namespace UtilitySorcery.Example
@@ -34,7 +35,17 @@ namespace UtilitySorcery.Example
                 var equipment = player.AddComponent<VisEquipment>();
                 equipment.m_bodyModel = body.AddComponent<SkinnedMeshRenderer>();
                 equipment.m_bodyModel.bones = bones.ToArray();
+                // The right hand, at the side of the chest, where a held or recalled weapon sits.
+                equipment.m_rightHand = Child(bone, "RightHand").transform;
+                equipment.m_rightHand.localPosition = new Vector3(0.35f, -0.1f, 0.25f);
             }
+
+            // The mist's particles draw with a material whose albedo map (a blank texture) the trance's mist borrows.
+            var mist = new Material(Shader.Find("Custom/LitParticles")) { name = "mistlands_mist" };
+            mist.SetTexture("_AlbedoMap", new Texture2D(4, 4));
+            var mistlandsMist = ZNetScene.instance.GetPrefab("vfx_mistlands_mist");
+            mistlandsMist.AddComponent<ParticleSystem>();
+            mistlandsMist.AddComponent<ParticleSystemRenderer>().sharedMaterial = mist;
         }
     }
 }

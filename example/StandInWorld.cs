@@ -1,11 +1,14 @@
 // The host's part: starts the stand-in game world, loads the plug-in as BepInEx does and raises Jotunn's
 // events as the game comes up. The example program and the tests share this one start.
 using System;
+using System.Globalization;
 using System.IO;
+using System.Reflection;
 using BepInEx;
 using ElbeTec;
 using Jotunn.Managers;
 using UnityEngine;
+using UnityEngine.Audio;
 using UnityEngine.Rendering;
 
 namespace UtilitySorcery.Example
@@ -45,7 +48,13 @@ namespace UtilitySorcery.Example
             // The flat ground lies at height 0, above the sea as the land around the game's spawn does.
             Host.AddComponent<ZoneSystem>().m_waterLevel = -10f;
             Host.AddComponent<EnvMan>();
-            Host.AddComponent<AudioMan>();
+            // The game's master mixer, with its GUI group and the GUI and world volumes exposed (in decibels).
+            var mixer = new AudioMixer { name = "MasterMixer" };
+            mixer.SetFloat("GuiVol", 0f);
+            mixer.SetFloat("SfxVol", 0f);
+            var audio = Host.AddComponent<AudioMan>();
+            audio.m_masterMixer = mixer;
+            audio.m_guiMixer = new AudioMixerGroup { name = "GUI", audioMixer = mixer };
             Host.AddComponent<MusicMan>();
             AddWorldSound();
             Host.AddComponent<DungeonDB>();
@@ -101,11 +110,22 @@ namespace UtilitySorcery.Example
         /// <summary>A second of silence standing in for a sound of the game's.</summary>
         private static AudioClip Silence(string name) => AudioClip.Create(name, 22050, 1, 22050, false);
 
-        /// <summary>Nothing is heard here, so the host prints what the game's music and ambient loop play when it changes.</summary>
+        /// <summary>A sound effect of the game's: made, it plays its clip (silent here) from its own audio source, and goes a second later.</summary>
+        private static void Sound(GameObject prefab, string clip)
+        {
+            prefab.AddComponent<AudioSource>();
+            prefab.AddComponent<ZSFX>().m_audioClips = new[] { Silence(clip) };
+            prefab.AddComponent<TimedDestruction>().m_triggerOnAwake = true;
+        }
+
+        /// <summary>Nothing is heard here, so the host prints what the game's music (by the name of the music playing) and
+        /// ambient loop play when it changes, and the world's volume when it settles after a change.</summary>
         private sealed class Hearing : MonoBehaviour
         {
+            private static readonly FieldInfo CurrentMusic = typeof(MusicMan).GetField("m_currentMusic", BindingFlags.NonPublic | BindingFlags.Instance);
             private AudioSource music, ambient;
             private AudioClip heardMusic, heardAmbient;
+            private float worldVolume, heardWorldVolume;
 
             private void Start()
             {
@@ -115,16 +135,20 @@ namespace UtilitySorcery.Example
 
             private void LateUpdate()
             {
-                Report("music", music, ref heardMusic);
-                Report("ambient loop", ambient, ref heardAmbient);
+                Report("music", music, ref heardMusic, (CurrentMusic.GetValue(MusicMan.instance) as MusicMan.NamedMusic)?.m_name);
+                Report("ambient loop", ambient, ref heardAmbient, null);
+                if (!AudioMan.instance.m_masterMixer.GetFloat("SfxVol", out float volume)) return;
+                if (volume == worldVolume && volume != heardWorldVolume)
+                    System.Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "[Heard] world volume: {0:0.#} dB", heardWorldVolume = volume));
+                worldVolume = volume;
             }
 
-            private static void Report(string what, AudioSource source, ref AudioClip heard)
+            private static void Report(string what, AudioSource source, ref AudioClip heard, string name)
             {
                 AudioClip now = source && source.isPlaying ? source.clip : null;
                 if (now == heard) return;
                 heard = now;
-                System.Console.WriteLine("[Heard] " + what + ": " + (now ? now.name : "silent"));
+                System.Console.WriteLine("[Heard] " + what + ": " + (now ? name ?? now.name : "silent"));
             }
         }
 
@@ -194,8 +218,8 @@ namespace UtilitySorcery.Example
                 piece.AddComponent<ZNetView>();
                 Register(piece);
             }
-            // The pickup sound plays from its own audio source.
-            ZNetScene.instance.GetPrefab("sfx_pickable_pick").AddComponent<AudioSource>();
+            Sound(ZNetScene.instance.GetPrefab("sfx_pickable_pick"), "pickable_pick");
+            Sound(Prefab("sfx_gui_button"), "gui_button");
             AddProgressionPrefabs();
             AddCastingPrefabs();
             AddTelekinesisPrefabs();

@@ -13,6 +13,7 @@ using System.Linq;
 using System.Text.Json;
 using BepInEx;
 using BepInEx.Configuration;
+using HarmonyLib;
 using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Extensions;
@@ -361,7 +362,7 @@ namespace Jotunn.Managers
         private static GUIManager instance;
         private static int inputBlocks;
         public static GUIManager Instance => instance ??= new GUIManager();
-        internal static void Unload() { instance = null; OnCustomGUIAvailable = null; }
+        internal static void Unload() { instance = null; inputBlocks = 0; OnCustomGUIAvailable = null; }
         public static event Action OnCustomGUIAvailable;
         public static GameObject CustomGUIFront { get; private set; }
         public static GameObject CustomGUIBack { get; private set; }
@@ -378,8 +379,17 @@ namespace Jotunn.Managers
             OnCustomGUIAvailable?.Invoke();
         }
 
-        public static void BlockInput(bool block) => inputBlocks = Math.Max(0, inputBlocks + (block ? 1 : -1));
+        // While input is blocked the player takes none, as in the game: Player.TakeInput answers false.
+        public static void BlockInput(bool block)
+        {
+            inputBlocks = Math.Max(0, inputBlocks + (block ? 1 : -1));
+            if (inputPatch != null) return;
+            inputPatch = new Harmony("Jotunn.GUIManager.BlockInput");
+            inputPatch.Patch(AccessTools.Method(typeof(Player), nameof(Player.TakeInput)), postfix: new HarmonyMethod(typeof(GUIManager), nameof(TakeNoInput)));
+        }
         internal static bool IsInputBlocked() => inputBlocks > 0;
+        private static Harmony inputPatch;
+        private static void TakeNoInput(ref bool __result) { if (IsInputBlocked()) __result = false; }
 
         public GameObject CreateText(string text, Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, Font font, int fontSize,
             Color color, bool outline, Color outlineColor, float width, float height, bool addContentSizeFitter)

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's Rigidbody: velocity, forces and gravity integrated each fixed step, swept against colliders, with collision contacts.
+// Stand-in for UnityEngine's Rigidbody: velocity, forces and gravity integrated each fixed step, swept against colliders, with collision contacts and friction.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -16,7 +16,7 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
-        const float Skin = 0.002f;
+        const float Skin = 0.002f, Friction = 0.6f;
         public float mass { get => m_mass; set => m_mass = Math.Max(1e-7f, value); }
         float m_mass = 1f;
         public Vector3 linearVelocity { get; set; }
@@ -119,6 +119,7 @@ namespace UnityEngine
             // The other colliders stay where they are while this body moves, so they and their bounds are gathered once.
             var obstacles = own.Length == 0 ? Array.Empty<(Collider, Bounds)>() : Obstacles().ToArray();
             Vector3 delta = v * dt;
+            float time = dt;
             for (int pass = 0; pass < 3 && delta.sqrMagnitude > 1e-12f; pass++)
             {
                 float length = delta.magnitude, travel = length;
@@ -142,9 +143,10 @@ namespace UnityEngine
                 // Each contact's separation is the gap left after this step's move.
                 foreach (var hit in reached) Touch(hit.mine, hit.other, hit.point, hit.normal, hit.distance - travel);
                 if (normal == Vector3.zero) break;
-                float into = Vector3.Dot(v, normal);
-                if (into < 0f) v -= normal * into;
-                delta = Vector3.ProjectOnPlane(delta - dir * travel, normal);
+                Stop(ref v, ref w, normal, own);
+                // The rest of the step goes on at the speed the surface left.
+                time *= 1f - travel / length;
+                delta = v * time;
             }
 
             foreach (Collider mine in own)
@@ -160,8 +162,7 @@ namespace UnityEngine
                     {
                         transform.position += n * -s;
                         near = mine.bounds; near.Expand(0.1f);
-                        float into = Vector3.Dot(v, n);
-                        if (into < 0f) v -= n * into;
+                        Stop(ref v, ref w, n, own);
                     }
                     Touch(mine, other, p, n, s);
                 }
@@ -171,6 +172,18 @@ namespace UnityEngine
             angularVelocity = w;
             if (w.sqrMagnitude > 1e-12f)
                 transform.rotation = Quaternion.AngleAxis(w.magnitude * (180f / MathF.PI) * dt, w) * transform.rotation;
+        }
+
+        // A surface takes away the speed into it, and its friction (the engine's default 0.6) takes up to 0.6 times that from
+        // the sliding speed and, at the body's size, from the spin: a body on the ground slows and comes to rest.
+        static void Stop(ref Vector3 v, ref Vector3 w, Vector3 normal, Collider[] own)
+        {
+            float into = Vector3.Dot(v, normal);
+            if (into >= 0f) return;
+            v -= normal * into;
+            float grip = Friction * -into;
+            v -= Vector3.ClampMagnitude(Vector3.ProjectOnPlane(v, normal), grip);
+            w = Vector3.MoveTowards(w, Vector3.zero, grip / Math.Max(0.05f, own[0].bounds.extents.magnitude));
         }
 
         void Touch(Collider mine, Collider other, Vector3 point, Vector3 normal, float separation)
