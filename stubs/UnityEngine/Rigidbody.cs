@@ -174,13 +174,15 @@ namespace UnityEngine
                 transform.rotation = Quaternion.AngleAxis(w.magnitude * (180f / MathF.PI) * dt, w) * transform.rotation;
         }
 
-        // A surface takes away the speed into it, and its friction (the engine's default 0.6) takes up to 0.6 times that from
-        // the sliding speed and, at the body's size, from the spin: a body on the ground slows and comes to rest.
+        // A surface takes away the speed into it. Ground (a surface facing more up than sideways) also takes, by its friction
+        // (the engine's default 0.6), up to 0.6 times that from the sliding speed and, at the body's size, from the spin: a
+        // body on the ground slows and comes to rest, while one pressed along a wall slides on.
         static void Stop(ref Vector3 v, ref Vector3 w, Vector3 normal, Collider[] own)
         {
             float into = Vector3.Dot(v, normal);
             if (into >= 0f) return;
             v -= normal * into;
+            if (normal.y < 0.7f) return;
             float grip = Friction * -into;
             v -= Vector3.ClampMagnitude(Vector3.ProjectOnPlane(v, normal), grip);
             w = Vector3.MoveTowards(w, Vector3.zero, grip / Math.Max(0.05f, own[0].bounds.extents.magnitude));

@@ -31,6 +31,14 @@ namespace UtilitySorcery.Tests
             EngineLoop.RunSeconds(1f, 0.02f);
         }
 
+        /// <summary>The merchant's and craftsman's room plays their music in place of the dungeon track.</summary>
+        private static void HearEncounterMusic(TestWorld world)
+        {
+            const string music = "[Heard] music: UtilitySorcery.Dreams.Safe.";
+            DreamJobTests.Until(() => world.Output.Contains(music), 10f);
+            Assert.Contains(music, world.Output);
+        }
+
         private static int Coins(TestWorld world) => world.Player.GetInventory().CountItems("$item_coins");
 
         [Fact]
@@ -89,11 +97,13 @@ namespace UtilitySorcery.Tests
             if (encounter.kind == DreamEncounterKind.Merchant)
             {
                 DreamJobTests.WalkRooms(world, Run.layout.spawnRoom, encounter.room);
+                HearEncounterMusic(world);
                 var offer = Object.FindObjectsByType<DreamMerchantOffer>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).Where(o => o.Data.price <= coins).OrderBy(o => o.Data.price).First();
                 string id = offer.Data.id;
                 UseAt(world, encounter.room, encounter.room, offer.transform.position);
                 Assert.True(Run.content.encounter.offers.First(o => o.id == id).sold, world.Output.Substring(System.Math.Max(0, world.Output.Length - 5000)));
                 Assert.Equal(coins - offer.Data.price, Coins(world));
+                Assert.DoesNotContain("Confirmation sound unavailable", world.Output);
                 return;
             }
             // The craftsman: a few swings wear the weapon, then his screen upgrades it and repairs it for coins.
@@ -101,6 +111,7 @@ namespace UtilitySorcery.Tests
             for (int swing = 0; swing < 3; swing++) { Input.Press(KeyCode.Mouse0); EngineLoop.RunSeconds(0.6f, 0.02f); }
             Assert.True(club.m_durability < club.GetMaxDurability());
             DreamJobTests.WalkRooms(world, Run.layout.spawnRoom, encounter.room);
+            HearEncounterMusic(world);
             var npc = Object.FindObjectsByType<DreamCraftsman>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).First();
             UseAt(world, encounter.room, encounter.room, npc.transform.position + Vector3.up);
             string screen = string.Join("\n", UtilitySorcery.Example.ScreenText.Describe(out _));

@@ -62,12 +62,16 @@ namespace UtilitySorcery.Tests
             ItemDrop landed = null;
             for (int frame = 0; frame < 200 && !landed; frame++, world.Frames(1)) landed = All<ItemDrop>().Except(earlier).FirstOrDefault();
             Assert.True(landed, "the spear never landed");
-            bool visual = false;
+            bool visual = false, hand = false;
             for (int frame = 0; frame < 300 && landed; frame++, world.Frames(1))
+            {
                 visual |= landed.GetComponents<MonoBehaviour>().Any(component => component.GetType().Name == "RecallItemVfx");
+                hand |= TranceJobTests.Particles("RecallRightHandParticles") > 0;
+            }
 
             Assert.False(landed, "the spear never came back");
             Assert.True(visual, "the return visual was not announced");
+            Assert.True(hand, "the hand's particles were not made");
             Assert.Equal("$item_spear_flint", player.RightItem?.m_shared.m_name);
             Assert.Same(player.RightItem, player.GetInventory().GetAllItems().Single());
             Assert.DoesNotMatch(Failure, world.Output);

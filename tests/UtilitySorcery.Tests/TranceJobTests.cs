@@ -97,6 +97,9 @@ namespace UtilitySorcery.Tests
             Press(world, KeyCode.G, 150);
             Assert.Contains("Close", Screen());
             Assert.NotNull(Playing("trance_ambient"));
+            // The open screen holds the player's input and lowers the world's sound.
+            Assert.False(world.Player.TakeInput());
+            Assert.True(AudioMan.instance.m_masterMixer.GetFloat("SfxVol", out float worldVolume) && worldVolume < 0f);
 
             Click(world, "runes/shift.png");
             Assert.Contains("Cost: 8 concentration", Screen());
@@ -123,6 +126,7 @@ namespace UtilitySorcery.Tests
 
             Press(world, KeyCode.Escape, 30);
             Assert.DoesNotContain("Close", Screen());
+            Assert.True(world.Player.TakeInput());
             Assert.DoesNotContain("[Frame exception]", world.Output);
         }
 
@@ -171,6 +175,7 @@ namespace UtilitySorcery.Tests
             Assert.Equal((int)ShockwaveAction.TelekinesisThrow, zdo.GetInt("torrorex.utilitysorcery.zdo.shockwave.action.v1", -1));
             var waves = (ShockwaveState)typeof(TelekinesisShockwaveVfx).GetField("state", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(TelekinesisShockwaveVfx.Current);
             Assert.Single(waves.Slots, slot => slot.Active);
+            Assert.Contains("Shockwave High: cloned vfx_StaffShield/staff_shield_shard", world.Output);
         }
 
         [Theory]
