@@ -171,6 +171,15 @@ namespace UtilitySorcery.Tests
             Assert.Equal(TelekinesisPhase.Released, Phase(stone));
             Assert.True(stone.transform.position.y < 0.5f, "released, it fell: " + stone.transform.position);
             Assert.Equal(30f, pool.AvailableMaximum, 1);
+
+            // Parked again after a walk of over 20 m with nothing parked, it stays parked.
+            world.Player.transform.position = new Vector3(3f, 0f, 25f);
+            stone.transform.position = new Vector3(3f, 0.5f, 28f);
+            world.Frames(30);
+            Grab(world, stone, new Vector3(3f, 3f, 29f));
+            Hold(world, KeyCode.G);
+            world.Frames(30);
+            Assert.Equal(TelekinesisPhase.Suspended, Phase(stone));
         }
 
         [Fact]
