@@ -83,11 +83,10 @@ internal static class TelekinesisDamagePolicy
         }
         else if (target is TreeLog log)
         {
-            // A log's fallback health is 0, so a log with no stored health is refused at the
-            // health check.
+            // A log's fallback health is its configured health, used when no health is stored.
             if (log.m_minToolTier > 0) return false;
             multiplier = config.ResourceDamageMultiplier.Value;
-            expectedHealth = 0f;
+            expectedHealth = log.m_health;
         }
         else if (target is TreeBase tree)
         {
