@@ -24,7 +24,7 @@ using System;using System.Collections.Generic;using System.IO;using System.Linq;
   foreach(var saved in layout.caps)
   {var room=layout.rooms[saved.room];var definition=DreamFloorPlanner.Definition(room.room);
    // Each cap chosen is added to the occupied boxes, so later caps must avoid it as well.
-   var choices=Catalog.Where(d=>Matches(d,definition,saved.port)).Where(d=>{var b=DreamFloorPlanner.Box(Placement(room,saved.port,layout.catalog,d.id));return DreamFloorPlanner.InRegion(b)&&!occupied.Any(other=>other.Intersects(b,0.05f));}).ToArray();
+   var choices=Catalog.Where(d=>Matches(d,definition,saved.port)).Where(d=>d.Allows(((room.turn+definition.ports[saved.port].outward)%4+2-d.ports[0].outward+4)%4)).Where(d=>{var b=DreamFloorPlanner.Box(Placement(room,saved.port,layout.catalog,d.id));return DreamFloorPlanner.InRegion(b)&&!occupied.Any(other=>other.Intersects(b,0.05f));}).ToArray();
    if(choices.Length==0)return false;
    // Weighted pick: with weights 3 and 1, a ticket of 2.5 selects the first and 3.2 the second. If
    // no weight takes the ticket below zero, the first choice is kept.
