@@ -178,8 +178,8 @@ internal static class DreamNpcVisual {
             foreach (Renderer renderer in visual.GetComponentsInChildren<Renderer>()) {
                 Bounds local;
                 if (renderer is SkinnedMeshRenderer skinned) {
-                    // Bakes the current pose with scale applied, so the bounds fit what is shown.
-                    skinned.BakeMesh(mesh, true); mesh.RecalculateBounds(); local = mesh.bounds;
+                    // Bakes the current pose at unit scale; TransformPoint below applies the scale once.
+                    skinned.BakeMesh(mesh, false); mesh.RecalculateBounds(); local = mesh.bounds;
                 } else if (renderer is MeshRenderer) {
                     MeshFilter filter = renderer.GetComponent<MeshFilter>();
                     if (filter == null || !filter.sharedMesh) continue;
