@@ -100,7 +100,7 @@ namespace ElbeTec.Dreams
             }
             // The target is a room index, or rooms.Count + cap index for a cap.
             int open = layout.generator >= 9 ? layout.nextRoom : layout.exit;
-            Target = open;
+            Target = open < layout.rooms.Count ? open : -1;
             for (int i = 0; i < layout.caps.Count; i++)
             {
                 DreamCap cap = layout.caps[i];
