@@ -171,12 +171,7 @@ namespace ElbeTec.Dreams
                         // The build spans many frames. A newer revision or a changed ZDO may have
                         // appeared meanwhile, so both are re-checked just before activation.
                         if (HasNewerLoaded()) throw new InvalidOperationException("A newer floor completed during dungeon preparation.");
-                        var currentView = GetComponent<ZNetView>();
-                        if (!currentView || !currentView.IsValid() || currentView.GetZDO() != Data
-                            || !Data.GetBool("torrorex.utilitysorcery.zdo.dream.complete", false) || Data.GetString("torrorex.utilitysorcery.zdo.dream.run", "") != runId
-                            || Data.GetInt("torrorex.utilitysorcery.zdo.dream.floor", 0) != Layout.floor || Data.GetInt("torrorex.utilitysorcery.zdo.dream.revision", 0) != PreparedRevision
-                            || Data.GetString("torrorex.utilitysorcery.zdo.dream.layout", "") != preparedLayout)
-                            throw new InvalidOperationException("Floor identity changed during dungeon preparation.");
+                        if (IdentityChanged()) throw new InvalidOperationException("Floor identity changed during dungeon preparation.");
                         content.SetActive(true);
                         // Colliders activated this frame must be synced before the
                         // region-occupancy query can see them.
@@ -271,6 +266,7 @@ namespace ElbeTec.Dreams
                 try
                 {
                     using (profile.Measure(DreamStage.Atmosphere)) content.AddComponent<DreamAtmosphereController>().Prepare(this);
+                    if (IdentityChanged()) throw new InvalidOperationException("Floor identity changed during arena preparation.");
                 }
                 catch (Exception error) { RejectArena(error); yield break; }
                 Ready = true;
@@ -307,6 +303,19 @@ namespace ElbeTec.Dreams
                 preparation = null;
                 profile.Finish(replaced);
             }
+        }
+
+        /// <summary>
+        /// True when the room's ZDO is no longer the complete record of the run, floor, revision
+        /// and layout that preparation started from.
+        /// </summary>
+        private bool IdentityChanged()
+        {
+            var currentView = GetComponent<ZNetView>();
+            return !currentView || !currentView.IsValid() || currentView.GetZDO() != Data
+                || !Data.GetBool("torrorex.utilitysorcery.zdo.dream.complete", false) || Data.GetString("torrorex.utilitysorcery.zdo.dream.run", "") != runId
+                || Data.GetInt("torrorex.utilitysorcery.zdo.dream.floor", 0) != Layout.floor || Data.GetInt("torrorex.utilitysorcery.zdo.dream.revision", 0) != PreparedRevision
+                || Data.GetString("torrorex.utilitysorcery.zdo.dream.layout", "") != preparedLayout;
         }
 
         private void RejectArena(Exception error)
