@@ -207,7 +207,7 @@ internal sealed class DreamTeleportService
     /// </summary>
     static bool ArenaGeometryReady(GameObject instance, DreamRoom room)
     {
-        foreach (var collider in instance.GetComponentsInChildren<Collider>())
+        foreach (var collider in instance.GetComponentsInChildren<Collider>(true))
             if (!collider.enabled || !collider.gameObject.activeInHierarchy)
                 return false;
         return DreamRegionOccupancy.LocalGeometryClear(room);
