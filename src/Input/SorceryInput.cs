@@ -117,7 +117,7 @@ internal sealed class SorceryInput : MonoBehaviour
         }
         bool interactive = AllowsGameplayInput && Application.isFocused && !player.IsDead() && !player.IsTeleporting()
             && !player.InCutscene() && !player.IsAttached();
-        if (!interactive) { gesture.Cancel(); controller.CancelQuickThrow(); }
+        if (!interactive) { gesture.Cancel(); controller.CancelQuickThrow(); use = false; }
         var quickThrow = Abilities.Telekinesis.QuickThrowService.Current;
         var suspension = Abilities.Telekinesis.SuspensionService.Current;
         bool suspensionAvailable = suspension && suspension.Available(player);
