@@ -249,15 +249,15 @@ namespace ElbeTec.Abilities.Telekinesis {
                 if (e != epoch || id.Length > 32) return;
                 switch (op) {
                     case TelekinesisMessage.InventoryPermit: {
-                        bool capacity = p.ReadBool();
-                        if (inventoryOperations.TryGetValue(id, out var operation)) operation.Permit(capacity);
+                        bool recall = p.ReadBool();
+                        if (inventoryOperations.TryGetValue(id, out var operation)) operation.Permit(recall);
                         break; }
                     case TelekinesisMessage.InventoryResolved: {
-                        var previous = p.ReadZDOID(); long byteCount = p.ReadLong(); bool primary = p.ReadBool();
-                        bool remove = p.ReadBool();
-                        bool commit = p.ReadBool();
-                        // Counts outside uint range are ignored before the cast.
-                        if (byteCount >= 0 && byteCount <= uint.MaxValue && inventoryOperations.TryGetValue(id, out var operation)) operation.Resolve(previous, (uint)byteCount, primary, remove, commit);
+                        var item = p.ReadZDOID(); long revision = p.ReadLong(); bool survived = p.ReadBool();
+                        bool recallAuthorized = p.ReadBool();
+                        bool launched = p.ReadBool();
+                        // Revisions outside uint range are ignored before the cast.
+                        if (revision >= 0 && revision <= uint.MaxValue && inventoryOperations.TryGetValue(id, out var operation)) operation.Resolve(item, (uint)revision, survived, recallAuthorized, launched);
                         break; }
                     case TelekinesisMessage.Lease: {
                         var lease = TelekinesisLease.Read(p);
@@ -291,14 +291,14 @@ namespace ElbeTec.Abilities.Telekinesis {
                     case TelekinesisMessage.LaunchCharge: ChargeLaunch(id, p); break;
                     case TelekinesisMessage.SplitPrepare: SplitWorld(id, p.ReadInt()); break;
                     case TelekinesisMessage.NearResult: {
-                        bool add = p.ReadBool();
+                        bool success = p.ReadBool();
                         var reason = p.ReadString();
                         var point = p.ReadVector3();
                         var near = Get(id);
-                        if (add && near != null) near.Diagnostics?.Mark(point);
+                        if (success && near != null) near.Diagnostics?.Mark(point);
                         // A confirmed near hit on the player's own quick throw stops the local
                         // object.
-                        if (add && reason == "ConfirmedNearHit" && near != null && near.Quick && near.Peer == ZNet.GetUID()) {
+                        if (success && reason == "ConfirmedNearHit" && near != null && near.Quick && near.Peer == ZNet.GetUID()) {
                             var local = TelekinesisNetworkObject.Instance(near.Object);
                             TelekinesisImpactStop.Apply(local, null);
                         }
