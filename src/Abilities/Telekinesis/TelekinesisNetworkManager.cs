@@ -358,23 +358,23 @@ namespace ElbeTec.Abilities.Telekinesis {
             if (lease == null || lease.Phase != TelekinesisPhase.Launched || lease.Peer != ZNet.GetUID() || target == null || !target.View.IsOwner()) return;
             var item = ((UnityEngine.Component)target.Body).GetComponent<ItemDrop>();
             if (!item) return;
-            var value = target.View.GetZDO();
+            var zdo = target.View.GetZDO();
             var data = item.m_itemData;
-            bool committed = value.GetString("torrorex.utilitysorcery.zdo.telekinesis.committed_lease", "") == id;
+            bool committed = zdo.GetString("torrorex.utilitysorcery.zdo.telekinesis.committed_lease", "") == id;
             // The committed_lease key makes the cost apply at most once per lease, and only when
             // stack, quality and durability match the host's values exactly. A repeated request
             // just resends the confirmation.
             if (!committed && data.m_stack == amount && data.m_quality == quality && data.m_durability == durability) {
                 bool spent = TelekinesisLaunchCost.Apply(data);
-                value.Set("torrorex.utilitysorcery.zdo.telekinesis.committed_lease", id);
-                value.Set("torrorex.utilitysorcery.zdo.telekinesis.spent", spent);
-                TelekinesisLaunchCost.Save(data, value);
+                zdo.Set("torrorex.utilitysorcery.zdo.telekinesis.committed_lease", id);
+                zdo.Set("torrorex.utilitysorcery.zdo.telekinesis.spent", spent);
+                TelekinesisLaunchCost.Save(data, zdo);
                 committed = true;
             }
             if (!committed) return;
             // Sent before LaunchCharged so the host can see the charged revision.
-            ZDOMan.instance.ForceSendZDO(value.m_uid);
-            Send(ServerPeer, TelekinesisMessage.LaunchCharged, id, p => p.Write((long)value.DataRevision), false);
+            ZDOMan.instance.ForceSendZDO(zdo.m_uid);
+            Send(ServerPeer, TelekinesisMessage.LaunchCharged, id, p => p.Write((long)zdo.DataRevision), false);
         }
 
         private void SplitWorld(string id, int count) {
