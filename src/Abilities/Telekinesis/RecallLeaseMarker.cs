@@ -5,8 +5,8 @@ using UnityEngine;
 namespace ElbeTec.Abilities.Telekinesis;
 
 /// <summary>
-/// Ownership lease stored as ten '|'-separated fields: version "1", throw id in N format, object id
-/// and user, character id and user, owner, prefab, kind and expiry ticks.
+/// Ownership lease stored as ten '|'-separated fields: version "1", throw id in N format, object user
+/// and id, character user and id, owner, prefab, kind and expiry ticks.
 /// </summary>
 public readonly struct RecallLeaseMarker
 {
@@ -27,13 +27,13 @@ public readonly struct RecallLeaseMarker
         if(parts.Length!=10||parts[0]!="1"||
             !Guid.TryParseExact(parts[1],"N",out Guid shot)||shot==Guid.Empty||
             !long.TryParse(parts[2],NumberStyles.Integer,
-                CultureInfo.InvariantCulture,out long id)||
+                CultureInfo.InvariantCulture,out long objectUser)||
             !uint.TryParse(parts[3],NumberStyles.Integer,
-                CultureInfo.InvariantCulture,out uint userId)||
+                CultureInfo.InvariantCulture,out uint objectId)||
             !long.TryParse(parts[4],NumberStyles.Integer,
-                CultureInfo.InvariantCulture,out long character)||
+                CultureInfo.InvariantCulture,out long characterUser)||
             !uint.TryParse(parts[5],NumberStyles.Integer,
-                CultureInfo.InvariantCulture,out uint characterUser)||
+                CultureInfo.InvariantCulture,out uint characterId)||
             !long.TryParse(parts[6],NumberStyles.Integer,
                 CultureInfo.InvariantCulture,out long owner)||
             !int.TryParse(parts[7],NumberStyles.Integer,
@@ -42,9 +42,9 @@ public readonly struct RecallLeaseMarker
                 CultureInfo.InvariantCulture,out int kind)||
             !long.TryParse(parts[9],NumberStyles.Integer,
                 CultureInfo.InvariantCulture,out long until)||
-            id==0||userId==0||character==0||characterUser==0||
+            objectUser==0||objectId==0||characterUser==0||characterId==0||
             owner==0||prefab==0||kind<1||kind>3)return false;
-        marker=new(shot,new(id,userId),new(character,characterUser),
+        marker=new(shot,new(objectUser,objectId),new(characterUser,characterId),
             owner,prefab,(RecallObjectKind)kind,until);return true;
     }
     /// <summary>
