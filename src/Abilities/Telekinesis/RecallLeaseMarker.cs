@@ -43,7 +43,8 @@ public readonly struct RecallLeaseMarker
             !long.TryParse(parts[9],NumberStyles.Integer,
                 CultureInfo.InvariantCulture,out long until)||
             objectUser==0||objectId==0||characterUser==0||characterId==0||
-            owner==0||prefab==0||kind<1||kind>3)return false;
+            owner==0||prefab==0||kind<(int)RecallObjectKind.Projectile||
+            kind>(int)RecallObjectKind.ReturningItem)return false;
         marker=new(shot,new(objectUser,objectId),new(characterUser,characterId),
             owner,prefab,(RecallObjectKind)kind,until);return true;
     }
@@ -65,7 +66,8 @@ public readonly struct RecallLeaseMarker
     /// </summary>
     public bool BoundTo(ZDOID id,long owner,int prefab,long now)
     {return Throw!=Guid.Empty&&Object==id&&Owner==owner&&owner!=0&&
-            Character!=ZDOID.None&&(int)Kind>=1&&(int)Kind<=3&&
+            Character!=ZDOID.None&&(int)Kind>=(int)RecallObjectKind.Projectile&&
+            (int)Kind<=(int)RecallObjectKind.ReturningItem&&
             Prefab==prefab&&
             Until>now&&Until-now<=TimeSpan.FromSeconds(8).Ticks;}
     public bool SameIdentity(RecallLeaseMarker verified)
