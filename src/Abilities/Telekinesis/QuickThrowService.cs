@@ -60,15 +60,15 @@ namespace ElbeTec.Abilities.Telekinesis
         {
             if (failed) return;
             if (!PlayerAuthority.IsLocalOwner(player)) return;
-            var view = player.GetComponent<ZNetView>().GetZDO();
+            var zdo = player.GetComponent<ZNetView>().GetZDO();
             bool available = Available(player);
             int power = AbilityBalanceRuntime.Power(player, "telekinesis", "quickThrow");
-            if (view.GetBool("torrorex.utilitysorcery.zdo.telekinesis.quick_throw_available", false) != available ||
-                view.GetInt("torrorex.utilitysorcery.zdo.telekinesis.quick_throw_power", 0) != power)
+            if (zdo.GetBool("torrorex.utilitysorcery.zdo.telekinesis.quick_throw_available", false) != available ||
+                zdo.GetInt("torrorex.utilitysorcery.zdo.telekinesis.quick_throw_power", 0) != power)
             {
-                view.Set("torrorex.utilitysorcery.zdo.telekinesis.quick_throw_power", power);
-                view.Set("torrorex.utilitysorcery.zdo.telekinesis.quick_throw_available", available);
-                ZDOMan.instance?.ForceSendZDO(view.m_uid);
+                zdo.Set("torrorex.utilitysorcery.zdo.telekinesis.quick_throw_power", power);
+                zdo.Set("torrorex.utilitysorcery.zdo.telekinesis.quick_throw_available", available);
+                ZDOMan.instance?.ForceSendZDO(zdo.m_uid);
             }
         }
 
@@ -99,8 +99,8 @@ namespace ElbeTec.Abilities.Telekinesis
             if (TelekinesisNetworkManager.Current.InventoryPending)
                 return AbilityResult.Failed(AbilityFailure.Rejected);
             var result = QuickThrowTargeting.Resolve(context.Player, Config.SearchRadius.Value,
-                out var target, out var aim, out bool inventorySource, combat);
-            if (InventoryQuickThrowRules.UseInventory(result.Success, inventorySource,
+                out var target, out var aim, out bool noWorldTarget, combat);
+            if (InventoryQuickThrowRules.UseInventory(result.Success, noWorldTarget,
                 Config.InventoryFallbackEnabled.Value))
             {
                 var inventory = context.Player.GetInventory();
@@ -179,14 +179,14 @@ namespace ElbeTec.Abilities.Telekinesis
                 throw new System.InvalidOperationException("Quick Throw camera became unavailable.");
             Ray selection = camera.ViewportPointToRay(new Vector3(0.5f, 0.5f, 0));
             ZDOID combatTarget = QuickThrowCombatTargeting.SelectDetailed(context.Player, selection,
-                settings, out string combatReason, out float combatError, out float combatDistance);
+                settings, out string combatReason, out float combatDistance, out float combatAngle);
             id = TelekinesisNetworkManager.Current.Acquire(context.Player, target,
                 context.SkillLevel, true, aim, combatTarget, selection.origin, selection.direction,
                 inventoryOperation);
             // The network id must be a 32-digit "N" format GUID, or ParseExact throws.
             effectId = System.Guid.ParseExact(id, "N");
             diagnostics = new QuickThrowDiagnostics(id);
-            diagnostics.Selection(target, combatTarget, combatReason, combatError, combatDistance);
+            diagnostics.Selection(target, combatTarget, combatReason, combatDistance, combatAngle);
             var lease = TelekinesisNetworkManager.Current.Get(id);
             if (lease != null)
             {
@@ -263,9 +263,9 @@ namespace ElbeTec.Abilities.Telekinesis
                 if (lift == null)
                 {
                     if (!target.CanControl(context.Player) ||
-                        !QuickThrowLift.Plan(target, lease.Combat.LiftHeight, out float destination))
+                        !QuickThrowLift.Plan(target, lease.Combat.LiftHeight, out float height))
                         return Fail();
-                    lift = new QuickThrowLift(target, destination, lease.Combat.LiftTime);
+                    lift = new QuickThrowLift(target, height, lease.Combat.LiftTime);
                     AbilityEffectEvents.Emit(AbilityEffectKind.QuickPreparing, context.Player, AbilityId,
                         target.Body, effectId, lease.Combat.LiftTime);
                 }
