@@ -289,7 +289,7 @@ namespace ElbeTec.Abilities.Telekinesis {
             // fixed step only refresh the stored sample.
             if (pathReady && current.Time > previousPath.Time) {
                 bool contact = QuickThrowNearMiss.Contact(target, enemy, previousPath, current, quick.Combat,
-                    player, out Vector3 closest, out Vector3 contactPoint, out Vector3 normal, out float miss, out string outcome);
+                    player, out Vector3 closest, out _, out _, out float miss, out string reason);
                 QuickThrowDiagnostics diagnostics = quick.Diagnostics;
                 if (diagnostics != null && miss < diagnostics.ClosestDistance) {
                     diagnostics.ClosestDistance = miss;
@@ -299,12 +299,12 @@ namespace ElbeTec.Abilities.Telekinesis {
                     && TelekinesisNetworkManager.Current.NearImpact(SessionId.ToString("N"))) {
                     awaitingNear = true;
                     awaitingResult = true;
-                    this.outcome = "NearContactRequested";
+                    outcome = "NearContactRequested";
                     Stop();
                     return true;
                 }
-                if (outcome == "OutsideNearMissTolerance" && miss < 1f) {
-                    this.outcome = "NearMiss";
+                if (reason == "OutsideNearMissTolerance" && miss < 1f) {
+                    outcome = "NearMiss";
                 }
             }
             previousPath = current;
@@ -659,7 +659,7 @@ namespace ElbeTec.Abilities.Telekinesis {
             stack = data.m_stack;
             durability = data.m_durability;
             TelekinesisLaunchCost.Expected(
-                data, out launchStack, out launchDurability, out bool loaded);
+                data, out launchStack, out launchDurability, out _);
         }
 
         /// <summary>
