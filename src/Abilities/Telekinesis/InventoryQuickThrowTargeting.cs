@@ -257,19 +257,19 @@ namespace ElbeTec.Abilities.Telekinesis
             var center = NetworkCenter(z);
             var validationOrigin = caster.GetPosition() + Vector3.up * 1.6f;
             var look = caster.GetVec3(ZDOVars.s_lookTarget, Vector3.zero);
-            var now = look == Vector3.zero ? caster.GetRotation() * Vector3.forward : look - validationOrigin;
-            var capton = lease.QuickViewDirection;
+            var currentLook = look == Vector3.zero ? caster.GetRotation() * Vector3.forward : look - validationOrigin;
+            var reportedLook = lease.QuickViewDirection;
             // Without a look target only yaw is comparable, so both directions are flattened. The
             // lease's own direction stays unflattened for the cone test.
-            if (look == Vector3.zero) { now.y = 0; capton.y = 0; }
+            if (look == Vector3.zero) { currentLook.y = 0; reportedLook.y = 0; }
             if (!QuickThrowPrediction.InCone(lease.QuickViewOrigin, lease.QuickViewDirection, center, settings.Angle, settings.Range + 16f)) return Refuse(lease, "OutsideAimCone");
             // The reported camera origin may be at most 16 m from the caster's eye estimate, which
             // matches the slack the cone range allows.
             if (Vector3.Distance(lease.QuickViewOrigin, validationOrigin) > 16f) return Refuse(lease, "CameraOriginMismatch");
-            if (!TelekinesisThrowMath.Finite(now) || now.sqrMagnitude < 0.1f) return Refuse(lease, "AimDataUnavailable");
+            if (!TelekinesisThrowMath.Finite(currentLook) || currentLook.sqrMagnitude < 0.1f) return Refuse(lease, "AimDataUnavailable");
             // Aim may differ by up to the cone angle plus 10°. A near-zero reported direction, for
             // example after flattening, skips this check.
-            if (capton.sqrMagnitude > 0.001f && Vector3.Angle(now, capton) > settings.Angle + 10f) return Refuse(lease, "AimMismatch");
+            if (reportedLook.sqrMagnitude > 0.001f && Vector3.Angle(currentLook, reportedLook) > settings.Angle + 10f) return Refuse(lease, "AimMismatch");
             lease.QuickTargetReason = "TargetConfirmed";
             return true;
         }
