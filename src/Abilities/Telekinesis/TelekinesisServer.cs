@@ -1209,14 +1209,14 @@ namespace ElbeTec.Abilities.Telekinesis
                     if (!TelekinesisPermissions.Allowed(lease.PlayerId,
                             zdo.GetPosition(), target.GetPosition(), lease.Radius, false))
                         allowedSeconds = 0f;
-                    TelekinesisTargetAdapter target2 = TelekinesisNetworkObject.Instance(lease.Object);
+                    TelekinesisTargetAdapter source = TelekinesisNetworkObject.Instance(lease.Object);
                     Character candidate = QuickThrowCombatTargeting.Find(lease.QuickTarget);
                     Vector3 visiblePoint;
-                    if (target2 != null && candidate &&
+                    if (source != null && candidate &&
                         !QuickThrowCombatTargeting.VisibleTarget(
-                            target2.Body.worldCenterOfMass,
+                            source.Body.worldCenterOfMass,
                             QuickThrowCombatTargeting.Find(lease.Character), candidate,
-                            target2.Body, out visiblePoint))
+                            source.Body, out visiblePoint))
                         allowedSeconds = 0f;
                 }
                 ZDO desiredZdo = ZDOMan.instance.GetZDO(lease.QuickTarget);
@@ -1312,10 +1312,10 @@ namespace ElbeTec.Abilities.Telekinesis
                 return;
             }
             RecordNearPath(lease);
-            TelekinesisTargetAdapter desired = TelekinesisNetworkObject.Instance(lease.Object);
+            TelekinesisTargetAdapter source = TelekinesisNetworkObject.Instance(lease.Object);
             Character target = QuickThrowCombatTargeting.Find(lease.QuickTarget);
             string reason = "GeometryUnavailable";
-            if (desired != null && target)
+            if (source != null && target)
             {
                 // Sample pairs are walked from newest to oldest. A pair counts only if its samples
                 // are at most 0.25 s apart and the newer one is under 0.3 s old. The newer one
@@ -1323,34 +1323,34 @@ namespace ElbeTec.Abilities.Telekinesis
                 // must not have changed since it was taken.
                 for (int leading = lease.NearCount - 1; leading > 0; leading--)
                 {
-                    QuickThrowPathSample second = lease.NearSamples[leading - 1];
-                    QuickThrowPathSample then = lease.NearSamples[leading];
-                    float spacing = then.Time - second.Time;
-                    if (spacing <= 0f || spacing > 0.25f || Now - then.Time > 0.3f ||
-                        then.Time < lease.NearRequestedAt - 0.3f ||
-                        then.TargetOwner != QuickThrowCombatTargeting.View(target).GetZDO().GetOwner()) continue;
+                    QuickThrowPathSample earlier = lease.NearSamples[leading - 1];
+                    QuickThrowPathSample later = lease.NearSamples[leading];
+                    float spacing = later.Time - earlier.Time;
+                    if (spacing <= 0f || spacing > 0.25f || Now - later.Time > 0.3f ||
+                        later.Time < lease.NearRequestedAt - 0.3f ||
+                        later.TargetOwner != QuickThrowCombatTargeting.View(target).GetZDO().GetOwner()) continue;
                     float flightAge = Now - lease.Launched;
                     float allowedSpeed = lease.QuickSpeed + Physics.gravity.magnitude * flightAge;
-                    if (!TelekinesisThrowMath.Finite(second.Velocity) ||
-                        !TelekinesisThrowMath.Finite(then.Velocity) ||
-                        second.Velocity.magnitude > allowedSpeed + 2f ||
-                        then.Velocity.magnitude > allowedSpeed + 2f ||
-                        Vector3.Distance(second.Source, then.Source) > allowedSpeed * spacing + 0.15f ||
-                        Vector3.Distance(second.Target, then.Target) > 60f * spacing) continue;
+                    if (!TelekinesisThrowMath.Finite(earlier.Velocity) ||
+                        !TelekinesisThrowMath.Finite(later.Velocity) ||
+                        earlier.Velocity.magnitude > allowedSpeed + 2f ||
+                        later.Velocity.magnitude > allowedSpeed + 2f ||
+                        Vector3.Distance(earlier.Source, later.Source) > allowedSpeed * spacing + 0.15f ||
+                        Vector3.Distance(earlier.Target, later.Target) > 60f * spacing) continue;
                     Vector3 impactPoint;
                     Vector3 impactNormal;
                     Vector3 impactVelocity;
                     float clearance;
                     if (!QuickThrowNearMiss.Contact(
-                            desired, target, second, then, lease.Combat,
+                            source, target, earlier, later, lease.Combat,
                             QuickThrowCombatTargeting.Find(lease.Character),
                             out impactPoint, out impactNormal, out impactVelocity,
                             out clearance, out reason))
                         continue;
-                    if (!TelekinesisPermissions.Allowed(lease.PlayerId, second.Source,
-                            then.Source, lease.Radius, false) ||
+                    if (!TelekinesisPermissions.Allowed(lease.PlayerId, earlier.Source,
+                            later.Source, lease.Radius, false) ||
                         !TelekinesisPermissions.Allowed(lease.PlayerId, impactPoint,
-                            then.Target, 0f, true)) continue;
+                            later.Target, 0f, true)) continue;
                     // This builds an impact packet in the same order Authorize reads one:
                     // sequence, target, point, normal, velocity. SetPos(0) rewinds the packet so
                     // Authorize reads it from the start.
