@@ -23,10 +23,10 @@ internal static class TelekinesisDamagePolicy
         if (!root || root.GetComponent<PrivateArea>() || root.GetComponent<MineRock>() || root.GetComponent<MineRock5>())
             return false;
         if (root.GetComponent<Character>()) return true;
-        var tree = root.GetComponent<TreeLog>();
+        var log = root.GetComponent<TreeLog>();
+        if (log) return log.m_minToolTier == 0;
+        var tree = root.GetComponent<TreeBase>();
         if (tree) return tree.m_minToolTier == 0;
-        var trunk = root.GetComponent<TreeBase>();
-        if (trunk) return trunk.m_minToolTier == 0;
         var structure = root.GetComponent<WearNTear>();
         if (structure) return structure.m_minToolTier == 0;
         var destructible = root.GetComponent<Destructible>();
