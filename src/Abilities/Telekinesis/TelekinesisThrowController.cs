@@ -82,12 +82,12 @@ namespace ElbeTec.Abilities.Telekinesis
                         config.ThrowMassInfluence.Value)
                     : quick.Combat.MassScale);
             // A held throw aims one unit along the look direction from the centre of mass.
-            Vector3 target0 = quick == null
+            Vector3 aimPoint = quick == null
                 ? target.Body.worldCenterOfMass + player.GetLookDir()
                 : QuickThrowCombatTargeting.Aim(player, target, quick, power);
             Vector3 impulse = TelekinesisThrowMath.ImpulseVelocity(
                 target.Body.linearVelocity,
-                target0 - target.Body.worldCenterOfMass,
+                aimPoint - target.Body.worldCenterOfMass,
                 power,
                 quick == null
                     ? config.ThrowSpeedLimit(level)
@@ -100,8 +100,8 @@ namespace ElbeTec.Abilities.Telekinesis
             if (quick != null)
             {
                 quick.Diagnostics?.Launch(
-                    target0,
-                    target0,
+                    aimPoint,
+                    aimPoint,
                     0f,
                     target.Body.linearVelocity + impulse,
                     quick.QuickTarget == ZDOID.None
