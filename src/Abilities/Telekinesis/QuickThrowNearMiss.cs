@@ -64,10 +64,10 @@ namespace ElbeTec.Abilities.Telekinesis
             Vector3 localCenter = Quaternion.Inverse(torso.rotation) *
                 (capsule.transform.TransformPoint(capsule.center) - torso.position);
             Vector3 localAxis = Quaternion.Inverse(torso.rotation) * capsule.transform.TransformDirection(axis);
-            Vector3 target = to.TargetRotation * localAxis;
+            Vector3 worldAxis = to.TargetRotation * localAxis;
             // The enemy must not turn more than 0.1° between samples, because the sweep below only
             // moves the capsule, never rotates it.
-            if (Vector3.Angle(from.TargetRotation * localAxis, target) > 0.1f)
+            if (Vector3.Angle(from.TargetRotation * localAxis, worldAxis) > 0.1f)
                 return false;
             Vector3 center = to.Target + to.TargetRotation * localCenter;
 
@@ -126,7 +126,7 @@ namespace ElbeTec.Abilities.Telekinesis
             // while the source moves relative to it.
             Vector3 relativeStart = start + targetDelta;
             gap = QuickThrowNearMissGeometry.Gap(relativeStart, end,
-                center - target * half, center + target * half, coincidentRadius, radius, out float fraction,
+                center - worldAxis * half, center + worldAxis * half, coincidentRadius, radius, out float fraction,
                 out Vector3 sourcePoint, out Vector3 enemyPoint);
             Vector3 separation = sourcePoint - enemyPoint;
             // Provisional point, so a rejected near-miss can still report where it came closest.
@@ -138,13 +138,13 @@ namespace ElbeTec.Abilities.Telekinesis
                 return false;
             }
             // Refines the fraction using the smaller of the two tolerances.
-            fraction = QuickThrowNearMissGeometry.EntryFraction(relativeStart, end, center - target * half,
-                center + target * half, coincidentRadius, radius, Mathf.Min(settings.Tolerance, settings.MaxTolerance), fraction);
+            fraction = QuickThrowNearMissGeometry.EntryFraction(relativeStart, end, center - worldAxis * half,
+                center + worldAxis * half, coincidentRadius, radius, Mathf.Min(settings.Tolerance, settings.MaxTolerance), fraction);
             Vector3 enemyContact = relativeStart + (end - relativeStart) * fraction;
             // A zero-length query returns the point on the capsule axis nearest the contact, which
             // gives the contact normal.
-            QuickThrowNearMissGeometry.Gap(enemyContact, enemyContact, center - target * half,
-                center + target * half, coincidentRadius, radius, out _, out _,
+            QuickThrowNearMissGeometry.Gap(enemyContact, enemyContact, center - worldAxis * half,
+                center + worldAxis * half, coincidentRadius, radius, out _, out _,
                 out Vector3 contactCenter);
             Vector3 sourceVelocity = (end - start) / deltaTime;
             Vector3 targetVelocity = targetDelta / deltaTime;
