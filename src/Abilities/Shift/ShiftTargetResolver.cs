@@ -141,7 +141,7 @@ namespace ElbeTec.Abilities.Shift
             }
             float intersectionDistance =
                 -projection + Mathf.Sqrt(discriminant);
-            ShiftFailure first = ShiftFailure.NoSurface;
+            ShiftFailure failure = ShiftFailure.NoSurface;
             if (validator.CastRay(
                     aimStart,
                     aim.direction,
@@ -155,11 +155,11 @@ namespace ElbeTec.Abilities.Shift
                 intersectionDistance =
                     aimOriginDistance + limitHit.distance
                     - validator.Skin;
-                first = ShiftFailure.BlockedPath;
+                failure = ShiftFailure.BlockedPath;
             }
             if (intersectionDistance <= aimOriginDistance)
             {
-                return ShiftTargetResult.Failed(first);
+                return ShiftTargetResult.Failed(failure);
             }
             // The step is at least half a radius. For 20 m with radius 0.4, max(0.2, 0.156) gives
             // 0.2, which is 100 intervals.
@@ -204,14 +204,14 @@ namespace ElbeTec.Abilities.Shift
                         return result;
                     }
                     // The failure reason reported is the most recent one.
-                    first = result.FailureReason;
+                    failure = result.FailureReason;
                 }
             }
 
             // Air targets are tried only after every surface fails.
             if (!allowAir)
             {
-                return ShiftTargetResult.Failed(first);
+                return ShiftTargetResult.Failed(failure);
             }
 
             // The air pass puts the capsule centre on the aim ray itself, again from far to near.
@@ -230,10 +230,10 @@ namespace ElbeTec.Abilities.Shift
                 {
                     return result;
                 }
-                first = result.FailureReason;
+                failure = result.FailureReason;
             }
 
-            return ShiftTargetResult.Failed(first);
+            return ShiftTargetResult.Failed(failure);
         }
     }
 }
