@@ -24,8 +24,8 @@ namespace ElbeTec.Abilities.Shift
         /// </summary>
         internal static Quaternion CameraRotation(Player player)
         {
-            Camera unity = Utils.GetMainCamera();
-            return unity ? unity.transform.rotation : EyeRef(player).rotation;
+            Camera camera = Utils.GetMainCamera();
+            return camera ? camera.transform.rotation : EyeRef(player).rotation;
         }
 
         internal static void RefreshEye(Player player) => UpdateEye(player); // Existing body pitch; no body jump.

@@ -22,12 +22,12 @@ namespace ElbeTec.Abilities.Telekinesis
             {
                 return AbilityResult.Failed(AbilityFailure.PlayerUnavailable);
             }
-            Ray view = camera.ViewportPointToRay(new Vector3(0.5f, 0.5f, 0f));
+            Ray ray = camera.ViewportPointToRay(new Vector3(0.5f, 0.5f, 0f));
             // The ray gets the camera-to-eye distance plus 20 units, so a camera behind the player
             // still reaches objects in range. Range from the player is checked separately below.
             RaycastHit[] hits = Physics.RaycastAll(
-                view.origin,
-                view.direction,
+                ray.origin,
+                ray.direction,
                 range + Vector3.Distance(camera.transform.position, player.GetEyePoint()) + 20f,
                 TargetMask,
                 QueryTriggerInteraction.Ignore);
