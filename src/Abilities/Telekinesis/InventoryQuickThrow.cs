@@ -565,9 +565,9 @@ namespace ElbeTec.Abilities.Telekinesis
             operation.Recall = operation.Recall && InventoryQuickThrowRules.Equipment(source);
             operation.Drop.gameObject.AddComponent<InventoryQuickThrowFlight>().Initialize(operation, config);
             TelekinesisTargetAdapter adapter = TelekinesisTargets.Resolve(operation.Drop.GetComponent<Rigidbody>());
-            AbilityResult aim = QuickThrowTargeting.Aim(context.Player, adapter, out Vector3 aim_point);
-            if (!aim.Success) return aim;
-            session = new QuickThrowSession(context, config, adapter, aim_point, combat, operation.Id);
+            AbilityResult aimResult = QuickThrowTargeting.Aim(context.Player, adapter, out Vector3 aimPoint);
+            if (!aimResult.Success) return aimResult;
+            session = new QuickThrowSession(context, config, adapter, aimPoint, combat, operation.Id);
             operation.AcquireSent = true;
             return AbilityResult.Succeeded();
         }
