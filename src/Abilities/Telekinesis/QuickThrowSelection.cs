@@ -1,5 +1,3 @@
-using ZdoId = ZDOID;
-
 namespace ElbeTec.Abilities.Telekinesis
 {
     public static class QuickThrowSelection
@@ -8,7 +6,7 @@ namespace ElbeTec.Abilities.Telekinesis
         /// The nearer one wins. Equal distances fall back to UserID, then ID, so the pick is
         /// stable. NaN or negative distances never win.
         /// </summary>
-        public static bool Prefer(float distance, ZdoId id, float best, ZdoId bestId)
+        public static bool Prefer(float distance, ZDOID id, float best, ZDOID bestId)
         {
             return TelekinesisBalance.Finite(distance) && distance >= 0f && (distance < best || distance == best &&
                 (id.UserID < bestId.UserID || id.UserID == bestId.UserID && id.ID < bestId.ID));
