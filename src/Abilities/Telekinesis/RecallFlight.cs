@@ -150,7 +150,7 @@ internal sealed class RecallFlight:MonoBehaviour
             RecallWorldTracking.PublishReturning(gameObject);
             RecallVfxNotifications.Notify(view);
             VisEquipment visuals=
-                ((Humanoid)shot.Owner).GetVisEquipment();
+                shot.Owner.GetVisEquipment();
             rightHand=visuals?visuals.m_rightHand:null;
             pathOrigin=body.position;
             pathRight=shot.Owner.transform.right;

@@ -112,7 +112,7 @@ namespace ElbeTec.Abilities.Telekinesis {
                     // known. Otherwise the ZDO is requested again each second.
                     foreach (var id in new List<ZDOID>(corrections.Keys)) {
                         var loaded = ZNetScene.instance.FindInstance(id);
-                        if (loaded && (UnityEngine.Object)loaded.GetComponent<ItemDrop>()) CorrectLoadedItem(loaded.GetComponent<ItemDrop>());
+                        if (loaded && loaded.GetComponent<ItemDrop>()) CorrectLoadedItem(loaded.GetComponent<ItemDrop>());
                         else if (ZDOMan.instance.GetZDO(id) == null) corrections.Remove(id);
                         if (corrections.ContainsKey(id)) ZDOMan.instance.RequestZDO(id);
                     }
@@ -356,7 +356,7 @@ namespace ElbeTec.Abilities.Telekinesis {
             var lease = Get(id);
             var target = lease != null ? TelekinesisNetworkObject.Instance(lease.Object) : null;
             if (lease == null || lease.Phase != TelekinesisPhase.Launched || lease.Peer != ZNet.GetUID() || target == null || !target.View.IsOwner()) return;
-            var item = ((UnityEngine.Component)target.Body).GetComponent<ItemDrop>();
+            var item = target.Body.GetComponent<ItemDrop>();
             if (!item) return;
             var zdo = target.View.GetZDO();
             var data = item.m_itemData;
