@@ -54,9 +54,8 @@ namespace ElbeTec.Abilities.Telekinesis
             hidden = 0f;
             if (lease.Combat.Prediction)
             {
-                float _; string __;
                 desired = QuickThrowCombatTargeting.PredictVisible(source.Body.worldCenterOfMass, source.Body.linearVelocity, 0f, lease.QuickSpeed, desired,
-                    velocity, source.Body.useGravity ? Physics.gravity : Vector3.zero, lease.Combat.PredictionTime, false, player, target, source.Body, out _, out __);
+                    velocity, source.Body.useGravity ? Physics.gravity : Vector3.zero, lease.Combat.PredictionTime, false, player, target, source.Body, out _, out _);
             }
             var wanted = desired - source.Body.worldCenterOfMass;
             // Build protection is checked along the path to the aim point, not just where the body

@@ -135,8 +135,7 @@ namespace ElbeTec.Abilities.Telekinesis
         }
         internal static HitData.DamageTypes Read(ZPackage p)
         {
-            HitData.DamageTypes d;
-            d = new HitData.DamageTypes
+            return new HitData.DamageTypes
             {
                 m_damage = p.ReadSingle(),
                 m_blunt = p.ReadSingle(),
@@ -151,7 +150,6 @@ namespace ElbeTec.Abilities.Telekinesis
                 m_spirit = p.ReadSingle(),
                 m_nonPlayer = p.ReadSingle()
             };
-            return d;
         }
     }
 }
