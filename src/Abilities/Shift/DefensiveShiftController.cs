@@ -86,7 +86,7 @@ namespace ElbeTec.Abilities.Shift
         /// any positive cooldown still counts as pending.
         /// </summary>
         internal static double Now=>
-            ZNet.instance?ZNet.instance.GetTime().Ticks/10000000.0:0.0;
+            ZNet.instance?ZNet.instance.GetTime().Ticks/(double)TimeSpan.TicksPerSecond:0.0;
         /// <summary>
         /// A per-character dream cooldown takes precedence. Otherwise the larger of the saved value
         /// and the ZDO value wins, and a value saved in another world counts as 0.
@@ -108,11 +108,11 @@ namespace ElbeTec.Abilities.Shift
                 data.passiveDefensiveShiftCooldownUntil:0.0;
             // The ZDO holds seconds as ticks; for example 12.5 s is stored as 125,000,000.
             ready=Math.Max(stored,
-                view.GetZDO().GetLong("torrorex.utilitysorcery.zdo.defensive_shift.cooldown",0L)/10000000.0);
+                view.GetZDO().GetLong("torrorex.utilitysorcery.zdo.defensive_shift.cooldown",0L)/(double)TimeSpan.TicksPerSecond);
             // Only the owner writes back, so non-owners never overwrite the owner's cooldown.
             if(PlayerAuthority.IsLocalOwner(player))
                 view.GetZDO().Set("torrorex.utilitysorcery.zdo.defensive_shift.cooldown",(long)(ready*
-                    10000000.0));
+                    TimeSpan.TicksPerSecond));
         }
         /// <summary>
         /// Returns true only while a blink is running or has just started this frame.
@@ -211,7 +211,7 @@ namespace ElbeTec.Abilities.Shift
             InvincibleCached(player)=value;
             view.GetZDO().Set(ZDOVars.s_dodgeinv,value);
             view.GetZDO().Set("torrorex.utilitysorcery.zdo.defensive_shift.immunity_until",
-                value?(long)((Now+dodge.RemainingImmunity)*10000000.0):0L);
+                value?(long)((Now+dodge.RemainingImmunity)*TimeSpan.TicksPerSecond):0L);
             ownsImmunity=value;
         }
         private void CancelDodge()
@@ -234,7 +234,7 @@ namespace ElbeTec.Abilities.Shift
                 return false;
             // Picks up a longer cooldown written to the ZDO; ready never decreases here.
             ready=Math.Max(ready,view.GetZDO().GetLong("torrorex.utilitysorcery.zdo.defensive_shift.cooldown",0L)/
-                10000000.0);
+                (double)TimeSpan.TicksPerSecond);
             if(Now<ready||!DefensiveShiftDamagePolicy.Direct(hit)||
                 player.GetHealth()<=0f||
                 hit.m_dodgeable&&player.IsDodgeInvincible())
@@ -292,7 +292,7 @@ namespace ElbeTec.Abilities.Shift
                 "passiveDefensiveShift").Cooldown;
             // The ZDO is always written. The save then tries the dream context, then progression
             // data tagged with this world. If both fail, only the live ZDO cooldown remains.
-            view.GetZDO().Set("torrorex.utilitysorcery.zdo.defensive_shift.cooldown",(long)(ready*10000000.0));
+            view.GetZDO().Set("torrorex.utilitysorcery.zdo.defensive_shift.cooldown",(long)(ready*TimeSpan.TicksPerSecond));
             if(!DreamCharacterContext.TrySetPassiveCooldown(player,ready)&&
                 !service.Progression.Update(player,delegate(
                     PlayerSorceryData data)
@@ -354,7 +354,7 @@ namespace ElbeTec.Abilities.Shift
             ready=until;
             lastPassiveFrame=-1;
             if(view&&view.IsValid()&&PlayerAuthority.IsLocalOwner(player))
-                view.GetZDO().Set("torrorex.utilitysorcery.zdo.defensive_shift.cooldown",(long)(until*10000000.0));
+                view.GetZDO().Set("torrorex.utilitysorcery.zdo.defensive_shift.cooldown",(long)(until*TimeSpan.TicksPerSecond));
         }
         private void Death()
         {
