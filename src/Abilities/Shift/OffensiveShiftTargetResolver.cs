@@ -181,7 +181,7 @@ namespace ElbeTec.Abilities.Shift
             bool found = false;
             // A character's or trader's own trigger collider acts as an aiming
             // proxy; other triggers are skipped unless they are weak spots.
-            foreach (RaycastHit hit in Physics.RaycastAll(start, direction, range, -5, QueryTriggerInteraction.Collide))
+            foreach (RaycastHit hit in Physics.RaycastAll(start, direction, range, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Collide))
             {
                 if (geometry.IsSelf(hit.collider))
                 {

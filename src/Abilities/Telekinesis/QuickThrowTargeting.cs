@@ -15,7 +15,7 @@ namespace ElbeTec.Abilities.Telekinesis
         /// <summary>
         /// Leaves out layer 2 (Unity's Ignore Raycast) and Water.
         /// </summary>
-        private static readonly int Mask = ~4 & ~LayerMask.GetMask("Water");
+        private static readonly int Mask = ~Physics.IgnoreRaycastLayer & ~LayerMask.GetMask("Water");
         /// <summary>
         /// Rejects bodies on ships or carts, bodies already under impact handling, and objects that
         /// are locked or have an item operation pending.

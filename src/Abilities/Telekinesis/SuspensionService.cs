@@ -270,7 +270,7 @@ namespace ElbeTec.Abilities.Telekinesis
         /// <summary>
         /// Clears bit 2, which is layer 2, and the Water layer from the mask.
         /// </summary>
-        private static readonly int Mask = ~4 & ~LayerMask.GetMask("Water");
+        private static readonly int Mask = ~Physics.IgnoreRaycastLayer & ~LayerMask.GetMask("Water");
         internal static bool Score(Player player, TelekinesisTargetAdapter target, float tolerance, out float angle, out float distance)
         {
             angle = distance = float.PositiveInfinity; Camera camera = Utils.GetMainCamera(); if (!camera || !target.Body) return false;
