@@ -46,12 +46,12 @@ internal sealed class DreamEnemyCatalog
     /// <summary>
     /// NaN fails every comparison, so it is rejected explicitly. Accepted values lie in [0, 1].
     /// </summary>
-    internal static bool pa(double n) => !double.IsNaN(n) && n >= 0d && n <= 1d;
+    internal static bool Probability(double n) => !double.IsNaN(n) && n >= 0d && n <= 1d;
     internal void Validate()
     {
         // A lastFloor of 0 means the entry has no upper floor. Duplicate ids are rejected. Weights
         // of 1..10000 over at most 128 entries keep the weight sum within int.
-        if(version < 1 || version > 1000000 || secondEnemyFirstFloor < 1 || roomChance == null || roomChance.Length < 1 || roomChance.Length > 1000 || roomChance.Any(n => !pa(n)) || !pa(secondEnemyChance) || !pa(secondEnemyGrowth) || !pa(secondEnemyMaximumChance) || secondEnemyChance > secondEnemyMaximumChance || entries == null || entries.Count < 1 || entries.Count > 128 || entries.Any(e => e == null || !DreamSpawnPointCatalog.Identifier(e.id) || !DreamSpawnPointCatalog.Identifier(e.prefab) || e.weight < 1 || e.weight > 10000 || e.firstFloor < 1 || e.lastFloor != 0 && e.lastFloor < e.firstFloor) || entries.Select(e => e.id).Distinct().Count() != entries.Count)
+        if(version < 1 || version > 1000000 || secondEnemyFirstFloor < 1 || roomChance == null || roomChance.Length < 1 || roomChance.Length > 1000 || roomChance.Any(n => !Probability(n)) || !Probability(secondEnemyChance) || !Probability(secondEnemyGrowth) || !Probability(secondEnemyMaximumChance) || secondEnemyChance > secondEnemyMaximumChance || entries == null || entries.Count < 1 || entries.Count > 128 || entries.Any(e => e == null || !DreamSpawnPointCatalog.Identifier(e.id) || !DreamSpawnPointCatalog.Identifier(e.prefab) || e.weight < 1 || e.weight > 10000 || e.firstFloor < 1 || e.lastFloor != 0 && e.lastFloor < e.firstFloor) || entries.Select(e => e.id).Distinct().Count() != entries.Count)
         {
             throw new InvalidDataException("Invalid dream enemy catalog.");
         }
@@ -153,13 +153,13 @@ internal sealed class DreamEnemyCatalog
     /// <summary>
     /// This caps text at 128 characters for error messages and shows null as "null".
     /// </summary>
-    internal static string pb(string value) => (value ?? "null").Substring(0, Math.Min((value ?? "null").Length, 128));
+    internal static string Clip(string value) => (value ?? "null").Substring(0, Math.Min((value ?? "null").Length, 128));
     internal static void ValidateSaved(DreamFloorContent content, DreamFloorLayout layout)
     {
         // Floors from generators below 10 must carry no enemy data at all.
         if(layout.generator<10){if(content.enemies!=null||content.enemyTableVersion!=0)throw new InvalidDataException("Enemies in a historical dream floor.");return;}
         var enemies=content.enemies;
-        void fail(string reason,DreamEnemy enemy=null)=>throw new InvalidDataException("Invalid saved dream enemies; reason="+reason+" floor="+layout.floor+" seed="+layout.seed+" generator="+layout.generator+" spawnRoom="+DreamPopulationPlanner.StartRoom(layout)+" npcRoom="+(content.encounter?.room.ToString()??"none")+" count="+(enemies?.Count.ToString()??"null")+" markerHash="+layout.spawnPointHash+(enemy==null?"":" enemy="+pb(enemy.id)+" room="+enemy.room+" marker="+pb(enemy.marker)));
+        void fail(string reason,DreamEnemy enemy=null)=>throw new InvalidDataException("Invalid saved dream enemies; reason="+reason+" floor="+layout.floor+" seed="+layout.seed+" generator="+layout.generator+" spawnRoom="+DreamPopulationPlanner.StartRoom(layout)+" npcRoom="+(content.encounter?.room.ToString()??"none")+" count="+(enemies?.Count.ToString()??"null")+" markerHash="+layout.spawnPointHash+(enemy==null?"":" enemy="+Clip(enemy.id)+" room="+enemy.room+" marker="+Clip(enemy.marker)));
         // The cap is 4096 for marker generators and 256 for room-based ones.
         if(content.enemyTableVersion<1||content.enemyTableVersion>1000000||enemies==null||enemies.Count>(layout.generator>=13?4096:256))fail("metadata");
         if(layout.generator>=13 && enemies.Count<DreamPopulationPlanner.Minimum(layout))fail("minimum");
