@@ -19,7 +19,7 @@ internal sealed class DreamEnemyCatalog
     /// which markers get enemies. Changing either value changes every generated floor.
     /// </summary>
     private const ulong SpeciesStream = 0x1D8E4E27C47D124FUL;
-    private const ulong PlacementStream = 6384245875588680899UL;
+    private const ulong PlacementStream = DreamSpawnPointCatalog.EnemyStream;
     private static readonly Lazy<DreamEnemyCatalog> current = new(() =>
     {
         using Stream stream = typeof(DreamEnemyCatalog).Assembly.GetManifestResourceStream("UtilitySorcery.Dreams.Enemies") ?? throw new InvalidDataException("Dream enemy catalog missing.");
