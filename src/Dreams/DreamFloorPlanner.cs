@@ -123,7 +123,7 @@ internal static class DreamFloorPlanner {
         // Uses a stream separate from the attempts, so every attempt keeps the same start room.
         var first = start[new DreamRandom(x ^ 0xE703_7ED1_A0B4_28DBUL).Next(start.Length)];
         var attempts = generator >= 10 ? 96 : 24;
-        int short_ = 0, caps = 0, bounds = 0, markerFailures = 0, bestRooms = 0, expansion = 0;
+        int shortLayouts = 0, capFailures = 0, boundsFailures = 0, markerFailures = 0, bestRooms = 0, expansion = 0;
         for (int attempt = 0; attempt < attempts; attempt++) {
             // Each attempt draws from its own stream, and the layout records the attempt.
             // SeedCheck regenerates and compares encodings, so adding, removing or reordering any
@@ -266,7 +266,7 @@ internal static class DreamFloorPlanner {
                 for (int port = 0; port < def.ports.Length; port++) if (port != incoming) AddPort(room, def, port);
             }
             bestRooms = Math.Max(bestRooms, result.rooms.Count);
-            if (result.rooms.Count < target) { short_++; continue; }
+            if (result.rooms.Count < target) { shortLayouts++; continue; }
             result.exit = mainCount - 1;
             // Ports still open are sealed with caps, so every port ends up linked or capped.
             result.caps.AddRange(open.Select(c => new DreamCap { room = c.Room, port = c.Port }));
@@ -280,9 +280,9 @@ internal static class DreamFloorPlanner {
                 Definition(exitPlacement.room).exitOffset), exitPlacement.turn));
             result.wake = Add(exitPlacement.position, Rotate(P(0, exitPort + .1f,
                 -Definition(exitPlacement.room).exitOffset), exitPlacement.turn));
-            if (!DreamEndCaps.Choose(result, random)) { caps++; continue; }
+            if (!DreamEndCaps.Choose(result, random)) { capFailures++; continue; }
             result.bounds = Bounds(result);
-            if (!InRegion(result.bounds)) { bounds++; continue; }
+            if (!InRegion(result.bounds)) { boundsFailures++; continue; }
             if (markers is not null && !markers.PlanExits(result)) {
                 markerFailures++;
                 if (generator >= 13 && generator < 16) {
@@ -301,8 +301,8 @@ internal static class DreamFloorPlanner {
             return result;
         }
         throw new InvalidOperationException("Dream floor generation exhausted " + attempts
-            + " bounded attempts; seed=" + seed + " floor=" + floor + " short=" + short_
-            + " caps=" + caps + " bounds=" + bounds + " markers=" + markerFailures + " bestRooms=" + bestRooms + ".");
+            + " bounded attempts; seed=" + seed + " floor=" + floor + " short=" + shortLayouts
+            + " caps=" + capFailures + " bounds=" + boundsFailures + " markers=" + markerFailures + " bestRooms=" + bestRooms + ".");
     }
 
     internal static string SeedCheck(DreamFloorLayout layout) {
