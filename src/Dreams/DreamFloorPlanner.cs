@@ -114,7 +114,7 @@ internal static class DreamFloorPlanner {
         var themes = Catalog.Select(d => d.theme).Distinct().Where(t => markers is null || NewFloorThemes.Contains(t)).ToArray();
         var theme = themes[new DreamRandom(x).Next(themes.Length)];
         var allRooms = Catalog.Where(d => d.theme == theme).ToArray();
-        var maxEnemyRooms = markers is null ? 0
+        var maxEnemyMarkersPerRoom = markers is null ? 0
             : allRooms.Where(d => d.kind == DreamRoomKind.Room).Max(d => markers.Markers(d.id).Count(m => m.Allows(DreamMarkerType.Enemy)));
         var rooms = allRooms.Where(d => CanStart(d, generator)).ToArray();
         // Ordinal id order makes the pick independent of catalog order and culture.
@@ -213,11 +213,11 @@ internal static class DreamFloorPlanner {
                     }
                 }
                 if (eligible.Length == 0) break;
-                // Favors rooms with enemy points until the floor holds floor + maxEnemyRooms of
+                // Favors rooms with enemy points until the floor holds floor + maxEnemyMarkersPerRoom of
                 // them; the long cast keeps the sum from overflowing.
-                if (generator >= 13 && expansion > 0 && markers!.Points(result, DreamMarkerType.Enemy).Count < (long)floor + maxEnemyRooms) {
-                    var encounterRooms = eligible.Where(d => markers.Markers(d.id).Any(m => m.Allows(DreamMarkerType.Enemy))).ToArray();
-                    if (encounterRooms.Length != 0) eligible = encounterRooms;
+                if (generator >= 13 && expansion > 0 && markers!.Points(result, DreamMarkerType.Enemy).Count < (long)floor + maxEnemyMarkersPerRoom) {
+                    var enemyRooms = eligible.Where(d => markers.Markers(d.id).Any(m => m.Allows(DreamMarkerType.Enemy))).ToArray();
+                    if (enemyRooms.Length != 0) eligible = enemyRooms;
                 }
                 // Weighted pick in steps of one millionth. Example: weights 1, .35 and 2 total
                 // 3.35; a draw of .5 gives 1.675, still non-negative after 1 and .35 and negative
