@@ -314,7 +314,7 @@ internal static class DreamFloorPlanner {
             if (layout.exitPropVersion == 0) { arena.exitPropVersion = 0; arena.nextProp = arena.wakeProp = null; }
             return "Arena seed reproduces saved layout=" + (DreamCodec.Encode(arena) == DreamCodec.Encode(layout));
         }
-        if (layout.generator == AuthoredGeneratorVersion && layout.exitPropVersion == 3) {
+        if (layout.generator == AuthoredGeneratorVersion && layout.exitPropVersion == DreamExitPropCatalog.CandlePresentationVersion) {
             // Authored floors regenerate only against the marker catalog they were planned with.
             if (layout.spawnPointHash != DreamSpawnPointCatalog.Current.Fingerprint)
                 return "Saved authored layout is valid; its marker catalog revision is unavailable.";
@@ -333,8 +333,8 @@ internal static class DreamFloorPlanner {
         while (room > 0) { room = layout.rooms[room].parent; if (++depth > layout.rooms.Count) throw new InvalidDataException("Cyclic floor graph."); }
         return depth;
     }
-    internal static bool InRegion(DreamVolume box) => box.min.x >= -128 && box.max.x <= RegionHalfSize
-        && box.min.z >= -128 && box.max.z <= RegionHalfSize && box.min.y >= -12 && box.max.y <= 20;
+    internal static bool InRegion(DreamVolume box) => box.min.x >= -RegionHalfSize && box.max.x <= RegionHalfSize
+        && box.min.z >= -RegionHalfSize && box.max.z <= RegionHalfSize && box.min.y >= -12 && box.max.y <= 20;
     private static DreamVolume Bounds(DreamFloorLayout layout) {
         var volumes = Volumes(layout).ToArray();
         return new DreamVolume { min = P(volumes.Min(b => b.min.x) - 1, volumes.Min(b => b.min.y) - 1, volumes.Min(b => b.min.z) - 1),
@@ -357,7 +357,7 @@ internal static class DreamFloorPlanner {
         // encounterPlan must be -1, 1, 2 or 3.
         if (layout is null || layout.version != 1 || layout.generator is < 1 or > AuthoredGeneratorVersion
             || (layout.generator <= 5 && layout.catalog != 1)
-            || (layout.generator is >= 6 and <= 7 && layout.catalog != 2) || (layout.generator is >= 8 && layout.catalog != 3) || layout.floor < 1
+            || (layout.generator is >= 6 and <= 7 && layout.catalog != 2) || (layout.generator is >= 8 && layout.catalog != CatalogVersion) || layout.floor < 1
             || layout.rooms is null || layout.rooms.Count < (layout.generator >= 12 ? MinimumRooms : 6)
             || layout.rooms.Count > maximumRooms
             || layout.exit < 1 || layout.exit >= layout.rooms.Count
