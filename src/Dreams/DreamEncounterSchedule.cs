@@ -67,19 +67,19 @@ namespace ElbeTec.Dreams
             {
                 return -1;
             }
-            DreamEncounterSchedule schedule2 = run.encounters;
+            DreamEncounterSchedule current = run.encounters;
             if (run.floor == 1)
             {
                 return 3;
             }
-            int[] missing = Enumerable.Range(0, 3).Where(i => (schedule2.seen & 1 << i) == 0)
-                .OrderBy(i => schedule2.deadlines[i]).ThenBy(i => i).ToArray();
+            int[] missing = Enumerable.Range(0, 3).Where(i => (current.seen & 1 << i) == 0)
+                .OrderBy(i => current.deadlines[i]).ThenBy(i => i).ToArray();
             int remaining = Enumerable.Range(run.floor, (block + 1) * 10 - run.floor + 1)
                 .Count(floor => !DreamProgression.Milestone(floor));
             // Forces the unseen kind with the earliest deadline once that deadline is reached, or
             // once no more non-milestone floors remain, counting this one, than kinds still
             // missing. E.g. 2 missing with 2 floors left forces one.
-            if (missing.Length > 0 && (missing.Length >= remaining || schedule2.deadlines[missing[0]] <= run.floor))
+            if (missing.Length > 0 && (missing.Length >= remaining || current.deadlines[missing[0]] <= run.floor))
             {
                 return missing[0] + 1;
             }
