@@ -100,10 +100,10 @@ namespace ElbeTec.Dreams
                     List<DreamMarkerPlacement> loot = markers.Points(layout, DreamMarkerType.Loot);
                     // On floor 1, a marker survives only if other rooms still hold at least two
                     // distinct loot positions, not counting the next or wake spots.
-                    authored = authored.Where(point => layout.floor != 1 || loot.Where(point2 =>
-                        point2.room != point.room && !point2.position.Equals(layout.next) &&
-                        !point2.position.Equals(layout.wake)).Select(point2 =>
-                        point2.position).Distinct().Count() >= 2).ToList();
+                    authored = authored.Where(point => layout.floor != 1 || loot.Where(lootPoint =>
+                        lootPoint.room != point.room && !lootPoint.position.Equals(layout.next) &&
+                        !lootPoint.position.Equals(layout.wake)).Select(lootPoint =>
+                        lootPoint.position).Distinct().Count() >= 2).ToList();
                     // Prefers rooms away from the next and wake rooms, but keeps the full list if
                     // that would leave nothing.
                     List<DreamMarkerPlacement> isolated = authored.Where(point =>
@@ -124,26 +124,26 @@ namespace ElbeTec.Dreams
                 }
                 // The draw is made even with one candidate, so the stock draws that follow stay in
                 // sequence.
-                DreamMarkerPlacement point3 = authored[rng.Next(authored.Count)];
-                encounter.room = point3.room;
-                encounter.position = point3.position;
-                encounter.yaw = point3.yaw;
-                encounter.marker = point3.id;
+                DreamMarkerPlacement chosen = authored[rng.Next(authored.Count)];
+                encounter.room = chosen.room;
+                encounter.position = chosen.position;
+                encounter.yaw = chosen.yaw;
+                encounter.marker = chosen.id;
             }
             else
             {
                 // Without markers: only plain rooms at least 8 by 8, and from generator 12 never
                 // room 0.
-                int[] offices = Enumerable.Range(0, layout.rooms.Count).Where(i =>
+                int[] candidateRooms = Enumerable.Range(0, layout.rooms.Count).Where(i =>
                     (layout.generator < 12 || i != 0) &&
                     DreamFloorPlanner.Definition(layout.rooms[i].room).kind == DreamRoomKind.Room &&
                     DreamFloorPlanner.Definition(layout.rooms[i].room).size.x >= 8f &&
                     DreamFloorPlanner.Definition(layout.rooms[i].room).size.z >= 8f).ToArray();
-                if (offices.Length == 0)
+                if (candidateRooms.Length == 0)
                 {
                     return null;
                 }
-                encounter.room = offices[rng.Next(offices.Length)];
+                encounter.room = candidateRooms[rng.Next(candidateRooms.Length)];
             }
             if (encounter.kind != DreamEncounterKind.Merchant)
             {
@@ -273,22 +273,22 @@ namespace ElbeTec.Dreams
         {
             DreamLootCatalog catalog = DreamLootCatalog.Current;
             // Drawn before the floor-1 shortcut so the sequence is the same either way.
-            int encounter = rng.Next(10000);
+            int roll = rng.Next(10000);
             if (layout.generator >= 14 && layout.floor == 1)
             {
                 return DreamEncounterKind.Campfire;
             }
             // Chances are fractions scaled to 10000 and stack, e.g. merchant 0.25 and craftsman
             // 0.15 give 0–2499 merchant and 2500–3999 craftsman.
-            if (encounter < catalog.merchantChance * 10000d)
+            if (roll < catalog.merchantChance * 10000d)
             {
                 return DreamEncounterKind.Merchant;
             }
-            if (encounter < (catalog.merchantChance + catalog.craftsmanChance) * 10000d)
+            if (roll < (catalog.merchantChance + catalog.craftsmanChance) * 10000d)
             {
                 return DreamEncounterKind.Craftsman;
             }
-            if (layout.generator >= 14 && encounter < (catalog.merchantChance + catalog.craftsmanChance +
+            if (layout.generator >= 14 && roll < (catalog.merchantChance + catalog.craftsmanChance +
                 catalog.campfireChance) * 10000d)
             {
                 return DreamEncounterKind.Campfire;
