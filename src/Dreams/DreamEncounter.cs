@@ -242,7 +242,7 @@ namespace ElbeTec.Dreams
             return markers == null
                 ? new DreamRandom(((uint)layout.seed | ((ulong)(uint)layout.floor << 32)) ^
                     ((ulong)DreamLootCatalog.Current.version * 11562461410679940143ul))
-                : markers.Random(layout, 11562461410679940143ul, DreamLootCatalog.Current.version);
+                : markers.Random(layout, DreamSpawnPointCatalog.NpcStream, DreamLootCatalog.Current.version);
         }
 
         /// <summary>
@@ -343,7 +343,7 @@ namespace ElbeTec.Dreams
                 !DreamPoint.FiniteValue(encounter.yaw) || encounter.yaw < 0f || encounter.yaw >= 360f ||
                 (layout.generator >= 9 && !DreamSpawnPointCatalog.Identifier(encounter.marker)) ||
                 encounter.offers == null || ((encounter.kind == DreamEncounterKind.Merchant &&
-                    (encounter.offers.Count < 1 || encounter.offers.Count > 9)) ||
+                    (encounter.offers.Count < 1 || encounter.offers.Count > MaximumOffers)) ||
                     ((encounter.kind != DreamEncounterKind.Merchant && encounter.offers.Count != 0) ||
                         (encounter.kind == DreamEncounterKind.Campfire && layout.generator < 14) ||
                         encounter.offers.Select(o => o == null ? null : o.id).Distinct().Count() !=
