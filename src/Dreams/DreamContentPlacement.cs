@@ -64,7 +64,7 @@ internal static class DreamContentPlacement {
         context.origin=(Vector3)context.run.region+Vector3.up*128f;
         context.profile=new DreamPreparationProfile(context.run.layout,"content-placement",false,0);
         context.room=DreamRoom.Measurement(context.run.layout,context.origin,context.profile);
-        bool detached=false;
+        bool success=false;
         try {
         // Colliders of the freshly built measurement room must be synced, or the raycasts below
         // miss them.
@@ -85,13 +85,13 @@ internal static class DreamContentPlacement {
         context.run.content.placed=true;
         DreamFloorContent.Validate(context.run.content,context.run.layout);
         // Only reached on success; the finally block passes this flag to Finish.
-        detached=true;
+        success=true;
         } finally {
             // The measurement room is always destroyed, then transforms are synced again so later
             // physics queries cannot hit its colliders.
             UnityEngine.Object.DestroyImmediate(context.room.gameObject);
             Physics.SyncTransforms();
-            context.profile.Finish(detached);
+            context.profile.Finish(success);
         }
     }
     static bool PlaceFeet(PlacementContext context,int index,bool npc,out DreamPoint placed) {
