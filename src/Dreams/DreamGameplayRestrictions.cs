@@ -30,8 +30,8 @@ internal static class DreamGameplayRestrictions
     internal static bool ActiveFor(Player player) =>
         player && player == Player.m_localPlayer &&
         DreamGameplayRestrictionRules.Active(true, DreamCharacterContext.IsDreamInventory(player),
-            DreamCharacterContext.Current is { Player: var transition } && transition == player && DreamCharacterContext.Current.Switching,
-            DreamRunManager.Current?.Teleport is { Protected: true, Player: var teleport } && teleport == player);
+            DreamCharacterContext.Current is { Player: var switchingPlayer } && switchingPlayer == player && DreamCharacterContext.Current.Switching,
+            DreamRunManager.Current?.Teleport is { Protected: true, Player: var teleportingPlayer } && teleportingPlayer == player);
 
     private static bool Active => ActiveFor(Player.m_localPlayer);
 
