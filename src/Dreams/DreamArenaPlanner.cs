@@ -47,16 +47,16 @@ namespace ElbeTec.Dreams
         internal static DreamFloorLayout Generate(int seed, int floor)
         {
             var arena = new DreamArenaLayout { perimeter = Perimeter() };
-            void M(DreamArenaMarkerKind kind, float x, float z, float radius, float blend)
+            void AddMarker(DreamArenaMarkerKind kind, float x, float z, float radius, float blend)
             { arena.markers.Add(new DreamArenaMarker { kind = kind, position = P(x, 0, z), radius = radius, blend = blend }); }
             // Radius must stay within 3..16, blend within 8..10 and position within ±43, or
             // ValidateStructure rejects the layout. Centre and boss must share one spot with
             // radius 16.
-            M(DreamArenaMarkerKind.PlayerSpawn, 0, -43, 5, 9);
-            M(DreamArenaMarkerKind.ArenaCenter, 0, 0, 16, 10);
-            M(DreamArenaMarkerKind.BossSpawn, 0, 0, 16, 10);
-            M(DreamArenaMarkerKind.Exit, 0, 43, 6, 9);
-            M(DreamArenaMarkerKind.Wake, 3, 43, 3, 8);
+            AddMarker(DreamArenaMarkerKind.PlayerSpawn, 0, -43, 5, 9);
+            AddMarker(DreamArenaMarkerKind.ArenaCenter, 0, 0, 16, 10);
+            AddMarker(DreamArenaMarkerKind.BossSpawn, 0, 0, 16, 10);
+            AddMarker(DreamArenaMarkerKind.Exit, 0, 43, 6, 9);
+            AddMarker(DreamArenaMarkerKind.Wake, 3, 43, 3, 8);
             // Spawn, next and wake sit 0.2, 0.1 and 0.1 above their markers. ValidateStructure
             // checks these exact offsets.
             var layout = new DreamFloorLayout {
