@@ -38,8 +38,8 @@ namespace ElbeTec.Dreams
         internal static DreamVolume[] Perimeter()
         {
             return new[] {
-                new DreamVolume { min = P(-56, Bottom, -56), max = P(-54, Top, 56) }, new DreamVolume { min = P(HalfExtent, Bottom, -56), max = P(56, Top, 56) },
-                new DreamVolume { min = P(-56, Bottom, -56), max = P(56, Top, -54) }, new DreamVolume { min = P(-56, Bottom, HalfExtent), max = P(56, Top, 56) },
+                new DreamVolume { min = P(-56, Bottom, -56), max = P(-HalfExtent, Top, 56) }, new DreamVolume { min = P(HalfExtent, Bottom, -56), max = P(56, Top, 56) },
+                new DreamVolume { min = P(-56, Bottom, -56), max = P(56, Top, -HalfExtent) }, new DreamVolume { min = P(-56, Bottom, HalfExtent), max = P(56, Top, 56) },
                 new DreamVolume { min = P(-56, Top, -56), max = P(56, 20, 56) }
             };
         }
@@ -61,7 +61,7 @@ namespace ElbeTec.Dreams
             // checks these exact offsets.
             var layout = new DreamFloorLayout {
                 version = GeneratorVersion + 1, kind = DreamFloorKind.Arena, arena = arena, dungeon = null, seed = seed, floor = floor,
-                bounds = new DreamVolume { min = P(-54, Bottom, -54), max = P(54, Top, 54) },
+                bounds = new DreamVolume { min = P(-HalfExtent, Bottom, -HalfExtent), max = P(HalfExtent, Top, HalfExtent) },
                 spawn = P(0, .2f, -43), next = P(0, .1f, 43), wake = P(3, .1f, 43)
             };
             DreamExitPropCatalog.Current.Plan(layout, null);
@@ -136,7 +136,7 @@ namespace ElbeTec.Dreams
                 arena.width != 120 || arena.length != 120 || arena.cell != 2 || arena.amplitude != 1.6f || arena.wavelength != 36 ||
                 arena.octaves != 3 || arena.maxGradient != 0.55f || arena.markers == null || arena.markers.Count != 5 || arena.decorations == null ||
                 arena.decorations.Count > 120 || arena.perimeter == null || arena.perimeter.Length != 5 || layout.bounds == null ||
-                !Equal(layout.bounds.min, P(-54, Bottom, -54)) || !Equal(layout.bounds.max, P(54, Top, 54)))
+                !Equal(layout.bounds.min, P(-HalfExtent, Bottom, -HalfExtent)) || !Equal(layout.bounds.max, P(HalfExtent, Top, HalfExtent)))
                 throw new InvalidDataException("Unsupported or damaged arena layout.");
             DreamExitPropCatalog.ValidateSaved(layout);
             var kinds = new HashSet<DreamArenaMarkerKind>();
