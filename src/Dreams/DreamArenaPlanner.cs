@@ -130,7 +130,7 @@ namespace ElbeTec.Dreams
                 arena.generator != GeneratorVersion || arena.preset != "misty-meadow" || layout.dungeon != null || layout.generator != 0 ||
                 layout.catalog != 0 || layout.rooms != null || layout.caps != null || layout.exit != 0 ||
                 layout.rejected != 0 || layout.attempt != 0 || layout.spawnPointVersion != 0 || layout.spawnPointHash != null ||
-                layout.nextMarker != null || layout.wakeMarker != null || (layout.exitPropVersion != 0 && layout.exitPropVersion != 3) ||
+                layout.nextMarker != null || layout.wakeMarker != null || (layout.exitPropVersion != 0 && layout.exitPropVersion != DreamExitPropCatalog.CandlePresentationVersion) ||
                 layout.nextRoom != 0 || layout.wakeRoom != 0 || layout.nextYaw != 0 ||
                 layout.wakeYaw != 0 || layout.spawnRoom != 0 || layout.spawnMarker != null || layout.spawnYaw != 0 ||
                 arena.width != 120 || arena.length != 120 || arena.cell != 2 || arena.amplitude != 1.6f || arena.wavelength != 36 ||
