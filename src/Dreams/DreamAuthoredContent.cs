@@ -89,9 +89,9 @@ namespace ElbeTec.Dreams
                 // This is the number of fill attempts. For example, with a maximum of 8, two
                 // placed finds and a granted next tier, the first limit is 5. Twelve rooms give
                 // max(2, 4) = 4, so there are 4 attempts. A negative value means no attempts.
-                int optional = Math.Min(catalog.maximumFinds - content.finds.Count - (grantsNext ? 1 : 0),
+                int attempts = Math.Min(catalog.maximumFinds - content.finds.Count - (grantsNext ? 1 : 0),
                     Math.Max(2, layout.rooms.Count / 3));
-                for (int i = 0; i < optional && pool.Count > 0; i++)
+                for (int i = 0; i < attempts && pool.Count > 0; i++)
                     if (rng.Next(10000) < catalog.additionalChance * 10000d)
                         Add(catalog.Category(current, rng, true), false);
                 if (grantsNext && pool.Count > 0 && content.finds.Count < catalog.maximumFinds)
