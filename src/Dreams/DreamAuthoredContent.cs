@@ -24,7 +24,7 @@ namespace ElbeTec.Dreams
             if (layout.spawnPointHash != markers.Fingerprint)
                 throw new InvalidOperationException("Dream marker revision changed during floor creation.");
             var catalog = DreamLootCatalog.Current;
-            var rng = markers.Random(layout, 10285213230658275043ul, catalog.version);
+            var rng = markers.Random(layout, DreamSpawnPointCatalog.LootStream, catalog.version);
             var encounter = layout.generator >= 10
                 ? DreamEncounter.Generate(layout, markers) : null;
             // Each generator threshold switches a behaviour on. Below it the older behaviour runs.
