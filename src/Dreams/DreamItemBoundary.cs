@@ -100,9 +100,9 @@ internal static class DreamItemBoundary {
     if (destination != CreationRun) return false;
     // The first argument may be a prefab name, its stable hash or the prefab object, so all three
     // forms are checked.
-    bool protected_ = args[0] is string p && p == "TorrorexUS_DreamFragment" || args[0] is int h && h == "TorrorexUS_DreamFragment".GetStableHashCode() || args[0] is GameObject g && g && g.name == "TorrorexUS_DreamFragment";
+    bool fragment = args[0] is string p && p == "TorrorexUS_DreamFragment" || args[0] is int h && h == "TorrorexUS_DreamFragment".GetStableHashCode() || args[0] is GameObject g && g && g.name == "TorrorexUS_DreamFragment";
     // Fragments are created only under special admission.
-    return !protected_ || specialAdmission;
+    return !fragment || specialAdmission;
   }
   /// <summary>
   /// Every item is checked before any is stamped, so a rejection leaves no item half established.
@@ -293,10 +293,10 @@ internal static class DreamItemBoundary {
       var item = __args.OfType<ItemDrop.ItemData>().FirstOrDefault();
       // With no single item given, a whole-inventory move counts as protected if the source holds
       // any fragment.
-      bool protected_ = item != null ? item.m_dropPrefab && item.m_dropPrefab.name == "TorrorexUS_DreamFragment" :
+      bool fragment = item != null ? item.m_dropPrefab && item.m_dropPrefab.name == "TorrorexUS_DreamFragment" :
         __0 != null && __0.GetAllItems().Any(i => i.m_dropPrefab && i.m_dropPrefab.name == "TorrorexUS_DreamFragment");
       // Fragments may move only into the local player's inventory.
-      if (protected_ && local && __instance != local.GetInventory()) return false;
+      if (fragment && local && __instance != local.GetInventory()) return false;
       string? source = Run(__0);
       if (!SameScope(Run(__instance), source)) return false;
       // Every item that could move is admitted against the source run; the first failure blocks
