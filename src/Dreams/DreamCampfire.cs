@@ -42,12 +42,12 @@ namespace ElbeTec.Dreams {
       root.transform.SetParent(parent, false);
       root.transform.localPosition = encounter.position;
       root.transform.localRotation = Quaternion.Euler(0f, encounter.yaw, 0f);
-      var source_piece = vanilla.GetComponent<Piece>();
-      if (!source_piece) throw new InvalidOperationException("Vanilla campfire comfort definition unavailable.");
+      var sourcePiece = vanilla.GetComponent<Piece>();
+      if (!sourcePiece) throw new InvalidOperationException("Vanilla campfire comfort definition unavailable.");
       var piece = root.AddComponent<Piece>();
-      piece.m_name = source_piece.m_name;
-      piece.m_comfort = source_piece.m_comfort;
-      piece.m_comfortGroup = source_piece.m_comfortGroup;
+      piece.m_name = sourcePiece.m_name;
+      piece.m_comfort = sourcePiece.m_comfort;
+      piece.m_comfortGroup = sourcePiece.m_comfortGroup;
       piece.m_comfortObject = root;
       piece.m_canBeRemoved = false;
       var campfire = root.AddComponent<DreamCampfire>();
@@ -55,13 +55,13 @@ namespace ElbeTec.Dreams {
       // which the new root stands in for.
       campfire.warmthCenter = vanilla.transform.InverseTransformPoint(
         effect.transform.TransformPoint(heat.center));
-      var effect_scale = effect.transform.lossyScale;
+      var effectScale = effect.transform.lossyScale;
       // Unity scales a sphere collider by the largest absolute axis: radius 3 under scale (1, 2,
       // 1) gives 6.
       campfire.warmthRadius = heat.radius * Mathf.Max(
-        Mathf.Abs(effect_scale.x),
-        Mathf.Abs(effect_scale.y),
-        Mathf.Abs(effect_scale.z));
+        Mathf.Abs(effectScale.x),
+        Mathf.Abs(effectScale.y),
+        Mathf.Abs(effectScale.z));
       foreach (var state in new[] {
         source, fire.m_enabledObject.transform, fire.m_enabledObjectHigh.transform
       }) {
@@ -80,21 +80,21 @@ namespace ElbeTec.Dreams {
 
         foreach (var sfx in state.GetComponentsInChildren<ZSFX>(true)) {
           var p = Find(state, sfx.transform, projected.transform);
-          var source_audio = sfx.GetComponent<AudioSource>();
-          if (!p || !source_audio) continue;
+          var sourceAudio = sfx.GetComponent<AudioSource>();
+          if (!p || !sourceAudio) continue;
           var audio = p.gameObject.AddComponent<AudioSource>();
-          audio.outputAudioMixerGroup = source_audio.outputAudioMixerGroup;
-          audio.loop = source_audio.loop;
+          audio.outputAudioMixerGroup = sourceAudio.outputAudioMixerGroup;
+          audio.loop = sourceAudio.loop;
           audio.playOnAwake = false;
-          audio.spatialBlend = source_audio.spatialBlend;
-          audio.rolloffMode = source_audio.rolloffMode;
-          audio.minDistance = source_audio.minDistance;
-          audio.maxDistance = source_audio.maxDistance;
-          audio.spread = source_audio.spread;
-          audio.dopplerLevel = source_audio.dopplerLevel;
-          audio.priority = source_audio.priority;
+          audio.spatialBlend = sourceAudio.spatialBlend;
+          audio.rolloffMode = sourceAudio.rolloffMode;
+          audio.minDistance = sourceAudio.minDistance;
+          audio.maxDistance = sourceAudio.maxDistance;
+          audio.spread = sourceAudio.spread;
+          audio.dopplerLevel = sourceAudio.dopplerLevel;
+          audio.priority = sourceAudio.priority;
           foreach (AudioSourceCurveType curve in Enum.GetValues(typeof(AudioSourceCurveType)))
-            audio.SetCustomCurve(curve, source_audio.GetCustomCurve(curve));
+            audio.SetCustomCurve(curve, sourceAudio.GetCustomCurve(curve));
           // CopyFields copies only public instance fields declared on the type itself. Private and
           // inherited state keeps its defaults.
           CopyFields(sfx, p.gameObject.AddComponent<ZSFX>());
