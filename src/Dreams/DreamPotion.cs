@@ -157,7 +157,7 @@ namespace ElbeTec.Dreams
             }
             if(markers.Points(layout,DreamMarkerType.Enemy).Where(p=>!DreamPopulationPlanner.Reserved(layout,p.room,layout.spawnRoom)).Select(p=>p.position).Distinct().Count()<Minimum(layout))return false;
 
-            DreamRandom rng=markers.Random(layout,16646288086500911323);
+            DreamRandom rng=markers.Random(layout,DreamSpawnPointCatalog.ExitStream);
             double SpawnDistance(DreamPoint p){DreamPoint d=DreamFloorPlanner.Sub(p,layout.spawn);return d.x*d.x+d.y*d.y+d.z*d.z;}
             // Goals are ordered by room-graph distance from the start, farthest first, then by
             // straight-line distance. The seeded random number only breaks remaining ties.
