@@ -233,7 +233,7 @@ namespace ElbeTec.Dreams
                 effect.m_tooltip="$reddequs_effect_dreaming_description";
                 // The cloned icon is set first so the effect keeps an icon if rendering fails.
                 effect.m_icon=shared.m_icons[0];
-                effect.m_ttl=180;
+                effect.m_ttl=DreamSettings.PotionDuration;
                 if(!ItemManager.Instance.AddStatusEffect(new CustomStatusEffect(effect,false)))throw new InvalidOperationException("Dream effect registration rejected.");
                 shared.m_consumeStatusEffect=effect;
                 // The clone of MeadHealthMinor would otherwise keep its food values.
