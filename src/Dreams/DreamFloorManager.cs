@@ -35,7 +35,7 @@ internal sealed class DreamFloorManager {
     /// The reserved box extends ±128 in x and z and from -12 to +20 in y around the assignment, and
     /// margin widens every side. With margin 40, |x| may reach 168.
     /// </summary>
-    internal static bool Contains(DreamAssignment assignment,Vector3 position,float margin=0f){var local=position-(Vector3)assignment.position;return Mathf.Abs(local.x)<=128f+margin&&Mathf.Abs(local.z)<=128f+margin&&local.y>=-12f-margin&&local.y<=20f+margin;}
+    internal static bool Contains(DreamAssignment assignment,Vector3 position,float margin=0f){var local=position-(Vector3)assignment.position;return Mathf.Abs(local.x)<=DreamFloorPlanner.RegionHalfSize+margin&&Mathf.Abs(local.z)<=DreamFloorPlanner.RegionHalfSize+margin&&local.y>=-12f-margin&&local.y<=20f+margin;}
     internal static bool Contains(DreamRun run,Vector3 position,float margin=0f)=>run.layout!=null&&run.layout.bounds.Contains(DreamFloorPlanner.Sub((DreamPoint)position,run.region),margin);
     internal void CheckVacant(DreamAssignment assignment,string run){if(!IsVacant(assignment,run,out var blocker))throw new System.InvalidOperationException("Foreign network object occupies reserved dream instance: "+blocker);}
     internal bool IsVacant(DreamAssignment assignment,string run=null)=>IsVacant(assignment,run,out _);
