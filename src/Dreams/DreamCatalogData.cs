@@ -34,7 +34,7 @@ namespace ElbeTec.Dreams {
         /// </summary>
         internal static DreamCatalogData ForVersion(int version) {
             switch (version) {
-            case 3: return Current;
+            case DreamFloorPlanner.CatalogVersion: return Current;
             case 2: return Previous;
             case 1: return Legacy;
             default: throw new InvalidDataException("Unavailable dream catalog: " + version);

@@ -7,7 +7,7 @@ using System;using System.Collections.Generic;using System.IO;using System.Linq;
  /// <summary>
  /// Without a template, exactly one flat matching cap (x or z size 0) must exist, or Single throws.
  /// </summary>
- internal static DreamPlacement Placement(DreamPlacement room,int port,int catalog=3,string template=null)
+ internal static DreamPlacement Placement(DreamPlacement room,int port,int catalog=DreamFloorPlanner.CatalogVersion,string template=null)
  {var placed=DreamFloorPlanner.Definition(room.room);var caps=DreamCatalogData.ForVersion(catalog).EndCaps;var cap=template==null?caps.Single(d=>Matches(d,placed,port)&&(d.size.x==0||d.size.z==0)):caps.SingleOrDefault(d=>d.id==template&&Matches(d,placed,port));
   if(cap==null)throw new InvalidDataException("Unavailable/incompatible endcap: "+template);
   // Turn the room port outward, flip it by 2, then subtract the cap port's direction, kept in 0–3.
