@@ -116,7 +116,7 @@ namespace ElbeTec.Dreams
                     history[key] = samples = new Queue<(double, double)>();
                 samples.Enqueue((profile.total, Time.unscaledDeltaTime * 1000.0)); if (samples.Count > 64) samples.Dequeue();
                 var stages = string.Join(" ", Enumerable.Range(0, profile.ticks.Length).Select(i =>
-                    ((DreamStage)i).ToString().ToLowerInvariant() + "_ms=" + pk(profile.ticks[i] * 1000.0 / Stopwatch.Frequency)));
+                    ((DreamStage)i).ToString().ToLowerInvariant() + "_ms=" + Number(profile.ticks[i] * 1000.0 / Stopwatch.Frequency)));
                 var catalog = DreamRoomCatalog.Current;
                 UnityEngine.Debug.Log("[DreamProfile] mode=" + profile.mode + " seed=" + profile.layout.seed +
                     " rooms=" + (profile.layout.rooms?.Count ?? 0) +
@@ -125,25 +125,25 @@ namespace ElbeTec.Dreams
                         ? " objects=" + profile.objects + " meshes=" + profile.meshRenderers +
                             " colliders=" + profile.colliders + " lights=" + profile.lights
                         : "") + " " +
-                    stages + " work_ms=" + pk(profile.ticks.Sum() * 1000.0 / Stopwatch.Frequency) +
-                    " ready_elapsed_ms=" + pk(profile.readyElapsed) +
-                    " total_ms=" + pk(profile.total) +
-                    " average_ms=" + pk(samples.Average(s => s.TotalMilliseconds)) +
-                    " worst_ms=" + pk(samples.Max(s => s.TotalMilliseconds)) +
-                    " staged_worst_frame_ms=" + pk(profile.worstFrame) +
-                    " worst_observed_frame_ms=" + pk(samples.Max(s => s.FrameMilliseconds)) +
-                    " observed_frame_ms=" + pk(Time.unscaledDeltaTime * 1000.0) +
-                    " catalog_load_wait_ms=" + pk(catalog?.LoadWaitMs ?? 0) +
-                    " catalog_prepare_ms=" + pk(catalog?.PreparationMs ?? 0) +
-                    " catalog_total_ms=" + pk(catalog?.TotalMs ?? 0) +
-                    " catalog_worst_frame_ms=" + pk(catalog?.WorstFrameMs ?? 0));
+                    stages + " work_ms=" + Number(profile.ticks.Sum() * 1000.0 / Stopwatch.Frequency) +
+                    " ready_elapsed_ms=" + Number(profile.readyElapsed) +
+                    " total_ms=" + Number(profile.total) +
+                    " average_ms=" + Number(samples.Average(s => s.TotalMilliseconds)) +
+                    " worst_ms=" + Number(samples.Max(s => s.TotalMilliseconds)) +
+                    " staged_worst_frame_ms=" + Number(profile.worstFrame) +
+                    " worst_observed_frame_ms=" + Number(samples.Max(s => s.FrameMilliseconds)) +
+                    " observed_frame_ms=" + Number(Time.unscaledDeltaTime * 1000.0) +
+                    " catalog_load_wait_ms=" + Number(catalog?.LoadWaitMs ?? 0) +
+                    " catalog_prepare_ms=" + Number(catalog?.PreparationMs ?? 0) +
+                    " catalog_total_ms=" + Number(catalog?.TotalMs ?? 0) +
+                    " catalog_worst_frame_ms=" + Number(catalog?.WorstFrameMs ?? 0));
             }
         }
         /// <summary>
         /// Uses the invariant culture so the separator is always '.', for example 1.23456 gives
         /// "1.235".
         /// </summary>
-        internal static string pk(double value) => value.ToString(
+        internal static string Number(double value) => value.ToString(
             "0.###",
             System.Globalization.CultureInfo.InvariantCulture
         );
