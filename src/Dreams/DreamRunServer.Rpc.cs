@@ -23,16 +23,16 @@ namespace ElbeTec.Dreams
             try
             {
                 string op = package.ReadString(); request = package.ReadString();
-                string run_id = package.ReadString(); int revision = package.ReadInt();
+                string runId = package.ReadString(); int revision = package.ReadInt();
                 if (!System.Guid.TryParseExact(request, "N", out _) ||
-                    run_id.Length > 32) return;
+                    runId.Length > 32) return;
                 if (op == "bossReward")
                 {
                     ReceiveBossReward(sender, player, request, package);
                     return;
                 }
                 if (op == "passage") { try { ReceivePassage(sender, player,
-                        actorZdo, request, run_id, revision, package); } catch (System.Exception exception)
+                        actorZdo, request, runId, revision, package); } catch (System.Exception exception)
                     { log.LogError("[DreamNavigation] Passage persistence/request failed sender=" +
                         sender + ": " + exception); } return; }
                 if (rate.TryGetValue(sender, out float limited) && Time.realtimeSinceStartup < limited) return;
@@ -123,7 +123,7 @@ namespace ElbeTec.Dreams
                 }
                 if (run == null)
                 { if (op == "returned") Reply(sender, "done", request); return; }
-                if (run.id != run_id) return; if (op == "death") run.peer = sender;
+                if (run.id != runId) return; if (op == "death") run.peer = sender;
                 if (op == "returned" && run.state == DreamRunState.Suspended &&
                     DreamTeleportService.Ordinary(actorZdo.GetPosition()))
                 { Reply(sender, "done", request); return; }
@@ -163,12 +163,12 @@ namespace ElbeTec.Dreams
                     int draftFloor = package.ReadInt();
                     int contentSequence = package.ReadInt();
                     long checkpoint = package.ReadLong();
-                    DreamCharacterState next_character =
+                    DreamCharacterState nextCharacter =
                         DreamCodec.Decode<DreamCharacterState>(package.ReadString());
                     string itemPrefab = package.ReadString();
-                    int targetSlot = package.ReadInt();
-                    int refillAmount = package.ReadInt();
-                    int inspectQuality = package.ReadInt();
+                    int gridX = package.ReadInt();
+                    int gridY = package.ReadInt();
+                    int quality = package.ReadInt();
                     if (run.state != DreamRunState.Active || run.floor != draftFloor ||
                         run.content == null || itemPrefab.Length > 128 ||
                         actorZdo.GetBool(ZDOVars.s_dead) ||
@@ -178,19 +178,19 @@ namespace ElbeTec.Dreams
                         run, draftFloor, contentSequence, checkpoint, request);
                     if (admission == DreamContentAdmission.Replay)
                     { Reply(sender, "content", request, run); return; }
-                    DreamCharacterContext.Validate(next_character);
-                    DreamFragments.ValidateInventory(run, next_character);
+                    DreamCharacterContext.Validate(nextCharacter);
+                    DreamFragments.ValidateInventory(run, nextCharacter);
                     if (admission != DreamContentAdmission.Apply ||
                         !Store.Floors.HasRoot(run) ||
                         !DreamFloorManager.Contains(run, actorZdo.GetPosition(), 1f) ||
-                        !DreamFloorManager.Contains(run, next_character.position, 1f))
+                        !DreamFloorManager.Contains(run, nextCharacter.position, 1f))
                     { Reply(sender, "contentDenied", request); return; }
                     DreamRun candidate = DreamCodec.Copy(run);
                     if (!DreamContentTransactions.Apply(candidate, op, itemPrefab,
-                        targetSlot, refillAmount, inspectQuality, next_character,
+                        gridX, gridY, quality, nextCharacter,
                         actorZdo.GetPosition()))
                     { Reply(sender, "contentDenied", request); return; }
-                    candidate.character = next_character; candidate.checkpoint = checked(checkpoint + 1L);
+                    candidate.character = nextCharacter; candidate.checkpoint = checked(checkpoint + 1L);
                     candidate.content.sequence++; candidate.content.lastOperation = request;
                     candidate.content.operations.Add(request);
                     candidate.objects = Store.Floors.Snapshot(run, candidate);
@@ -290,16 +290,16 @@ namespace ElbeTec.Dreams
                         if (expectedContent != (run.content?.sequence ?? 0))
                         { Reply(sender, "error", request); return; }
                         long checkpoint = package.ReadLong();
-                        DreamCharacterState next_character =
+                        DreamCharacterState wakeCharacter =
                             DreamCodec.Decode<DreamCharacterState>(package.ReadString());
-                        DreamCharacterContext.Validate(next_character);
-                        DreamFragments.ValidateInventory(run, next_character);
+                        DreamCharacterContext.Validate(wakeCharacter);
+                        DreamFragments.ValidateInventory(run, wakeCharacter);
                         if (checkpoint <= run.checkpoint ||
-                            !DreamFloorManager.Contains(run, next_character.position, 2f)) return;
+                            !DreamFloorManager.Contains(run, wakeCharacter.position, 2f)) return;
                         long amount = DreamFragments.Count(DreamContentTransactions.Decode(
-                            next_character, run.id));
+                            wakeCharacter, run.id));
                         SetCombat(run, false);
-                        Store.Transaction(() => { run.character = next_character;
+                        Store.Transaction(() => { run.character = wakeCharacter;
                             run.checkpoint = checkpoint; run.rewardFragments = amount; run.state = DreamRunState.RewardPending; });
                         Reply(sender, "settle", request, run);
                         return;
@@ -344,30 +344,30 @@ namespace ElbeTec.Dreams
         }
 
         private void ReceivePassage(long sender, long player, ZDO character,
-            string request, string id, int revision, ZPackage package)
+            string request, string runId, int revision, ZPackage package)
         {
             if (Store == null || package.Size() > 512 ||
                 (passageRate.TryGetValue(sender, out float limited) &&
                 Time.realtimeSinceStartup < limited)) return;
             passageRate[sender] = Time.realtimeSinceStartup + 0.05f;
             DreamRun run = Store.Journal.runs.Find(r => r.player == player);
-            int generation = package.ReadInt();
+            int floor = package.ReadInt();
             string passageId = package.ReadString();
             DreamPoint exactSource = package.ReadVector3();
             DreamPoint exactDestination = package.ReadVector3();
             if (passageId.Length > 80 || !DreamPassageState.CanExplore(
-                run, sender, player, id, revision, generation)) return;
+                run, sender, player, runId, revision, floor)) return;
             bool accepted = run.exploredPassages?.Contains(passageId) == true;
             if (!accepted && DreamCombatState.Enabled(run.id, run.floor, run.revision) &&
                 !character.GetBool(ZDOVars.s_dead) &&
                 character.GetFloat(ZDOVars.s_health, 0f) > 0f &&
                 Store.Floors.HasRoot(run))
             {
-                if (!navigation.TryGetValue(id, out var cached) ||
+                if (!navigation.TryGetValue(runId, out var cached) ||
                     cached.Item1 != revision)
                 {
                     cached = (revision, new DreamPassageGraph(run.layout, run.region));
-                    navigation[id] = cached;
+                    navigation[runId] = cached;
                 }
                 GameObject prefab = ZNetScene.instance.GetPrefab("Player");
                 CapsuleCollider capsule = prefab ? prefab.GetComponent<CapsuleCollider>() : null;
@@ -385,8 +385,8 @@ namespace ElbeTec.Dreams
                     });
             }
             ZPackage result = new();
-            result.Write("passage"); result.Write(request); result.Write(id);
-            result.Write(revision); result.Write(generation); result.Write(passageId);
+            result.Write("passage"); result.Write(request); result.Write(runId);
+            result.Write(revision); result.Write(floor); result.Write(passageId);
             result.Write(accepted);
             router.InvokeRoutedRPC(sender, ReplyRpc, result);
         }
