@@ -47,9 +47,9 @@ namespace ElbeTec.Dreams
 
         internal bool Protects(Player player)
         {
-            if (Store == null) return false; long player_id = player.GetPlayerID();
+            if (Store == null) return false; long playerId = player.GetPlayerID();
             foreach (DreamRun run in Store.Journal.runs)
-                if (run.player == player_id)
+                if (run.player == playerId)
                     return DreamFloorManager.Contains(run, player.transform.position, 2f) &&
                         !DreamCombatState.Enabled(run.id, run.floor, run.revision);
             return false;
