@@ -376,11 +376,10 @@ internal sealed class DreamMusicController : MonoBehaviour
         {
             if (this.playback.Playing)
             {
-                // This local shadows the static current field.
-                bool current = ReferenceEquals(CurrentMusic(music), desired);
+                bool currentMatches = ReferenceEquals(CurrentMusic(music), desired);
                 bool queued = ReferenceEquals(QueuedMusic(music), desired);
                 DreamMusicSelection selection = DreamMusicPlayback.Select(
-                    current, queued, QueuedMusic(music) is not null, StopRequested(music));
+                    currentMatches, queued, QueuedMusic(music) is not null, StopRequested(music));
                 if (selection == DreamMusicSelection.CancelPending)
                 {
                     QueuedMusic(music) = null;
