@@ -622,7 +622,7 @@ internal sealed class DreamRunManager : MonoBehaviour
         bool improvement = DreamContentTransactions.CanImproveDuplicate(item, run.id), repaired = action == "repair" || (improvement && item.m_quality >= item.m_shared.m_maxQuality), upgraded = improvement && !repaired;
         // The pre-receipt run is kept because the merchant display compares it against the
         // received one.
-        var authoritative = run;
+        var before = run;
         // Install the returned inventory, store the run, then replace it, so the stored run and
         // the worn inventory describe the same receipt.
         context.InstallEconomyInventory(received.character);
@@ -630,7 +630,7 @@ internal sealed class DreamRunManager : MonoBehaviour
         run = received;
         contentPending = false; Teleport.Release(); nextSave = Time.realtimeSinceStartup + 5f;
         if (action == "buy")
-          try { DreamMerchantDisplay.ConfirmPurchase(authoritative, received, request, contentTarget); }
+          try { DreamMerchantDisplay.ConfirmPurchase(before, received, request, contentTarget); }
           catch (Exception exception) { log.LogWarning("[DreamMerchant] Purchase presentation failed: " + exception); }
         if (sold != null) Message(SorceryLocalization.Format("$reddequs_dream_sold_find", DreamContentTransactions.Sale(sold)));
         if (repaired) Message("$reddequs_dream_repaired_item");
