@@ -96,8 +96,7 @@ internal sealed class DreamRunManager : MonoBehaviour
   internal void ConfirmPassage(string id)
   {
     if (run == null) return;
-    DreamRun current = run;
-    current.exploredPassages ??= new List<string>();
+    run.exploredPassages ??= new List<string>();
     if (run.exploredPassages.Contains(id)) return;
     run.exploredPassages.Add(id);
     DreamPersistence.Store(player, run);
