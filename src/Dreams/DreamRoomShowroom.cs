@@ -310,7 +310,7 @@ namespace ElbeTec.Dreams
             if (passagePlanes) { Destroy(passagePlanes.gameObject); passagePlanes = null; }
             // The added vertical term cancels the height difference, so the player faces the room
             // origin horizontally and is never tilted up or down.
-            Teleport.Begin(player, standing, Quaternion.LookRotation(sections[target].Transform.position - standing + Vector3.up * (standing.y - sections[target].Transform.position.y)), default(ZDOID), false, 20f);
+            Teleport.Begin(player, standing, Quaternion.LookRotation(sections[target].Transform.position - standing + Vector3.up * (standing.y - sections[target].Transform.position.y)), default(ZDOID), false, DreamSettings.TransitionTimeout);
             Info();
         }
 
@@ -440,7 +440,7 @@ namespace ElbeTec.Dreams
                 target = safe;
 
             returnAttempts++;
-            Teleport.Begin(player, target, heading, default(ZDOID), false, 20f);
+            Teleport.Begin(player, target, heading, default(ZDOID), false, DreamSettings.TransitionTimeout);
         }
 
         private void Cleanup(bool restore)

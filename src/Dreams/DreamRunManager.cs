@@ -850,8 +850,8 @@ internal sealed class DreamRunManager : MonoBehaviour
   private void StartTeleport(bool toRoom)
   {
     loadProfile?.Phase(toRoom ? "teleport_area_geometry_wait" : "return_wait");
-    if (toRoom) { if (!Teleport.Begin(player, (Vector3)DreamRunRules.EntryTarget(run), Quaternion.Euler(0, run.layout.spawnYaw, 0), Teleport.Room, true, 20f)) SuspendAndReturn(); }
-    else if (!Teleport.Begin(player, (Vector3)run.origin, Quaternion.Euler(0, run.heading, 0), default, false, 20f)) RetryReturn();
+    if (toRoom) { if (!Teleport.Begin(player, (Vector3)DreamRunRules.EntryTarget(run), Quaternion.Euler(0, run.layout.spawnYaw, 0), Teleport.Room, true, DreamSettings.TransitionTimeout)) SuspendAndReturn(); }
+    else if (!Teleport.Begin(player, (Vector3)run.origin, Quaternion.Euler(0, run.heading, 0), default, false, DreamSettings.TransitionTimeout)) RetryReturn();
   }
   internal void BeforeTeleportMove(Player local, float timer) => bedEntry.BeforeMove(local, timer);
   /// <summary>
@@ -903,7 +903,7 @@ internal sealed class DreamRunManager : MonoBehaviour
     Vector3 destination = returnAttempt < 9 ? (Vector3)run.origin + new Vector3(Mathf.Cos(returnAttempt) * 3f, 1f, Mathf.Sin(returnAttempt) * 3f) : DreamTeleportService.Fallback();
     if (returnAttempt >= 9 && ZNetScene.instance.IsAreaReady(destination) && ZoneSystem.instance.GetGroundHeight(destination, out float height)) destination.y = height + .15f;
     if (DreamTeleportService.SafeSurface(destination, out Vector3 safe)) destination = safe;
-    Teleport.Begin(player, destination, Quaternion.Euler(0, run.heading, 0), default, false, 20f);
+    Teleport.Begin(player, destination, Quaternion.Euler(0, run.heading, 0), default, false, DreamSettings.TransitionTimeout);
   }
   /// <summary>
   /// A terminal run without settlement authorization reports death again and waits for the server
