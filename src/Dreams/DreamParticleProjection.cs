@@ -55,22 +55,22 @@ internal static class DreamParticleProjection {
         ParticleSystem.MainModule main = target.main; main.stopAction = ParticleSystemStopAction.None;
         ParticleSystem.CollisionModule collision = target.collision; collision.enabled = false;
         ParticleSystem.TriggerModule trigger = target.trigger; trigger.enabled = false;
-        ParticleSystem.ExternalForcesModule outside = target.externalForces; outside.enabled = false;
+        ParticleSystem.ExternalForcesModule externalForces = target.externalForces; externalForces.enabled = false;
         // Bursts are read into an array sized from the source count.
         ParticleSystem.Burst[] bursts = new ParticleSystem.Burst[source.emission.burstCount];
         source.emission.GetBursts(bursts);
         ParticleSystem.EmissionModule emission = target.emission; emission.SetBursts(bursts);
-        ParticleSystemRenderer from1 = source.GetComponent<ParticleSystemRenderer>();
-        ParticleSystemRenderer to1 = target.GetComponent<ParticleSystemRenderer>();
-        to1.sharedMaterials = from1.sharedMaterials; to1.renderMode = from1.renderMode; to1.alignment = from1.alignment;
-        to1.pivot = from1.pivot; to1.minParticleSize = from1.minParticleSize; to1.maxParticleSize = from1.maxParticleSize;
-        to1.sortingFudge = from1.sortingFudge; to1.shadowCastingMode = from1.shadowCastingMode;
-        to1.receiveShadows = from1.receiveShadows; to1.enabled = from1.enabled;
-        List<ParticleSystemVertexStream> streams = new(from1.activeVertexStreamsCount);
-        from1.GetActiveVertexStreams(streams); to1.SetActiveVertexStreams(streams);
+        ParticleSystemRenderer sourceRenderer = source.GetComponent<ParticleSystemRenderer>();
+        ParticleSystemRenderer targetRenderer = target.GetComponent<ParticleSystemRenderer>();
+        targetRenderer.sharedMaterials = sourceRenderer.sharedMaterials; targetRenderer.renderMode = sourceRenderer.renderMode; targetRenderer.alignment = sourceRenderer.alignment;
+        targetRenderer.pivot = sourceRenderer.pivot; targetRenderer.minParticleSize = sourceRenderer.minParticleSize; targetRenderer.maxParticleSize = sourceRenderer.maxParticleSize;
+        targetRenderer.sortingFudge = sourceRenderer.sortingFudge; targetRenderer.shadowCastingMode = sourceRenderer.shadowCastingMode;
+        targetRenderer.receiveShadows = sourceRenderer.receiveShadows; targetRenderer.enabled = sourceRenderer.enabled;
+        List<ParticleSystemVertexStream> streams = new(sourceRenderer.activeVertexStreamsCount);
+        sourceRenderer.GetActiveVertexStreams(streams); targetRenderer.SetActiveVertexStreams(streams);
         // Meshes are copied only in mesh render mode.
-        if (from1.renderMode == ParticleSystemRenderMode.Mesh) {
-            Mesh[] meshes = new Mesh[from1.meshCount]; from1.GetMeshes(meshes); to1.SetMeshes(meshes);
+        if (sourceRenderer.renderMode == ParticleSystemRenderMode.Mesh) {
+            Mesh[] meshes = new Mesh[sourceRenderer.meshCount]; sourceRenderer.GetMeshes(meshes); targetRenderer.SetMeshes(meshes);
         }
         return target;
     }
