@@ -77,7 +77,7 @@ namespace ElbeTec.Dreams
 
         /// <summary>
         /// Editing needs a finished gallery with no build, return or teleport in progress. Commands
-        /// past the check at 132 rely on this to index sections.
+        /// past the Editing check in Command rely on this to index sections.
         /// </summary>
         internal bool Editing => Allowed && Active && gallery && sections.Count > 0 && !building && !returning && !Teleport.Protected && player == Player.m_localPlayer;
 
