@@ -587,14 +587,14 @@ namespace ElbeTec.Dreams
             if (!Editing || Time.realtimeSinceStartup < nextPlacement)
                 return;
 
-            (DreamRoomDefinition room, Transform transform, _) = sections[index];
+            (DreamRoomDefinition room, Transform roomTransform, _) = sections[index];
             // Positions and yaw are stored relative to the room, so saved markers do not depend on
             // where the gallery was built.
-            Vector3 local = transform.InverseTransformPoint(point);
+            Vector3 local = roomTransform.InverseTransformPoint(point);
             if (!DreamSpawnPointCatalog.AuthoringBounds(room).Contains((DreamPoint)local, 0f))
                 return;
 
-            float yaw = (Quaternion.Inverse(transform.rotation) * rotation).eulerAngles.y;
+            float yaw = (Quaternion.Inverse(roomTransform.rotation) * rotation).eulerAngles.y;
             DreamSpawnMarkerData data = new()
             {
                 id = "marker_" + Guid.NewGuid().ToString("N"),
@@ -667,12 +667,12 @@ namespace ElbeTec.Dreams
                     // well.
                     if (!markers.TryGetValue(key, out DreamSpawnMarker? marker) || !marker)
                     {
-                        GameObject gameObject = new(key)
+                        GameObject markerObject = new(key)
                         {
                             layer = LayerMask.NameToLayer("piece_nonsolid")
                         };
-                        gameObject.transform.SetParent(roomTransform, false);
-                        marker = gameObject.AddComponent<DreamSpawnMarker>();
+                        markerObject.transform.SetParent(roomTransform, false);
+                        marker = markerObject.AddComponent<DreamSpawnMarker>();
                         marker.CreateVisual(colors, font, true);
                         markers[key] = marker;
                     }
