@@ -540,7 +540,7 @@ namespace ElbeTec.Dreams
             }
 
             colors = new[] { Color.yellow, Color.red, Color.cyan, Color.magenta, Color.green }
-                .Select(c => new Material(native) { color = c, mainTexture = Texture2D.whiteTexture, renderQueue = 3000 }).ToArray();
+                .Select(c => new Material(native) { color = c, mainTexture = Texture2D.whiteTexture, renderQueue = (int)RenderQueue.Transparent }).ToArray();
 
             foreach (Material material in colors)
             {
