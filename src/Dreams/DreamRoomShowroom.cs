@@ -263,7 +263,7 @@ namespace ElbeTec.Dreams
                     cell.transform.SetParent(gallery!.transform, false);
                     // The grid has six columns. Room 7 (i = 7) lands in column 1, row 1.
                     cell.transform.localPosition = new Vector3((i % 6) * spacing, 0, (i / 6) * spacing);
-                    GameObject room = DreamRoomCatalog.Current!.Instantiate(definition.id, cell.transform, 3);
+                    GameObject room = DreamRoomCatalog.Current!.Instantiate(definition.id, cell.transform, DreamFloorPlanner.CatalogVersion);
                     room.transform.localPosition = Vector3.zero; room.transform.localRotation = Quaternion.identity;
                     DreamPort entry = definition.ports[0];
                     // The landing sits 1.6 m outward from the first port, so the player arrives
