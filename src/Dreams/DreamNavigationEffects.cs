@@ -3,6 +3,7 @@ namespace ElbeTec.Dreams;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.Rendering;
 
 /// Local-only collectible veils and directional guidance for one room layout.
 internal sealed class DreamNavigationEffects : IDisposable {
@@ -32,7 +33,7 @@ internal sealed class DreamNavigationEffects : IDisposable {
             throw new InvalidOperationException("Dream navigation transparent shader unavailable.");
         material = new Material(transparent) {
             name = "Dream passage unlit", mainTexture = Texture2D.whiteTexture,
-            color = Color.white, renderQueue = 3000
+            color = Color.white, renderQueue = (int)RenderQueue.Transparent
         };
         // Sets the UI shader's depth test to LessEqual so world geometry hides the veils.
         material.SetInt("unity_GUIZTestMode", (int)UnityEngine.Rendering.CompareFunction.LessEqual);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using BepInEx.Logging;
 using UnityEngine;
+using UnityEngine.Rendering;
 
 namespace ElbeTec.Dreams
 {
@@ -26,7 +27,7 @@ namespace ElbeTec.Dreams
             if (!transparent || !transparent.shader || !transparent.shader.isSupported
                 || !transparent.HasProperty("_MainTex") || !transparent.HasProperty("_Color"))
                 throw new InvalidOperationException("Dream veil preview shader unavailable.");
-            material = new Material(transparent) { name = "Dream veil preview", mainTexture = Texture2D.whiteTexture, color = Color.white, renderQueue = 3000 };
+            material = new Material(transparent) { name = "Dream veil preview", mainTexture = Texture2D.whiteTexture, color = Color.white, renderQueue = (int)RenderQueue.Transparent };
             material.SetInt("unity_GUIZTestMode", (int)UnityEngine.Rendering.CompareFunction.LessEqual);
             material.DisableKeyword("UNITY_UI_CLIP_RECT");
             material.DisableKeyword("UNITY_UI_ALPHACLIP");
