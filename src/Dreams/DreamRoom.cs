@@ -462,14 +462,14 @@ namespace ElbeTec.Dreams
             // extends on each side of the opening.
             foreach (int x in new[] { -1, 1 }) foreach (int z in new[] { -1, 1 })
                 corners.Add(DreamFloorPlanner.Rotate(DreamFloorPlanner.Sub(DreamFloorPlanner.P(x * definition.size.x / 2f, 0f, z * definition.size.z / 2f), dockPort.point), -dockPort.outward));
-            float left2 = float.MaxValue, right2 = float.MinValue;
-            foreach (DreamPoint corner in corners) { left2 = Mathf.Min(left2, corner.x); right2 = Mathf.Max(right2, corner.x); }
+            float minX = float.MaxValue, maxX = float.MinValue;
+            foreach (DreamPoint corner in corners) { minX = Mathf.Min(minX, corner.x); maxX = Mathf.Max(maxX, corner.x); }
             // Heights are relative to the port. A room of height 6 with its port at y −3 gives
             // floor 0 and top 6.
             float floor = -definition.size.y / 2f - dockPort.point.y, top = definition.size.y / 2f - dockPort.point.y;
             // The four panels are left, right, above the opening and below port level. A corner
             // span of ±5 gives a left panel 3.75 wide centred at −3.125.
-            Panel(left2, -1.25f, floor, top); Panel(1.25f, right2, floor, top); Panel(-1.25f, 1.25f, 3.5f, top); Panel(-1.25f, 1.25f, floor, 0f);
+            Panel(minX, -1.25f, floor, top); Panel(1.25f, maxX, floor, top); Panel(-1.25f, 1.25f, 3.5f, top); Panel(-1.25f, 1.25f, floor, 0f);
         }
 
         private static GameObject Block(Transform parent, string name, Vector3 position, Vector3 scale, Material material)
