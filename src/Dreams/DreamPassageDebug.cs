@@ -23,7 +23,7 @@ namespace ElbeTec.Dreams
             var indices = new List<int>();
             // Every segment appends two new vertices, so a passage's seven segments add 14
             // vertices.
-            void Line(Vector3 a, Vector3 i) { indices.Add(vertices.Count); vertices.Add(a); indices.Add(vertices.Count); vertices.Add(i); }
+            void Line(Vector3 a, Vector3 b) { indices.Add(vertices.Count); vertices.Add(a); indices.Add(vertices.Count); vertices.Add(b); }
             foreach (DreamPassage passage in passages)
             {
                 // Maps passage-local x (across), y (up) and z (through) into the parent's space by
