@@ -230,9 +230,9 @@ namespace ElbeTec.Dreams
                 return true;
                 string prefab = node.name;
                 // This strips Unity's " (n)" suffix, so "waterflow (3)" matches "waterflow".
-                int original = prefab.LastIndexOf(" (", StringComparison.Ordinal);
-                if (original >= 0 && prefab.EndsWith(")", StringComparison.Ordinal))
-                    prefab = prefab.Substring(0, original);
+                int suffixStart = prefab.LastIndexOf(" (", StringComparison.Ordinal);
+                if (suffixStart >= 0 && prefab.EndsWith(")", StringComparison.Ordinal))
+                    prefab = prefab.Substring(0, suffixStart);
                 if (prefab != "CastleKit_groundtorch" && prefab != "CastleKit_groundtorch_green" && prefab != "waterflow")
                     return false;
                 // The full hierarchy path keeps the unstripped name, so sibling copies roll
