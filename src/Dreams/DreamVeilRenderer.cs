@@ -97,7 +97,7 @@ namespace ElbeTec.Dreams
             instance.Root.SetActive(show); if (!show) return;
             // Opacity ramps in over the last 4 m before drawDistance: at 36 with a distance of 34,
             // Smooth(0.5) gives 0.5.
-            if (CloudMode) { float speed = DreamVeilSurface.Smooth((Settings.drawDistance - distance) / 4f); float alpha = Settings.density * fade * fade * speed;
+            if (CloudMode) { float rangeFade = DreamVeilSurface.Smooth((Settings.drawDistance - distance) / 4f); float alpha = Settings.density * fade * fade * rangeFade;
                 cloudBatch.Add(instance.Clouds, instance.Root.transform, frameTime, cameraPosition, nearClip,
                     new Color(Settings.red, Settings.green, Settings.blue), alpha);
                 return; }
