@@ -127,9 +127,9 @@ namespace ElbeTec.Dreams
     internal sealed class DreamWeatherStamp<T> where T : class
     {
         private object owner; private T environment; private T[] array, elements; private T cloud, rain, underside; private double expires;
-        internal bool Matches(object currentOwner, T currentEnvironment, T[] particles, T a, T b, T c, double now)
+        internal bool Matches(object currentOwner, T currentEnvironment, T[] particles, T clouds, T rainClouds, T rainUnderside, double now)
         {
-            if (now >= expires || !ReferenceEquals(owner, currentOwner) || !ReferenceEquals(environment, currentEnvironment) || !ReferenceEquals(array, particles) || !ReferenceEquals(cloud, a) || !ReferenceEquals(rain, b) || !ReferenceEquals(underside, c)) return false;
+            if (now >= expires || !ReferenceEquals(owner, currentOwner) || !ReferenceEquals(environment, currentEnvironment) || !ReferenceEquals(array, particles) || !ReferenceEquals(cloud, clouds) || !ReferenceEquals(rain, rainClouds) || !ReferenceEquals(underside, rainUnderside)) return false;
             if (particles == null) return elements == null;
             if (elements == null || particles.Length != elements.Length) return false;
             // Element contents are also compared against the cloned snapshot, so a change made in
@@ -137,8 +137,8 @@ namespace ElbeTec.Dreams
             for (var i = 0; i < elements.Length; i++) if (!ReferenceEquals(elements[i], particles[i])) return false;
             return true;
         }
-        internal void Capture(object currentOwner, T currentEnvironment, T[] particles, T a, T b, T c, double now)
-        { owner = currentOwner; environment = currentEnvironment; array = particles; elements = particles == null ? null : (T[])particles.Clone(); cloud = a; rain = b; underside = c; expires = now + 1; }
+        internal void Capture(object currentOwner, T currentEnvironment, T[] particles, T clouds, T rainClouds, T rainUnderside, double now)
+        { owner = currentOwner; environment = currentEnvironment; array = particles; elements = particles == null ? null : (T[])particles.Clone(); cloud = clouds; rain = rainClouds; underside = rainUnderside; expires = now + 1; }
     }
 
     internal static class DreamRepairRules
