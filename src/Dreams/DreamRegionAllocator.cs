@@ -78,10 +78,10 @@ namespace ElbeTec.Dreams
                 {
                     // Characters never block a region.
                     if (other.GetComponentInParent<Character>()) continue;
-                    var z = other.GetComponentInParent<ZNetView>();
+                    var view = other.GetComponentInParent<ZNetView>();
                     // Networked objects tagged with this room's run id are ignored only when the
                     // room has a non-empty run id.
-                    if (z && z.IsValid() && !string.IsNullOrEmpty(room.Data.GetString("torrorex.utilitysorcery.zdo.dream.run", "")) && z.GetZDO().GetString("torrorex.utilitysorcery.zdo.dream.run", "") == room.Data.GetString("torrorex.utilitysorcery.zdo.dream.run", "")) continue;
+                    if (view && view.IsValid() && !string.IsNullOrEmpty(room.Data.GetString("torrorex.utilitysorcery.zdo.dream.run", "")) && view.GetZDO().GetString("torrorex.utilitysorcery.zdo.dream.run", "") == room.Data.GetString("torrorex.utilitysorcery.zdo.dream.run", "")) continue;
                     return false;
                 }
             return true;
@@ -92,7 +92,7 @@ namespace ElbeTec.Dreams
         /// it is in the presentation set.
         /// </summary>
         internal static bool IsTransientEffect(ZDO data, UnityEngine.GameObject prefab)
-        { if (data.Persistent || !prefab) return false; var z = prefab.GetComponent<ZNetView>(); return z && !z.m_persistent && PresentationOnly(false, prefab.GetComponentsInChildren<UnityEngine.Collider>(true).Length > 0 || prefab.GetComponentsInChildren<UnityEngine.Rigidbody>(true).Length > 0, prefab.GetComponentsInChildren<UnityEngine.Renderer>(true).Length > 0 || prefab.GetComponentsInChildren<UnityEngine.AudioSource>(true).Length > 0 || prefab.GetComponentsInChildren<UnityEngine.Light>(true).Length > 0, prefab.GetComponentsInChildren<UnityEngine.MonoBehaviour>(true).Select(script => script ? script.GetType() : null)); }
+        { if (data.Persistent || !prefab) return false; var view = prefab.GetComponent<ZNetView>(); return view && !view.m_persistent && PresentationOnly(false, prefab.GetComponentsInChildren<UnityEngine.Collider>(true).Length > 0 || prefab.GetComponentsInChildren<UnityEngine.Rigidbody>(true).Length > 0, prefab.GetComponentsInChildren<UnityEngine.Renderer>(true).Length > 0 || prefab.GetComponentsInChildren<UnityEngine.AudioSource>(true).Length > 0 || prefab.GetComponentsInChildren<UnityEngine.Light>(true).Length > 0, prefab.GetComponentsInChildren<UnityEngine.MonoBehaviour>(true).Select(script => script ? script.GetType() : null)); }
         /// <summary>
         /// A missing script yields a null type and fails the test. An empty script list passes.
         /// </summary>
