@@ -36,7 +36,7 @@ namespace ElbeTec.Dreams
             // a square loop starting at (ring, 0), so slot numbers grow outward from the centre.
             // Assignments store slot numbers, so changing this order or the constants moves every
             // stored slot to a different position.
-            for (var ring = 1; ring <= Math.Ceiling(9.27734375); ring++) { Add(ring, 0); for (var z = 1; z <= ring; z++) Add(ring, z); for (var x = ring - 1; x >= -ring; x--) Add(x, ring); for (var z = ring - 1; z >= -ring; z--) Add(-ring, z); for (var x = -ring + 1; x <= ring; x++) Add(x, -ring); for (var z = -ring + 1; z < 0; z++) Add(ring, z); }
+            for (var ring = 1; ring <= Math.Ceiling(WorldRadius / Spacing); ring++) { Add(ring, 0); for (var z = 1; z <= ring; z++) Add(ring, z); for (var x = ring - 1; x >= -ring; x--) Add(x, ring); for (var z = ring - 1; z >= -ring; z--) Add(-ring, z); for (var x = -ring + 1; x <= ring; x++) Add(x, -ring); for (var z = -ring + 1; z < 0; z++) Add(ring, z); }
             return result.ToArray();
         }
 
