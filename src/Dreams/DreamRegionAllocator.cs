@@ -54,7 +54,7 @@ namespace ElbeTec.Dreams
                 var candidate = new DreamAssignment { player = player, slot = slot, position = positions[slot] };
                 // Grid neighbours lie exactly 1024 apart and pass this strict test. Only a
                 // candidate closer than one spacing to any stored position is skipped.
-                if (assignments.Any(a => DistanceSquared(a.position, candidate.position) < 1024 * 1024d)) continue;
+                if (assignments.Any(a => DistanceSquared(a.position, candidate.position) < (double)Spacing * Spacing)) continue;
                 if (vacant(candidate)) return candidate;
             }
             // Thrown when every free slot is either too close to another assignment or rejected by
