@@ -74,9 +74,9 @@ internal sealed class DreamNavigationController : UnityEngine.MonoBehaviour {
                 foreach (string id in state.exploredPassages) explored.Add(id);
         }
         Player player = Player.m_localPlayer;
-        (float, float) body = DreamTeleportService.Body();
+        var (radius, height) = DreamTeleportService.Body();
         if (run.NavigationTracks && !player.IsTeleporting()) {
-            tracking.Tick(room.transform.InverseTransformPoint(player.transform.position), UnityEngine.Time.unscaledDeltaTime, body.Item1, body.Item2, crossing);
+            tracking.Tick(room.transform.InverseTransformPoint(player.transform.position), UnityEngine.Time.unscaledDeltaTime, radius, height, crossing);
         } else {
             tracking.Reset(true);
         }
