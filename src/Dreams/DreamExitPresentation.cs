@@ -94,7 +94,7 @@ namespace ElbeTec.Dreams
             {
                 throw new ArgumentOutOfRangeException("size");
             }
-            return (float)Math.Min(1f, Math.Min(Height / size.y, Math.Min(
+            return Math.Min(1f, Math.Min(Height / size.y, Math.Min(
                 size.x > 0f ? Footprint / size.x : 1f,
                 size.z > 0f ? Footprint / size.z : 1f)));
         }
