@@ -143,7 +143,7 @@ internal sealed class DreamMerchantDisplay : MonoBehaviour
         {
             return false;
         }
-        inventory = ((Humanoid)player).GetInventory();
+        inventory = player.GetInventory();
         return true;
     }
 
