@@ -4,18 +4,18 @@ namespace ElbeTec.Dreams
     {
         private void PrepareFloor(DreamRun run, DreamAssignment assignment)
         {
-            using (DreamLoadProfile.Scope profile = DreamLoadProfile.Measure(
+            using (DreamLoadProfile.Measure(
                 "server_plan_content", true))
             {
                 DreamLootCatalog.Current.PrepareResources();
                 run.region = assignment.position;
                 if (run.layout == null)
                 {
-                    using (DreamLoadProfile.Scope layout = DreamLoadProfile.Measure(
+                    using (DreamLoadProfile.Measure(
                         "server_layout", true))
                         run.layout = DreamProgression.Generate(
                             run.seed, run.floor, encounterPlan: DreamEncounterSchedule.Plan(run));
-                    using (DreamLoadProfile.Scope content = DreamLoadProfile.Measure(
+                    using (DreamLoadProfile.Measure(
                         "server_content", true))
                         run.content = DreamLootPlanner.Generate(run.layout);
                     DreamEncounterSchedule.Record(run);
@@ -24,7 +24,7 @@ namespace ElbeTec.Dreams
                             run.region, run.layout.spawn);
                 }
                 run.destination = DreamFloorPlanner.Add(run.region, run.layout.spawn);
-                using (DreamLoadProfile.Scope resolve = DreamLoadProfile.Measure(
+                using (DreamLoadProfile.Measure(
                     "server_placement", true))
                     DreamContentPlacement.Resolve(run);
                 DreamConfiguration.ValidateResources(run.content);
