@@ -166,15 +166,15 @@ namespace ElbeTec.Dreams
         internal readonly struct Scope : IDisposable { private readonly DreamPersistenceStage stage; private readonly long started; internal Scope(DreamPersistenceStage stage) { this.stage = stage; started = Stopwatch.GetTimestamp(); } public void Dispose() { DreamPersistenceMetrics.ticks[(int)stage] += Stopwatch.GetTimestamp() - started; } }
         internal readonly struct Snapshot
         {
-            private readonly long full, reused, geometry, structure, serialization, save;
-            internal Snapshot(bool capture) { full = DreamPersistenceMetrics.FullChecks; reused = DreamPersistenceMetrics.Reused; geometry = DreamPersistenceMetrics.ticks[(int)DreamPersistenceStage.Full]; structure = DreamPersistenceMetrics.ticks[(int)DreamPersistenceStage.Structure]; serialization = DreamPersistenceMetrics.ticks[(int)DreamPersistenceStage.Serialization]; save = DreamPersistenceMetrics.ticks[(int)DreamPersistenceStage.Save]; }
+            private readonly long full, reused, fullTicks, structure, serialization, save;
+            internal Snapshot(bool capture) { full = DreamPersistenceMetrics.FullChecks; reused = DreamPersistenceMetrics.Reused; fullTicks = DreamPersistenceMetrics.ticks[(int)DreamPersistenceStage.Full]; structure = DreamPersistenceMetrics.ticks[(int)DreamPersistenceStage.Structure]; serialization = DreamPersistenceMetrics.ticks[(int)DreamPersistenceStage.Serialization]; save = DreamPersistenceMetrics.ticks[(int)DreamPersistenceStage.Save]; }
             internal long Full { get { return DreamPersistenceMetrics.FullChecks - full; } }
             internal long Hits { get { return DreamPersistenceMetrics.Reused - reused; } }
             /// <summary>
             /// Converts ticks to ms: ticks·1000/Frequency, e.g. 10,000,000 ticks at 10 MHz gives
             /// 1000.
             /// </summary>
-            internal string Report() { Func<long, string> ms = t => (t * 1000d / Stopwatch.Frequency).ToString("0.###", CultureInfo.InvariantCulture); return "full_checks=" + Full + " reused=" + Hits + " full_ms=" + ms(DreamPersistenceMetrics.ticks[(int)DreamPersistenceStage.Full] - geometry) + " structure_ms=" + ms(DreamPersistenceMetrics.ticks[(int)DreamPersistenceStage.Structure] - structure) + " serialization_ms=" + ms(DreamPersistenceMetrics.ticks[(int)DreamPersistenceStage.Serialization] - serialization) + " save_ms=" + ms(DreamPersistenceMetrics.ticks[(int)DreamPersistenceStage.Save] - save); }
+            internal string Report() { Func<long, string> ms = t => (t * 1000d / Stopwatch.Frequency).ToString("0.###", CultureInfo.InvariantCulture); return "full_checks=" + Full + " reused=" + Hits + " full_ms=" + ms(DreamPersistenceMetrics.ticks[(int)DreamPersistenceStage.Full] - fullTicks) + " structure_ms=" + ms(DreamPersistenceMetrics.ticks[(int)DreamPersistenceStage.Structure] - structure) + " serialization_ms=" + ms(DreamPersistenceMetrics.ticks[(int)DreamPersistenceStage.Serialization] - serialization) + " save_ms=" + ms(DreamPersistenceMetrics.ticks[(int)DreamPersistenceStage.Save] - save); }
         }
     }
 }
