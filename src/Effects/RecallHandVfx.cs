@@ -95,7 +95,7 @@ internal sealed class RecallHandVfx : IDisposable
     /// This is the same 60 m limit as MaximumDistance, measured from the camera and compared
     /// squared.
     /// </summary>
-    private static bool Eligible(Player player) { if (player == null || Player.m_localPlayer == null || player.IsDead() || player.IsTeleporting()) return false; var camera = Utils.GetMainCamera(); return camera != null && (player.transform.position - camera.transform.position).sqrMagnitude <= 60f * 60f; }
+    private static bool Eligible(Player player) { if (player == null || Player.m_localPlayer == null || player.IsDead() || player.IsTeleporting()) return false; var camera = Utils.GetMainCamera(); return camera != null && (player.transform.position - camera.transform.position).sqrMagnitude <= MaximumDistance * MaximumDistance; }
     private void Emit(ParticleSystem system) { var up = particles.RandomDirection() * particles.RandomFloat(.035f, .09f); var swirl = new Vector3(-up.z, .02f, up.x) * 1.4f; SorceryParticles.Emit(system, up, swirl, color, particles.RandomFloat(.25f, .4f), particles.RandomFloat(.025f, .045f)); }
     /// <summary>
     /// A new scene or local player discards all state from the previous one.
