@@ -181,7 +181,7 @@ internal sealed class AbilitySFXController : IDisposable
         // A bed loop starts 0.25 s into the clip. Otherwise the start offset comes from the clip
         // length and the remaining flight time.
         voice.Source.timeSamples = Mathf.RoundToInt((voice.Bed
-            ? 0.25f
+            ? RecallAudioTiming.QuietStart
             : RecallAudioTiming.Offset(clip.length, voice.InitialRemaining)) * clip.frequency);
         voice.Source.Play();
     }
@@ -267,9 +267,9 @@ internal sealed class AbilitySFXController : IDisposable
                         var seconds = voice.Source.timeSamples / (float)clip.frequency;
                         // While bedded, the 0.25 to 0.7 s stretch is looped by hand, jumping back
                         // to 0.25 s.
-                        if (seconds >= 0.7f)
+                        if (seconds >= RecallAudioTiming.QuietEnd)
                         {
-                            seconds = 0.25f;
+                            seconds = RecallAudioTiming.QuietStart;
                             voice.Source.timeSamples = Mathf.RoundToInt(seconds * clip.frequency);
                         }
                         envelope = RecallAudioTiming.BedGain(seconds);
