@@ -106,7 +106,7 @@ internal sealed class RunicBearContent : IDisposable
                         // Scales each mesh so its bounds-extents radius becomes 0.18. For example,
                         // extents magnitude 0.9 gives a scale of 0.2. The 0.001 floor avoids
                         // dividing by zero on a degenerate mesh.
-                        float size = 0.18f / Mathf.Max(0.001f, filter.sharedMesh.bounds.extents.magnitude);
+                        float size = StoneRingRules.StoneRadius / Mathf.Max(0.001f, filter.sharedMesh.bounds.extents.magnitude);
                         part.transform.localScale = Vector3.one * size;
                         // After scaling, this offset moves the mesh's bounds centre onto the
                         // part's origin.

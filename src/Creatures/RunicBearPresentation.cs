@@ -224,7 +224,7 @@ internal sealed class RunicBearPresentation : MonoBehaviour
             ClearRing();
         }
         // Any ring older than 40 s since Began is dropped.
-        if (ring != null && (RunicBearCombat.Now - ring.Began > 40d || !view || !view.IsValid()))
+        if (ring != null && (RunicBearCombat.Now - ring.Began > StoneRingRules.MaxPresentationAge || !view || !view.IsValid()))
         {
             ClearRing();
         }

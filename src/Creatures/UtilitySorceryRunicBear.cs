@@ -295,7 +295,7 @@ namespace ElbeTec.Creatures
                     // A start must be in a loaded area and have room for the 0.18 m stone. It also
                     // needs an unblocked line to the centre, or its flight would begin inside or
                     // behind geometry.
-                    if (ZNetScene.instance.IsAreaReady(s) && !Physics.CheckSphere(s, 0.18f, Geometry, QueryTriggerInteraction.Ignore)
+                    if (ZNetScene.instance.IsAreaReady(s) && !Physics.CheckSphere(s, StoneRingRules.StoneRadius, Geometry, QueryTriggerInteraction.Ignore)
                         && !Physics.Linecast(center, s, Geometry, QueryTriggerInteraction.Ignore)) { starts.Add(s); break; }
                 }
             }
@@ -407,7 +407,7 @@ namespace ElbeTec.Creatures
                 // s ago and 2 s ahead, and are newer than the last one seen. That means a larger
                 // Id, or the same Id with a higher Revision. Late or replayed packets from the ZDO
                 // and the RPC are then both ignored.
-                if (next.Owner != sender || Now - next.Began > 40 || next.Began > Now + 2 || next.Id < seenId || next.Id == seenId && next.Revision <= seenRevision) return;
+                if (next.Owner != sender || Now - next.Began > StoneRingRules.MaxPresentationAge || next.Began > Now + 2 || next.Id < seenId || next.Id == seenId && next.Revision <= seenRevision) return;
                 seenId = next.Id; seenRevision = next.Revision;
                 if (!view.IsOwner())
                 {
@@ -461,7 +461,7 @@ namespace ElbeTec.Creatures
                 var position = StoneRingRules.Position(ring.Starts[stone], ring.Center, elapsed, ring.Speed);
                 var step = position - previous;
                 float distance = step.magnitude;
-                int nearCount = Physics.OverlapSphereNonAlloc(previous, 0.18f, overlaps, Collision, QueryTriggerInteraction.Ignore);
+                int nearCount = Physics.OverlapSphereNonAlloc(previous, StoneRingRules.StoneRadius, overlaps, Collision, QueryTriggerInteraction.Ignore);
                 // A full buffer may have dropped colliders, so the stone is stopped rather than
                 // passing through something unseen.
                 bool stopped = nearCount >= overlaps.Length;
@@ -477,7 +477,7 @@ namespace ElbeTec.Creatures
                 }
                 if (!stopped && distance > 0.0001f)
                 {
-                    int count = Physics.SphereCastNonAlloc(previous, 0.18f, step / distance, hits, distance,
+                    int count = Physics.SphereCastNonAlloc(previous, StoneRingRules.StoneRadius, step / distance, hits, distance,
                         Collision, QueryTriggerInteraction.Ignore);
                     float best = float.MaxValue;
                     Collider hitCollider = null;
