@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
+using BepInEx.Logging;
 using ElbeTec.Abilities;
 using ElbeTec.Progression;
 using UnityEngine;
 using UnityEngine.UI;
-using BepLogger = BepInEx.Logging.ManualLogSource;
 namespace ElbeTec.UI { internal static class TranceAstralLayout {
  internal const float VerticalFov=73f,RuneFlightSeconds=1.25f,RuneStaggerSeconds=.055f,RuneLaunchDelay=.96f,ChildFlightSeconds=.55f;
  /// <summary>
@@ -54,7 +54,7 @@ namespace ElbeTec.UI { internal static class TranceAstralLayout {
 }
 internal sealed class TranceExitDive : MonoBehaviour {
  private GameObject overlay;private CanvasGroup backgroundFade;private RawImage preview;private Camera worldCamera,nativeCamera;private RenderTexture target;private GameObject cameraRoot;private Vector3 eyePosition,worldPosition;private Quaternion eyeRotation,worldRotation;private float entryElapsed,worldFov,startedAt;private int width,height;private bool finished;
- internal static bool Begin(GameObject overlay,Player player,TrancePlayerFocus entrance,BepLogger logger){if(!overlay||!player||!entrance)return false;Camera original=GameCamera.instance?GameCamera.instance.GetComponent<Camera>():Camera.main;if(!original)return false;GameObject host=null;
+ internal static bool Begin(GameObject overlay,Player player,TrancePlayerFocus entrance,ManualLogSource logger){if(!overlay||!player||!entrance)return false;Camera original=GameCamera.instance?GameCamera.instance.GetComponent<Camera>():Camera.main;if(!original)return false;GameObject host=null;
  try{host=new GameObject("AstralReverseDive",typeof(RectTransform),typeof(RawImage),typeof(CanvasGroup));host.layer=overlay.layer;var rect=host.GetComponent<RectTransform>();rect.SetParent(overlay.transform,false);rect.anchorMin=Vector2.zero;rect.anchorMax=Vector2.one;rect.offsetMin=rect.offsetMax=Vector2.zero;var component=host.AddComponent<TranceExitDive>();component.Initialize(overlay,entrance,original);return true;}
  catch(Exception error){if(host){host.SetActive(false);Destroy(host);}if(logger!=null)logger.LogWarning("Astral reverse camera dive unavailable; falling back to ordinary menu fade: "+error);return false;}}
  /// <summary>
