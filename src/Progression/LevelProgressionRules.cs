@@ -48,7 +48,7 @@ internal sealed class LevelProgressionRules
         var hasRoom = kind == UpgradeKind.Capacity ? data.capacityUpgrades < int.MaxValue
             : kind != UpgradeKind.Regeneration || data.regenUpgrades < int.MaxValue;
         // Only records at version 6 (CurrentVersion), after the first awakening, can buy anything.
-        return new(level, cap, target, data.version == 6 && data.FirstAwakeningCompleted && featureOwned && level >= 0 && (!cap.HasValue || level < cap.Value) && hasRoom && valid && data.fragments >= target);
+        return new(level, cap, target, data.version == PlayerSorceryData.CurrentVersion && data.FirstAwakeningCompleted && featureOwned && level >= 0 && (!cap.HasValue || level < cap.Value) && hasRoom && valid && data.fragments >= target);
     }
 
     internal bool Purchase(PlayerSorceryData data, UpgradeKind kind, string? ability, string? modifier, long expectedLevel)

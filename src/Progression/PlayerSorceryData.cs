@@ -4,10 +4,6 @@ using System.Runtime.Serialization;
 
 namespace ElbeTec.Progression;
 
-/// <summary>
-/// LevelProgressionRules compares version with the literal 6, so changing CurrentVersion alone
-/// blocks all upgrades.
-/// </summary>
 [Serializable][DataContract]public sealed class PlayerSorceryData
 {
     public const int CurrentVersion = 6;

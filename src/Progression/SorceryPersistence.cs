@@ -25,7 +25,7 @@ public sealed class SorceryPersistence {
         cache.Remove(player);
         PlayerSorceryData data;
         try {
-            if (json == null) data = new PlayerSorceryData { version = 6 };
+            if (json == null) data = new PlayerSorceryData { version = PlayerSorceryData.CurrentVersion };
             else {
                 data = SorceryDataCodec.Deserialize(json, out bool repaired);
                 if (repaired) logger.LogWarning("Recovered scalar-only 0.2.0 Sorcery progression; Slot 1 restored.");
@@ -127,7 +127,7 @@ public sealed class SorceryPersistence {
         if (!player || !FejdStartup.instance || FejdStartup.instance.GetPreviewPlayer() != player) return false;
         PlayerSorceryData data = Read(player);
         visible = SorceryProgression.IsMarkVisible(data);
-        return data.version == 6 && SorceryProgression.HasPermanentMark(data);
+        return data.version == PlayerSorceryData.CurrentVersion && SorceryProgression.HasPermanentMark(data);
     }
 
     /// <summary>
@@ -139,7 +139,7 @@ public sealed class SorceryPersistence {
     /// <summary>
     /// This also gates every read below, so non-owners and unreadable saves get defaults.
     /// </summary>
-    public bool CanWrite(Player player) => PlayerAuthority.IsLocalOwner(player) && Read(player).version == 6;
+    public bool CanWrite(Player player) => PlayerAuthority.IsLocalOwner(player) && Read(player).version == PlayerSorceryData.CurrentVersion;
 
     /// <summary>
     /// When the stored JSON is older than version 6 but reads as migrated, a no-op update writes
@@ -147,7 +147,7 @@ public sealed class SorceryPersistence {
     /// </summary>
     internal void FlushMigration(Player player) {
         if (!CanWrite(player) || !player.m_customData.TryGetValue("torrorex.utilitysorcery.save.progression", out string json)) return;
-        if (SorceryDataCodec.Deserialize(json, out _).version < 6)
+        if (SorceryDataCodec.Deserialize(json, out _).version < PlayerSorceryData.CurrentVersion)
             Update(player, _ => true);
     }
 
@@ -201,7 +201,7 @@ public sealed class SorceryPersistence {
                 string backup = version == 5 ? "torrorex.utilitysorcery.save.progression_backup_vfive"
                     : version == 4 ? "torrorex.utilitysorcery.save.progression_backup_vfour"
                     : "torrorex.utilitysorcery.save.progression_backup";
-                if (version < 6 && !player.m_customData.ContainsKey(backup))
+                if (version < PlayerSorceryData.CurrentVersion && !player.m_customData.ContainsKey(backup))
                     player.m_customData[backup] = old;
             }
             player.m_customData["torrorex.utilitysorcery.save.progression"] = value;

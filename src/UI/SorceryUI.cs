@@ -187,7 +187,7 @@ namespace ElbeTec.UI
             PlayerSorceryData data = persistence.Snapshot(owner);
             // Only snapshot version 6 is rendered. Missing data or any other version closes the
             // trance.
-            if (data == null || data.version != 6) { Close(); return; }
+            if (data == null || data.version != PlayerSorceryData.CurrentVersion) { Close(); return; }
             // Drops a pending ability whose learned entry is gone, or when no slots remain to
             // receive it.
             if (assigningAbility != null &&
