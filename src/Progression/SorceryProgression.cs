@@ -105,7 +105,7 @@ public static class SorceryProgression
   return true;}
  public static bool AddSlot(PlayerSorceryData data){
   // When not yet initiated, this initiates instead, which creates slot 1.
-  if(data.slots.Count>=3)return false;
+  if(data.slots.Count>=MaximumSlots)return false;
   if(!data.initiated)return Initiate(data);
   // This takes the lowest free id. Example: with slots {1,3} the new slot gets id 2.
   var id=1;while(data.slots.Exists(value=>value.id==id))id++;

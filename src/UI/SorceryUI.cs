@@ -609,7 +609,7 @@ namespace ElbeTec.UI
             info.Separator();
             info.Label("$braviro_ui_progression_debug", 17);
             info.DetailAction("$braviro_ui_progression_add_slot", () =>
-                DebugOperation(DebugProgressionOperation.AddSlot), data.slots.Count < 3);
+                DebugOperation(DebugProgressionOperation.AddSlot), data.slots.Count < SorceryProgression.MaximumSlots);
             info.DetailAction("$braviro_ui_progression_remove_slot", () =>
                 DebugOperation(DebugProgressionOperation.RemoveSlot), data.slots.Count > 0);
         }
