@@ -39,7 +39,7 @@ internal sealed class LevelProgressionRules
         var level = owned ? SorceryProgression.MarkLevel(data) :
             kind == UpgradeKind.Ability ? skill?.level ?? 0 : mod?.level ?? 0;
         // Ability and modifier levels stop at 100. Mark-based kinds have no cap.
-        long? cap = owned ? null : 100;
+        long? cap = owned ? null : SorceryProgression.MaximumElementLevel;
         // At long.MaxValue, level + 1 would overflow. The target is pinned instead, and
         // valid=false blocks the purchase.
         var valid = level >= 0 && level < long.MaxValue;
@@ -97,12 +97,12 @@ internal sealed class LevelProgressionRules
         {
             // The valid range is 0..min(100, level). Choosing the current power returns false
             // because nothing changed.
-            if (skill == null || power < 0 || power > Math.Min(100, skill.level) || skill.power == power) return false;
+            if (skill == null || power < 0 || power > Math.Min(SorceryProgression.MaximumElementLevel, skill.level) || skill.power == power) return false;
             skill.power = power;
         }
         else
         {
-            if (skill == null || parameter == null || power < 0 || power > Math.Min(100, parameter.level) || parameter.power == power) return false;
+            if (skill == null || parameter == null || power < 0 || power > Math.Min(SorceryProgression.MaximumElementLevel, parameter.level) || parameter.power == power) return false;
             parameter.power = power;
         }
         return true;
