@@ -61,7 +61,7 @@ internal sealed class RunicBearContent : IDisposable
             }
             else
             {
-                Audio.RegisterGenerated("runic_bear_ambient", RunicBearAmbient.CreateSamples(), 24000);
+                Audio.RegisterGenerated("runic_bear_ambient", RunicBearAmbient.CreateSamples(), RunicBearAmbient.SampleRate);
             }
         }
         // Both events call Register. It bails out until the claw and both source prefabs resolve,
