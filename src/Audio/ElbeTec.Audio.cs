@@ -24,7 +24,7 @@ namespace ElbeTec.Audio
             // Failure feedback plays for any ability, ahead of the telekinesis filter.
             if (kind == AbilityEffectKind.Failed) return SfxCommand.Feedback;
             // The zero enum value is treated as an interrupt.
-            if (kind == 0) return SfxCommand.Interrupt;
+            if (kind == AbilityEffectKind.Selected) return SfxCommand.Interrupt;
             if (ability != "telekinesis") return SfxCommand.None;
             switch (kind)
             {

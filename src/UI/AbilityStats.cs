@@ -88,7 +88,7 @@ namespace ElbeTec.UI
         internal AbilityStats Get(Player player, string ability, string modifier, int? previewPower = null)
         {
             // A skill type of 0 means the ability is not a registered skill.
-            if (!player || skills == null || player.GetSkills() == null || skills.GetSkillType(ability) == 0) return AbilityStats.Empty;
+            if (!player || skills == null || player.GetSkills() == null || skills.GetSkillType(ability) == global::Skills.SkillType.None) return AbilityStats.Empty;
             string reserveState = null;
             float? reserved = null;
             ZNetView view = player.GetComponent<ZNetView>();
