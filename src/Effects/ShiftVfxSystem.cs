@@ -104,7 +104,7 @@ namespace ElbeTec.Effects
                     name = "ShiftParticlesUnlit",
                     mainTexture = texture,
                     color = Color.white,
-                    renderQueue = 3000
+                    renderQueue = (int)RenderQueue.Transparent
                 };
                 // Depth-tests against world geometry so particles are hidden behind walls instead
                 // of drawn over everything.

@@ -65,7 +65,7 @@ namespace ElbeTec.Effects
                 {
                     mainTexture = texture,
                     color = Color.white,
-                    renderQueue = 3000
+                    renderQueue = (int)RenderQueue.Transparent
                 };
                 // The UI shader's depth test is set to LessEqual so particles are hidden behind
                 // world geometry.

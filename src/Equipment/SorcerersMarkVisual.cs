@@ -324,7 +324,7 @@ internal sealed class SorcerersMarkVisualAssets : IDisposable
             {
                 name = "SorcerersMarkT1Unlit",
                 mainTexture = baseRune,
-                renderQueue = 3000
+                renderQueue = (int)RenderQueue.Transparent
             };
             // The default UI shader reads its depth test from this property. LessEqual lets world
             // geometry hide the rune.
