@@ -295,13 +295,13 @@ namespace ElbeTec.UI
             inventoryRefreshAt = Time.unscaledTime + 0.5f;
             if (!astralHasSelection && assigningAbility == null && !assigningSlot.HasValue) return;
             resources.Inspect(owner, displayedAbility, displayedModifier,
-                out _, out long changed, out _);
+                out _, out long owned, out _);
             AbilityStats refreshedStats = assigningAbility != null || assigningSlot.HasValue ||
                 displayedSlot.HasValue ? AbilityStats.Empty : statsProvider?.Get(owner, displayedAbility,
                 displayedModifier, null) ?? AbilityStats.Empty;
             // The panel is rebuilt only when the owned count, configuration or stats changed, not
             // on every tick.
-            if (configurationChanged || changed != displayedOwned || !refreshedStats.SameAs(displayedStats))
+            if (configurationChanged || owned != displayedOwned || !refreshedStats.SameAs(displayedStats))
                 ShowInfo(displayedAbility, displayedModifier, displayedSlot);
         }
         private void Select(string ability, string modifier, int? slot)

@@ -39,9 +39,9 @@ namespace ElbeTec.UI
         /// </summary>
         internal Color Color(AbilityDefinition definition)
         {
-            AbilityEffectDefinition incantation = effects.Resolve(definition.Id);
-            return incantation != null
-                ? incantation.Primary
+            AbilityEffectDefinition effect = effects.Resolve(definition.Id);
+            return effect != null
+                ? effect.Primary
                 : (definition.ActivationColor ?? new Color(0.70f, 0.70f, 0.80f));
         }
 

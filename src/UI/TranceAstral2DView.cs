@@ -384,7 +384,7 @@ namespace ElbeTec.UI
             float now = Time.unscaledTime;
             // Frame-rate independent easing: at 60 fps (dt about 0.0167) each frame closes about
             // 12.5% of the gap.
-            float opacityTurn = 1f - Mathf.Exp(-8f * Time.unscaledDeltaTime);
+            float easing = 1f - Mathf.Exp(-8f * Time.unscaledDeltaTime);
             float unit = TranceAstral2DLayout.Scale(size);
             int activeRoot = RootIndex(expandedGroup);
             int leavingRoot = RootIndex(closingGroup);
@@ -436,12 +436,12 @@ namespace ElbeTec.UI
                 }
                 else
                 {
-                    seal.Position = Vector2.Lerp(seal.Position, target, opacityTurn);
+                    seal.Position = Vector2.Lerp(seal.Position, target, easing);
                     seal.Scale = Mathf.Lerp(seal.Scale, active ? 1.35f : activeRoot >= 0 ? .68f : 1f,
-                        opacityTurn);
+                        easing);
                     // While a group is open, the other roots dim to 0.43.
                     seal.Alpha = Mathf.Lerp(seal.Alpha, activeRoot >= 0 && !active ? .43f : 1f,
-                        opacityTurn);
+                        easing);
                 }
                 seal.Rect.anchoredPosition = seal.Position;
                 seal.Rect.localScale = Vector3.one * seal.Scale;

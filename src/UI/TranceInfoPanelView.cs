@@ -97,13 +97,13 @@ internal sealed class TranceInfoPanelView {
   private void StyleText(Text text, bool accent = false, Color? semanticColor = null) {
     if(text) fogWriting.Register(text, accent, semanticColor); }
   private Button ActionButton(Transform parent, string token, Action action, bool enabled) {
-    var b = TranceWidgets.Button(parent, token, action, enabled); var button = b.GetComponent<Image>(); button.sprite = null;
-    button.color = Color.clear; button.raycastTarget = true;
-    var label = b.GetComponentInChildren<Text>(); StyleText(label, true); b.targetGraphic = label;
-    var colors = b.colors; colors.normalColor = Color.white;
+    var button = TranceWidgets.Button(parent, token, action, enabled); var background = button.GetComponent<Image>(); background.sprite = null;
+    background.color = Color.clear; background.raycastTarget = true;
+    var label = button.GetComponentInChildren<Text>(); StyleText(label, true); button.targetGraphic = label;
+    var colors = button.colors; colors.normalColor = Color.white;
     colors.highlightedColor = new(.65f, .9f, 1f); colors.pressedColor = new(.42f, .74f, .82f);
-    colors.disabledColor = new(.6f, .69f, .73f, .7f); colors.fadeDuration = .17f; b.colors = colors;
-    return b;
+    colors.disabledColor = new(.6f, .69f, .73f, .7f); colors.fadeDuration = .17f; button.colors = colors;
+    return button;
   }
   internal void Begin(string selectionKey, string message) {
     var changed = key != selectionKey;
