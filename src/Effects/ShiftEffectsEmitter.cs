@@ -28,22 +28,22 @@ internal sealed class ShiftEffectsEmitter : MonoBehaviour
     internal static ShiftEffectsEmitter Attach(Player player)
     {
         if (System is null || player == null) return null;
-        var player_view = player.GetComponent<ZNetView>();
-        if (player_view == null || !player_view.IsValid()) return null;
+        var playerView = player.GetComponent<ZNetView>();
+        if (playerView == null || !playerView.IsValid()) return null;
         var component = player.GetComponent<ShiftEffectsEmitter>();
         if (component == null) component = player.gameObject.AddComponent<ShiftEffectsEmitter>();
         // Handlers are registered once per component. If registration fails, any that were
         // registered are removed and the exception is rethrown to the caller.
         if (!component.registered)
         {
-            component.view = player_view; component.player = player;
+            component.view = playerView; component.player = player;
             try
             {
                 // All peers must use identical RPC names, and a peer using a different name
                 // neither sends to nor receives from this one.
-                player_view.Register<Vector3>("torrorex.utilitysorcery.rpc.shift.sound.v1", component.ReceiveSound);
-                player_view.Register<Vector3, Vector3>("torrorex.utilitysorcery.rpc.shift.effects.v1", component.Receive);
-                player_view.Register<Vector3, Vector3, bool>("torrorex.utilitysorcery.rpc.defensive_shift.effects.v1", component.ReceiveDefensive);
+                playerView.Register<Vector3>("torrorex.utilitysorcery.rpc.shift.sound.v1", component.ReceiveSound);
+                playerView.Register<Vector3, Vector3>("torrorex.utilitysorcery.rpc.shift.effects.v1", component.Receive);
+                playerView.Register<Vector3, Vector3, bool>("torrorex.utilitysorcery.rpc.defensive_shift.effects.v1", component.ReceiveDefensive);
                 component.registered = true;
             }
             catch { component.Detach(); throw; }

@@ -88,10 +88,10 @@ internal sealed class SurfaceGlowSystem : IDisposable {
             foreach (var lease in network.Leases.Values) {
                 if (lease.Phase != Abilities.Telekinesis.TelekinesisPhase.Suspended) continue;
                 var target = world.FindInstance(lease.Object);
-                var player = world.FindInstance(lease.Character);
-                var character = player ? player.GetComponent<Player>() : null;
+                var characterObject = world.FindInstance(lease.Character);
+                var player = characterObject ? characterObject.GetComponent<Player>() : null;
                 var view = target ? target.GetComponent<ZNetView>() : null;
-                if (!character || character.IsDead() || character.IsTeleporting()) continue;
+                if (!player || player.IsDead() || player.IsTeleporting()) continue;
                 // Glows only once the object's owner is the lease's peer and its data revision has
                 // reached the lease minimum.
                 if (!view || !view.IsValid() || view.GetZDO().GetOwner() != lease.Peer ||

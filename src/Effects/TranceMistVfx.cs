@@ -6,14 +6,14 @@ using UnityEngine.UI;
 namespace ElbeTec.Effects
 {
     /// <summary>
-    /// Mist overlay of six drifting cloud images stretched over a trance overlay. It fades in over
-    /// FadeInSeconds and can thin itself around a text area, either through a shader material or
-    /// through a mesh fallback.
+    /// Mist overlay of six drifting cloud images stretched over a trance overlay. It fades in and
+    /// out over FadeSeconds and can thin itself around a text area, either through a shader
+    /// material or through a mesh fallback.
     /// </summary>
     internal sealed class TranceMistVfx : MonoBehaviour
     {
         private const int CloudCount = 6;
-        private const float FadeInSeconds = 1.2f;
+        private const float FadeSeconds = 1.2f;
 
         private readonly RawImage[] clouds = new RawImage[CloudCount];
         private CanvasGroup group;
@@ -116,9 +116,9 @@ namespace ElbeTec.Effects
                 float remaining = 1f - Mathf.SmoothStep(
                     0f,
                     1f,
-                    Mathf.Clamp01(fadeOutElapsed / FadeInSeconds));
+                    Mathf.Clamp01(fadeOutElapsed / FadeSeconds));
                 closingOverlay.alpha = remaining;
-                if (fadeOutElapsed >= FadeInSeconds)
+                if (fadeOutElapsed >= FadeSeconds)
                 {
                     closingOverlay.gameObject.SetActive(false);
                     Object.Destroy(closingOverlay.gameObject);
@@ -128,7 +128,7 @@ namespace ElbeTec.Effects
             else
             {
                 // Fade-in uses the same curve, so alpha is 0.5 at 0.6 s and 1 from 1.2 s on.
-                group.alpha = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(elapsed / FadeInSeconds));
+                group.alpha = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(elapsed / FadeSeconds));
             }
             Animate();
         }
