@@ -201,9 +201,9 @@ namespace ElbeTec.Creatures
                     if (serial != observedSerial)
                     {
                         observedSerial = serial;
-                        var byteBox = view.GetZDO().GetByteArray(StateZdo);
-                        if (byteBox?.Length > 0)
-                            Receive(owner, new ZPackage(byteBox));
+                        var bytes = view.GetZDO().GetByteArray(StateZdo);
+                        if (bytes?.Length > 0)
+                            Receive(owner, new ZPackage(bytes));
                         else
                         {
                             // Empty persisted bytes mean the owner ended the ring.

@@ -110,11 +110,11 @@ namespace ElbeTec.Creatures
                 // This caps packet size and remembered ids. Once 4096 ids are stored, every
                 // request is refused until the router changes.
                 if (packet.Size() > 160 || handled.Count >= 4096) return;
-                string id32 = packet.ReadString();
+                string requestId = packet.ReadString();
                 string action = packet.ReadString();
                 int count = packet.ReadInt();
-                if (id32.Length != 32 || action != "spawn" && action != "remove" || count < 1 || count > 10
-                    || !handled.Add(sender + ":" + id32)) return;
+                if (requestId.Length != 32 || action != "spawn" && action != "remove" || count < 1 || count > 10
+                    || !handled.Add(sender + ":" + requestId)) return;
                 int changed = 0;
                 if (action == "spawn")
                 {
