@@ -34,13 +34,13 @@ internal sealed class EarlyProgressionItemVisuals : IDisposable
             return;
         // The antler, neck tail and potion take the "shift" palette. Only the claw takes
         // "telekinesis". Any other id returns untouched.
-        bool trance = itemId is "TorrorexUS_RunicAntler" or "TorrorexUS_TremblingNeckTail" or "TorrorexUS_DreamPotion";
+        bool usesShiftPalette = itemId is "TorrorexUS_RunicAntler" or "TorrorexUS_TremblingNeckTail" or "TorrorexUS_DreamPotion";
         bool potion = itemId == "TorrorexUS_DreamPotion";
-        if (!trance && itemId != "TorrorexUS_RunicClaw")
+        if (!usesShiftPalette && itemId != "TorrorexUS_RunicClaw")
             return;
         try
         {
-            var ability = effects.Resolve(trance ? "shift" : "telekinesis")
+            var ability = effects.Resolve(usesShiftPalette ? "shift" : "telekinesis")
                 ?? throw new InvalidOperationException("Item visual palette is unavailable.");
             // The mesh swap must come first, because it brings in the WolfClaw materials that the
             // loop below then recolors.
