@@ -35,8 +35,8 @@ public static class SorceryProgression
  public static void MigrateVersionThree(PlayerSorceryData data){if(data.version!=3)return;
   data.capacityUpgrades=data.regenUpgrades=0;data.fragments=data.capacityFragmentsSpent=data.regenFragmentsSpent=0;
   // Level and power become 1 here. The version-four step then lowers both to 0.
-  foreach(var v in data.learnedAbilities){var current=v;current.level=current.power=1;v.fragmentsSpent=0;}
-  foreach(var v in data.learnedModifiers){var current=v;current.level=current.power=1;v.fragmentsSpent=0;}data.version=4;}
+  foreach(var v in data.learnedAbilities){v.level=v.power=1;v.fragmentsSpent=0;}
+  foreach(var v in data.learnedModifiers){v.level=v.power=1;v.fragmentsSpent=0;}data.version=4;}
  public static void MigrateVersionFour(PlayerSorceryData data)
  {
   if(data.version!=4)return;

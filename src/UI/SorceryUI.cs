@@ -513,8 +513,7 @@ namespace ElbeTec.UI
                 {
                     status = "$braviro_ui_progression_unavailable"; return;
                 }
-                int newSlotId = persistence.Snapshot(owner).slots[expectedCount].id;
-                slotPage = newSlotId;
+                slotPage = persistence.Snapshot(owner).slots[expectedCount].id;
                 abilityPage = modifierPage = null; status = null;
             }, cost > 0 && data.FirstAwakeningCompleted && data.slots.Count == expectedCount &&
                 data.fragments >= cost &&

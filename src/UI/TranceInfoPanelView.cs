@@ -29,8 +29,7 @@ internal sealed class TranceInfoPanelView {
     dockedFade.interactable = dockedFade.blocksRaycasts = false;
     fogWriting = root.gameObject.AddComponent<TranceFogWriting>();
     fogWriting.Initialize(dockedFade);
-    var headerWidth = TranceLayout.InfoFragmentHeaderWidth;
-    var header = TranceWidgets.Rect("FragmentBalance", root, new(60f, 382f), new(headerWidth, 40f));
+    var header = TranceWidgets.Rect("FragmentBalance", root, new(60f, 382f), new(TranceLayout.InfoFragmentHeaderWidth, 40f));
     var fragmentPrefab = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab("TorrorexUS_DreamFragment") : null;
     var fragmentItem = (bool)fragmentPrefab ? fragmentPrefab.GetComponent<ItemDrop>() : null;
     var icon = TranceWidgets.Image("FragmentIcon", header, default, new(TranceLayout.InfoFragmentIconSize, TranceLayout.InfoFragmentIconSize),
