@@ -47,7 +47,7 @@ namespace ElbeTec.UI
         internal static TrancePlayerFocus Create(Transform parent, Player player, ManualLogSource logger)
         {
             // Callers must accept null here and when setup throws.
-            if (!(bool)parent || !(bool)player) return null;
+            if (!parent || !player) return null;
             GameObject host = null;
             try
             {
@@ -65,7 +65,7 @@ namespace ElbeTec.UI
             {
                 // Destroy is deferred to the end of the frame, so the host is deactivated first to
                 // hide the half-built overlay at once.
-                if ((bool)host)
+                if (host)
                 {
                     host.SetActive(false);
                     Destroy(host);
@@ -84,7 +84,7 @@ namespace ElbeTec.UI
             log = logger;
             fallbackOrigin = owner.transform.position;
             Animator animator = owner.GetComponentInChildren<Animator>();
-            if ((bool)animator && animator.isHuman) headBone = animator.GetBoneTransform(HumanBodyBones.Head);
+            if (animator && animator.isHuman) headBone = animator.GetBoneTransform(HumanBodyBones.Head);
             originalYaw = owner.transform.eulerAngles.y;
             enteredAt = Time.unscaledTime;
             image = GetComponent<RawImage>();
@@ -118,8 +118,8 @@ namespace ElbeTec.UI
         {
             // If the player object is gone, this falls back to the entry position plus the seated
             // eye height.
-            if (!(bool)owner) return fallbackOrigin + Vector3.up * DefaultSeatedEyeHeight;
-            return (bool)headBone
+            if (!owner) return fallbackOrigin + Vector3.up * DefaultSeatedEyeHeight;
+            return headBone
                 ? headBone.position + owner.transform.forward * 0.055f
                 : owner.transform.position + Vector3.up * DefaultSeatedEyeHeight;
         }
@@ -162,7 +162,7 @@ namespace ElbeTec.UI
         }
         private void LateUpdate()
         {
-            if (!(bool)owner || !(bool)previewCamera) return;
+            if (!owner || !previewCamera) return;
             float elapsed = Elapsed;
             float opacity = WorldViewOpacity(elapsed);
             // Disabling triggers OnDisable, which releases the texture and the camera.
@@ -215,9 +215,9 @@ namespace ElbeTec.UI
         private void ReleaseTexture()
         {
             // Detached before release so the camera never targets a destroyed texture.
-            if ((bool)previewCamera) previewCamera.targetTexture = null;
-            if ((bool)image) { image.enabled = false; image.texture = null; }
-            if ((bool)previewTexture) { previewTexture.Release(); Destroy(previewTexture); previewTexture = null; }
+            if (previewCamera) previewCamera.targetTexture = null;
+            if (image) { image.enabled = false; image.texture = null; }
+            if (previewTexture) { previewTexture.Release(); Destroy(previewTexture); previewTexture = null; }
         }
         /// <summary>
         /// Cleanup clears previewCamera, so a stopped dive cannot be restarted on this component.
@@ -226,7 +226,7 @@ namespace ElbeTec.UI
         private void Cleanup()
         {
             ReleaseTexture();
-            if ((bool)cameraRoot) { Destroy(cameraRoot); cameraRoot = null; }
+            if (cameraRoot) { Destroy(cameraRoot); cameraRoot = null; }
             previewCamera = null;
         }
         private void OnDisable() => Cleanup();

@@ -31,7 +31,7 @@ internal sealed class TranceInfoPanelView {
     fogWriting.Initialize(dockedFade);
     var header = TranceWidgets.Rect("FragmentBalance", root, new(60f, 382f), new(TranceLayout.InfoFragmentHeaderWidth, 40f));
     var fragmentPrefab = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab("TorrorexUS_DreamFragment") : null;
-    var fragmentItem = (bool)fragmentPrefab ? fragmentPrefab.GetComponent<ItemDrop>() : null;
+    var fragmentItem = fragmentPrefab ? fragmentPrefab.GetComponent<ItemDrop>() : null;
     var icon = TranceWidgets.Image("FragmentIcon", header, default, new(TranceLayout.InfoFragmentIconSize, TranceLayout.InfoFragmentIconSize),
       assets.FragmentIcon(fragmentItem ? fragmentItem.m_itemData.GetIcon() : null), Color.white);
     // With no sprite, the image is hidden rather than drawn as a plain white square.

@@ -59,9 +59,9 @@ namespace ElbeTec.UI
         {
             // The prefab is cached statically after the first lookup and looked up again on each
             // call while it is missing.
-            if (!(bool)buttonClickPrefab)
+            if (!buttonClickPrefab)
                 buttonClickPrefab = PrefabManager.Cache.GetPrefab<GameObject>("sfx_gui_button");
-            if (!(bool)buttonClickPrefab)
+            if (!buttonClickPrefab)
             {
                 // The warning is logged once per session, while buttons simply go without sound.
                 if (!warnedMissingClick)
