@@ -62,7 +62,7 @@ internal sealed class DreamWorldStore
             // Rules: nonzero player, non-negative slot, each player and slot used once, finite
             // position with y in 4000..8000 and |x|, |z| at most 9500.
             if (assignment == null || assignment.player == 0 || assignment.slot < 0 || !players.Add(assignment.player) || !slots.Add(assignment.slot) || !assignment.position.Finite || assignment.position.y < 4000 || assignment.position.y > 8000 || Math.Abs(assignment.position.x) > 9500 || Math.Abs(assignment.position.z) > 9500) throw new InvalidDataException("Invalid dream assignment.");
-            // 1048576 is 1024 squared, so any two assignments must be at least 1024 units apart.
+            // Any two assignments must be at least one spacing (1024 units) apart.
             foreach (var other in journal.assignments)
                 if (!ReferenceEquals(assignment, other) && DreamRegionAllocator.DistanceSquared(assignment.position, other.position) < (double)DreamRegionAllocator.Spacing * DreamRegionAllocator.Spacing)
                     throw new InvalidDataException("Dream assignments intersect network visibility ranges.");

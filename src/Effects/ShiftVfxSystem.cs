@@ -98,7 +98,7 @@ namespace ElbeTec.Effects
                 // be rewritten afterwards.
                 texture.Apply(false, true);
 
-                // Queue 3000 is Unity's transparent queue, drawn after opaque geometry.
+                // The transparent queue is drawn after opaque geometry.
                 material = new Material(template)
                 {
                     name = "ShiftParticlesUnlit",

@@ -191,15 +191,14 @@ internal sealed class TelekinesisShockwaveVfx : MonoBehaviour
         Material source = Canvas.GetDefaultCanvasMaterial();
         if (source && source.shader && source.shader.isSupported)
         {
-            // Value 4 is CompareFunction.LessEqual, so the UI material is depth-tested against the
-            // scene.
+            // LessEqual depth-tests the UI material against the scene.
             low = new Material(source) { name = "UtilitySorcery Shockwave Fallback", mainTexture = albedo, color = new Color(0.65f, 0.85f, 1f, 0.13f), renderQueue = (int)RenderQueue.Transparent };
             low.SetInt("unity_GUIZTestMode", (int)CompareFunction.LessEqual);
             low.DisableKeyword("UNITY_UI_CLIP_RECT");
             low.DisableKeyword("UNITY_UI_ALPHACLIP");
         }
-        // The arrays are sized for 16 slots (369 * 16 = 5904 vertices). Draw indexes by slot, so
-        // state.Slots must not hold more than 16.
+        // The arrays are sized for Capacity slots (369 * 16 = 5904 vertices). Draw indexes by slot,
+        // so state.Slots must not hold more than Capacity.
         vertices = new Vector3[VerticesPerWave * ShockwaveState.Capacity]; vertexNormals = new Vector3[vertices.Length]; tangents = new Vector4[vertices.Length]; uv = new Vector2[vertices.Length];
         ringCos = new float[Segments + 1]; ringSin = new float[Segments + 1]; tubeCos = new float[Sides + 1]; tubeSin = new float[Sides + 1];
         for (int index = 0; index <= Segments; index++)
@@ -280,7 +279,7 @@ internal sealed class TelekinesisShockwaveVfx : MonoBehaviour
         {
             ShockwaveState.Slot slot = state.Slots[index];
             int offset = index * VerticesPerWave;
-            // 3600 is 60², so waves more than 60 m from the camera are not drawn.
+            // Waves more than 60 m from the camera are not drawn.
             if (!slot.Active || (slot.Event.Position - camera.transform.position).sqrMagnitude > ShockwaveState.MaximumDistance * ShockwaveState.MaximumDistance)
             {
                 for (int inactive = 0; inactive < VerticesPerWave; inactive++)
