@@ -154,7 +154,7 @@ namespace ElbeTec.Abilities.Telekinesis
             if (entries.Count >= Limit(player, capacity)) return false;
             // Only one player's objects are held at a time. A new owner first releases the
             // previous owner's entries.
-            if (owner != player) { ReleaseAll(); owner = player; previousPlayerPosition = player.transform.position; }
+            if (owner != player) { ReleaseAll(); owner = player; }
             if (entries.Count == 0) previousPlayerPosition = player.transform.position;
             Quaternion initial = Heading(player);
             // The offset is stored in heading-local space, so the object keeps its place relative
