@@ -87,7 +87,7 @@ namespace UtilitySorcery.Tests
             {
                 int next = Run.floor + 1;
                 DreamJobTests.DescendByCandle(world);
-                DreamJobTests.Until(() => world.Type("sorcery dream status").Contains($"floor={next} state=Active"), 40f);
+                DreamJobTests.Until(() => world.Type("sorcery dream status").Contains($"floor={next} state=Active") && Run?.floor == next, 40f);
                 world.Frames(20);
             }
             var encounter = Run.content.encounter;

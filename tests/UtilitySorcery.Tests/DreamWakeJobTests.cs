@@ -20,7 +20,9 @@ namespace UtilitySorcery.Tests
             // Every fifth floor is a milestone with the wake totem; the candle is set to lead to a dungeon.
             Assert.Contains("Next floor kind=Dungeon", world.Type("sorcery dream dungeon"));
             DreamJobTests.DescendByCandle(world);
-            DreamJobTests.Until(() => world.Type("sorcery dream status").Contains("floor=5 state=Active"), 40f);
+            // The room is built over several frames after the server's reply, its exits last.
+            DreamJobTests.Until(() => world.Type("sorcery dream status").Contains("floor=5 state=Active") &&
+                Object.FindObjectsByType<DreamWakeTotem>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).Length > 0, 40f);
             var totem = Object.FindObjectsByType<DreamWakeTotem>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).Single();
             DreamJobTests.WalkToExit(world, totem.transform);
             Assert.Equal("Wake totem", world.Player.GetHoverObject().GetComponentInParent<DreamExit>().GetHoverName());
