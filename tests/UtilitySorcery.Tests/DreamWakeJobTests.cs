@@ -20,9 +20,8 @@ namespace UtilitySorcery.Tests
             // Every fifth floor is a milestone with the wake totem; the candle is set to lead to a dungeon.
             Assert.Contains("Next floor kind=Dungeon", world.Type("sorcery dream dungeon"));
             DreamJobTests.DescendByCandle(world);
-            // The room is built over several frames after the server's reply, its exits last.
-            DreamJobTests.Until(() => world.Type("sorcery dream status").Contains("floor=5 state=Active") &&
-                Object.FindObjectsByType<DreamWakeTotem>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).Length > 0, 40f);
+            // The server reports the floor before the client has built and entered it; the run is shown once it has.
+            DreamJobTests.Until(() => world.Type("sorcery dream status").Contains("floor=5 state=Active") && DreamRunManager.Current.DisplayRun?.floor == 5, 40f);
             var totem = Object.FindObjectsByType<DreamWakeTotem>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).Single();
             DreamJobTests.WalkToExit(world, totem.transform);
             Assert.Equal("Wake totem", world.Player.GetHoverObject().GetComponentInParent<DreamExit>().GetHoverName());
